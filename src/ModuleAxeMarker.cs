@@ -1,0 +1,11 @@
+/*
+ * Declares a part module that adds no fields or behaviour.
+ */
+using UnityEngine;
+
+namespace RPAxe
+{
+	public class ModuleAxeMarker : PartModule
+	{
+	}
+}
