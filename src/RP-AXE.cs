@@ -26,6 +26,8 @@ namespace RPAxe
 	// Per-save record of which one-time notices (tech-unlock popups, start-of-campaign warnings) the
 	// player has already seen, so each fires once per save and a returning save never gets re-nagged.
 	// Purely a ScenarioModule dictionary of flags; it doesn't change game state.
+	[KSPScenario(ScenarioCreationOptions.AddToAllGames,
+		GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
 	public class AxeTipState : ScenarioModule
 	{
 		/// <summary>

@@ -1,0 +1,304 @@
+// Stand-in for the game's core: scenes, the current game and its parameters, addon and scenario
+// attributes, scenario modules, events, input locks, popups and screen messages. Called members only;
+// popups and screen messages are printed.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+public enum GameScenes { LOADING, LOADINGBUFFER, MAINMENU, SETTINGS, CREDITS, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION, PSYSTEM, MISSIONBUILDER }
+
+[AttributeUsage(AttributeTargets.Class)]
+public class KSPAddon : Attribute
+{
+    public enum Startup { Instantly = -2, EveryScene = -1, MainMenu = 2, Settings = 3, Credits = 4, SpaceCentre = 5, EditorAny = 6, Flight = 7, TrackingStation = 8, PSystemSpawn = 9 }
+
+    public Startup startup;
+    public bool once;
+
+    public KSPAddon(Startup startup, bool once)
+    {
+        this.startup = startup;
+        this.once = once;
+    }
+}
+
+[Flags]
+public enum ScenarioCreationOptions
+{
+    None = 0,
+    AddToNewSandboxGames = 2,
+    AddToNewScienceSandboxGames = 4,
+    AddToNewCareerGames = 8,
+    AddToExistingSandboxGames = 16,
+    AddToExistingScienceSandboxGames = 32,
+    AddToExistingCareerGames = 64,
+    AddToNewGames = AddToNewSandboxGames | AddToNewScienceSandboxGames | AddToNewCareerGames,
+    AddToExistingGames = AddToExistingSandboxGames | AddToExistingScienceSandboxGames | AddToExistingCareerGames,
+    AddToAllGames = AddToNewGames | AddToExistingGames,
+}
+
+[AttributeUsage(AttributeTargets.Class)]
+public class KSPScenario : Attribute
+{
+    public ScenarioCreationOptions createOptions;
+    public GameScenes[] tgtScenes;
+
+    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes)
+    {
+        this.createOptions = createOptions;
+        this.tgtScenes = tgtScenes;
+    }
+}
+
+public class ScenarioModule : MonoBehaviour
+{
+    private void Awake() => OnAwake();
+
+    public virtual void OnAwake() { }
+    public virtual void OnLoad(ConfigNode node) { }
+    public virtual void OnSave(ConfigNode node) { }
+
+    public void Load(ConfigNode node) => OnLoad(node);
+    public void Save(ConfigNode node) => OnSave(node);
+}
+
+public class Game
+{
+    public enum Modes { SANDBOX, CAREER, SCIENCE_SANDBOX, SCENARIO, SCENARIO_NON_RESUMABLE, MISSION, MISSION_BUILDER }
+
+    public Modes Mode;
+    public GameParameters Parameters;
+
+    /// <summary>Saved state of each scenario module, by module name.</summary>
+    public readonly List<ConfigNode> scenarios = new List<ConfigNode>();
+}
+
+public static class HighLogic
+{
+    public static Game CurrentGame;
+    public static GameScenes LoadedScene = GameScenes.LOADING;
+    public static GUISkin UISkin = new GUISkin();
+
+    public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
+    public static bool LoadedSceneIsEditor => LoadedScene == GameScenes.EDITOR;
+}
+
+public static class KSPUtil
+{
+    /// <summary>The game's root folder, holding GameData/; set by the stand-in host.</summary>
+    public static string ApplicationRootPath = AppContext.BaseDirectory;
+}
+
+public class GameParameters
+{
+    public enum Preset { Easy, Normal, Moderate, Hard, Custom }
+
+    public class CareerParams
+    {
+        public float StartingFunds = 25000f;
+        public float StartingScience;
+        public float StartingReputation;
+        public float FundsGainMultiplier = 1f;
+        public float RepGainMultiplier = 1f;
+        public float ScienceGainMultiplier = 1f;
+    }
+
+    public class FlightParams
+    {
+        public bool CanQuickSave = true;
+        public bool CanQuickLoad = true;
+        public bool CanRestart = true;
+        public bool CanLeaveToEditor = true;
+    }
+
+    public CareerParams Career = new CareerParams();
+    public FlightParams Flight = new FlightParams();
+
+    public static Dictionary<Preset, GameParameters> DifficultyPresets = new Dictionary<Preset, GameParameters>();
+
+    public static void SetDifficultyPresets()
+    {
+        DifficultyPresets = new Dictionary<Preset, GameParameters>();
+        foreach (Preset p in new[] { Preset.Easy, Preset.Normal, Preset.Moderate, Preset.Hard })
+            DifficultyPresets[p] = new GameParameters();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static GameParameters GetDefaultParameters(Game.Modes mode, Preset p)
+    {
+        var result = new GameParameters();
+        if (mode != Game.Modes.CAREER)
+            result.Career.StartingFunds = 0f;
+        return result;
+    }
+
+    /// <summary>Each section reads its public fields from the child node of its own name (CAREER, FLIGHT).</summary>
+    public void Load(ConfigNode node)
+    {
+        foreach ((string section, object values) in Sections())
+        {
+            ConfigNode sub = node.GetNode(section);
+            if (sub == null)
+                continue;
+            foreach (FieldInfo f in values.GetType().GetFields())
+                if (sub.HasValue(f.Name))
+                    f.SetValue(values, Convert.ChangeType(sub.GetValue(f.Name), f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
+        }
+    }
+
+    public void Save(ConfigNode node)
+    {
+        foreach ((string section, object values) in Sections())
+        {
+            ConfigNode sub = node.AddNode(section);
+            foreach (FieldInfo f in values.GetType().GetFields())
+                sub.AddValue(f.Name, Convert.ToString(f.GetValue(values), System.Globalization.CultureInfo.InvariantCulture));
+        }
+    }
+
+    private IEnumerable<(string, object)> Sections()
+    {
+        yield return ("CAREER", Career);
+        yield return ("FLIGHT", Flight);
+    }
+}
+
+public class EventVoid
+{
+    private readonly List<Action> handlers = new List<Action>();
+    public void Add(Action handler) => handlers.Add(handler);
+    public void Remove(Action handler) => handlers.Remove(handler);
+    public void Fire() { foreach (Action h in handlers.ToList()) h(); }
+}
+
+public class EventData<T>
+{
+    private readonly List<Action<T>> handlers = new List<Action<T>>();
+    public void Add(Action<T> handler) => handlers.Add(handler);
+    public void Remove(Action<T> handler) => handlers.Remove(handler);
+    public void Fire(T data) { foreach (Action<T> h in handlers.ToList()) h(data); }
+}
+
+public static class GameEvents
+{
+    public static EventVoid OnPartLoaderLoaded = new EventVoid();
+}
+
+public static class InputLockManager
+{
+    public static readonly Dictionary<string, ControlTypes> lockStack = new Dictionary<string, ControlTypes>();
+
+    public static ControlTypes SetControlLock(ControlTypes locks, string lockID) => lockStack[lockID] = locks;
+    public static void RemoveControlLock(string lockID) => lockStack.Remove(lockID);
+
+    public static void ClearControlLocks()
+    {
+        lockStack.Clear();
+        Debug.Log("InputLockManager: control locks cleared");
+    }
+}
+
+[Flags]
+public enum ControlTypes : ulong
+{
+    None = 0,
+    PITCH = 1, ROLL = 2, YAW = 4, THROTTLE = 8, STAGING = 16,
+    All = ulong.MaxValue,
+}
+
+public class PopupDialog : MonoBehaviour
+{
+    public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, string dialogName, string title, string message, string buttonMessage, bool persistAcrossScenes, GUISkin skin, bool isModal = true, string titleExtra = "")
+    {
+        Console.WriteLine("[POPUP] " + title + ": " + message + " [" + buttonMessage + "]");
+        var go = new GameObject(dialogName);
+        return go.AddComponent<PopupDialog>();
+    }
+}
+
+public enum EditorFacility { None, VAB, SPH }
+
+public static class EditorDriver
+{
+    public static EditorFacility editorFacility;
+}
+
+public enum Currency { Funds, Science, Reputation }
+
+[KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
+    GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
+public class Reputation : ScenarioModule
+{
+    public static Reputation Instance { get; private set; }
+    public static float CurrentRep => Instance != null ? Instance.rep : 0f;
+
+    private float rep;
+
+    public override void OnAwake() => Instance = this;
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public override void OnLoad(ConfigNode node)
+    {
+        rep = node.HasValue("rep") ? float.Parse(node.GetValue("rep"), System.Globalization.CultureInfo.InvariantCulture)
+            : HighLogic.CurrentGame.Parameters.Career.StartingReputation;
+    }
+
+    public override void OnSave(ConfigNode node) => node.AddValue("rep", rep.ToString(System.Globalization.CultureInfo.InvariantCulture));
+}
+
+public class RDTech
+{
+    public enum State { Unavailable, Available }
+}
+
+public class ProtoTechNode
+{
+    public string techID;
+    public RDTech.State state;
+}
+
+/// <summary>Research state of a career: the tech nodes researched, saved as Tech { id state } nodes.</summary>
+[KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames
+    | ScenarioCreationOptions.AddToNewScienceSandboxGames | ScenarioCreationOptions.AddToExistingScienceSandboxGames,
+    GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
+public class ResearchAndDevelopment : ScenarioModule
+{
+    public static ResearchAndDevelopment Instance { get; private set; }
+
+    private readonly Dictionary<string, ProtoTechNode> techs = new Dictionary<string, ProtoTechNode>();
+
+    public override void OnAwake() => Instance = this;
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public static RDTech.State GetTechnologyState(string techID) =>
+        Instance?.GetTechState(techID)?.state ?? RDTech.State.Unavailable;
+
+    public ProtoTechNode GetTechState(string techID) => techID != null && techs.TryGetValue(techID, out ProtoTechNode n) ? n : null;
+
+    /// <summary>Stand-in host: the R&D building researches a node.</summary>
+    public void Research(string techID)
+    {
+        techs[techID] = new ProtoTechNode { techID = techID, state = RDTech.State.Available };
+        Debug.Log("R&D: researched " + techID);
+    }
+
+    public override void OnLoad(ConfigNode node)
+    {
+        techs.Clear();
+        foreach (ConfigNode t in node.GetNodes("Tech"))
+            techs[t.GetValue("id")] = new ProtoTechNode { techID = t.GetValue("id"), state = (RDTech.State)Enum.Parse(typeof(RDTech.State), t.GetValue("state")) };
+    }
+
+    public override void OnSave(ConfigNode node)
+    {
+        foreach (ProtoTechNode n in techs.Values)
+        {
+            ConfigNode t = node.AddNode("Tech");
+            t.AddValue("id", n.techID);
+            t.AddValue("state", n.state);
+        }
+    }
+}

@@ -1,0 +1,310 @@
+// Stand-in for the Unity engine (UnityEngine): objects, components, behaviours with their
+// Awake/Start/Update/OnGUI messages and coroutines, run by PlayerLoop frame by frame; Debug prints.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        public string name;
+        internal bool destroyed;
+
+        public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
+        public static void DontDestroyOnLoad(Object obj) => PlayerLoop.KeepAcrossScenes(obj);
+        public static T FindObjectOfType<T>() where T : Object => PlayerLoop.Live.OfType<T>().FirstOrDefault();
+
+        public static implicit operator bool(Object o) => o is not null && !o.destroyed;
+    }
+
+    public class GameObject : Object
+    {
+        internal readonly List<Component> components = new List<Component>();
+        public bool activeSelf { get; private set; } = true;
+        public Transform transform { get; }
+
+        public GameObject() : this("GameObject") { }
+        public GameObject(string name)
+        {
+            this.name = name;
+            transform = new Transform { gameObjectRef = this };
+            components.Add(transform);
+        }
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            var c = (Component)Activator.CreateInstance(type, true);
+            c.gameObjectRef = this;
+            c.name = name;
+            components.Add(c);
+            PlayerLoop.Register(c);
+            return c;
+        }
+
+        public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
+        public void SetActive(bool value) => activeSelf = value;
+    }
+
+    public class Component : Object
+    {
+        internal GameObject gameObjectRef;
+        public GameObject gameObject => gameObjectRef;
+        public Transform transform => gameObjectRef?.transform;
+        public T GetComponent<T>() where T : class => gameObjectRef?.GetComponent<T>();
+    }
+
+    public class Transform : Component
+    {
+        public Vector3 position;
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled = true;
+    }
+
+    public class Coroutine : YieldInstruction
+    {
+        internal readonly Stack<IEnumerator> frames = new Stack<IEnumerator>();
+        internal MonoBehaviour owner;
+        internal bool done;
+    }
+
+    public class YieldInstruction { }
+
+    public sealed class WaitForSeconds : YieldInstruction
+    {
+        internal readonly float until;
+        public WaitForSeconds(float seconds) { until = Time.time + seconds; }
+    }
+
+    public sealed class WaitForEndOfFrame : YieldInstruction { }
+
+    public class MonoBehaviour : Behaviour
+    {
+        public Coroutine StartCoroutine(IEnumerator routine) => PlayerLoop.StartCoroutine(this, routine);
+        public void StopAllCoroutines() => PlayerLoop.StopCoroutines(this);
+    }
+
+    /// <summary>The engine's frame loop, driven by the stand-in host.</summary>
+    public static class PlayerLoop
+    {
+        private sealed class State { public bool started; }
+        private static readonly Dictionary<Component, State> live = new Dictionary<Component, State>();
+        private static readonly List<Component> order = new List<Component>();
+        private static readonly HashSet<Object> kept = new HashSet<Object>();
+        private static readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+        internal static IEnumerable<Component> Live => order.Where(c => !c.destroyed).ToList();
+
+        internal static void Register(Component c)
+        {
+            live[c] = new State();
+            order.Add(c);
+            if (c is MonoBehaviour)
+                Send(c, "Awake");
+        }
+
+        internal static void KeepAcrossScenes(Object obj) => kept.Add(obj is Component c ? c.gameObject : obj);
+
+        internal static void Destroy(Object obj)
+        {
+            if (obj == null || obj.destroyed)
+                return;
+            if (obj is GameObject go)
+            {
+                foreach (Component c in go.components.ToList())
+                    Destroy(c);
+                go.destroyed = true;
+                return;
+            }
+            obj.destroyed = true;
+            if (obj is Component comp && live.Remove(comp))
+            {
+                order.Remove(comp);
+                coroutines.RemoveAll(r => r.owner == comp);
+                Send(comp, "OnDestroy");
+            }
+        }
+
+        /// <summary>Destroys every object not kept with DontDestroyOnLoad, as a scene change does.</summary>
+        public static void UnloadScene()
+        {
+            foreach (Component c in order.ToList())
+                if (!kept.Contains(c.gameObject))
+                    Destroy(c.gameObject);
+        }
+
+        /// <summary>Destroys everything, kept objects too (a fresh start of the game).</summary>
+        public static void Reset()
+        {
+            kept.Clear();
+            UnloadScene();
+            Input.Clear();
+            Time.frameCount = 0;
+            Time.time = 0f;
+        }
+
+        internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
+        {
+            var co = new Coroutine { owner = owner };
+            co.frames.Push(routine);
+            Step(co); // Unity runs a coroutine up to its first yield at once
+            if (!co.done)
+                coroutines.Add(co);
+            return co;
+        }
+
+        internal static void StopCoroutines(MonoBehaviour owner) => coroutines.RemoveAll(r => r.owner == owner);
+
+        private static void Step(Coroutine co)
+        {
+            while (co.frames.Count > 0)
+            {
+                IEnumerator top = co.frames.Peek();
+                if (!top.MoveNext())
+                {
+                    co.frames.Pop();
+                    continue;
+                }
+                object y = top.Current;
+                if (y is IEnumerator nested)
+                {
+                    co.frames.Push(nested);
+                    continue;
+                }
+                if (y is Coroutine)
+                    continue;
+                if (y is WaitForSeconds w)
+                {
+                    co.frames.Push(WaitUntil(w.until));
+                    return;
+                }
+                return;
+            }
+            co.done = true;
+        }
+
+        private static IEnumerator WaitUntil(float time)
+        {
+            while (Time.time < time)
+                yield return null;
+        }
+
+        /// <summary>One frame: Start for new behaviours, Update, coroutines, LateUpdate, OnGUI.</summary>
+        public static void RunFrame()
+        {
+            Time.frameCount++;
+            Time.time += Time.deltaTime;
+            foreach (Component c in Live)
+            {
+                if (c is MonoBehaviour mb && mb.enabled && live.TryGetValue(c, out State s) && !s.started)
+                {
+                    s.started = true;
+                    Send(c, "Start");
+                }
+            }
+            foreach (Component c in Live)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                    Send(c, "Update");
+            foreach (Coroutine co in coroutines.ToList())
+            {
+                if (co.owner.destroyed)
+                    continue;
+                Step(co);
+                if (co.done)
+                    coroutines.Remove(co);
+            }
+            foreach (Component c in Live)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                    Send(c, "LateUpdate");
+            foreach (Component c in Live)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                    Send(c, "OnGUI");
+            Input.EndFrame();
+        }
+
+        private static void Send(Component c, string message)
+        {
+            MethodInfo m = null;
+            for (Type t = c.GetType(); t != null && m == null; t = t.BaseType)
+                m = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
+            if (m == null)
+                return;
+            try
+            {
+                object r = m.Invoke(c, null);
+                if (r is IEnumerator e && c is MonoBehaviour mb)
+                    mb.StartCoroutine(e);
+            }
+            catch (TargetInvocationException e)
+            {
+                Debug.LogException(e.InnerException);
+            }
+        }
+    }
+
+    public static class Time
+    {
+        public static float deltaTime = 0.02f;
+        public static float time;
+        public static int frameCount;
+    }
+
+    public enum KeyCode { None, Escape, Return, Space, F1, F2, F3, F4, F5, F6, F7, F8, F9, F10, F11, F12, LeftShift, LeftControl, LeftAlt }
+
+    public static class Input
+    {
+        private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+
+        /// <summary>Stand-in host: the key goes down on the next frame.</summary>
+        public static void PressKey(KeyCode key) => down.Add(key);
+
+        internal static void EndFrame() => down.Clear();
+        internal static void Clear() => down.Clear();
+    }
+
+    public enum LogType { Error, Assert, Warning, Log, Exception }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+
+        internal static void Write(string message, LogType type)
+        {
+            string prefix = type == LogType.Log ? "[LOG] " : type == LogType.Warning ? "[WRN] " : "[ERR] ";
+            Console.WriteLine(prefix + message);
+            logMessageReceived?.Invoke(message, "", type);
+        }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Application.Write(message?.ToString(), LogType.Log);
+        public static void LogWarning(object message) => Application.Write(message?.ToString(), LogType.Warning);
+        public static void LogError(object message) => Application.Write(message?.ToString(), LogType.Error);
+        public static void LogException(Exception e) => Application.Write(e?.ToString(), LogType.Exception);
+    }
+
+    public struct Vector2
+    {
+        public float x, y;
+        public Vector2(float x, float y) { this.x = x; this.y = y; }
+    }
+
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    }
+
+    public class GUISkin : Object { }
+}

@@ -1,0 +1,51 @@
+// The start: plays the game's part for the plug-in, on typed commands from standard input:
+//   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
+//   frames N      key F7      research TECHID      save      quit
+// Arguments: [save file] (default: rp-axe/persistent.sfs in the temp folder). The game's root
+// folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
+using System;
+using System.IO;
+using Host;
+using UnityEngine;
+
+string save = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "rp-axe", "persistent.sfs");
+string root = Directory.GetCurrentDirectory();
+while (root != null && !Directory.Exists(Path.Combine(root, "GameData", "RP-AXE")))
+    root = Path.GetDirectoryName(root);
+if (root == null)
+{
+    Console.Error.WriteLine("No GameData/RP-AXE folder at or above " + Directory.GetCurrentDirectory());
+    return 1;
+}
+
+var host = new GameHost(root, save);
+host.Start();
+string line;
+while ((line = Console.ReadLine()) != null)
+{
+    string[] words = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    if (words.Length == 0 || words[0].StartsWith("#"))
+        continue;
+    try
+    {
+        switch (words[0])
+        {
+            case "scene":
+                host.EnterScene(Enum.Parse<GameScenes>(words[1], true),
+                    words.Length > 2 ? Enum.Parse<EditorFacility>(words[2], true) : EditorFacility.VAB);
+                break;
+            case "frames": host.RunFrames(int.Parse(words[1])); break;
+            case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
+            case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
+            case "save": host.Save(); break;
+            case "quit": host.Quit(); return 0;
+            default: Console.WriteLine("Unknown command: " + line); break;
+        }
+    }
+    catch (Exception e) when (e is IndexOutOfRangeException || e is ArgumentException || e is FormatException || e is NullReferenceException)
+    {
+        Console.WriteLine("Cannot do '" + line + "': " + e.Message);
+    }
+}
+host.Quit();
+return 0;

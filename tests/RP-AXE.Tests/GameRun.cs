@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using Host;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RPAxe.Tests
+{
+    /// <summary>The stand-in game started as the host starts it, with what it prints captured.</summary>
+    public sealed class GameRun : IDisposable
+    {
+        public static readonly string Root = FindRoot();
+        private readonly TextWriter _console = Console.Out;
+        private readonly StringWriter _out = new StringWriter();
+        public readonly string SavePath = Path.Combine(Path.GetTempPath(), "rpaxe-test-" + Guid.NewGuid() + ".sfs");
+        public readonly GameHost Host;
+
+        public GameRun(string save = null, string root = null)
+        {
+            if (save != null)
+                File.WriteAllText(SavePath, save);
+            Console.SetOut(_out);
+            Host = new GameHost(root ?? Root, SavePath);
+            Host.Start();
+        }
+
+        public string Output => _out.ToString();
+
+        /// <summary>Enters a scene and runs a few frames there.</summary>
+        public GameRun Scene(GameScenes scene, EditorFacility facility = EditorFacility.VAB, int frames = 3)
+        {
+            Host.EnterScene(scene, facility);
+            Host.RunFrames(frames);
+            return this;
+        }
+
+        public int Count(string text)
+        {
+            int n = 0;
+            for (int i = Output.IndexOf(text, StringComparison.Ordinal); i >= 0; i = Output.IndexOf(text, i + 1, StringComparison.Ordinal))
+                n++;
+            return n;
+        }
+
+        public void Dispose()
+        {
+            PlayerLoop.Reset();
+            Console.SetOut(_console);
+            File.Delete(SavePath);
+        }
+
+        private static string FindRoot()
+        {
+            string dir = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "GameData", "RP-AXE")))
+                dir = Path.GetDirectoryName(dir);
+            return dir;
+        }
+    }
+}
