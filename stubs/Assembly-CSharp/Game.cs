@@ -81,6 +81,14 @@ public static class HighLogic
     public static Game CurrentGame;
     public static GameScenes LoadedScene = GameScenes.LOADING;
     public static GUISkin UISkin = new GUISkin();
+    public static GUISkin Skin = new GUISkin();
+    /// <summary>The save's folder name under saves/.</summary>
+    public static string SaveFolder = "default";
+
+    /// <summary>The scene the game is asked to load next; the host loads it after the frame.</summary>
+    public static GameScenes? PendingScene;
+
+    public static void LoadScene(GameScenes scene) => PendingScene = scene;
 
     public static bool LoadedSceneIsFlight => LoadedScene == GameScenes.FLIGHT;
     public static bool LoadedSceneIsEditor => LoadedScene == GameScenes.EDITOR;
@@ -112,6 +120,7 @@ public class GameParameters
         public bool CanQuickLoad = true;
         public bool CanRestart = true;
         public bool CanLeaveToEditor = true;
+        public bool CanAutoSave = true;
     }
 
     public CareerParams Career = new CareerParams();
@@ -182,9 +191,57 @@ public class EventData<T>
     public void Fire(T data) { foreach (Action<T> h in handlers.ToList()) h(data); }
 }
 
+public class EventData<T, U>
+{
+    private readonly List<Action<T, U>> handlers = new List<Action<T, U>>();
+    public void Add(Action<T, U> handler) => handlers.Add(handler);
+    public void Remove(Action<T, U> handler) => handlers.Remove(handler);
+    public void Fire(T a, U b) { foreach (Action<T, U> h in handlers.ToList()) h(a, b); }
+}
+
 public static class GameEvents
 {
+    public struct HostTargetAction<A, B>
+    {
+        public A host;
+        public B target;
+        public HostTargetAction(A host, B target) { this.host = host; this.target = target; }
+    }
+
+    public struct FromToAction<A, B>
+    {
+        public A from;
+        public B to;
+        public FromToAction(A from, B to) { this.from = from; this.to = to; }
+    }
+
+    public struct HostedFromToAction<A, B>
+    {
+        public A host;
+        public B from;
+        public B to;
+        public HostedFromToAction(A host, B from, B to) { this.host = host; this.from = from; this.to = to; }
+    }
+
     public static EventVoid OnPartLoaderLoaded = new EventVoid();
+    public static EventData<AvailablePart> OnPartPurchased = new EventData<AvailablePart>();
+    public static EventData<FlightState> OnRevertToLaunchFlightState = new EventData<FlightState>();
+    public static EventData<HostTargetAction<RDTech, RDTech.OperationResult>> OnTechnologyResearched = new EventData<HostTargetAction<RDTech, RDTech.OperationResult>>();
+    public static EventData<ShipConstruct> onEditorShipModified = new EventData<ShipConstruct>();
+    public static EventData<VesselCrewManifest> onEditorShipCrewModified = new EventData<VesselCrewManifest>();
+    public static EventVoid onGUIApplicationLauncherReady = new EventVoid();
+    public static EventVoid onGUIRnDComplexSpawn = new EventVoid();
+    public static EventData<ConfigNode> onGameStatePostLoad = new EventData<ConfigNode>();
+    public static EventData<GameScenes> onLevelWasLoaded = new EventData<GameScenes>();
+    public static EventData<UIPartActionWindow> onPartActionUICreate = new EventData<UIPartActionWindow>();
+    public static EventData<FromToAction<Part, Part>> onPartCouple = new EventData<FromToAction<Part, Part>>();
+    public static EventData<int> onStageActivate = new EventData<int>();
+    public static EventData<Vessel> onVesselCrewWasModified = new EventData<Vessel>();
+    public static EventData<Vessel> onVesselGoOffRails = new EventData<Vessel>();
+    public static EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>();
+    public static EventData<HostedFromToAction<Vessel, Vessel.Situations>> onVesselSituationChange = new EventData<HostedFromToAction<Vessel, Vessel.Situations>>();
+    public static EventData<Vessel, Vessel> onVesselSwitching = new EventData<Vessel, Vessel>();
+    public static EventData<Vessel> onVesselWasModified = new EventData<Vessel>();
 }
 
 public static class InputLockManager
@@ -205,7 +262,7 @@ public static class InputLockManager
 public enum ControlTypes : ulong
 {
     None = 0,
-    PITCH = 1, ROLL = 2, YAW = 4, THROTTLE = 8, STAGING = 16,
+    PITCH = 1, ROLL = 2, YAW = 4, THROTTLE = 8, STAGING = 16, QUICKSAVE = 1UL << 20, QUICKLOAD = 1UL << 21,
     All = ulong.MaxValue,
 }
 
@@ -252,6 +309,10 @@ public class Reputation : ScenarioModule
 public class RDTech
 {
     public enum State { Unavailable, Available }
+    public enum OperationResult { Failure, Successful }
+    public string techID;
+    public string title;
+    public List<AvailablePart> partsAssigned = new List<AvailablePart>();
 }
 
 public class ProtoTechNode

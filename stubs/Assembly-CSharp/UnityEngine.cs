@@ -16,6 +16,9 @@ namespace UnityEngine
         public static void Destroy(Object obj) => PlayerLoop.Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) => PlayerLoop.KeepAcrossScenes(obj);
         public static T FindObjectOfType<T>() where T : Object => PlayerLoop.Live.OfType<T>().FirstOrDefault();
+        public static Object FindObjectOfType(Type type) => PlayerLoop.Live.FirstOrDefault(type.IsInstanceOfType);
+        public static T[] FindObjectsOfType<T>() where T : Object => PlayerLoop.Live.OfType<T>().ToArray();
+        public int GetInstanceID() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
 
         public static implicit operator bool(Object o) => o is not null && !o.destroyed;
     }
@@ -61,6 +64,7 @@ namespace UnityEngine
     public class Transform : Component
     {
         public Vector3 position;
+        public Quaternion rotation = Quaternion.identity;
     }
 
     public class Behaviour : Component
@@ -252,6 +256,7 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime = 0.02f;
+        public static float fixedDeltaTime = 0.02f;
         public static float time;
         public static int frameCount;
     }
@@ -298,13 +303,34 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
     }
 
     public struct Vector3
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 zero => new Vector3(0f, 0f, 0f);
+        public static Vector3 up => new Vector3(0f, 1f, 0f);
+        public static Vector3 forward => new Vector3(0f, 0f, 1f);
+        public static Vector3 back => new Vector3(0f, 0f, -1f);
+        public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+        public Vector3 normalized => magnitude > 0f ? this / magnitude : this;
+        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+        public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
+        public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3 operator -(Vector3 a) => new Vector3(-a.x, -a.y, -a.z);
+        public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
+        public static Vector3 operator *(float d, Vector3 a) => a * d;
+        public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
     }
 
-    public class GUISkin : Object { }
+    public class GUISkin : Object
+    {
+        public GUIStyle label = new GUIStyle();
+        public GUIStyle button = new GUIStyle();
+        public GUIStyle window = new GUIStyle();
+        public GUIStyle box = new GUIStyle();
+    }
 }

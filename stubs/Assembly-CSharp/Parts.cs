@@ -1,0 +1,259 @@
+// Stand-in for the game's parts, part modules, vessels and bodies: called members only. A part's
+// mass and resources are plain values; modules are found by type.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+[AttributeUsage(AttributeTargets.Field | AttributeTargets.Property)]
+public class KSPField : Attribute
+{
+    public string guiName;
+    public bool guiActive;
+    public bool guiActiveEditor;
+    public bool isPersistant;
+    public string guiUnits;
+    public string guiFormat;
+    public string groupName;
+    public string groupDisplayName;
+    public bool groupStartCollapsed;
+}
+
+[AttributeUsage(AttributeTargets.Method)]
+public class KSPEvent : Attribute
+{
+    public string guiName;
+    public bool guiActive;
+    public bool guiActiveEditor;
+    public bool active = true;
+    public string groupName;
+    public string groupDisplayName;
+    public bool guiActiveUnfocused;
+    public float unfocusedRange;
+}
+
+[AttributeUsage(AttributeTargets.Method)]
+public class KSPAction : Attribute
+{
+    public string guiName;
+    public KSPActionGroup actionGroup;
+    public KSPAction() { }
+    public KSPAction(string guiName) { this.guiName = guiName; }
+}
+
+public enum KSPActionType { Toggle, Activate, Deactivate }
+
+public class KSPActionParam
+{
+    public KSPActionType type;
+    public KSPActionParam(KSPActionGroup group, KSPActionType type) { this.type = type; }
+}
+
+[Flags]
+public enum KSPActionGroup { None = 0, Stage = 1, Gear = 2, Light = 4, RCS = 8, SAS = 16, Brakes = 32, Abort = 64, Custom01 = 128 }
+
+public abstract class UI_Control : Attribute
+{
+    public UI_Scene scene;
+    public Callback<BaseField, object> onFieldChanged;
+}
+
+[Flags]
+public enum UI_Scene { None = 0, Flight = 1, Editor = 2, All = 3 }
+
+[AttributeUsage(AttributeTargets.Field)]
+public class UI_Toggle : UI_Control
+{
+    public string enabledText;
+    public string disabledText;
+}
+
+public delegate void Callback();
+public delegate void Callback<T>(T arg1);
+public delegate void Callback<T, U>(T arg1, U arg2);
+
+public class BaseField
+{
+    public string name;
+    public string guiName;
+    public bool guiActive;
+    public bool guiActiveEditor;
+    public UI_Control uiControlEditor;
+    public UI_Control uiControlFlight;
+}
+
+public class BaseFieldList : List<BaseField>
+{
+    public BaseField this[string name] => this.FirstOrDefault(f => f.name == name);
+}
+
+public class BaseEvent
+{
+    public string name;
+    public string guiName;
+    public bool guiActive;
+    public bool guiActiveEditor;
+    public bool active;
+}
+
+public class BaseEventList : List<BaseEvent>
+{
+    public BaseEvent this[string name] => this.FirstOrDefault(e => e.name == name);
+}
+
+public class BaseEventDetails
+{
+    public BaseEventDetails(BaseEventDetails.Sender sender) { }
+    public enum Sender { UNKNOWN, USER, AUTO, STAGING }
+    public void Set<T>(string key, T value) { }
+}
+
+public class PartModule : MonoBehaviour
+{
+    public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
+
+    public Part part;
+    public string moduleName;
+    public BaseFieldList Fields = new BaseFieldList();
+    public BaseEventList Events = new BaseEventList();
+    public Vessel vessel => part?.vessel;
+
+    public virtual void OnAwake() { }
+    public virtual void OnStart(StartState state) { }
+    public virtual void OnLoad(ConfigNode node) { }
+    public virtual void OnSave(ConfigNode node) { }
+    public virtual string GetInfo() => "";
+    public virtual string GetModuleDisplayName() => moduleName;
+    public virtual void OnUpdate() { }
+    public virtual void OnFixedUpdate() { }
+}
+
+public interface IPartMassModifier
+{
+    float GetModuleMass(float defaultMass, ModifierStagingSituation sit);
+    ModifierChangeWhen GetModuleMassChangeWhen();
+}
+
+public interface IPartCostModifier
+{
+    float GetModuleCost(float defaultCost, ModifierStagingSituation sit);
+    ModifierChangeWhen GetModuleCostChangeWhen();
+}
+
+public enum ModifierStagingSituation { CURRENT, UNSTAGED, STAGED }
+public enum ModifierChangeWhen { CONSTANTLY, STAGED, FIXED }
+
+public class PartModuleList : List<PartModule>
+{
+    public PartModule this[string className] => this.FirstOrDefault(m => m.moduleName == className || m.GetType().Name == className);
+    public bool Contains(string className) => this[className] != null;
+    public T GetModule<T>() where T : class => this.OfType<T>().FirstOrDefault();
+}
+
+public class PartResource
+{
+    public string resourceName;
+    public double amount;
+    public double maxAmount;
+    public PartResourceDefinition info;
+    public Part part;
+}
+
+public class PartResourceDefinition
+{
+    public string name;
+    public float density;
+    public float unitCost;
+    public string displayName;
+}
+
+public class PartResourceList : List<PartResource>
+{
+    public PartResource this[string name] => this.FirstOrDefault(r => r.resourceName == name);
+    public bool Contains(string name) => this[name] != null;
+}
+
+public class Part : MonoBehaviour
+{
+    public float mass;
+    public string partName;
+    public AvailablePart partInfo;
+    public Vessel vessel;
+    public Part parent;
+    public List<Part> children = new List<Part>();
+    public List<Part> symmetryCounterparts = new List<Part>();
+    public PartModuleList Modules = new PartModuleList();
+    public PartResourceList Resources = new PartResourceList();
+    public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
+    public uint persistentId;
+    public uint flightID;
+
+    public float GetResourceMass() => (float)Resources.Sum(r => r.amount * (r.info?.density ?? 0f));
+
+    public T FindModuleImplementing<T>() where T : class => Modules.OfType<T>().FirstOrDefault();
+    public List<T> FindModulesImplementing<T>() where T : class => Modules.OfType<T>().ToList();
+
+    public float GetModuleCosts(float defaultCost, ModifierStagingSituation sit = ModifierStagingSituation.CURRENT) =>
+        Modules.OfType<IPartCostModifier>().Sum(m => m.GetModuleCost(defaultCost, sit));
+
+    public float GetModuleMass(float defaultMass, ModifierStagingSituation sit = ModifierStagingSituation.CURRENT) =>
+        Modules.OfType<IPartMassModifier>().Sum(m => m.GetModuleMass(defaultMass, sit));
+
+    public void UpdateMass() { }
+    public void SendEvent(string eventName) { }
+
+    public void RemoveModule(PartModule module)
+    {
+        Modules.Remove(module);
+        Destroy(module);
+    }
+
+    public PartModule AddModule(string moduleName) => null;
+}
+
+public class ProtoCrewMember
+{
+    public string name;
+}
+
+public class AvailablePart
+{
+    public string name;
+    public string title;
+    public string TechRequired;
+    public bool TechHidden;
+    public int entryCost;
+    public float cost;
+    public string identicalParts = "";
+    public ConfigNode partConfig;
+    public Part partPrefab;
+    public string category;
+    public PartCategories category2;
+}
+
+public enum PartCategories { none = -1, Propulsion, Control, Structural, Aero, Utility, Science, Pods, FuelTank, Engine, Communication, Electrical, Ground, Thermal, Payload, Coupling, Cargo, Robotics }
+
+public class ProtoPartSnapshot
+{
+    public string partName;
+    public AvailablePart partInfo;
+    public List<ProtoPartModuleSnapshot> modules = new List<ProtoPartModuleSnapshot>();
+}
+
+public class ProtoPartModuleSnapshot
+{
+    public string moduleName;
+    public ConfigNode moduleValues = new ConfigNode("MODULE");
+}
+
+public class ShipConstruct
+{
+    public List<Part> parts = new List<Part>();
+    public string shipName;
+    public List<Part> Parts => parts;
+}
+
+public static class ShipConstruction
+{
+    public static Vector3 CalculateCraftSize(ShipConstruct ship) => new Vector3(1f, 1f, 1f);
+}

@@ -1,0 +1,158 @@
+// Stand-in for the game's vessels, bodies, flight globals and flight state: called members only.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public struct Vector3d
+{
+    public double x, y, z;
+    public Vector3d(double x, double y, double z) { this.x = x; this.y = y; this.z = z; }
+    public double magnitude => Math.Sqrt(x * x + y * y + z * z);
+    public Vector3d normalized => magnitude > 0 ? this / magnitude : this;
+    public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.x + b.x, a.y + b.y, a.z + b.z);
+    public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.x - b.x, a.y - b.y, a.z - b.z);
+    public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
+    public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+    public double sqrMagnitude => x * x + y * y + z * z;
+    public Vector3d xzy => new Vector3d(x, z, y);
+    public static Vector3d zero => new Vector3d(0, 0, 0);
+    public static Vector3d Cross(Vector3d a, Vector3d b) => new Vector3d(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
+    public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
+    public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
+    public static Vector3d operator *(double d, Vector3d a) => a * d;
+    public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
+    public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
+}
+
+public struct QuaternionD
+{
+    public double x, y, z, w;
+    public QuaternionD(double x, double y, double z, double w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+    public static implicit operator QuaternionD(Quaternion q) => new QuaternionD(q.x, q.y, q.z, q.w);
+    public static implicit operator Quaternion(QuaternionD q) => new Quaternion((float)q.x, (float)q.y, (float)q.z, (float)q.w);
+    public static Vector3d operator *(QuaternionD q, Vector3d v) => (Quaternion)q * (Vector3)v;
+}
+
+/// <summary>A spherical body turning about its y axis; latitude and longitude in degrees.</summary>
+public class CelestialBody : MonoBehaviour
+{
+    public string bodyName;
+    public double Radius = 600000;
+    public double gravParameter = 3.5316e12;
+    public double sphereOfInfluence = 8.4e7;
+    public bool atmosphere = true;
+    public double atmosphereDepth = 70000;
+    public Vector3d position;
+    public Vector3d angularVelocity;
+    public int flightGlobalsIndex;
+
+    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
+    {
+        double r = Radius + alt, la = lat * Math.PI / 180, lo = lon * Math.PI / 180;
+        return position + new Vector3d(r * Math.Cos(la) * Math.Cos(lo), r * Math.Sin(la), r * Math.Cos(la) * Math.Sin(lo));
+    }
+
+    public double GetLatitude(Vector3d pos, bool worldToLocal = false)
+    {
+        Vector3d d = pos - position;
+        return Math.Asin(d.y / d.magnitude) * 180 / Math.PI;
+    }
+
+    public double GetLongitude(Vector3d pos, bool worldToLocal = false)
+    {
+        Vector3d d = pos - position;
+        return Math.Atan2(d.z, d.x) * 180 / Math.PI;
+    }
+
+    public double GetAltitude(Vector3d pos) => (pos - position).magnitude - Radius;
+}
+
+public class Orbit
+{
+    public CelestialBody referenceBody;
+    public Vector3d pos, vel;
+    public double UT;
+
+    /// <summary>Sets the orbit from a position and velocity relative to the body (axes swapped, xzy).</summary>
+    public void UpdateFromStateVectors(Vector3d pos, Vector3d vel, CelestialBody refBody, double UT)
+    {
+        this.pos = pos;
+        this.vel = vel;
+        referenceBody = refBody;
+        this.UT = UT;
+    }
+}
+
+public class OrbitDriver : MonoBehaviour
+{
+    public Orbit orbit = new Orbit();
+    public Vector3d pos => orbit.pos;
+}
+
+public class Planetarium : MonoBehaviour
+{
+    public static Planetarium fetch;
+    public CelestialBody Home;
+    public static double GetUniversalTime() => Time.time;
+}
+
+public static class OrbitPhysicsManager
+{
+    public static void HoldVesselUnpack(int frames = 1) { }
+}
+
+public static class FlightGlobals
+{
+    public static Vessel ActiveVessel;
+    public static bool ready;
+    public static List<CelestialBody> Bodies = new List<CelestialBody>();
+    public static List<Vessel> Vessels = new List<Vessel>();
+    public static FlightGlobalsFetch fetch = new FlightGlobalsFetch();
+    public static HashSet<uint> PersistentVesselIds = new HashSet<uint>();
+    public static HashSet<uint> PersistentLoadedPartIds = new HashSet<uint>();
+    public static HashSet<uint> PersistentUnloadedPartIds = new HashSet<uint>();
+
+    public static CelestialBody GetHomeBody() => Planetarium.fetch?.Home;
+    public static int GetHomeBodyIndex() => Bodies.IndexOf(GetHomeBody());
+}
+
+public class FlightGlobalsFetch
+{
+    public void SetShipOrbit(int selBodyIndex, double ecc, double sma, double inc, double LAN, double mna, double argPe, double ObT)
+    {
+        Vessel v = FlightGlobals.ActiveVessel;
+        if (v != null) v.mainBody = FlightGlobals.Bodies[selBodyIndex];
+    }
+}
+
+public class Vessel : MonoBehaviour
+{
+    public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
+
+    public string vesselName;
+    public Guid id = Guid.NewGuid();
+    public uint persistentId;
+    public CelestialBody mainBody;
+    public Situations situation;
+    public List<Part> parts = new List<Part>();
+    public List<Part> Parts => parts;
+    public bool loaded = true;
+    public bool packed;
+    public Part rootPart;
+
+    public OrbitDriver orbitDriver;
+    public Orbit orbit => orbitDriver?.orbit;
+    public Vector3 localCoM;
+
+    public Vector3d GetWorldPos3D() => transform.position;
+    public void SetPosition(Vector3d position) => transform.position = position;
+    public void SetRotation(Quaternion rotation) => transform.rotation = rotation;
+}
+
+public class FlightCtrlState
+{
+    public float pitch, yaw, roll;
+    public float X, Y, Z;
+    public float mainThrottle;
+}
