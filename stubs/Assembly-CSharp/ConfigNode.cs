@@ -17,8 +17,8 @@ public class ConfigNode
     }
 
     public string name;
-    private readonly List<Value> values = new List<Value>();
-    private readonly List<ConfigNode> nodes = new List<ConfigNode>();
+    public readonly List<Value> values = new List<Value>();
+    public readonly List<ConfigNode> nodes = new List<ConfigNode>();
 
     public ConfigNode() : this("") { }
     public ConfigNode(string name) { this.name = name; }

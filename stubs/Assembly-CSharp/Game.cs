@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using KSP.UI.Screens;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -71,6 +72,9 @@ public class Game
 
     public Modes Mode;
     public GameParameters Parameters;
+    /// <summary>The GAME node the game was loaded from.</summary>
+    public ConfigNode config;
+    public KerbalRoster CrewRoster = new KerbalRoster();
 
     /// <summary>Saved state of each scenario module, by module name.</summary>
     public readonly List<ConfigNode> scenarios = new List<ConfigNode>();
@@ -98,6 +102,21 @@ public static class KSPUtil
 {
     /// <summary>The game's root folder, holding GameData/; set by the stand-in host.</summary>
     public static string ApplicationRootPath = AppContext.BaseDirectory;
+
+    /// <summary>The part name of a craft file's part value ("name_id"); dots stand for underscores in names.</summary>
+    public static string GetPartName(string partValue)
+    {
+        int cut = partValue.LastIndexOf('_');
+        return (cut > 0 ? partValue.Substring(0, cut) : partValue).Replace('.', '_');
+    }
+
+    public static string PrintSI(double amount, string unitName, int sigFigs = 3, bool longPrefix = false)
+    {
+        string[] prefixes = { "", "k", "M", "G", "T" };
+        int i = 0;
+        while (Math.Abs(amount) >= 1000 && i < prefixes.Length - 1) { amount /= 1000; i++; }
+        return amount.ToString("G" + sigFigs, System.Globalization.CultureInfo.InvariantCulture) + " " + prefixes[i] + unitName;
+    }
 }
 
 public class GameParameters
@@ -266,8 +285,63 @@ public enum ControlTypes : ulong
     All = ulong.MaxValue,
 }
 
+public class DialogGUIBase
+{
+    public DialogGUIBase[] children = new DialogGUIBase[0];
+}
+
+public class DialogGUIButton : DialogGUIBase
+{
+    public string text;
+    public Callback onClick;
+    public DialogGUIButton(string text, Callback onSelected, bool dismissOnSelect = true) { this.text = text; onClick = onSelected; }
+}
+
+public class DialogGUIFlexibleSpace : DialogGUIBase { }
+
+public class DialogGUIVerticalLayout : DialogGUIBase
+{
+    public DialogGUIVerticalLayout(params DialogGUIBase[] list) { children = list; }
+}
+
+public class MultiOptionDialog
+{
+    public string name, message, title;
+    public DialogGUIBase[] Options;
+
+    public MultiOptionDialog(string name, string msg, string windowTitle, GUISkin skin, Rect rct, params DialogGUIBase[] options)
+    {
+        this.name = name;
+        message = msg;
+        title = windowTitle;
+        Options = options;
+    }
+}
+
 public class PopupDialog : MonoBehaviour
 {
+    /// <summary>The buttons of the dialogs open now, for the host to click.</summary>
+    public static readonly List<DialogGUIButton> OpenButtons = new List<DialogGUIButton>();
+
+    public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, MultiOptionDialog dialog, bool persistAcrossScenes, GUISkin skin, bool isModal = true, string titleExtra = "")
+    {
+        Console.WriteLine("[POPUP] " + dialog.title + ": " + dialog.message);
+        OpenButtons.Clear();
+        var stack = new Stack<DialogGUIBase>(dialog.Options);
+        while (stack.Count > 0)
+        {
+            DialogGUIBase d = stack.Pop();
+            if (d is DialogGUIButton b)
+            {
+                OpenButtons.Add(b);
+                Console.WriteLine("[POPUP]   button: " + b.text);
+            }
+            foreach (DialogGUIBase c in d.children)
+                stack.Push(c);
+        }
+        return new GameObject(dialog.name).AddComponent<PopupDialog>();
+    }
+
     public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, string dialogName, string title, string message, string buttonMessage, bool persistAcrossScenes, GUISkin skin, bool isModal = true, string titleExtra = "")
     {
         Console.WriteLine("[POPUP] " + title + ": " + message + " [" + buttonMessage + "]");
@@ -284,6 +358,47 @@ public static class EditorDriver
 }
 
 public enum Currency { Funds, Science, Reputation }
+
+public enum TransactionReasons { None, VesselRollout, RnDPartPurchase, ContractReward, StrategyInput, Cheating }
+
+/// <summary>A career's funds, saved with the game.</summary>
+[KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
+    GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
+public class Funding : ScenarioModule
+{
+    public static Funding Instance { get; private set; }
+    private double funds;
+    public double Funds => funds;
+
+    public override void OnAwake() => Instance = this;
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    public void AddFunds(double value, TransactionReasons reason)
+    {
+        funds += value;
+        Debug.Log("Funding: " + value.ToString("N0") + " (" + reason + "), now " + funds.ToString("N0"));
+    }
+
+    public override void OnLoad(ConfigNode node)
+    {
+        funds = node.HasValue("funds") ? double.Parse(node.GetValue("funds"), System.Globalization.CultureInfo.InvariantCulture)
+            : HighLogic.CurrentGame.Parameters.Career.StartingFunds;
+    }
+
+    public override void OnSave(ConfigNode node) => node.AddValue("funds", funds.ToString(System.Globalization.CultureInfo.InvariantCulture));
+}
+
+public static class CheatOptions
+{
+    public static bool InfiniteElectricity;
+}
+
+public static class XKCDColors
+{
+    public static Color Orange = new Color(0.98f, 0.45f, 0.02f);
+    public static Color Red = new Color(0.9f, 0f, 0f);
+    public static Color LightGreen = new Color(0.59f, 0.98f, 0.59f);
+}
 
 [KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
     GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
@@ -319,6 +434,7 @@ public class ProtoTechNode
 {
     public string techID;
     public RDTech.State state;
+    public List<AvailablePart> partsPurchased = new List<AvailablePart>();
 }
 
 /// <summary>Research state of a career: the tech nodes researched, saved as Tech { id state } nodes.</summary>
@@ -333,6 +449,13 @@ public class ResearchAndDevelopment : ScenarioModule
 
     public override void OnAwake() => Instance = this;
     private void OnDestroy() { if (Instance == this) Instance = null; }
+
+    private readonly HashSet<string> experimentalParts = new HashSet<string>();
+
+    public static string GetTechnologyTitle(string techID) => techID;
+    public static bool IsExperimentalPart(AvailablePart ap) => Instance != null && ap != null && Instance.experimentalParts.Contains(ap.name);
+    public static void AddExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Add(ap.name);
+    public static void RemoveExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Remove(ap.name);
 
     public static RDTech.State GetTechnologyState(string techID) =>
         Instance?.GetTechState(techID)?.state ?? RDTech.State.Unavailable;

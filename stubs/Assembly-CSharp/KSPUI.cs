@@ -12,24 +12,143 @@ namespace KSP.UI
 
 namespace KSP.UI.Screens
 {
-    public class ApplicationLauncherButton : MonoBehaviour { }
+    public class ApplicationLauncherButton : MonoBehaviour
+    {
+        internal Callback onTrue, onFalse;
+        public bool IsOn { get; private set; }
+        public void SetTrue(bool makeCall = true) { IsOn = true; if (makeCall) onTrue?.Invoke(); }
+        public void SetFalse(bool makeCall = true) { IsOn = false; if (makeCall) onFalse?.Invoke(); }
+    }
+
+    /// <summary>The toolbar of the scene's mod buttons.</summary>
+    public class ApplicationLauncher : MonoBehaviour
+    {
+        [Flags]
+        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32, ALWAYS = 63 }
+
+        public static ApplicationLauncher Instance;
+        public static bool Ready => Instance != null;
+        public readonly List<ApplicationLauncherButton> buttons = new List<ApplicationLauncherButton>();
+
+        private void Awake() => Instance = this;
+        private void OnDestroy() { if (Instance == this) Instance = null; }
+
+        public ApplicationLauncherButton AddModApplication(Callback onTrue, Callback onFalse, Callback onHover, Callback onHoverOut, Callback onEnable, Callback onDisable, AppScenes visibleInScenes, Texture texture)
+        {
+            ApplicationLauncherButton b = gameObject.AddComponent<ApplicationLauncherButton>();
+            b.onTrue = onTrue;
+            b.onFalse = onFalse;
+            buttons.Add(b);
+            return b;
+        }
+
+        public void RemoveModApplication(ApplicationLauncherButton button)
+        {
+            buttons.Remove(button);
+            Destroy(button);
+        }
+    }
+
+    public class EditorPartList : MonoBehaviour
+    {
+        public class FilterList
+        {
+            public readonly List<EditorPartListFilter<AvailablePart>> filters = new List<EditorPartListFilter<AvailablePart>>();
+            public void AddFilter(EditorPartListFilter<AvailablePart> filter) => filters.Add(filter);
+            public void RemoveFilter(EditorPartListFilter<AvailablePart> filter) => filters.Remove(filter);
+        }
+
+        public static EditorPartList Instance;
+        public FilterList ExcludeFilters = new FilterList();
+        private void Awake() => Instance = this;
+        private void OnDestroy() { if (Instance == this) Instance = null; }
+        public void Refresh() { }
+    }
+
+    public class AltimeterSliderButtons : MonoBehaviour
+    {
+        public UnityEngine.UI.Button vesselRecoveryButton;
+    }
 
     public class RDController : MonoBehaviour { public static RDController Instance; }
 
-    public class RDNode : MonoBehaviour { public RDTech tech; }
+    public class RDNodeTooltip { public string textString; }
+
+    /// <summary>A node of the R&D tree; its tooltip text is the caption until UpdateGraphics runs.</summary>
+    public class RDNode : MonoBehaviour
+    {
+        public RDTech tech;
+        private RDNodeTooltip tooltip = new RDNodeTooltip();
+
+        private string GetTooltipCaption() => tech?.title ?? tech?.techID;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void UpdateGraphics() => tooltip.textString = GetTooltipCaption();
+    }
 
     public class RDTechTree : MonoBehaviour { }
 
-    public class EngineersReport : MonoBehaviour { }
+    public class EngineersReport : MonoBehaviour
+    {
+        public readonly List<PreFlightTests.IDesignConcern> tests = new List<PreFlightTests.IDesignConcern>();
+        public void AddTest(PreFlightTests.IDesignConcern test) => tests.Add(test);
 
-    public class KSCFacilityContextMenu : MonoBehaviour { }
+        private void Start() => CreateStockDesignConcern();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void CreateStockDesignConcern() => AddTest(new PreFlightTests.NoControlSources());
+    }
+
+    /// <summary>A building's management window: its upgrade button raises the facility one level.</summary>
+    public class KSCFacilityContextMenu : MonoBehaviour
+    {
+        private SpaceCenterBuilding host;
+        private UnityEngine.UI.Button UpgradeButton;
+        private UnityEngine.UI.Text UpgradeButtonText;
+
+        public static KSCFacilityContextMenu Create(SpaceCenterBuilding host)
+        {
+            var menu = new GameObject("KSCFacilityContextMenu").AddComponent<KSCFacilityContextMenu>();
+            menu.host = host;
+            menu.CreateWindowContent();
+            return menu;
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void CreateWindowContent()
+        {
+            UpgradeButton = gameObject.AddComponent<UnityEngine.UI.Button>();
+            UpgradeButtonText = gameObject.AddComponent<UnityEngine.UI.Text>();
+            UpgradeButtonText.text = "Upgrade";
+            UpgradeButton.onClick.AddListener(OnUpgradeButtonInput);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnFacilityValuesModified() => UpgradeButton.interactable = host.Facility.FacilityLevel < host.Facility.MaxLevel;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnUpgradeButtonInput()
+        {
+            host.Facility.FacilityLevel++;
+            Debug.Log(host.Facility.id + " upgraded to level " + host.Facility.FacilityLevel);
+            OnFacilityValuesModified();
+        }
+    }
 
     public class EditorPartListFilter<T>
     {
         public string filterName;
         public Func<T, bool> criteria;
-        public EditorPartListFilter(string filterName, Func<T, bool> criteria) { this.filterName = filterName; this.criteria = criteria; }
+        public EditorPartListFilter(string filterName, Func<T, bool> criteria, string displayName = "") { this.filterName = filterName; this.criteria = criteria; }
     }
+}
+
+namespace PreFlightTests
+{
+    public interface IDesignConcern { }
+    public class NoControlSources : IDesignConcern { }
+    public class ParachuteOnEngineStage : IDesignConcern { }
+    public class KerbalSeatCollision : IDesignConcern { }
 }
 
 namespace Upgradeables
@@ -53,9 +172,49 @@ namespace CommNet
     public class CommNetHome : MonoBehaviour { }
 }
 
+namespace UnityEngine.UI
+{
+    public class Selectable : MonoBehaviour { public bool interactable = true; }
+    public class Button : Selectable
+    {
+        public class ButtonClickedEvent
+        {
+            private readonly List<Action> listeners = new List<Action>();
+            public void AddListener(Action call) => listeners.Add(call);
+            public void Invoke() { foreach (Action a in listeners.ToArray()) a(); }
+        }
+
+        public ButtonClickedEvent onClick = new ButtonClickedEvent();
+    }
+}
+
 public class UIPartActionWindow : MonoBehaviour { public Part part; }
 
-public class UIPartActionResourceEditor : MonoBehaviour { }
+/// <summary>A resource's row in the part action window: amount and capacity labels.</summary>
+public class UIPartActionResourceEditor : MonoBehaviour
+{
+    private PartResource resource;
+    private UnityEngine.UI.Text resourceAmnt;
+    private UnityEngine.UI.Text resourceMax;
+
+    public static UIPartActionResourceEditor Create(PartResource resource)
+    {
+        GameObject go = new GameObject("UIPartActionResourceEditor");
+        UIPartActionResourceEditor item = go.AddComponent<UIPartActionResourceEditor>();
+        item.resource = resource;
+        item.resourceAmnt = go.AddComponent<UnityEngine.UI.Text>();
+        item.resourceMax = go.AddComponent<UnityEngine.UI.Text>();
+        item.UpdateItem();
+        return item;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateItem()
+    {
+        resourceAmnt.text = resource.amount.ToString("F1");
+        resourceMax.text = resource.maxAmount.ToString("F1");
+    }
+}
 
 public class MainMenu : MonoBehaviour { }
 
@@ -66,6 +225,12 @@ public class VesselCrewManifest { }
 public class FlightDriver : MonoBehaviour
 {
     /// <summary>Launches the craft file: the host then loads the flight scene.</summary>
+    public static bool CanRevertToPostInit;
+    public static bool CanRevertToPrelaunch;
+
+    public static void RevertToLaunch() => HighLogic.LoadScene(GameScenes.FLIGHT);
+    public static void RevertToPrelaunch(EditorFacility facility) { EditorDriver.editorFacility = facility; HighLogic.LoadScene(GameScenes.EDITOR); }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void StartWithNewLaunch(string fullFilePath, string missionFlagURL, string launchSiteName, VesselCrewManifest manifest)
     {
@@ -74,7 +239,82 @@ public class FlightDriver : MonoBehaviour
     }
 }
 
-public class GameVariables { public static GameVariables Instance; }
+public class SpaceCenterBuilding : MonoBehaviour
+{
+    public Upgradeables.UpgradeableFacility Facility;
+}
+
+public class CrewAssignmentDialog : MonoBehaviour
+{
+    public static CrewAssignmentDialog Instance;
+    public VesselCrewManifest GetManifest(bool createIfNull = false) => new VesselCrewManifest();
+}
+
+public class KerbalRoster
+{
+    public VesselCrewManifest DefaultCrewForVessel(ConfigNode vessel, VesselCrewManifest manifest = null, bool autoHire = true, bool alwaysUsePreferredCrew = false) => new VesselCrewManifest();
+}
+
+public class PartUpgradeHandler : IEnumerable<PartUpgradeHandler.Upgrade>
+{
+    public class Upgrade
+    {
+        public string name;
+        public string techRequired;
+    }
+
+    private readonly Dictionary<string, Upgrade> upgrades = new Dictionary<string, Upgrade>();
+    private readonly HashSet<string> unlocked = new HashSet<string>();
+
+    public bool IsUnlocked(string name) => unlocked.Contains(name);
+    public void SetUnlocked(string name, bool value) { if (value) unlocked.Add(name); else unlocked.Remove(name); }
+    public IEnumerator<Upgrade> GetEnumerator() => upgrades.Values.GetEnumerator();
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public static class PartUpgradeManager
+{
+    public static PartUpgradeHandler Handler = new PartUpgradeHandler();
+}
+
+/// <summary>The loaded parts, from PART config nodes.</summary>
+public static class PartLoader
+{
+    public static List<AvailablePart> LoadedPartsList = new List<AvailablePart>();
+    public static AvailablePart getPartInfoByName(string partName) => LoadedPartsList.Find(p => p.name == partName);
+}
+
+public class EditorLogic : MonoBehaviour
+{
+    public static EditorLogic fetch;
+    public static string FlagURL = "";
+    public ShipConstruct ship = new ShipConstruct();
+    public string launchSiteName = "LaunchPad";
+
+    private void Awake() => fetch = this;
+    private void OnDestroy() { if (fetch == this) fetch = null; }
+
+    /// <summary>The launch button: saves the craft and starts the flight.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void goForLaunch()
+    {
+        string path = KSPUtil.ApplicationRootPath + "saves/" + HighLogic.SaveFolder + "/Ships/Auto-Saved Ship.craft";
+        System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
+        ship.SaveShip().Save(path);
+        FlightDriver.StartWithNewLaunch(path, FlagURL, launchSiteName, new VesselCrewManifest());
+    }
+}
+
+public class GameVariables
+{
+    public static GameVariables Instance = new GameVariables();
+    public AnimationCurve reputationAddition = new AnimationCurve(new Keyframe(-1000f, 2f), new Keyframe(1000f, 0.5f));
+    public AnimationCurve reputationSubtraction = new AnimationCurve(new Keyframe(-1000f, 0.5f), new Keyframe(1000f, 2f));
+
+    public float GetCraftMassLimit(float editorNormLevel, bool isPad) => editorNormLevel < 1f ? 18f + 122f * editorNormLevel : float.MaxValue;
+    public float GetScienceCostLimit(float RnDnormLevel) => RnDnormLevel < 1f ? 100f + 400f * RnDnormLevel : float.MaxValue;
+    public int GetActiveContractsLimit(float mCnormLevel) => mCnormLevel < 1f ? 2 + (int)(5 * mCnormLevel) : int.MaxValue;
+}
 
 public class ScreenMessage
 {
@@ -95,6 +335,9 @@ public static class ScreenMessages
     }
 
     public static ScreenMessage PostScreenMessage(string message, float duration = 5f, ScreenMessageStyle style = ScreenMessageStyle.UPPER_CENTER) =>
+        PostScreenMessage(new ScreenMessage(message, duration, style));
+
+    public static ScreenMessage PostScreenMessage(string message, float duration, ScreenMessageStyle style, Color color) =>
         PostScreenMessage(new ScreenMessage(message, duration, style));
 }
 

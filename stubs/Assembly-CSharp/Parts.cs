@@ -62,6 +62,13 @@ public abstract class UI_Control : Attribute
 public enum UI_Scene { None = 0, Flight = 1, Editor = 2, All = 3 }
 
 [AttributeUsage(AttributeTargets.Field)]
+public class UI_ChooseOption : UI_Control
+{
+    public string[] options;
+    public string[] display;
+}
+
+[AttributeUsage(AttributeTargets.Field)]
 public class UI_Toggle : UI_Control
 {
     public string enabledText;
@@ -161,6 +168,7 @@ public class PartResource
 
 public class PartResourceDefinition
 {
+    public int id;
     public string name;
     public float density;
     public float unitCost;
@@ -218,6 +226,7 @@ public class ProtoCrewMember
 
 public class AvailablePart
 {
+    public bool costsFunds = true;
     public string name;
     public string title;
     public string TechRequired;
@@ -249,8 +258,19 @@ public class ProtoPartModuleSnapshot
 public class ShipConstruct
 {
     public List<Part> parts = new List<Part>();
-    public string shipName;
-    public List<Part> Parts => parts;
+    public string shipName = "Untitled Space Craft";
+
+    public float GetTotalMass() => parts.Sum(p => p.mass + p.GetResourceMass());
+
+    /// <summary>The craft file: ship name and one PART node per part.</summary>
+    public ConfigNode SaveShip()
+    {
+        var node = new ConfigNode("ShipConstruct");
+        node.AddValue("ship", shipName);
+        foreach (Part p in parts)
+            node.AddNode("PART").AddValue("part", p.partInfo?.name + "_" + p.persistentId);
+        return node;
+    }
 }
 
 public static class ShipConstruction

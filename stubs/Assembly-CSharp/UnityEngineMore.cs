@@ -26,7 +26,9 @@ namespace UnityEngine
 
     public enum TextureFormat { ARGB32, RGBA32 }
 
-    public class Texture2D : Object
+    public class Texture : Object { }
+
+    public class Texture2D : Texture
     {
         public int width, height;
         private Color[] pixels;
@@ -96,6 +98,7 @@ namespace UnityEngine
     /// <summary>Immediate-mode GUI with no screen: nothing is drawn and no button is ever pressed.</summary>
     public static class GUI
     {
+        public static bool Button(Rect position, string text) => false;
         public static GUISkin skin = new GUISkin();
         public static bool enabled = true;
         public static Color color = Color.white;
@@ -121,6 +124,8 @@ namespace UnityEngine
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
         public static string TextField(string text, params GUILayoutOption[] options) => text;
         public static void Space(float pixels) { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
+        public static void EndScrollView() { }
         public static void FlexibleSpace() { }
         public static GUILayoutOption Width(float width) => new GUILayoutOption();
         public static GUILayoutOption Height(float height) => new GUILayoutOption();
@@ -174,6 +179,8 @@ namespace UnityEngine
             return new Quaternion(n.x * s, n.y * s, n.z * s, Mathf.Cos(h));
         }
 
+        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
+
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
             Vector3 f = forward.normalized, r = Vector3.Cross(up, f).normalized, u = Vector3.Cross(f, r);
@@ -223,7 +230,7 @@ namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour { }
     public class MaskableGraphic : Graphic { }
-    public class Text : MaskableGraphic { public string text; }
+    public class Text : MaskableGraphic { public string text { get; set; } }
     public class VertexHelper { }
 }
 

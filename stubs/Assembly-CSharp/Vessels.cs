@@ -21,6 +21,7 @@ public struct Vector3d
     public static double Dot(Vector3d a, Vector3d b) => a.x * b.x + a.y * b.y + a.z * b.z;
     public static Vector3d operator -(Vector3d a) => new Vector3d(-a.x, -a.y, -a.z);
     public static Vector3d operator *(double d, Vector3d a) => a * d;
+    public static Vector3d operator *(Quaternion q, Vector3d v) => q * (Vector3)v;
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
 }
@@ -86,6 +87,7 @@ public class Orbit
 
 public class OrbitDriver : MonoBehaviour
 {
+    public Transform driverTransform => transform;
     public Orbit orbit = new Orbit();
     public Vector3d pos => orbit.pos;
 }
@@ -94,7 +96,9 @@ public class Planetarium : MonoBehaviour
 {
     public static Planetarium fetch;
     public CelestialBody Home;
-    public static double GetUniversalTime() => Time.time;
+    private static double ut;
+    public static double GetUniversalTime() => ut + Time.time;
+    public static void SetUniversalTime(double t) => ut = t - Time.time;
 }
 
 public static class OrbitPhysicsManager
@@ -139,6 +143,8 @@ public class Vessel : MonoBehaviour
     public List<Part> Parts => parts;
     public bool loaded = true;
     public bool packed;
+    public bool vesselSpawning;
+    public bool Landed, Splashed;
     public Part rootPart;
 
     public OrbitDriver orbitDriver;

@@ -1,6 +1,6 @@
 // Stand-in for the game's own start-up and scene handling: loads the plug-in assembly and the
-// GameData/ configs, starts the plug-in's [KSPAddon] classes scene by scene, creates and loads the
-// scenario modules of a career game from a save file, runs frames and saves the game.
+// GameData/ configs, starts the plug-in's [KSPAddon] classes scene by scene, loads a career game
+// from saves/<folder>/persistent.sfs (or starts a new one), runs frames and saves the game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -12,15 +12,13 @@ namespace Host
 {
     public class GameHost
     {
-        private readonly string savePath;
         private readonly List<Assembly> assemblies = new List<Assembly>();
         private readonly HashSet<Type> onceStarted = new HashSet<Type>();
-        private readonly List<ScenarioModule> scenarioModules = new List<ScenarioModule>();
 
-        public GameHost(string rootPath, string savePath)
+        public GameHost(string rootPath, string saveFolder)
         {
-            this.savePath = savePath;
             KSPUtil.ApplicationRootPath = rootPath;
+            HighLogic.SaveFolder = saveFolder;
         }
 
         /// <summary>The game's start: configs, the plug-in, the Instantly addons, the part loader, the main menu.</summary>
@@ -44,7 +42,7 @@ namespace Host
         {
             if (scene == GameScenes.MAINMENU)
                 Save(); // the game saves itself on its way back to the main menu
-            StoreScenarios();
+            ScenarioRunner.Store(HighLogic.CurrentGame);
             PlayerLoop.UnloadScene();
             Console.WriteLine("== scene " + scene);
             HighLogic.LoadedScene = scene;
@@ -55,7 +53,7 @@ namespace Host
             if (scene == GameScenes.EDITOR)
                 EditorDriver.editorFacility = facility;
             if (HighLogic.CurrentGame != null)
-                StartScenarios(scene);
+                ScenarioRunner.Start(HighLogic.CurrentGame, scene, ScenarioTypes().ToDictionary(x => x.type.Name, x => x.type));
             StartAddons((KSPAddon.Startup)(int)scene);
             StartAddons(KSPAddon.Startup.EveryScene);
         }
@@ -69,21 +67,7 @@ namespace Host
         public void PressKey(KeyCode key) => Input.PressKey(key);
 
         /// <summary>Writes the current game, with each live scenario module's state, to the save file.</summary>
-        public void Save()
-        {
-            if (HighLogic.CurrentGame == null)
-                return;
-            StoreScenarios();
-            var root = new ConfigNode();
-            ConfigNode game = root.AddNode("GAME");
-            game.AddValue("Mode", HighLogic.CurrentGame.Mode);
-            HighLogic.CurrentGame.Parameters.Save(game.AddNode("PARAMETERS"));
-            foreach (ConfigNode s in HighLogic.CurrentGame.scenarios)
-                game.AddNode(s);
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savePath)));
-            root.Save(savePath);
-            Console.WriteLine("Game saved to " + savePath);
-        }
+        public void Save() => GamePersistence.SaveGame("persistent", HighLogic.SaveFolder, SaveMode.OVERWRITE);
 
         public void Quit()
         {
@@ -113,22 +97,14 @@ namespace Host
         /// <summary>A career game from the save file, or a new one (Normal difficulty) when there is none.</summary>
         private Game LoadGame()
         {
-            ConfigNode saved = ConfigNode.Load(savePath)?.GetNode("GAME");
-            var game = new Game { Mode = Game.Modes.CAREER };
-            if (saved != null)
-            {
-                game.Mode = (Game.Modes)Enum.Parse(typeof(Game.Modes), saved.GetValue("Mode"));
-                game.Parameters = new GameParameters();
-                game.Parameters.Load(saved.GetNode("PARAMETERS") ?? new ConfigNode());
-                game.scenarios.AddRange(saved.GetNodes("SCENARIO"));
-            }
-            else
-                game.Parameters = GameParameters.GetDefaultParameters(game.Mode, GameParameters.Preset.Normal);
+            Game game = GamePersistence.LoadGame("persistent", HighLogic.SaveFolder, true, false);
+            bool saved = game != null;
+            game ??= new Game { Mode = Game.Modes.CAREER, Parameters = GameParameters.GetDefaultParameters(Game.Modes.CAREER, GameParameters.Preset.Normal) };
             ScenarioCreationOptions wanted = game.Mode switch
             {
-                Game.Modes.CAREER => saved != null ? ScenarioCreationOptions.AddToExistingCareerGames : ScenarioCreationOptions.AddToNewCareerGames,
-                Game.Modes.SCIENCE_SANDBOX => saved != null ? ScenarioCreationOptions.AddToExistingScienceSandboxGames : ScenarioCreationOptions.AddToNewScienceSandboxGames,
-                _ => saved != null ? ScenarioCreationOptions.AddToExistingSandboxGames : ScenarioCreationOptions.AddToNewSandboxGames,
+                Game.Modes.CAREER => saved ? ScenarioCreationOptions.AddToExistingCareerGames : ScenarioCreationOptions.AddToNewCareerGames,
+                Game.Modes.SCIENCE_SANDBOX => saved ? ScenarioCreationOptions.AddToExistingScienceSandboxGames : ScenarioCreationOptions.AddToNewScienceSandboxGames,
+                _ => saved ? ScenarioCreationOptions.AddToExistingSandboxGames : ScenarioCreationOptions.AddToNewSandboxGames,
             };
             foreach ((Type type, KSPScenario attr) in ScenarioTypes())
                 if ((attr.createOptions & wanted) != 0 && !game.scenarios.Any(s => s.GetValue("name") == type.Name))
@@ -137,37 +113,8 @@ namespace Host
                     node.AddValue("name", type.Name);
                     game.scenarios.Add(node);
                 }
-            Console.WriteLine((saved != null ? "Loaded " : "New ") + game.Mode + " game (" + savePath + ")");
+            Console.WriteLine((saved ? "Loaded " : "New ") + game.Mode + " game (saves/" + HighLogic.SaveFolder + ")");
             return game;
-        }
-
-        private void StartScenarios(GameScenes scene)
-        {
-            var types = ScenarioTypes().ToDictionary(x => x.type.Name);
-            var started = new List<(ScenarioModule, ConfigNode)>();
-            foreach (ConfigNode node in HighLogic.CurrentGame.scenarios)
-                if (types.TryGetValue(node.GetValue("name"), out var st) && st.attr.tgtScenes.Contains(scene))
-                    started.Add(((ScenarioModule)new GameObject(st.type.Name).AddComponent(st.type), node));
-            foreach ((ScenarioModule module, ConfigNode node) in started)
-            {
-                module.Load(node);
-                scenarioModules.Add(module);
-            }
-        }
-
-        /// <summary>Each live scenario module writes its state back into the game.</summary>
-        private void StoreScenarios()
-        {
-            foreach (ScenarioModule module in scenarioModules.Where(m => m))
-            {
-                string name = module.GetType().Name;
-                var node = new ConfigNode("SCENARIO");
-                node.AddValue("name", name);
-                module.Save(node);
-                int i = HighLogic.CurrentGame.scenarios.FindIndex(s => s.GetValue("name") == name);
-                HighLogic.CurrentGame.scenarios[i] = node;
-            }
-            scenarioModules.RemoveAll(m => !m);
         }
     }
 }

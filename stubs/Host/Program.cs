@@ -1,14 +1,14 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
-// Arguments: [save file] (default: rp-axe/persistent.sfs in the temp folder). The game's root
-// folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
+// Arguments: [save folder] (under saves/ of the game's root folder; default "default"). The game's
+// root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
 using System;
 using System.IO;
 using Host;
 using UnityEngine;
 
-string save = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "rp-axe", "persistent.sfs");
+string save = args.Length > 0 ? args[0] : "default";
 string root = Directory.GetCurrentDirectory();
 while (root != null && !Directory.Exists(Path.Combine(root, "GameData", "RP-AXE")))
     root = Path.GetDirectoryName(root);

@@ -14,15 +14,19 @@ namespace RPAxe.Tests
         public static readonly string Root = FindRoot();
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _out = new StringWriter();
-        public readonly string SavePath = Path.Combine(Path.GetTempPath(), "rpaxe-test-" + Guid.NewGuid() + ".sfs");
+        public readonly string SaveFolder = "test-" + Guid.NewGuid();
+        public string SavePath => Path.Combine(Root, "saves", SaveFolder, "persistent.sfs");
         public readonly GameHost Host;
 
-        public GameRun(string save = null, string root = null)
+        public GameRun(string save = null)
         {
             if (save != null)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
                 File.WriteAllText(SavePath, save);
+            }
             Console.SetOut(_out);
-            Host = new GameHost(root ?? Root, SavePath);
+            Host = new GameHost(Root, SaveFolder);
             Host.Start();
         }
 
@@ -48,7 +52,8 @@ namespace RPAxe.Tests
         {
             PlayerLoop.Reset();
             Console.SetOut(_console);
-            File.Delete(SavePath);
+            if (Directory.Exists(Path.GetDirectoryName(SavePath)))
+                Directory.Delete(Path.GetDirectoryName(SavePath), true);
         }
 
         private static string FindRoot()

@@ -1,0 +1,83 @@
+// Stand-in for the game's save files and scenario runner: a game is written to and read from
+// <root>/saves/<folder>/<name>.sfs as a GAME node (Mode, PARAMETERS, one SCENARIO node per
+// scenario module); the live scenario modules of a scene write their state back into the game.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+public enum SaveMode { OVERWRITE, APPEND, ABORT }
+
+public static class ScenarioRunner
+{
+    private static readonly List<ScenarioModule> live = new List<ScenarioModule>();
+
+    /// <summary>Creates the game's scenario modules that belong to this scene and loads their state.</summary>
+    public static void Start(Game game, GameScenes scene, IDictionary<string, Type> types)
+    {
+        var started = new List<(ScenarioModule, ConfigNode)>();
+        foreach (ConfigNode node in game.scenarios)
+            if (types.TryGetValue(node.GetValue("name"), out Type t) && t.GetCustomAttribute<KSPScenario>().tgtScenes.Contains(scene))
+                started.Add(((ScenarioModule)new GameObject(t.Name).AddComponent(t), node));
+        foreach ((ScenarioModule module, ConfigNode node) in started)
+        {
+            module.Load(node);
+            live.Add(module);
+        }
+    }
+
+    /// <summary>Each live scenario module writes its state back into the game.</summary>
+    public static void Store(Game game)
+    {
+        live.RemoveAll(m => !m);
+        if (game == null)
+            return;
+        foreach (ScenarioModule module in live)
+        {
+            string name = module.GetType().Name;
+            var node = new ConfigNode("SCENARIO");
+            node.AddValue("name", name);
+            module.Save(node);
+            int i = game.scenarios.FindIndex(s => s.GetValue("name") == name);
+            game.scenarios[i] = node;
+        }
+    }
+}
+
+public static class GamePersistence
+{
+    private static string PathOf(string name, string folder) => Path.Combine(KSPUtil.ApplicationRootPath, "saves", folder, name + ".sfs");
+
+    public static string SaveGame(string saveFileName, string saveFolder, SaveMode saveMode)
+    {
+        Game game = HighLogic.CurrentGame;
+        if (game == null)
+            return "";
+        ScenarioRunner.Store(game);
+        var root = new ConfigNode();
+        ConfigNode node = root.AddNode("GAME");
+        node.AddValue("Mode", game.Mode);
+        game.Parameters.Save(node.AddNode("PARAMETERS"));
+        foreach (ConfigNode s in game.scenarios)
+            node.AddNode(s);
+        string path = PathOf(saveFileName, saveFolder);
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        root.Save(path);
+        Console.WriteLine("Game saved to " + path);
+        return saveFileName;
+    }
+
+    /// <summary>The saved game, or null when there is no such save.</summary>
+    public static Game LoadGame(string filename, string saveFolder, bool nullIfIncompatible, bool suppressIncompatibleMessage)
+    {
+        ConfigNode saved = ConfigNode.Load(PathOf(filename, saveFolder))?.GetNode("GAME");
+        if (saved == null)
+            return null;
+        var game = new Game { config = saved, Mode = (Game.Modes)Enum.Parse(typeof(Game.Modes), saved.GetValue("Mode")), Parameters = new GameParameters() };
+        game.Parameters.Load(saved.GetNode("PARAMETERS") ?? new ConfigNode());
+        game.scenarios.AddRange(saved.GetNodes("SCENARIO"));
+        return game;
+    }
+}
