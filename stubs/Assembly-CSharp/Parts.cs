@@ -175,6 +175,17 @@ public class PartResourceDefinition
     public string displayName;
 }
 
+public class PartResourceLibrary
+{
+    public static PartResourceLibrary Instance = new PartResourceLibrary();
+    private readonly Dictionary<string, PartResourceDefinition> definitions = new Dictionary<string, PartResourceDefinition>
+    {
+        ["ElectricCharge"] = new PartResourceDefinition { id = 1, name = "ElectricCharge", displayName = "Electric Charge" },
+    };
+
+    public PartResourceDefinition GetDefinition(string name) => definitions.TryGetValue(name, out PartResourceDefinition d) ? d : null;
+}
+
 public class PartResourceList : List<PartResource>
 {
     public PartResource this[string name] => this.FirstOrDefault(r => r.resourceName == name);

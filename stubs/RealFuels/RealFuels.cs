@@ -1,0 +1,88 @@
+// Stand-in for the Real Fuels plug-in: engine configurations of a part (CONFIG nodes), the window
+// that lists them, and their research and entry-cost unlocks. Called members only.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace RealFuels
+{
+    public class ModuleEngineConfigsBase : PartModule
+    {
+        /// <summary>The configuration in use, and all the part offers.</summary>
+        public ConfigNode config;
+        public List<ConfigNode> configs = new List<ConfigNode>();
+    }
+
+    /// <summary>An engine with a second mode: each CONFIG may hold SUBCONFIG nodes for that mode.</summary>
+    public class ModuleBimodalEngineConfigs : ModuleEngineConfigsBase
+    {
+        public string toSecondaryText = "Switch mode";
+        public bool isPrimaryMode = true;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ToggleMode()
+        {
+            if (ConfigFilters.Instance.FilterDisplayConfigs(config?.GetNodes("SUBCONFIG").ToList() ?? new List<ConfigNode>()).Count > 0)
+                isPrimaryMode = !isPrimaryMode;
+        }
+    }
+
+    /// <summary>The engine configs window; each row's button applies its configuration.</summary>
+    public class EngineConfigGUI
+    {
+        private ModuleEngineConfigsBase _module;
+
+        public EngineConfigGUI(ModuleEngineConfigsBase module) { _module = module; }
+
+        /// <summary>Draws the row's button; a click runs apply.</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void DrawActionCell(ConfigNode node, Action apply)
+        {
+            if (GUILayout.Button(node.GetValue("name")))
+                apply();
+        }
+    }
+
+    public class ConfigFilters
+    {
+        public static ConfigFilters Instance = new ConfigFilters();
+
+        /// <summary>The configurations shown: those not hidden by a techHidden research.</summary>
+        public List<ConfigNode> FilterDisplayConfigs(List<ConfigNode> configs) =>
+            configs.Where(c => c != null && !c.HasValue("hidden")).ToList();
+    }
+
+    public static class EngineConfigTechLevels
+    {
+        /// <summary>True when the configuration's techRequired is researched (or it needs none).</summary>
+        public static bool CanConfig(ConfigNode config)
+        {
+            string tech = config.GetValue("techRequired");
+            return string.IsNullOrEmpty(tech) || ResearchAndDevelopment.GetTechnologyState(tech) == RDTech.State.Available;
+        }
+
+        /// <summary>Researched and its entry cost paid.</summary>
+        public static bool UnlockedConfig(ConfigNode config, Part p) =>
+            CanConfig(config) && (EntryCostManager.Instance == null || EntryCostManager.Instance.ConfigUnlocked(config.GetValue("name")));
+    }
+
+    /// <summary>Entry costs of engine configurations (ENGINECONFIG_ENTRYCOST { name cost }) and which are paid.</summary>
+    public class EntryCostManager
+    {
+        public static EntryCostManager Instance = new EntryCostManager();
+        private readonly HashSet<string> unlocked = new HashSet<string>();
+
+        public double ConfigEntryCost(string configName)
+        {
+            foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes("ENGINECONFIG_ENTRYCOST"))
+                if (n.GetValue("name") == configName)
+                    return double.Parse(n.GetValue("cost"), System.Globalization.CultureInfo.InvariantCulture);
+            return 0d;
+        }
+
+        public bool ConfigUnlocked(string configName) => ConfigEntryCost(configName) <= 0d || unlocked.Contains(configName);
+        public void SetConfigUnlock(string configName, bool newVal) { if (newVal) unlocked.Add(configName); else unlocked.Remove(configName); }
+    }
+}
