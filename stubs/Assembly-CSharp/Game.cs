@@ -142,6 +142,17 @@ public class GameParameters
         public bool CanAutoSave = true;
     }
 
+    public abstract class CustomParameterNode { }
+
+    private readonly Dictionary<Type, CustomParameterNode> custom = new Dictionary<Type, CustomParameterNode>();
+
+    public T CustomParams<T>() where T : CustomParameterNode, new()
+    {
+        if (!custom.TryGetValue(typeof(T), out CustomParameterNode node))
+            custom[typeof(T)] = node = new T();
+        return (T)node;
+    }
+
     public CareerParams Career = new CareerParams();
     public FlightParams Flight = new FlightParams();
 

@@ -2,6 +2,7 @@
 // called members only.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -63,6 +64,17 @@ namespace KSP.UI.Screens
         private void Awake() => Instance = this;
         private void OnDestroy() { if (Instance == this) Instance = null; }
         public void Refresh() { }
+    }
+
+    /// <summary>The Mission Control building's screen.</summary>
+    public class MissionControl : MonoBehaviour
+    {
+        public static MissionControl Instance;
+        public MonoBehaviour panelView;
+        public object selectedMission;
+        private void Awake() { Instance = this; panelView = gameObject.AddComponent<MonoBehaviour>(); }
+        private void OnDestroy() { if (Instance == this) Instance = null; }
+        public void ClearInfoPanel() { }
     }
 
     public class AltimeterSliderButtons : MonoBehaviour
@@ -236,6 +248,19 @@ public class FlightDriver : MonoBehaviour
     {
         Debug.Log("FlightDriver: launching " + fullFilePath + " from " + launchSiteName);
         HighLogic.LoadScene(GameScenes.FLIGHT);
+    }
+}
+
+public enum SpaceCenterFacility { Administration, AstronautComplex, LaunchPad, MissionControl, ResearchAndDevelopment, Runway, SpaceplaneHangar, TrackingStation, VehicleAssemblyBuilding }
+
+/// <summary>The building levels of a career, as fractions from 0 to 1.</summary>
+public static class ScenarioUpgradeableFacilities
+{
+    public static float GetFacilityLevel(SpaceCenterFacility facility)
+    {
+        Upgradeables.UpgradeableFacility f = UnityEngine.Object.FindObjectsOfType<Upgradeables.UpgradeableFacility>()
+            .FirstOrDefault(x => x.id == "SpaceCenter/" + facility);
+        return f == null || f.MaxLevel == 0 ? 0f : (float)f.FacilityLevel / f.MaxLevel;
     }
 }
 

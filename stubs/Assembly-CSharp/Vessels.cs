@@ -145,6 +145,10 @@ public class Vessel : MonoBehaviour
     public bool packed;
     public bool vesselSpawning;
     public bool Landed, Splashed;
+    public bool LandedOrSplashed => Landed || Splashed;
+    public double altitude, srfSpeed, verticalSpeed, horizontalSrfSpeed;
+    public double latitude => mainBody != null ? mainBody.GetLatitude(GetWorldPos3D()) : 0;
+    public double longitude => mainBody != null ? mainBody.GetLongitude(GetWorldPos3D()) : 0;
     public Part rootPart;
 
     public OrbitDriver orbitDriver;
