@@ -366,10 +366,45 @@ public static class ScreenMessages
         PostScreenMessage(new ScreenMessage(message, duration, style));
 }
 
-public class ModuleSAS : PartModule { }
+public class ModuleSAS : PartModule
+{
+    public int SASServiceLevel;
+    public int targetSASServiceLevel
+    {
+        get => SASServiceLevel;
+        set => SASServiceLevel = value;
+    }
+}
 
 public class ModuleResource
 {
     public string name;
+    public int id;
     public double rate;
+}
+
+public class ModuleResourceHandler
+{
+    public List<ModuleResource> inputResources = new List<ModuleResource>();
+}
+
+public class ModuleCommand : PartModule
+{
+    public ModuleResourceHandler resHandler = new ModuleResourceHandler();
+}
+
+public class ModuleScienceContainer : PartModule { }
+
+public class ModuleDataTransmitter : PartModule { }
+
+/// <summary>The assemblies the game loaded from GameData, the plug-in's among them.</summary>
+public static class AssemblyLoader
+{
+    public class LoadedAssembly
+    {
+        public System.Reflection.Assembly assembly;
+        public string name;
+    }
+
+    public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
 }

@@ -55,6 +55,7 @@ public enum KSPActionGroup { None = 0, Stage = 1, Gear = 2, Light = 4, RCS = 8, 
 public abstract class UI_Control : Attribute
 {
     public UI_Scene scene;
+    public UI_Scene affectSymCounterparts;
     public Callback<BaseField, object> onFieldChanged;
 }
 
@@ -110,9 +111,31 @@ public class BaseEventList : List<BaseEvent>
 
 public class BaseEventDetails
 {
+    private readonly Dictionary<string, object> values = new Dictionary<string, object>();
     public BaseEventDetails(BaseEventDetails.Sender sender) { }
     public enum Sender { UNKNOWN, USER, AUTO, STAGING }
-    public void Set<T>(string key, T value) { }
+    public void Set<T>(string key, T value) => values[key] = value;
+    public T Get<T>(string key) => (T)values[key];
+}
+
+public class BaseAction
+{
+    public string name;
+    public bool active = true;
+}
+
+public class BaseActionList : List<BaseAction>
+{
+    /// <summary>The action of that name, made on first use.</summary>
+    public BaseAction this[string name]
+    {
+        get
+        {
+            BaseAction a = this.FirstOrDefault(x => x.name == name);
+            if (a == null) Add(a = new BaseAction { name = name });
+            return a;
+        }
+    }
 }
 
 public class PartModule : MonoBehaviour
@@ -123,10 +146,13 @@ public class PartModule : MonoBehaviour
     public string moduleName;
     public BaseFieldList Fields = new BaseFieldList();
     public BaseEventList Events = new BaseEventList();
+    public BaseActionList Actions = new BaseActionList();
+    public bool isEnabled = true;
     public Vessel vessel => part?.vessel;
 
     public virtual void OnAwake() { }
     public virtual void OnStart(StartState state) { }
+    public virtual void OnStartFinished(StartState state) { }
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
     public virtual string GetInfo() => "";
@@ -177,10 +203,11 @@ public class PartResourceDefinition
 
 public class PartResourceLibrary
 {
+    public static readonly int ElectricityHashcode = "ElectricCharge".GetHashCode();
     public static PartResourceLibrary Instance = new PartResourceLibrary();
     private readonly Dictionary<string, PartResourceDefinition> definitions = new Dictionary<string, PartResourceDefinition>
     {
-        ["ElectricCharge"] = new PartResourceDefinition { id = 1, name = "ElectricCharge", displayName = "Electric Charge" },
+        ["ElectricCharge"] = new PartResourceDefinition { id = "ElectricCharge".GetHashCode(), name = "ElectricCharge", displayName = "Electric Charge" },
     };
 
     public PartResourceDefinition GetDefinition(string name) => definitions.TryGetValue(name, out PartResourceDefinition d) ? d : null;
@@ -219,7 +246,12 @@ public class Part : MonoBehaviour
         Modules.OfType<IPartMassModifier>().Sum(m => m.GetModuleMass(defaultMass, sit));
 
     public void UpdateMass() { }
-    public void SendEvent(string eventName) { }
+    /// <summary>Calls the method of that name, taking the event details, on each module.</summary>
+    public void SendEvent(string eventName, BaseEventDetails data, int depth = 0)
+    {
+        foreach (PartModule m in Modules.ToList())
+            m.GetType().GetMethod(eventName, new[] { typeof(BaseEventDetails) })?.Invoke(m, new object[] { data });
+    }
 
     public void RemoveModule(PartModule module)
     {

@@ -258,6 +258,8 @@ namespace UnityEngine
         public static float deltaTime = 0.02f;
         public static float fixedDeltaTime = 0.02f;
         public static float fixedTime => time;
+        public static float unscaledTime => time;
+        public static float realtimeSinceStartup => time;
         public static float time;
         public static int frameCount;
     }

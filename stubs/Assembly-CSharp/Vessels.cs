@@ -46,6 +46,21 @@ public class CelestialBody : MonoBehaviour
     public double atmosphereDepth = 70000;
     public Vector3d position;
     public Vector3d angularVelocity;
+    public Orbit orbit;
+    public CelestialBody referenceBody;
+    public double atmospherePressureSeaLevel = 101.325;
+    public double atmosphereTemperatureSeaLevel = 288;
+
+    /// <summary>Pressure (kPa) falling exponentially to nothing at the top of the atmosphere.</summary>
+    public double GetPressure(double altitude) =>
+        !atmosphere || altitude >= atmosphereDepth ? 0 : atmospherePressureSeaLevel * Math.Exp(-Math.Max(0, altitude) / (atmosphereDepth / 12));
+
+    /// <summary>Temperature (K): sea level falling to 200 K at the top, 4 K in space.</summary>
+    public double GetTemperature(double altitude) =>
+        !atmosphere || altitude >= atmosphereDepth ? 4 : atmosphereTemperatureSeaLevel - (atmosphereTemperatureSeaLevel - 200) * Math.Max(0, altitude) / atmosphereDepth;
+
+    /// <summary>Density (kg/m³) of an ideal gas of molar mass 0.029 kg/mol.</summary>
+    public double GetDensity(double pressure, double temperature) => temperature > 0 ? pressure * 1000 * 0.029 / (8.314 * temperature) : 0;
     public int flightGlobalsIndex;
 
     public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
@@ -71,6 +86,9 @@ public class CelestialBody : MonoBehaviour
 
 public class Orbit
 {
+    public double semiMajorAxis;
+    public double inclination;
+    public Vector3d GetOrbitNormal() => Vector3d.Cross(pos, vel).normalized;
     public CelestialBody referenceBody;
     public Vector3d pos, vel;
     public double UT;
@@ -96,6 +114,7 @@ public class Planetarium : MonoBehaviour
 {
     public static Planetarium fetch;
     public CelestialBody Home;
+    public CelestialBody Sun;
     private static double ut;
     public static double GetUniversalTime() => ut + Time.time;
     public static void SetUniversalTime(double t) => ut = t - Time.time;
@@ -130,8 +149,35 @@ public class FlightGlobalsFetch
     }
 }
 
+public enum VesselType { Debris, SpaceObject, Unknown, Probe, Relay, Rover, Lander, Ship, Plane, Station, Base, EVA, Flag }
+
+public class VesselAutopilot
+{
+    public enum AutopilotMode { StabilityAssist, Prograde, Retrograde, Normal, Antinormal, RadialIn, RadialOut, Target, AntiTarget, Maneuver }
+    public bool Enabled;
+    public AutopilotMode Mode;
+    public void Disable() => Enabled = false;
+}
+
+public class ActionGroupList
+{
+    private readonly HashSet<KSPActionGroup> on = new HashSet<KSPActionGroup>();
+    public void SetGroup(KSPActionGroup group, bool active) { if (active) on.Add(group); else on.Remove(group); }
+    public bool this[KSPActionGroup group] => on.Contains(group);
+}
+
+public delegate void FlightInputCallback(FlightCtrlState st);
+
 public class Vessel : MonoBehaviour
 {
+    public VesselType vesselType = VesselType.Ship;
+    public VesselAutopilot Autopilot = new VesselAutopilot();
+    public ActionGroupList ActionGroups = new ActionGroupList();
+    public FlightInputCallback OnPostAutopilotUpdate;
+    public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
+    public double totalMass => parts.Sum(p => p.mass + p.GetResourceMass());
+    public int GetCrewCount() => parts.Sum(p => p.protoModuleCrew.Count);
+
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
 
     public string vesselName;
