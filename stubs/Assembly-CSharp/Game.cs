@@ -263,7 +263,7 @@ public static class GameEvents
     public static EventVoid onGUIRnDComplexSpawn = new EventVoid();
     public static EventData<ConfigNode> onGameStatePostLoad = new EventData<ConfigNode>();
     public static EventData<GameScenes> onLevelWasLoaded = new EventData<GameScenes>();
-    public static EventData<UIPartActionWindow> onPartActionUICreate = new EventData<UIPartActionWindow>();
+    public static EventData<Part> onPartActionUICreate = new EventData<Part>();
     public static EventData<FromToAction<Part, Part>> onPartCouple = new EventData<FromToAction<Part, Part>>();
     public static EventData<int> onStageActivate = new EventData<int>();
     public static EventData<Vessel> onVesselCrewWasModified = new EventData<Vessel>();

@@ -200,7 +200,21 @@ namespace UnityEngine.UI
     }
 }
 
-public class UIPartActionWindow : MonoBehaviour { public Part part; }
+public class UIPartActionItem : MonoBehaviour { }
+
+public class UIPartActionFieldItem : UIPartActionItem
+{
+    public BaseField Field;
+    public PartModule PartModule;
+}
+
+/// <summary>A part's right-click window: a layout group holding one item per shown field.</summary>
+public class UIPartActionWindow : MonoBehaviour
+{
+    public Part part;
+    public MonoBehaviour layoutGroup;
+    public List<UIPartActionItem> ListItems = new List<UIPartActionItem>();
+}
 
 /// <summary>A resource's row in the part action window: amount and capacity labels.</summary>
 public class UIPartActionResourceEditor : MonoBehaviour
@@ -338,6 +352,7 @@ public class GameVariables
 
     public float GetCraftMassLimit(float editorNormLevel, bool isPad) => editorNormLevel < 1f ? 18f + 122f * editorNormLevel : float.MaxValue;
     public float GetScienceCostLimit(float RnDnormLevel) => RnDnormLevel < 1f ? 100f + 400f * RnDnormLevel : float.MaxValue;
+    public float GetStrategyCommitRange(float adminNormLevel) => 0.25f + 0.75f * adminNormLevel;
     public int GetActiveContractsLimit(float mCnormLevel) => mCnormLevel < 1f ? 2 + (int)(5 * mCnormLevel) : int.MaxValue;
 }
 

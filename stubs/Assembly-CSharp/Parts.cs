@@ -80,8 +80,15 @@ public delegate void Callback();
 public delegate void Callback<T>(T arg1);
 public delegate void Callback<T, U>(T arg1, U arg2);
 
+public class BasePAWGroup
+{
+    public string name;
+    public string displayName;
+}
+
 public class BaseField
 {
+    public BasePAWGroup group = new BasePAWGroup();
     public string name;
     public string guiName;
     public bool guiActive;
@@ -233,6 +240,7 @@ public class Part : MonoBehaviour
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
     public uint persistentId;
     public uint flightID;
+    public UIPartActionWindow PartActionWindow;
 
     public float GetResourceMass() => (float)Resources.Sum(r => r.amount * (r.info?.density ?? 0f));
 

@@ -40,15 +40,25 @@ namespace Strategies
         }
     }
 
+    public class StrategyConfig
+    {
+        public string Name;
+        public float RequiredReputationMin, RequiredReputationMax;
+    }
+
     public class Strategy
     {
         internal string Name;
+        public StrategyConfig Config;
         public bool IsActive { get; internal set; }
         public List<StrategyEffect> Effects { get; } = new List<StrategyEffect>();
 
         internal static Strategy Load(ConfigNode node)
         {
             var s = new Strategy { Name = node.GetValue("name") };
+            s.Config = new StrategyConfig { Name = s.Name };
+            node.TryGetValue("requiredReputationMin", ref s.Config.RequiredReputationMin);
+            node.TryGetValue("requiredReputationMax", ref s.Config.RequiredReputationMax);
             foreach (ConfigNode e in node.GetNodes("EFFECT"))
             {
                 Type t = typeof(StrategyEffect).Assembly.GetType("Strategies.Effects." + e.GetValue("name"));

@@ -30,11 +30,15 @@ namespace UnityEngine
         public Transform transform { get; }
 
         public GameObject() : this("GameObject") { }
-        public GameObject(string name)
+        public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            transform = new Transform { gameObjectRef = this };
-            components.Add(transform);
+            transform = components.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform();
+            transform.gameObjectRef = this;
+            transform.name = name;
+            this.components.Add(transform);
+            foreach (Type t in components.Where(t => !typeof(Transform).IsAssignableFrom(t)))
+                AddComponent(t);
         }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -59,12 +63,30 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef?.transform;
         public T GetComponent<T>() where T : class => gameObjectRef?.GetComponent<T>();
+
+        public T GetComponentInParent<T>() where T : class
+        {
+            for (Transform t = transform; t != null; t = t.parent)
+                if (t.GetComponent<T>() is T found) return found;
+            return null;
+        }
     }
 
     public class Transform : Component
     {
         public Vector3 position;
         public Quaternion rotation = Quaternion.identity;
+        private readonly List<Transform> children = new List<Transform>();
+        public Transform parent { get; private set; }
+
+        public void SetParent(Transform p, bool worldPositionStays = true)
+        {
+            parent?.children.Remove(this);
+            parent = p;
+            p?.children.Add(this);
+        }
+
+        public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n && !c.destroyed);
     }
 
     public class Behaviour : Component
@@ -306,6 +328,8 @@ namespace UnityEngine
     {
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
+        public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 one => new Vector2(1f, 1f);
         public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
     }
 

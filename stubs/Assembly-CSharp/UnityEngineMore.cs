@@ -1,6 +1,7 @@
 // Stand-in for more of the Unity engine: values, textures and IMGUI types, called members only.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -8,6 +9,10 @@ namespace UnityEngine
     {
         public float x, y, width, height;
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
     }
 
     public struct Color
@@ -22,6 +27,7 @@ namespace UnityEngine
     {
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static implicit operator Color32(Color c) => new Color32((byte)(c.r * 255), (byte)(c.g * 255), (byte)(c.b * 255), (byte)(c.a * 255));
     }
 
     public enum TextureFormat { ARGB32, RGBA32 }
@@ -223,20 +229,75 @@ namespace UnityEngine
 {
     public class WaitForFixedUpdate : YieldInstruction { }
 
-    public class RectTransform : Transform { }
+    /// <summary>A box laid out in its parent: anchors, pivot and size; rect is its size about the pivot.</summary>
+    public class RectTransform : Transform
+    {
+        public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), sizeDelta, offsetMin, offsetMax;
+        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+    }
+
+    public class Font : Object { }
+
+    public static class Resources
+    {
+        public static T GetBuiltinResource<T>(string path) where T : Object, new() => new T { name = path };
+    }
+
+    public class Canvas : Behaviour
+    {
+        public float scaleFactor = 1f;
+    }
 }
 
 namespace UnityEngine.UI
 {
-    public class Graphic : MonoBehaviour { }
+    public class Graphic : MonoBehaviour
+    {
+        public Color color = Color.white;
+        public bool raycastTarget = true;
+        public Rect GetPixelAdjustedRect() => ((RectTransform)transform)?.rect ?? default;
+        protected virtual void OnPopulateMesh(VertexHelper vh) { }
+        public void SetVerticesDirty() { }
+    }
     public class MaskableGraphic : Graphic { }
-    public class Text : MaskableGraphic { public string text { get; set; } }
-    public class VertexHelper { }
+    public class Text : MaskableGraphic
+    {
+        public string text { get; set; }
+        public Font font;
+        public int fontSize = 14;
+        public TextAnchor alignment;
+    }
+
+    public class Image : MaskableGraphic { }
+
+    public class LayoutElement : MonoBehaviour
+    {
+        public float minHeight = -1, preferredHeight = -1, flexibleHeight = -1, minWidth = -1, preferredWidth = -1, flexibleWidth = -1;
+    }
+
+    public class VertexHelper
+    {
+        public readonly List<UIVertex> vertices = new List<UIVertex>();
+        public readonly List<int> indices = new List<int>();
+        public void Clear() { vertices.Clear(); indices.Clear(); }
+        public void AddVert(UIVertex v) => vertices.Add(v);
+        public void AddTriangle(int a, int b, int c) => indices.AddRange(new[] { a, b, c });
+    }
+}
+
+namespace UnityEngine
+{
+    public struct UIVertex
+    {
+        public Vector3 position;
+        public Color32 color;
+        public static UIVertex simpleVert => new UIVertex { color = new Color32(255, 255, 255, 255) };
+    }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public class PointerEventData { }
+    public class PointerEventData { public Vector2 delta; public Vector2 position; }
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IBeginDragHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler { void OnDrag(PointerEventData eventData); }

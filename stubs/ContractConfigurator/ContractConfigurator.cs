@@ -138,6 +138,18 @@ namespace ContractConfigurator
         public override string ToString() => "REQUIREMENT " + name;
     }
 
+    /// <summary>Met once a contract of the named type has been completed.</summary>
+    public class CompleteContractRequirement : ContractRequirement
+    {
+        protected string ccType;
+
+        public override bool LoadFromConfig(ConfigNode configNode) =>
+            base.LoadFromConfig(configNode) & ConfigNodeUtil.ParseValue<string>(configNode, "contractType", x => ccType = x, this);
+
+        public override bool RequirementMet(ConfiguredContract contract) =>
+            ContractSystem.Instance != null && ContractSystem.Instance.ContractsFinished.Any(c => c is ConfiguredContract cc && cc.contractType.name == ccType && c.ContractState == Contract.State.Completed);
+    }
+
     public class ContractType
     {
         public static readonly List<ContractType> AllContractTypes = new List<ContractType>();
@@ -145,7 +157,10 @@ namespace ContractConfigurator
 
         public string name;
         public string title;
+        public string notes;
         public bool enabled = true;
+        public bool autoAccept;
+        public float rewardFunds;
         public int maxCompletions;
         /// <summary>How many contracts of this type were completed.</summary>
         public int ActualCompletions() => ContractSystem.Instance == null ? 0
