@@ -82,14 +82,61 @@ namespace KSP.UI.Screens
         public UnityEngine.UI.Button vesselRecoveryButton;
     }
 
-    public class RDController : MonoBehaviour { public static RDController Instance; }
+    /// <summary>The R&D building's screen: the tree's nodes and the panel of the selected one.</summary>
+    public class RDController : MonoBehaviour
+    {
+        public static RDController Instance;
+        public List<RDNode> nodes = new List<RDNode>();
+        public RDNode node_selected;
+        public RDGridArea gridArea;
+        public Transform RDNodeRoot;
+
+        private void Awake() => Instance = this;
+        private void OnDestroy() { if (Instance == this) Instance = null; }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ShowNodePanel(RDNode node) => node_selected = node;
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void ShowNothingPanel() => node_selected = null;
+    }
 
     public class RDNodeTooltip { public string textString; }
 
     /// <summary>A node of the R&D tree; its tooltip text is the caption until UpdateGraphics runs.</summary>
     public class RDNode : MonoBehaviour
     {
+        /// <summary>A link from a parent node, drawn as a line.</summary>
+        public class Parent
+        {
+            public RDNode.Anchor anchor;
+            public ParentAnchor parent;
+            public Vectrosity.VectorLine line;
+            public UnityEngine.UI.Image arrowHead;
+        }
+
+        /// <summary>The parent end of a link: the node it starts at.</summary>
+        public class ParentAnchor { public RDNode node; }
+
+        public enum State { HIDDEN, RESEARCHABLE, RESEARCHED, Complete }
+
+        public State state;
+        public RDNodePrefab graphics;
+        public List<RDNode> children = new List<RDNode>();
+
+        /// <summary>The anchor point on the tile's edge, offset, in the tree root's space.</summary>
+        public Vector3 GetPosition(Anchor anchor, Vector3 offset) => transform.position + offset;
+        public void SelectNode() => RDController.Instance?.ShowNodePanel(this);
+        public void UnselectNode() => RDController.Instance?.ShowNothingPanel();
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private List<Vector2> GetVectorArray(Parent p) => new List<Vector2> { p.parent.node.GetPosition(Anchor.RIGHT, Vector3.zero), GetPosition(Anchor.LEFT, Vector3.zero) };
+
+        public enum Anchor { TOP, BOTTOM, RIGHT, LEFT }
+
         public RDTech tech;
+        public Parent[] parents = new Parent[0];
+        public bool AnyParentToUnlock;
         private RDNodeTooltip tooltip = new RDNodeTooltip();
 
         private string GetTooltipCaption() => tech?.title ?? tech?.techID;
@@ -98,7 +145,27 @@ namespace KSP.UI.Screens
         public void UpdateGraphics() => tooltip.textString = GetTooltipCaption();
     }
 
-    public class RDTechTree : MonoBehaviour { }
+    public class RDTechTree : MonoBehaviour
+    {
+        public static EventData<RDTechTree> OnTechTreeSpawn = new EventData<RDTechTree>();
+    }
+
+    /// <summary>A tree tile's graphics: icon, selection ring, search highlight and button.</summary>
+    public class RDNodePrefab : MonoBehaviour
+    {
+        public UnityEngine.UI.Image searchHighlight;
+        public UIStateButton button;
+        private UnityEngine.UI.Image techIcon;
+        private UnityEngine.UI.Image selection;
+        public void SetIconColor(Color c) { if (techIcon != null) techIcon.color = c; }
+    }
+
+    public class UIStateButton : MonoBehaviour { public UnityEngine.UI.Image Image; }
+
+    public class RDGridArea : MonoBehaviour
+    {
+        public UnityEngine.UI.ScrollRect scrollRect;
+    }
 
     public class EngineersReport : MonoBehaviour
     {

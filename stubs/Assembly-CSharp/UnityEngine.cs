@@ -54,7 +54,17 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() where T : class => components.OfType<T>().ToArray();
+        public T GetComponentInParent<T>() where T : class => transform.GetComponentInParent<T>();
+        public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
+        {
+            var all = new List<T>(GetComponents<T>());
+            for (int i = 0; i < transform.childCount; i++)
+                all.AddRange(transform.GetChild(i).gameObject.GetComponentsInChildren<T>(includeInactive));
+            return all.ToArray();
+        }
         public void SetActive(bool value) => activeSelf = value;
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
     }
 
     public class Component : Object
@@ -63,6 +73,7 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectRef;
         public Transform transform => gameObjectRef?.transform;
         public T GetComponent<T>() where T : class => gameObjectRef?.GetComponent<T>();
+        public T[] GetComponents<T>() where T : class => gameObjectRef?.GetComponents<T>();
 
         public T GetComponentInParent<T>() where T : class
         {
@@ -87,6 +98,14 @@ namespace UnityEngine
         }
 
         public Transform Find(string n) => children.FirstOrDefault(c => c.gameObject.name == n && !c.destroyed);
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+        public Vector3 localPosition;
+        public Vector3 localScale = new Vector3(1f, 1f, 1f);
+        public Vector3 lossyScale => parent == null ? localScale : new Vector3(localScale.x * parent.lossyScale.x, localScale.y * parent.lossyScale.y, localScale.z * parent.lossyScale.z);
+        public Vector3 eulerAngles;
+        public Vector3 TransformPoint(Vector3 p) => position + new Vector3(p.x * lossyScale.x, p.y * lossyScale.y, p.z * lossyScale.z);
+        public Vector3 InverseTransformPoint(Vector3 p) { Vector3 d = p - position, s = lossyScale; return new Vector3(d.x / s.x, d.y / s.y, d.z / s.z); }
     }
 
     public class Behaviour : Component
@@ -281,6 +300,7 @@ namespace UnityEngine
         public static float fixedDeltaTime = 0.02f;
         public static float fixedTime => time;
         public static float unscaledTime => time;
+        public static float unscaledDeltaTime => deltaTime;
         public static float realtimeSinceStartup => time;
         public static float time;
         public static int frameCount;
@@ -293,6 +313,11 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+        public static Vector3 mousePosition;
+        public static Vector2 mouseScrollDelta;
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
 
         /// <summary>Stand-in host: the key goes down on the next frame.</summary>
         public static void PressKey(KeyCode key) => down.Add(key);
@@ -329,7 +354,16 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+        public override string ToString() => ToString("F1");
+        public string ToString(string format) => "(" + x.ToString(format) + ", " + y.ToString(format) + ")";
         public static Vector2 one => new Vector2(1f, 1f);
+        public float magnitude => (float)Math.Sqrt(x * x + y * y);
+        public Vector2 normalized => magnitude > 0f ? this * (1f / magnitude) : this;
         public static float Distance(Vector2 a, Vector2 b) => (float)Math.Sqrt((a.x - b.x) * (a.x - b.x) + (a.y - b.y) * (a.y - b.y));
     }
 
@@ -342,6 +376,7 @@ namespace UnityEngine
         public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
+        public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized => magnitude > 0f ? this / magnitude : this;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;
@@ -351,6 +386,12 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
         public static Vector3 operator *(float d, Vector3 a) => a * d;
         public static Vector3 operator /(Vector3 a, float d) => new Vector3(a.x / d, a.y / d, a.z / d);
+        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).magnitude < 1e-5f;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public override bool Equals(object o) => o is Vector3 v && this == v;
+        public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() ^ z.GetHashCode();
+        public override string ToString() => ToString("F1");
+        public string ToString(string format) => "(" + x.ToString(format) + ", " + y.ToString(format) + ", " + z.ToString(format) + ")";
     }
 
     public class GUISkin : Object

@@ -13,6 +13,7 @@ namespace UnityEngine
         public float yMin => y;
         public float xMax => x + width;
         public float yMax => y + height;
+        public Vector2 center => new Vector2(x + width / 2, y + height / 2);
     }
 
     public struct Color
@@ -21,6 +22,8 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
+        public override string ToString() => ToString("F3");
+        public string ToString(string format) => "RGBA(" + r.ToString(format) + ", " + g.ToString(format) + ", " + b.ToString(format) + ", " + a.ToString(format) + ")";
     }
 
     public struct Color32
@@ -28,9 +31,12 @@ namespace UnityEngine
         public byte r, g, b, a;
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static implicit operator Color32(Color c) => new Color32((byte)(c.r * 255), (byte)(c.g * 255), (byte)(c.b * 255), (byte)(c.a * 255));
+        public static implicit operator Color(Color32 c) => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
     }
 
     public enum TextureFormat { ARGB32, RGBA32 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum FilterMode { Point, Bilinear, Trilinear }
 
     public class Texture : Object { }
 
@@ -40,11 +46,30 @@ namespace UnityEngine
         private Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.ARGB32, false) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; pixels = new Color[width * height]; }
+        public TextureWrapMode wrapMode;
+        public FilterMode filterMode;
+        public static Texture2D whiteTexture => new Texture2D(4, 4);
         public void SetPixels(Color[] colors) => pixels = colors;
+        public void SetPixels32(Color32[] colors) => pixels = colors.Select(c => new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f)).ToArray();
         public void Apply() { }
     }
 
-    public class Sprite : Object { }
+    public class Sprite : Object
+    {
+        public Texture2D texture;
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
+    }
+
+    public class Camera : Behaviour { }
+
+    public static class RectTransformUtility
+    {
+        public static bool ScreenPointToWorldPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector3 worldPoint)
+        {
+            worldPoint = new Vector3(screenPoint.x, screenPoint.y, 0f);
+            return true;
+        }
+    }
 
     public struct Matrix4x4 { }
 
@@ -104,6 +129,9 @@ namespace UnityEngine
     /// <summary>Immediate-mode GUI with no screen: nothing is drawn and no button is ever pressed.</summary>
     public static class GUI
     {
+        public static void Label(Rect position, string text) { }
+        public static void Label(Rect position, string text, GUIStyle style) { }
+        public static void DrawTexture(Rect position, Texture image) { }
         public static bool Button(Rect position, string text) => false;
         public static GUISkin skin = new GUISkin();
         public static bool enabled = true;
@@ -229,10 +257,16 @@ namespace UnityEngine
 {
     public class WaitForFixedUpdate : YieldInstruction { }
 
+    public sealed class WaitForSecondsRealtime : YieldInstruction
+    {
+        internal readonly float until;
+        public WaitForSecondsRealtime(float seconds) { until = Time.time + seconds; }
+    }
+
     /// <summary>A box laid out in its parent: anchors, pivot and size; rect is its size about the pivot.</summary>
     public class RectTransform : Transform
     {
-        public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), sizeDelta, offsetMin, offsetMax;
+        public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), sizeDelta, offsetMin, offsetMax, anchoredPosition;
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
     }
 
@@ -246,6 +280,7 @@ namespace UnityEngine
     public class Canvas : Behaviour
     {
         public float scaleFactor = 1f;
+        public Camera worldCamera;
     }
 }
 
@@ -255,6 +290,7 @@ namespace UnityEngine.UI
     {
         public Color color = Color.white;
         public bool raycastTarget = true;
+        public RectTransform rectTransform => transform as RectTransform;
         public Rect GetPixelAdjustedRect() => ((RectTransform)transform)?.rect ?? default;
         protected virtual void OnPopulateMesh(VertexHelper vh) { }
         public void SetVerticesDirty() { }
@@ -268,7 +304,16 @@ namespace UnityEngine.UI
         public TextAnchor alignment;
     }
 
-    public class Image : MaskableGraphic { }
+    public class Image : MaskableGraphic
+    {
+        public enum Type { Simple, Sliced, Tiled, Filled }
+        public Sprite sprite, overrideSprite;
+        public Type type;
+    }
+
+    public class RawImage : MaskableGraphic { public Texture texture; }
+
+    public class ScrollRect : MonoBehaviour { public RectTransform content; public RectTransform viewport; public Vector2 velocity; }
 
     public class LayoutElement : MonoBehaviour
     {
@@ -297,7 +342,19 @@ namespace UnityEngine
 
 namespace UnityEngine.EventSystems
 {
-    public class PointerEventData { public Vector2 delta; public Vector2 position; }
+    public class PointerEventData
+    {
+        public Vector2 delta, position;
+        public PointerEventData(EventSystem eventSystem) { }
+    }
+
+    /// <summary>Finds what lies under a pointer; with no screen, nothing does.</summary>
+    public class EventSystem : MonoBehaviour
+    {
+        public static EventSystem current;
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
+    }
+    public struct RaycastResult { public GameObject gameObject; }
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IBeginDragHandler { void OnBeginDrag(PointerEventData eventData); }
     public interface IDragHandler { void OnDrag(PointerEventData eventData); }
