@@ -328,3 +328,23 @@ public static class ShipConstruction
 {
     public static Vector3 CalculateCraftSize(ShipConstruct ship) => new Vector3(1f, 1f, 1f);
 }
+
+/// <summary>Science collected aboard, filed under "experimentID@situation".</summary>
+public class ScienceData
+{
+    public string subjectID;
+    public ScienceData(string subjectID) { this.subjectID = subjectID; }
+}
+
+public interface IScienceDataContainer
+{
+    ScienceData[] GetData();
+}
+
+/// <summary>A part's science experiment and the data it holds.</summary>
+public class ModuleScienceExperiment : PartModule, IScienceDataContainer
+{
+    public string experimentID;
+    public List<ScienceData> data = new List<ScienceData>();
+    public ScienceData[] GetData() => data.ToArray();
+}
