@@ -221,6 +221,10 @@ namespace RPAxe.AutoTest
             /// </summary>
             private static Vector3 _in;
 
+            // Run patches these by hand; false keeps AxeHarmony's start-up pass from taking the
+            // Prefix and Postfix names for a patch class without a target.
+            private static bool Prepare() => false;
+
             private static void Prefix(Vessel __instance)
             {
                 // Other loaded vessels pass through untouched.

@@ -41,6 +41,12 @@ public class ConfigNode
         return new UnityEngine.Vector3(f[0], f[1], f[2]);
     });
 
+    public bool TryGetEnum<T>(string key, ref T value, T defaultValue) where T : struct, Enum
+    {
+        value = defaultValue;
+        return TryParse(key, ref value, s => Enum.Parse<T>(s, true));
+    }
+
     private bool TryParse<T>(string key, ref T value, Func<string, T> parse)
     {
         try

@@ -334,6 +334,14 @@ public class PopupDialog : MonoBehaviour
     /// <summary>The buttons of the dialogs open now, for the host to click.</summary>
     public static readonly List<DialogGUIButton> OpenButtons = new List<DialogGUIButton>();
 
+    /// <summary>Closes every open dialog.</summary>
+    public static void ClearPopUps()
+    {
+        OpenButtons.Clear();
+        foreach (PopupDialog d in UnityEngine.Object.FindObjectsOfType<PopupDialog>())
+            UnityEngine.Object.Destroy(d.gameObject);
+    }
+
     public static PopupDialog SpawnPopupDialog(Vector2 anchorMin, Vector2 anchorMax, MultiOptionDialog dialog, bool persistAcrossScenes, GUISkin skin, bool isModal = true, string titleExtra = "")
     {
         Console.WriteLine("[POPUP] " + dialog.title + ": " + dialog.message);
@@ -366,6 +374,7 @@ public enum EditorFacility { None, VAB, SPH }
 public static class EditorDriver
 {
     public static EditorFacility editorFacility;
+    public static void StartEditor(EditorFacility facility) { editorFacility = facility; HighLogic.LoadScene(GameScenes.EDITOR); }
 }
 
 public enum Currency { Funds, Science, Reputation }

@@ -75,7 +75,14 @@ namespace KSP.UI.Screens
         private void Awake() { Instance = this; panelView = gameObject.AddComponent<MonoBehaviour>(); }
         private void OnDestroy() { if (Instance == this) Instance = null; }
         public void ClearInfoPanel() { }
+        private void BtnExit() => Destroy(gameObject);
     }
+
+    /// <summary>The Administration building's screen.</summary>
+    public class Administration : MonoBehaviour { private void BtnExit() => Destroy(gameObject); }
+
+    /// <summary>The Astronaut Complex's screen.</summary>
+    public class AstronautComplex : MonoBehaviour { private void BtnExit() => Destroy(gameObject); }
 
     public class AltimeterSliderButtons : MonoBehaviour
     {
@@ -93,6 +100,7 @@ namespace KSP.UI.Screens
 
         private void Awake() => Instance = this;
         private void OnDestroy() { if (Instance == this) Instance = null; }
+        private void BtnExit() => Destroy(gameObject);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowNodePanel(RDNode node) => node_selected = node;
@@ -248,7 +256,7 @@ namespace Upgradeables
 
 namespace CommNet
 {
-    public class CommNetHome : MonoBehaviour { }
+    public class CommNetHome : MonoBehaviour { public string nodeName; }
 }
 
 namespace UnityEngine.UI
@@ -309,11 +317,26 @@ public class UIPartActionResourceEditor : MonoBehaviour
     }
 }
 
-public class MainMenu : MonoBehaviour { }
+/// <summary>The main menu: a new game is created from the static new-game settings, then the Space Center loads.</summary>
+public class MainMenu : MonoBehaviour
+{
+    public static GameParameters newGameParameters;
+    public static Game.Modes newGameMode;
+
+    public void CreateAndStartGame(string fileName, Game.Modes mode)
+    {
+        HighLogic.SaveFolder = fileName;
+        HighLogic.CurrentGame = new Game { Mode = mode, Parameters = newGameParameters ?? GameParameters.GetDefaultParameters(mode, GameParameters.Preset.Normal) };
+        HighLogic.LoadScene(GameScenes.SPACECENTER);
+    }
+}
 
 public class FlightState { }
 
-public class VesselCrewManifest { }
+public class VesselCrewManifest
+{
+    public static VesselCrewManifest FromConfigNode(ConfigNode craft) => new VesselCrewManifest();
+}
 
 public class FlightDriver : MonoBehaviour
 {
@@ -345,10 +368,18 @@ public static class ScenarioUpgradeableFacilities
     }
 }
 
+/// <summary>A Space Center building; entering it opens its screen.</summary>
 public class SpaceCenterBuilding : MonoBehaviour
 {
     public Upgradeables.UpgradeableFacility Facility;
+    protected virtual Type Screen => null;
+    public void EnterBuilding() { if (Screen != null) new GameObject(Screen.Name).AddComponent(Screen); }
 }
+
+public class RnDBuilding : SpaceCenterBuilding { protected override Type Screen => typeof(KSP.UI.Screens.RDController); }
+public class MissionControlBuilding : SpaceCenterBuilding { protected override Type Screen => typeof(KSP.UI.Screens.MissionControl); }
+public class AdministrationFacility : SpaceCenterBuilding { protected override Type Screen => typeof(KSP.UI.Screens.Administration); }
+public class CrewFacility : SpaceCenterBuilding { protected override Type Screen => typeof(KSP.UI.Screens.AstronautComplex); }
 
 public class CrewAssignmentDialog : MonoBehaviour
 {
@@ -472,6 +503,7 @@ public class ModuleResourceHandler
 
 public class ModuleCommand : PartModule
 {
+    public int minimumCrew;
     public ModuleResourceHandler resHandler = new ModuleResourceHandler();
 }
 
@@ -489,4 +521,48 @@ public static class AssemblyLoader
     }
 
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
+}
+
+public class ModuleReactionWheel : PartModule
+{
+    public float PitchTorque, YawTorque, RollTorque;
+}
+
+/// <summary>RCS thrusters; the game fires them from the vessel's translation input each frame.</summary>
+public class ModuleRCS : PartModule
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() { }
+}
+
+/// <summary>The home body's launch site.</summary>
+public class SpaceCenter : MonoBehaviour
+{
+    public static SpaceCenter Instance;
+    public CelestialBody cb;
+    public double Latitude, Longitude;
+    private void Awake() => Instance = this;
+    private void OnDestroy() { if (Instance == this) Instance = null; }
+}
+
+/// <summary>A body's biome map: named areas, looked up by latitude and longitude in radians.</summary>
+public class CBAttributeMapSO
+{
+    public class MapAttribute { public string name; }
+
+    public MapAttribute[] Attributes = new MapAttribute[0];
+
+    /// <summary>The stand-in's map cuts the body into equal latitude bands, one per attribute, south to north.</summary>
+    public MapAttribute GetAtt(double lat, double lon)
+    {
+        if (Attributes.Length == 0) return null;
+        int i = (int)((lat + Math.PI / 2) / Math.PI * Attributes.Length);
+        return Attributes[Math.Max(0, Math.Min(Attributes.Length - 1, i))];
+    }
+}
+
+public static class ScienceUtil
+{
+    public static string GetExperimentBiome(CelestialBody body, double lat, double lon) =>
+        body.BiomeMap?.GetAtt(lat * Math.PI / 180.0, lon * Math.PI / 180.0)?.name ?? "";
 }

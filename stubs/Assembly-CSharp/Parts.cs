@@ -180,7 +180,7 @@ public interface IPartCostModifier
     ModifierChangeWhen GetModuleCostChangeWhen();
 }
 
-public enum ModifierStagingSituation { CURRENT, UNSTAGED, STAGED }
+public enum ModifierStagingSituation { DEFAULT, CURRENT, UNSTAGED, STAGED }
 public enum ModifierChangeWhen { CONSTANTLY, STAGED, FIXED }
 
 public class PartModuleList : List<PartModule>
@@ -241,6 +241,7 @@ public class Part : MonoBehaviour
     public uint persistentId;
     public uint flightID;
     public UIPartActionWindow PartActionWindow;
+    public Rigidbody Rigidbody => GetComponent<Rigidbody>();
 
     public float GetResourceMass() => (float)Resources.Sum(r => r.amount * (r.info?.density ?? 0f));
 
@@ -309,7 +310,16 @@ public class ProtoPartModuleSnapshot
 public class ShipConstruct
 {
     public List<Part> parts = new List<Part>();
+    public List<Part> Parts => parts;
     public string shipName = "Untitled Space Craft";
+
+    /// <summary>Dry cost (a part's cost holds its full tanks, so their worth comes off) and the worth of the resources aboard.</summary>
+    public float GetShipCosts(out float dryCost, out float fuelCost)
+    {
+        dryCost = (float)parts.Sum(p => p.partInfo.cost + p.GetModuleCosts(p.partInfo.cost) - p.Resources.Sum(r => r.maxAmount * (r.info?.unitCost ?? 0f)));
+        fuelCost = (float)parts.Sum(p => p.Resources.Sum(r => r.amount * (r.info?.unitCost ?? 0f)));
+        return dryCost + fuelCost;
+    }
 
     public float GetTotalMass() => parts.Sum(p => p.mass + p.GetResourceMass());
 
@@ -327,6 +337,28 @@ public class ShipConstruct
 public static class ShipConstruction
 {
     public static Vector3 CalculateCraftSize(ShipConstruct ship) => new Vector3(1f, 1f, 1f);
+
+    /// <summary>Builds the craft file's parts from their loaded prefabs ("part = name_id" per PART node); null when the file cannot be read.</summary>
+    public static ShipConstruct LoadShip(string filePath)
+    {
+        ConfigNode craft = ConfigNode.Load(filePath);
+        if (craft == null) return null;
+        var ship = new ShipConstruct { shipName = craft.GetValue("ship") ?? "" };
+        foreach (ConfigNode pn in craft.GetNodes("PART"))
+        {
+            string id = pn.GetValue("part") ?? "";
+            int cut = id.LastIndexOf('_');
+            AvailablePart info = PartLoader.getPartInfoByName(cut > 0 ? id.Substring(0, cut) : id);
+            if (info?.partPrefab == null) continue;
+            Part p = new GameObject(info.name).AddComponent<Part>();
+            p.partInfo = info;
+            p.mass = info.partPrefab.mass;
+            foreach (PartModule m in info.partPrefab.Modules) { p.Modules.Add(m); }
+            foreach (PartResource r in info.partPrefab.Resources) p.Resources.Add(r);
+            ship.parts.Add(p);
+        }
+        return ship;
+    }
 }
 
 /// <summary>Science collected aboard, filed under "experimentID@situation".</summary>

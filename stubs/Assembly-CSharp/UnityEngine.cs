@@ -104,6 +104,7 @@ namespace UnityEngine
         public Vector3 localScale = new Vector3(1f, 1f, 1f);
         public Vector3 lossyScale => parent == null ? localScale : new Vector3(localScale.x * parent.lossyScale.x, localScale.y * parent.lossyScale.y, localScale.z * parent.lossyScale.z);
         public Vector3 eulerAngles;
+        public Vector3 up => rotation * Vector3.up;
         public Vector3 TransformPoint(Vector3 p) => position + new Vector3(p.x * lossyScale.x, p.y * lossyScale.y, p.z * lossyScale.z);
         public Vector3 InverseTransformPoint(Vector3 p) { Vector3 d = p - position, s = lossyScale; return new Vector3(d.x / s.x, d.y / s.y, d.z / s.z); }
     }
@@ -212,7 +213,14 @@ namespace UnityEngine
             while (co.frames.Count > 0)
             {
                 IEnumerator top = co.frames.Peek();
-                if (!top.MoveNext())
+                bool more;
+                try { more = top.MoveNext(); }
+                catch (Exception e)
+                {
+                    Debug.LogException(e); // as in Unity, the exception ends this coroutine only
+                    break;
+                }
+                if (!more)
                 {
                     co.frames.Pop();
                     continue;
@@ -241,7 +249,7 @@ namespace UnityEngine
                 yield return null;
         }
 
-        /// <summary>One frame: Start for new behaviours, Update, coroutines, LateUpdate, OnGUI.</summary>
+        /// <summary>One frame: Start for new behaviours, one FixedUpdate, Update, coroutines, LateUpdate, OnGUI.</summary>
         public static void RunFrame()
         {
             Time.frameCount++;
@@ -254,6 +262,9 @@ namespace UnityEngine
                     Send(c, "Start");
                 }
             }
+            foreach (Component c in Live)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                    Send(c, "FixedUpdate");
             foreach (Component c in Live)
                 if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
                     Send(c, "Update");
@@ -333,6 +344,10 @@ namespace UnityEngine
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
         public static event LogCallback logMessageReceived;
 
+        /// <summary>Asks the game to end; the host stops at the end of the frame.</summary>
+        public static void Quit() => QuitRequested = true;
+        public static bool QuitRequested;
+
         internal static void Write(string message, LogType type)
         {
             string prefix = type == LogType.Log ? "[LOG] " : type == LogType.Warning ? "[WRN] " : "[ERR] ";
@@ -377,6 +392,16 @@ namespace UnityEngine
         public static Vector3 back => new Vector3(0f, 0f, -1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
+        public float this[int i]
+        {
+            get => i == 0 ? x : i == 1 ? y : z;
+            set { if (i == 0) x = value; else if (i == 1) y = value; else z = value; }
+        }
+        public static float Angle(Vector3 a, Vector3 b)
+        {
+            float d = a.magnitude * b.magnitude;
+            return d < 1e-15f ? 0f : (float)(Math.Acos(Math.Max(-1f, Math.Min(1f, Dot(a, b) / d))) * 180.0 / Math.PI);
+        }
         public Vector3 normalized => magnitude > 0f ? this / magnitude : this;
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         public static float Dot(Vector3 a, Vector3 b) => a.x * b.x + a.y * b.y + a.z * b.z;

@@ -71,7 +71,73 @@ namespace UnityEngine
         }
     }
 
-    public struct Matrix4x4 { }
+    /// <summary>A 4x4 matrix, column by column; only the 3x3 part that vectors use is solved.</summary>
+    public struct Matrix4x4
+    {
+        private float[] m; // m[column * 4 + row]
+        private float[] M => m ??= new float[16];
+
+        public float this[int row, int column]
+        {
+            get => M[column * 4 + row];
+            set => M[column * 4 + row] = value;
+        }
+
+        public static Matrix4x4 identity
+        {
+            get { var r = new Matrix4x4(); for (int i = 0; i < 4; i++) r[i, i] = 1f; return r; }
+        }
+
+        public void SetColumn(int index, Vector4 column)
+        {
+            this[0, index] = column.x; this[1, index] = column.y; this[2, index] = column.z; this[3, index] = column.w;
+        }
+
+        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
+            this[0, 0] * v.x + this[0, 1] * v.y + this[0, 2] * v.z,
+            this[1, 0] * v.x + this[1, 1] * v.y + this[1, 2] * v.z,
+            this[2, 0] * v.x + this[2, 1] * v.y + this[2, 2] * v.z);
+
+        private float Minor(int r, int c)
+        {
+            int r0 = r == 0 ? 1 : 0, r1 = r == 2 ? 1 : 2, c0 = c == 0 ? 1 : 0, c1 = c == 2 ? 1 : 2;
+            return this[r0, c0] * this[r1, c1] - this[r0, c1] * this[r1, c0];
+        }
+
+        /// <summary>The determinant of the 3x3 part (the fourth row and column are the identity's).</summary>
+        public float determinant => this[0, 0] * Minor(0, 0) - this[0, 1] * Minor(0, 1) + this[0, 2] * Minor(0, 2);
+
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var r = identity;
+                float det = determinant;
+                for (int i = 0; i < 3; i++)
+                    for (int j = 0; j < 3; j++)
+                        r[i, j] = ((i + j) % 2 == 0 ? 1f : -1f) * Minor(j, i) / det;
+                return r;
+            }
+        }
+    }
+
+    public struct Vector4
+    {
+        public float x, y, z, w;
+        public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
+        public static implicit operator Vector4(Vector3 v) => new Vector4(v.x, v.y, v.z, 0f);
+    }
+
+    public class Rigidbody : Component
+    {
+        public Vector3 angularVelocity;
+    }
+
+    /// <summary>Screenshots are the renderer's part: the request is only logged.</summary>
+    public static class ScreenCapture
+    {
+        public static void CaptureScreenshot(string filename) => Debug.Log("[screenshot] " + filename);
+    }
 
     public struct Keyframe
     {
@@ -205,6 +271,7 @@ namespace UnityEngine
         public float x, y, z, w;
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
+        public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {

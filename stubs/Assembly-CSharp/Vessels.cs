@@ -38,6 +38,7 @@ public struct QuaternionD
 /// <summary>A spherical body turning about its y axis; latitude and longitude in degrees.</summary>
 public class CelestialBody : MonoBehaviour
 {
+    public CBAttributeMapSO BiomeMap;
     public string bodyName;
     public double Radius = 600000;
     public double gravParameter = 3.5316e12;
@@ -174,6 +175,14 @@ public class Vessel : MonoBehaviour
     public VesselAutopilot Autopilot = new VesselAutopilot();
     public ActionGroupList ActionGroups = new ActionGroupList();
     public FlightInputCallback OnPostAutopilotUpdate;
+    public FlightCtrlState ctrlState = new FlightCtrlState();
+    public Transform ReferenceTransform => transform;
+
+    private void FixedUpdate() => FeedInputFeed();
+
+    /// <summary>The frame's flight input: the autopilot has written ctrlState, then the post-autopilot callbacks run.</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void FeedInputFeed() => OnPostAutopilotUpdate?.Invoke(ctrlState);
     public bool isActiveVessel => FlightGlobals.ActiveVessel == this;
     public double totalMass => parts.Sum(p => p.mass + p.GetResourceMass());
     public int GetCrewCount() => parts.Sum(p => p.protoModuleCrew.Count);

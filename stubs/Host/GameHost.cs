@@ -17,7 +17,7 @@ namespace Host
 
         public GameHost(string rootPath, string saveFolder)
         {
-            KSPUtil.ApplicationRootPath = rootPath;
+            KSPUtil.ApplicationRootPath = Path.TrimEndingDirectorySeparator(rootPath) + Path.DirectorySeparatorChar; // the game gives it with the separator
             HighLogic.SaveFolder = saveFolder;
         }
 
@@ -47,11 +47,17 @@ namespace Host
             Console.WriteLine("== scene " + scene);
             HighLogic.LoadedScene = scene;
             if (scene == GameScenes.MAINMENU)
+            {
                 HighLogic.CurrentGame = null;
-            else if (HighLogic.CurrentGame == null)
-                HighLogic.CurrentGame = LoadGame();
+                new GameObject("MainMenu").AddComponent<MainMenu>();
+            }
+            else if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.scenarios.Count == 0)
+                HighLogic.CurrentGame = LoadGame(HighLogic.CurrentGame);
             if (scene == GameScenes.EDITOR)
                 EditorDriver.editorFacility = facility;
+            if (scene == GameScenes.SPACECENTER)
+                foreach (Type building in new[] { typeof(RnDBuilding), typeof(MissionControlBuilding), typeof(AdministrationFacility), typeof(CrewFacility) })
+                    new GameObject(building.Name).AddComponent(building);
             if (HighLogic.CurrentGame != null)
                 ScenarioRunner.Start(HighLogic.CurrentGame, scene, ScenarioTypes().ToDictionary(x => x.type.Name, x => x.type));
             StartAddons((KSPAddon.Startup)(int)scene);
@@ -60,8 +66,16 @@ namespace Host
 
         public void RunFrames(int count)
         {
-            for (int i = 0; i < count; i++)
+            for (int i = 0; i < count && !Application.QuitRequested; i++)
+            {
                 PlayerLoop.RunFrame();
+                // A scene the plug-in asked for (HighLogic.LoadScene) loads after the frame.
+                if (HighLogic.PendingScene is GameScenes next)
+                {
+                    HighLogic.PendingScene = null;
+                    EnterScene(next, EditorDriver.editorFacility);
+                }
+            }
         }
 
         public void PressKey(KeyCode key) => Input.PressKey(key);
@@ -94,11 +108,11 @@ namespace Host
                 .Where(t => typeof(ScenarioModule).IsAssignableFrom(t) && t.GetCustomAttribute<KSPScenario>() != null)
                 .Select(t => (t, t.GetCustomAttribute<KSPScenario>()));
 
-        /// <summary>A career game from the save file, or a new one (Normal difficulty) when there is none.</summary>
-        private Game LoadGame()
+        /// <summary>The game started from the main menu, else a career game from the save file, or a new one (Normal difficulty) when there is none.</summary>
+        private Game LoadGame(Game started)
         {
-            Game game = GamePersistence.LoadGame("persistent", HighLogic.SaveFolder, true, false);
-            bool saved = game != null;
+            Game game = started ?? GamePersistence.LoadGame("persistent", HighLogic.SaveFolder, true, false);
+            bool saved = started == null && game != null;
             game ??= new Game { Mode = Game.Modes.CAREER, Parameters = GameParameters.GetDefaultParameters(Game.Modes.CAREER, GameParameters.Preset.Normal) };
             ScenarioCreationOptions wanted = game.Mode switch
             {

@@ -1,14 +1,15 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
-// Arguments: [save folder] (under saves/ of the game's root folder; default "default"). The game's
+// Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
+// game's own flags (those starting with "-", e.g. -axe-autotest). The game's
 // root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
 using System;
 using System.IO;
 using Host;
 using UnityEngine;
 
-string save = args.Length > 0 ? args[0] : "default";
+string save = Array.Find(args, a => !a.StartsWith("-")) ?? "default";
 string root = Directory.GetCurrentDirectory();
 while (root != null && !Directory.Exists(Path.Combine(root, "GameData", "RP-AXE")))
     root = Path.GetDirectoryName(root);
@@ -34,7 +35,10 @@ while ((line = Console.ReadLine()) != null)
                 host.EnterScene(Enum.Parse<GameScenes>(words[1], true),
                     words.Length > 2 ? Enum.Parse<EditorFacility>(words[2], true) : EditorFacility.VAB);
                 break;
-            case "frames": host.RunFrames(int.Parse(words[1])); break;
+            case "frames":
+                host.RunFrames(int.Parse(words[1]));
+                if (Application.QuitRequested) { host.Quit(); return 0; }
+                break;
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
             case "save": host.Save(); break;
