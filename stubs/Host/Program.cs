@@ -35,10 +35,7 @@ while ((line = Console.ReadLine()) != null)
                 host.EnterScene(Enum.Parse<GameScenes>(words[1], true),
                     words.Length > 2 ? Enum.Parse<EditorFacility>(words[2], true) : EditorFacility.VAB);
                 break;
-            case "frames":
-                host.RunFrames(int.Parse(words[1]));
-                if (Application.QuitRequested) { host.Quit(); return 0; }
-                break;
+            case "frames": host.RunFrames(int.Parse(words[1])); break;
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
             case "save": host.Save(); break;
@@ -50,6 +47,8 @@ while ((line = Console.ReadLine()) != null)
     {
         Console.WriteLine("Cannot do '" + line + "': " + e.Message);
     }
+    if (Application.QuitRequested) // the plug-in ended the game (Application.Quit)
+        break;
 }
 host.Quit();
 return 0;
