@@ -178,11 +178,11 @@ public class GameDatabase
 
     private readonly List<ConfigNode> configs = new List<ConfigNode>();
 
-    /// <summary>Stand-in host: reads every *.cfg under GameData/ of the game's root folder.</summary>
-    public static void Load(string gameDataFolder)
+    /// <summary>Stand-in host: reads every *.cfg under GameData/ of the game's root folder (and the stand-in's own data folders).</summary>
+    public static void Load(params string[] gameDataFolders)
     {
         var db = new GameDatabase();
-        if (Directory.Exists(gameDataFolder))
+        foreach (string gameDataFolder in gameDataFolders.Where(Directory.Exists))
             foreach (string file in Directory.GetFiles(gameDataFolder, "*.cfg", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
                 db.configs.AddRange(ConfigNode.Load(file).GetNodes());
         Instance = db;

@@ -78,6 +78,8 @@ public class Game
 
     /// <summary>Saved state of each scenario module, by module name.</summary>
     public readonly List<ConfigNode> scenarios = new List<ConfigNode>();
+    /// <summary>The vessel in flight when the game was last saved (a VESSEL node: its state and its parts as a craft), or null.</summary>
+    public ConfigNode flightState;
 }
 
 public static class HighLogic

@@ -84,9 +84,20 @@ namespace KSP.UI.Screens
     /// <summary>The Astronaut Complex's screen.</summary>
     public class AstronautComplex : MonoBehaviour { private void BtnExit() => Destroy(gameObject); }
 
+    /// <summary>The flight screen's altimeter; its recovery button recovers the active vessel (back to the Space Center).</summary>
     public class AltimeterSliderButtons : MonoBehaviour
     {
         public UnityEngine.UI.Button vesselRecoveryButton;
+
+        private void Awake()
+        {
+            vesselRecoveryButton = gameObject.AddComponent<UnityEngine.UI.Button>();
+            vesselRecoveryButton.onClick.AddListener(() =>
+            {
+                Destroy(FlightGlobals.ActiveVessel?.gameObject);
+                HighLogic.LoadScene(GameScenes.SPACECENTER);
+            });
+        }
     }
 
     /// <summary>The R&D building's screen: the tree's nodes and the panel of the selected one.</summary>
@@ -343,13 +354,24 @@ public class FlightDriver : MonoBehaviour
     /// <summary>Launches the craft file: the host then loads the flight scene.</summary>
     public static bool CanRevertToPostInit;
     public static bool CanRevertToPrelaunch;
+    /// <summary>The craft file the flight scene builds its vessel from.</summary>
+    public static string newShipToLoadPath;
 
-    public static void RevertToLaunch() => HighLogic.LoadScene(GameScenes.FLIGHT);
+    private static string launched;
+
+    /// <summary>The flight starts again from the launched craft file.</summary>
+    public static void RevertToLaunch()
+    {
+        newShipToLoadPath = launched;
+        GameEvents.OnRevertToLaunchFlightState.Fire(new FlightState());
+        HighLogic.LoadScene(GameScenes.FLIGHT);
+    }
     public static void RevertToPrelaunch(EditorFacility facility) { EditorDriver.editorFacility = facility; HighLogic.LoadScene(GameScenes.EDITOR); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void StartWithNewLaunch(string fullFilePath, string missionFlagURL, string launchSiteName, VesselCrewManifest manifest)
     {
+        newShipToLoadPath = launched = fullFilePath;
         Debug.Log("FlightDriver: launching " + fullFilePath + " from " + launchSiteName);
         HighLogic.LoadScene(GameScenes.FLIGHT);
     }
@@ -419,6 +441,28 @@ public static class PartLoader
 {
     public static List<AvailablePart> LoadedPartsList = new List<AvailablePart>();
     public static AvailablePart getPartInfoByName(string partName) => LoadedPartsList.Find(p => p.name == partName);
+
+    /// <summary>The game's loading screen: each PART config of the loaded configs becomes an AvailablePart with its prefab (names with '_' take '.').</summary>
+    public static void LoadParts()
+    {
+        LoadedPartsList.Clear();
+        PartResourceLibrary.Instance.Load();
+        foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("PART"))
+        {
+            var info = new AvailablePart
+            {
+                name = node.GetValue("name").Replace('_', '.'), title = node.GetValue("title"), TechRequired = node.GetValue("TechRequired"),
+                category = node.GetValue("category"), partConfig = node,
+            };
+            node.TryGetValue("cost", ref info.cost);
+            node.TryGetValue("entryCost", ref info.entryCost);
+            info.partPrefab = Part.Create(info, true);
+            info.partPrefab.UpdateMass();
+            info.moduleInfo = string.Join("\n", info.partPrefab.Modules.Select(m => m.GetInfo()).Where(i => !string.IsNullOrEmpty(i)));
+            LoadedPartsList.Add(info);
+        }
+        Debug.Log("PartLoader: " + LoadedPartsList.Count + " part(s) loaded");
+    }
 }
 
 public class EditorLogic : MonoBehaviour
@@ -503,8 +547,20 @@ public class ModuleResourceHandler
 
 public class ModuleCommand : PartModule
 {
-    public int minimumCrew;
+    [KSPField] public int minimumCrew;
     public ModuleResourceHandler resHandler = new ModuleResourceHandler();
+
+    /// <summary>Its RESOURCE nodes are what it draws (name, rate per second).</summary>
+    public override void OnLoad(ConfigNode node)
+    {
+        foreach (ConfigNode r in node.GetNodes("RESOURCE"))
+        {
+            var res = new ModuleResource { name = r.GetValue("name") };
+            res.id = res.name.GetHashCode();
+            r.TryGetValue("rate", ref res.rate);
+            resHandler.inputResources.Add(res);
+        }
+    }
 }
 
 public class ModuleScienceContainer : PartModule { }
@@ -525,7 +581,7 @@ public static class AssemblyLoader
 
 public class ModuleReactionWheel : PartModule
 {
-    public float PitchTorque, YawTorque, RollTorque;
+    [KSPField] public float PitchTorque, YawTorque, RollTorque;
 }
 
 /// <summary>RCS thrusters; the game fires them from the vessel's translation input each frame.</summary>

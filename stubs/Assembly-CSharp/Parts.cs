@@ -1,5 +1,6 @@
 // Stand-in for the game's parts, part modules, vessels and bodies: called members only. A part's
-// mass and resources are plain values; modules are found by type.
+// mass and resources are plain values; modules are found by type. Parts are built from their PART
+// config: each MODULE node makes the module class of its name, sets its [KSPField]s and calls OnLoad.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -95,6 +96,9 @@ public class BaseField
     public bool guiActiveEditor;
     public UI_Control uiControlEditor;
     public UI_Control uiControlFlight;
+    internal System.Reflection.FieldInfo field;
+    internal object host;
+    internal object GetValue() => field.GetValue(host);
 }
 
 public class BaseFieldList : List<BaseField>
@@ -109,6 +113,8 @@ public class BaseEvent
     public bool guiActive;
     public bool guiActiveEditor;
     public bool active;
+    internal Action<BaseEventDetails> invoke;
+    public void Invoke() => invoke(new BaseEventDetails(BaseEventDetails.Sender.USER));
 }
 
 public class BaseEventList : List<BaseEvent>
@@ -128,7 +134,11 @@ public class BaseEventDetails
 public class BaseAction
 {
     public string name;
+    public string guiName;
     public bool active = true;
+    public KSPActionGroup actionGroup;
+    internal Action<KSPActionParam> invoke;
+    public void Invoke(KSPActionParam param) => invoke(param);
 }
 
 public class BaseActionList : List<BaseAction>
@@ -156,6 +166,71 @@ public class PartModule : MonoBehaviour
     public BaseActionList Actions = new BaseActionList();
     public bool isEnabled = true;
     public Vessel vessel => part?.vessel;
+
+    /// <summary>Fills Fields, Events and Actions from the class's [KSPField], [KSPEvent] and [KSPAction] members.</summary>
+    private void Awake()
+    {
+        const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public;
+        foreach (System.Reflection.FieldInfo f in GetType().GetFields(flags))
+            if (f.GetCustomAttributes(typeof(KSPField), true).FirstOrDefault() is KSPField a)
+                Fields.Add(new BaseField
+                {
+                    name = f.Name, guiName = a.guiName ?? f.Name, guiActive = a.guiActive, guiActiveEditor = a.guiActiveEditor, field = f, host = this,
+                    uiControlEditor = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
+                    uiControlFlight = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
+                    group = new BasePAWGroup { name = a.groupName, displayName = a.groupDisplayName },
+                });
+        foreach (System.Reflection.MethodInfo m in GetType().GetMethods(flags))
+        {
+            if (m.GetCustomAttributes(typeof(KSPEvent), true).FirstOrDefault() is KSPEvent e)
+                Events.Add(new BaseEvent
+                {
+                    name = m.Name, guiName = e.guiName ?? m.Name, guiActive = e.guiActive, guiActiveEditor = e.guiActiveEditor, active = e.active,
+                    invoke = d => m.Invoke(this, m.GetParameters().Length == 1 ? new object[] { d } : null),
+                });
+            if (m.GetCustomAttributes(typeof(KSPAction), true).FirstOrDefault() is KSPAction act)
+            {
+                BaseAction action = Actions[m.Name];
+                action.guiName = act.guiName ?? m.Name;
+                action.actionGroup = act.actionGroup;
+                action.invoke = p => m.Invoke(this, new object[] { p });
+            }
+        }
+        OnAwake();
+    }
+
+    /// <summary>A MODULE node: its values set the [KSPField]s of the same name, then OnLoad reads the node.</summary>
+    internal void Load(ConfigNode node)
+    {
+        foreach (BaseField f in Fields)
+        {
+            string v = node.GetValue(f.name);
+            if (v == null) continue;
+            Type t = f.field.FieldType;
+            try
+            {
+                f.field.SetValue(this, t.IsEnum ? Enum.Parse(t, v, true) : t == typeof(bool) ? bool.Parse(v)
+                    : Convert.ChangeType(v, t, System.Globalization.CultureInfo.InvariantCulture));
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is InvalidCastException || e is OverflowException)
+            {
+                Debug.LogWarning("Module " + moduleName + ": bad value '" + v + "' for " + f.name);
+            }
+        }
+        OnLoad(node);
+    }
+
+    /// <summary>The module's MODULE node: its name, persistent [KSPField]s, then OnSave.</summary>
+    internal ConfigNode Save()
+    {
+        var node = new ConfigNode("MODULE");
+        node.AddValue("name", moduleName);
+        foreach (BaseField f in Fields)
+            if (((KSPField)f.field.GetCustomAttributes(typeof(KSPField), true)[0]).isPersistant)
+                node.AddValue(f.name, Convert.ToString(f.GetValue(), System.Globalization.CultureInfo.InvariantCulture));
+        OnSave(node);
+        return node;
+    }
 
     public virtual void OnAwake() { }
     public virtual void OnStart(StartState state) { }
@@ -212,10 +287,21 @@ public class PartResourceLibrary
 {
     public static readonly int ElectricityHashcode = "ElectricCharge".GetHashCode();
     public static PartResourceLibrary Instance = new PartResourceLibrary();
-    private readonly Dictionary<string, PartResourceDefinition> definitions = new Dictionary<string, PartResourceDefinition>
+    private readonly Dictionary<string, PartResourceDefinition> definitions = new Dictionary<string, PartResourceDefinition>();
+
+    /// <summary>The RESOURCE_DEFINITION configs: name, displayName, density (t per unit) and unitCost.</summary>
+    public void Load()
     {
-        ["ElectricCharge"] = new PartResourceDefinition { id = "ElectricCharge".GetHashCode(), name = "ElectricCharge", displayName = "Electric Charge" },
-    };
+        definitions.Clear();
+        foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes("RESOURCE_DEFINITION"))
+        {
+            var d = new PartResourceDefinition { name = n.GetValue("name"), displayName = n.GetValue("displayName") ?? n.GetValue("name") };
+            d.id = d.name.GetHashCode();
+            n.TryGetValue("density", ref d.density);
+            n.TryGetValue("unitCost", ref d.unitCost);
+            definitions[d.name] = d;
+        }
+    }
 
     public PartResourceDefinition GetDefinition(string name) => definitions.TryGetValue(name, out PartResourceDefinition d) ? d : null;
 }
@@ -254,7 +340,59 @@ public class Part : MonoBehaviour
     public float GetModuleMass(float defaultMass, ModifierStagingSituation sit = ModifierStagingSituation.CURRENT) =>
         Modules.OfType<IPartMassModifier>().Sum(m => m.GetModuleMass(defaultMass, sit));
 
-    public void UpdateMass() { }
+    public float prefabMass;
+
+    /// <summary>The part's dry mass: its config mass and what its IPartMassModifier modules add.</summary>
+    public void UpdateMass() => mass = prefabMass + GetModuleMass(prefabMass);
+
+    /// <summary>The game starts a part's modules in the scene it is placed in: OnStart for each, then OnStartFinished.</summary>
+    private void Start()
+    {
+        PartModule.StartState state = HighLogic.LoadedSceneIsEditor ? PartModule.StartState.Editor
+            : vessel == null ? PartModule.StartState.None
+            : vessel.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch
+            : vessel.situation == Vessel.Situations.ORBITING ? PartModule.StartState.Orbital
+            : vessel.LandedOrSplashed ? PartModule.StartState.Landed : PartModule.StartState.Flying;
+        foreach (PartModule m in Modules.ToList()) m.OnStart(state);
+        foreach (PartModule m in Modules.ToList()) m.OnStartFinished(state);
+        UpdateMass();
+    }
+
+    private static uint lastId = 4294000000;
+
+    /// <summary>Builds a part from its config (an inactive prefab kept across scenes when prefab is set), then applies the craft's saved MODULE nodes in order.</summary>
+    public static Part Create(AvailablePart info, bool prefab, ConfigNode saved = null)
+    {
+        var go = new GameObject(info.name);
+        if (prefab)
+        {
+            go.SetActive(false);
+            DontDestroyOnLoad(go);
+        }
+        Part p = go.AddComponent<Part>();
+        p.partInfo = info;
+        p.partName = info.name;
+        p.persistentId = p.flightID = ++lastId;
+        info.partConfig.TryGetValue("mass", ref p.prefabMass);
+        p.mass = p.prefabMass;
+        foreach (ConfigNode r in info.partConfig.GetNodes("RESOURCE"))
+        {
+            var res = new PartResource { resourceName = r.GetValue("name"), part = p };
+            res.info = PartResourceLibrary.Instance.GetDefinition(res.resourceName);
+            r.TryGetValue("amount", ref res.amount);
+            r.TryGetValue("maxAmount", ref res.maxAmount);
+            p.Resources.Add(res);
+        }
+        ConfigNode[] savedModules = saved?.GetNodes("MODULE") ?? new ConfigNode[0];
+        foreach (ConfigNode m in info.partConfig.GetNodes("MODULE"))
+        {
+            PartModule module = p.AddModule(m.GetValue("name"));
+            module?.Load(m);
+            if (module != null && p.Modules.Count <= savedModules.Length)
+                module.Load(savedModules[p.Modules.Count - 1]);
+        }
+        return p;
+    }
     /// <summary>Calls the method of that name, taking the event details, on each module.</summary>
     public void SendEvent(string eventName, BaseEventDetails data, int depth = 0)
     {
@@ -268,7 +406,23 @@ public class Part : MonoBehaviour
         Destroy(module);
     }
 
-    public PartModule AddModule(string moduleName) => null;
+    /// <summary>Adds the module class of that name (from any loaded assembly); null, with an error, when there is none.</summary>
+    public PartModule AddModule(string moduleName)
+    {
+        Type type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
+            .Select(a => a.GetExportedTypes().FirstOrDefault(t => t.Name == moduleName && typeof(PartModule).IsAssignableFrom(t)))
+            .FirstOrDefault(t => t != null);
+        if (type == null)
+        {
+            Debug.LogError("Part " + partName + ": no module class " + moduleName);
+            return null;
+        }
+        var module = (PartModule)gameObject.AddComponent(type);
+        module.part = this;
+        module.moduleName = moduleName;
+        Modules.Add(module);
+        return module;
+    }
 }
 
 public class ProtoCrewMember
@@ -290,6 +444,7 @@ public class AvailablePart
     public Part partPrefab;
     public string category;
     public PartCategories category2;
+    public string moduleInfo;
 }
 
 public enum PartCategories { none = -1, Propulsion, Control, Structural, Aero, Utility, Science, Pods, FuelTank, Engine, Communication, Electrical, Ground, Thermal, Payload, Coupling, Cargo, Robotics }
@@ -329,7 +484,12 @@ public class ShipConstruct
         var node = new ConfigNode("ShipConstruct");
         node.AddValue("ship", shipName);
         foreach (Part p in parts)
-            node.AddNode("PART").AddValue("part", p.partInfo?.name + "_" + p.persistentId);
+        {
+            ConfigNode pn = node.AddNode("PART");
+            pn.AddValue("part", p.partInfo?.name + "_" + p.persistentId);
+            foreach (PartModule m in p.Modules)
+                pn.AddNode(m.Save());
+        }
         return node;
     }
 }
@@ -338,10 +498,11 @@ public static class ShipConstruction
 {
     public static Vector3 CalculateCraftSize(ShipConstruct ship) => new Vector3(1f, 1f, 1f);
 
-    /// <summary>Builds the craft file's parts from their loaded prefabs ("part = name_id" per PART node); null when the file cannot be read.</summary>
-    public static ShipConstruct LoadShip(string filePath)
+    /// <summary>Builds the craft file's parts from their configs ("part = name_id" per PART node, with its saved MODULE nodes); null when the file cannot be read.</summary>
+    public static ShipConstruct LoadShip(string filePath) => LoadShip(ConfigNode.Load(filePath));
+
+    public static ShipConstruct LoadShip(ConfigNode craft)
     {
-        ConfigNode craft = ConfigNode.Load(filePath);
         if (craft == null) return null;
         var ship = new ShipConstruct { shipName = craft.GetValue("ship") ?? "" };
         foreach (ConfigNode pn in craft.GetNodes("PART"))
@@ -350,12 +511,7 @@ public static class ShipConstruction
             int cut = id.LastIndexOf('_');
             AvailablePart info = PartLoader.getPartInfoByName(cut > 0 ? id.Substring(0, cut) : id);
             if (info?.partPrefab == null) continue;
-            Part p = new GameObject(info.name).AddComponent<Part>();
-            p.partInfo = info;
-            p.mass = info.partPrefab.mass;
-            foreach (PartModule m in info.partPrefab.Modules) { p.Modules.Add(m); }
-            foreach (PartResource r in info.partPrefab.Resources) p.Resources.Add(r);
-            ship.parts.Add(p);
+            ship.parts.Add(Part.Create(info, false, pn));
         }
         return ship;
     }
@@ -376,7 +532,7 @@ public interface IScienceDataContainer
 /// <summary>A part's science experiment and the data it holds.</summary>
 public class ModuleScienceExperiment : PartModule, IScienceDataContainer
 {
-    public string experimentID;
+    [KSPField] public string experimentID;
     public List<ScienceData> data = new List<ScienceData>();
     public ScienceData[] GetData() => data.ToArray();
 }

@@ -1,6 +1,7 @@
 // Stand-in for the game's save files and scenario runner: a game is written to and read from
 // <root>/saves/<folder>/<name>.sfs as a GAME node (Mode, PARAMETERS, one SCENARIO node per
-// scenario module); the live scenario modules of a scene write their state back into the game.
+// scenario module, the VESSEL in flight); the live scenario modules of a scene write their state
+// back into the game.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -62,6 +63,8 @@ public static class GamePersistence
         game.Parameters.Save(node.AddNode("PARAMETERS"));
         foreach (ConfigNode s in game.scenarios)
             node.AddNode(s);
+        if (game.flightState != null)
+            node.AddNode(game.flightState);
         string path = PathOf(saveFileName, saveFolder);
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         root.Save(path);
@@ -78,6 +81,7 @@ public static class GamePersistence
         var game = new Game { config = saved, Mode = (Game.Modes)Enum.Parse(typeof(Game.Modes), saved.GetValue("Mode")), Parameters = new GameParameters() };
         game.Parameters.Load(saved.GetNode("PARAMETERS") ?? new ConfigNode());
         game.scenarios.AddRange(saved.GetNodes("SCENARIO"));
+        game.flightState = saved.GetNode("VESSEL");
         return game;
     }
 }

@@ -249,24 +249,24 @@ namespace UnityEngine
                 yield return null;
         }
 
-        /// <summary>One frame: Start for new behaviours, one FixedUpdate, Update, coroutines, LateUpdate, OnGUI.</summary>
+        /// <summary>One frame (behaviours of inactive objects skipped): Start for new behaviours, one FixedUpdate, Update, coroutines, LateUpdate, OnGUI.</summary>
         public static void RunFrame()
         {
             Time.frameCount++;
             Time.time += Time.deltaTime;
             foreach (Component c in Live)
             {
-                if (c is MonoBehaviour mb && mb.enabled && live.TryGetValue(c, out State s) && !s.started)
+                if (c is MonoBehaviour mb && mb.enabled && c.gameObject.activeInHierarchy && live.TryGetValue(c, out State s) && !s.started)
                 {
                     s.started = true;
                     Send(c, "Start");
                 }
             }
             foreach (Component c in Live)
-                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed && c.gameObject.activeInHierarchy)
                     Send(c, "FixedUpdate");
             foreach (Component c in Live)
-                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed && c.gameObject.activeInHierarchy)
                     Send(c, "Update");
             foreach (Coroutine co in coroutines.ToList())
             {
@@ -277,10 +277,10 @@ namespace UnityEngine
                     coroutines.Remove(co);
             }
             foreach (Component c in Live)
-                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed && c.gameObject.activeInHierarchy)
                     Send(c, "LateUpdate");
             foreach (Component c in Live)
-                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed)
+                if (c is MonoBehaviour mb && mb.enabled && !c.destroyed && c.gameObject.activeInHierarchy)
                     Send(c, "OnGUI");
             Input.EndFrame();
         }

@@ -210,6 +210,29 @@ public class Vessel : MonoBehaviour
     public Orbit orbit => orbitDriver?.orbit;
     public Vector3 localCoM;
 
+    /// <summary>The vessel's VESSEL node in the save: its parts as a craft (modules through OnSave) and where it is.</summary>
+    public ConfigNode Save()
+    {
+        ConfigNode node = new ShipConstruct { shipName = vesselName, parts = parts }.SaveShip();
+        node.name = "VESSEL";
+        node.AddValue("situation", situation);
+        node.AddValue("lat", latitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        node.AddValue("lon", longitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        node.AddValue("alt", altitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        node.AddValue("srfSpeed", srfSpeed.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+        return node;
+    }
+
+    /// <summary>Puts the vessel at a place above its body and sets its situation from it (landed, splashed, flying, sub-orbital, orbiting).</summary>
+    public void Place(double lat, double lon, double alt, Situations situation)
+    {
+        altitude = alt;
+        SetPosition(mainBody.GetWorldSurfacePosition(lat, lon, alt));
+        this.situation = situation;
+        Landed = situation == Situations.LANDED || situation == Situations.PRELAUNCH;
+        Splashed = situation == Situations.SPLASHED;
+    }
+
     public Vector3d GetWorldPos3D() => transform.position;
     public void SetPosition(Vector3d position) => transform.position = position;
     public void SetRotation(Quaternion rotation) => transform.rotation = rotation;

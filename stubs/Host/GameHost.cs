@@ -1,8 +1,11 @@
 // Stand-in for the game's own start-up and scene handling: loads the plug-in assembly and the
-// GameData/ configs, starts the plug-in's [KSPAddon] classes scene by scene, loads a career game
-// from saves/<folder>/persistent.sfs (or starts a new one), runs frames and saves the game.
+// GameData/ configs (with the stand-in's own parts and bodies, stubs/GameData), starts the
+// plug-in's [KSPAddon] classes scene by scene, loads a career game from saves/<folder>/persistent.sfs
+// (or starts a new one), runs frames and saves the game; builds the editor's craft and the
+// launched vessel.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -28,12 +31,14 @@ namespace Host
             HighLogic.CurrentGame = null;
             HighLogic.LoadedScene = GameScenes.LOADING;
             InputLockManager.lockStack.Clear();
-            GameDatabase.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"));
+            GameDatabase.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), Path.Combine(KSPUtil.ApplicationRootPath, "stubs", "GameData"));
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
             StartAddons(KSPAddon.Startup.Instantly);
             PlayerLoop.RunFrame();
+            PartLoader.LoadParts();
+            CreateBodies();
             GameEvents.OnPartLoaderLoaded.Fire();
             EnterScene(GameScenes.MAINMENU);
         }
@@ -43,6 +48,8 @@ namespace Host
             if (scene == GameScenes.MAINMENU)
                 Save(); // the game saves itself on its way back to the main menu
             ScenarioRunner.Store(HighLogic.CurrentGame);
+            if (HighLogic.LoadedSceneIsFlight && HighLogic.CurrentGame != null)
+                HighLogic.CurrentGame.flightState = FlightGlobals.ActiveVessel ? FlightGlobals.ActiveVessel.Save() : null;
             PlayerLoop.UnloadScene();
             Console.WriteLine("== scene " + scene);
             HighLogic.LoadedScene = scene;
@@ -54,7 +61,22 @@ namespace Host
             else if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.scenarios.Count == 0)
                 HighLogic.CurrentGame = LoadGame(HighLogic.CurrentGame);
             if (scene == GameScenes.EDITOR)
+            {
                 EditorDriver.editorFacility = facility;
+                new GameObject("EditorLogic").AddComponent<EditorLogic>();
+            }
+            FlightGlobals.ready = false;
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.Vessels.Clear();
+            if (scene == GameScenes.FLIGHT)
+            {
+                new GameObject("AltimeterSliderButtons").AddComponent<KSP.UI.Screens.AltimeterSliderButtons>();
+                if (FlightDriver.newShipToLoadPath != null)
+                    PutInFlight(ConfigNode.Load(FlightDriver.newShipToLoadPath), null);
+                else if (HighLogic.CurrentGame?.flightState != null)
+                    PutInFlight(HighLogic.CurrentGame.flightState, HighLogic.CurrentGame.flightState);
+                FlightDriver.newShipToLoadPath = null;
+            }
             if (scene == GameScenes.SPACECENTER)
                 foreach (Type building in new[] { typeof(RnDBuilding), typeof(MissionControlBuilding), typeof(AdministrationFacility), typeof(CrewFacility) })
                     new GameObject(building.Name).AddComponent(building);
@@ -62,6 +84,147 @@ namespace Host
                 ScenarioRunner.Start(HighLogic.CurrentGame, scene, ScenarioTypes().ToDictionary(x => x.type.Name, x => x.type));
             StartAddons((KSPAddon.Startup)(int)scene);
             StartAddons(KSPAddon.Startup.EveryScene);
+            GameEvents.onLevelWasLoaded.Fire(scene);
+        }
+
+        /// <summary>Loads a craft file into the editor's ship, in place of the parts there.</summary>
+        public void LoadCraft(string path)
+        {
+            ShipConstruct ship = ShipConstruction.LoadShip(path) ?? throw new ArgumentException("no craft file " + path);
+            foreach (Part p in EditorLogic.fetch.ship.parts)
+                UnityEngine.Object.Destroy(p.gameObject);
+            EditorLogic.fetch.ship = ship;
+            Console.WriteLine("Craft '" + ship.shipName + "': " + string.Join(", ", ship.parts.Select(p => p.partInfo.title)));
+            GameEvents.onEditorShipModified.Fire(ship);
+        }
+
+        /// <summary>Attaches a new part of that name to the editor's ship.</summary>
+        public void AddPart(string name)
+        {
+            AvailablePart info = PartLoader.getPartInfoByName(name) ?? throw new ArgumentException("no part " + name);
+            ShipConstruct ship = EditorLogic.fetch.ship;
+            Part p = Part.Create(info, false);
+            p.parent = ship.parts.FirstOrDefault();
+            p.parent?.children.Add(p);
+            ship.parts.Add(p);
+            Console.WriteLine("Added " + info.title + (string.IsNullOrEmpty(info.moduleInfo) ? "" : ": " + info.moduleInfo.Split('\n')[0]));
+            GameEvents.onEditorShipModified.Fire(ship);
+        }
+
+        /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>
+        private static void PutInFlight(ConfigNode craft, ConfigNode state)
+        {
+            ShipConstruct ship = ShipConstruction.LoadShip(craft);
+            if (ship == null || ship.parts.Count == 0)
+                return;
+            Vessel v = new GameObject(ship.shipName).AddComponent<Vessel>();
+            v.vesselName = ship.shipName;
+            v.parts = ship.parts;
+            v.rootPart = ship.parts[0];
+            foreach (Part p in ship.parts)
+            {
+                p.vessel = v;
+                p.transform.SetParent(v.transform);
+            }
+            v.rootPart.gameObject.AddComponent<Rigidbody>();
+            v.mainBody = SpaceCenter.Instance.cb;
+            v.orbitDriver = v.gameObject.AddComponent<OrbitDriver>();
+            v.orbitDriver.orbit.referenceBody = v.mainBody;
+            if (state == null)
+                v.Place(SpaceCenter.Instance.Latitude, SpaceCenter.Instance.Longitude, 0, Vessel.Situations.PRELAUNCH);
+            else
+            {
+                state.TryGetValue("srfSpeed", ref v.srfSpeed);
+                v.Place(double.Parse(state.GetValue("lat"), CultureInfo.InvariantCulture), double.Parse(state.GetValue("lon"), CultureInfo.InvariantCulture),
+                    double.Parse(state.GetValue("alt"), CultureInfo.InvariantCulture), Enum.Parse<Vessel.Situations>(state.GetValue("situation")));
+            }
+            FlightGlobals.Vessels.Add(v);
+            FlightGlobals.ActiveVessel = v;
+            FlightGlobals.ready = true;
+            Console.WriteLine("Vessel '" + v.vesselName + "' " + v.situation + ": " + string.Join(", ", v.parts.Select(p => p.partInfo.title)));
+        }
+
+        /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), situation, lat or lon (degrees).</summary>
+        public void SetVessel(string what, string value)
+        {
+            Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
+            double lat = v.latitude, lon = v.longitude, alt = v.altitude;
+            Vessel.Situations situation = v.situation;
+            switch (what)
+            {
+                case "altitude": alt = double.Parse(value, CultureInfo.InvariantCulture); break;
+                case "lat": lat = double.Parse(value, CultureInfo.InvariantCulture); break;
+                case "lon": lon = double.Parse(value, CultureInfo.InvariantCulture); break;
+                case "situation": situation = Enum.Parse<Vessel.Situations>(value, true); break;
+                case "speed": v.srfSpeed = double.Parse(value, CultureInfo.InvariantCulture); break;
+                default: throw new ArgumentException("set altitude|speed|situation|lat|lon VALUE");
+            }
+            v.Place(lat, lon, alt, situation);
+            Console.WriteLine("Vessel " + v.situation + " at " + v.altitude.ToString("0") + " m, " + v.latitude.ToString("0.###") + "°, "
+                + v.longitude.ToString("0.###") + "°, " + v.srfSpeed.ToString("0") + " m/s");
+        }
+
+        private int stage = 1;
+
+        /// <summary>The space bar: the next stage fires (the first one lifts the vessel off).</summary>
+        public void Stage()
+        {
+            Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
+            if (v.situation == Vessel.Situations.PRELAUNCH)
+                v.Place(v.latitude, v.longitude, v.altitude, Vessel.Situations.FLYING);
+            stage = Math.Max(0, stage - 1);
+            GameEvents.onStageActivate.Fire(stage);
+        }
+
+        /// <summary>The bodies of the stand-in's BODY configs, the Sun first; the home body holds the space center.</summary>
+        private static void CreateBodies()
+        {
+            FlightGlobals.Bodies.Clear();
+            Planetarium.fetch = new GameObject("Planetarium").AddComponent<Planetarium>();
+            UnityEngine.Object.DontDestroyOnLoad(Planetarium.fetch);
+            foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes("BODY"))
+            {
+                CelestialBody b = new GameObject(n.GetValue("name")).AddComponent<CelestialBody>();
+                UnityEngine.Object.DontDestroyOnLoad(b);
+                b.bodyName = b.name;
+                double period = 0, sma = 0;
+                n.TryGetValue("radius", ref b.Radius);
+                n.TryGetValue("gravParameter", ref b.gravParameter);
+                n.TryGetValue("atmosphereDepth", ref b.atmosphereDepth);
+                b.atmosphere = b.atmosphereDepth > 0;
+                if (n.TryGetValue("rotationPeriod", ref period))
+                    b.angularVelocity = new Vector3d(0, 2 * Math.PI / period, 0);
+                b.referenceBody = FlightGlobals.Bodies.Find(x => x.bodyName == n.GetValue("orbits"));
+                if (b.referenceBody == null)
+                {
+                    Planetarium.fetch.Sun = b;
+                    b.sphereOfInfluence = double.PositiveInfinity;
+                }
+                else
+                {
+                    n.TryGetValue("sma", ref sma);
+                    b.orbit = new Orbit { semiMajorAxis = sma, referenceBody = b.referenceBody };
+                    b.position = b.referenceBody.position + new Vector3d(sma, 0, 0);
+                    b.sphereOfInfluence = sma * Math.Pow(b.gravParameter / b.referenceBody.gravParameter, 0.4);
+                }
+                if (n.GetValue("biomes") is string biomes)
+                    b.BiomeMap = new CBAttributeMapSO { Attributes = biomes.Split(',').Select(x => new CBAttributeMapSO.MapAttribute { name = x.Trim() }).ToArray() };
+                b.flightGlobalsIndex = FlightGlobals.Bodies.Count;
+                FlightGlobals.Bodies.Add(b);
+                if (n.GetValue("home") == "true")
+                {
+                    Planetarium.fetch.Home = b;
+                    SpaceCenter sc = new GameObject("SpaceCenter").AddComponent<SpaceCenter>();
+                    UnityEngine.Object.DontDestroyOnLoad(sc);
+                    sc.cb = b;
+                    n.TryGetValue("launchSiteLatitude", ref sc.Latitude);
+                    n.TryGetValue("launchSiteLongitude", ref sc.Longitude);
+                }
+            }
+            // The world's origin is the home body's centre, as the game keeps it near the active vessel.
+            Vector3d home = Planetarium.fetch.Home.position;
+            foreach (CelestialBody b in FlightGlobals.Bodies)
+                b.position -= home;
         }
 
         public void RunFrames(int count)

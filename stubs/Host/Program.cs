@@ -1,6 +1,8 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
+//   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
+//   set altitude|speed|situation|lat|lon VALUE (the active vessel)      stage      revert      recover
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
 // game's own flags (those starting with "-", e.g. -axe-autotest). The game's
 // root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
@@ -38,6 +40,16 @@ while ((line = Console.ReadLine()) != null)
             case "frames": host.RunFrames(int.Parse(words[1])); break;
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
+            case "craft":
+                string craft = line.Trim().Substring(6).Trim();
+                host.LoadCraft(File.Exists(craft) ? craft : Path.Combine(root, "saves", save, "Ships", craft));
+                break;
+            case "add": host.AddPart(words[1]); break;
+            case "launch": EditorLogic.fetch.goForLaunch(); host.RunFrames(1); break;
+            case "set": host.SetVessel(words[1], words[2]); break;
+            case "stage": host.Stage(); host.RunFrames(1); break;
+            case "revert": FlightDriver.RevertToLaunch(); host.RunFrames(1); break;
+            case "recover": UnityEngine.Object.FindObjectOfType<KSP.UI.Screens.AltimeterSliderButtons>().vesselRecoveryButton.onClick.Invoke(); host.RunFrames(1); break;
             case "save": host.Save(); break;
             case "quit": host.Quit(); return 0;
             default: Console.WriteLine("Unknown command: " + line); break;

@@ -1,0 +1,29 @@
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+namespace RPAxe.Tests
+{
+    /// <summary>ModuleAxeAvionics and AxeAvionicsController on the stand-in probe core, from the editor to flight.</summary>
+    public class AvionicsTests
+    {
+        [Fact]
+        public void ProbeCoreStartsInTheEditorFliesLockedWithoutGuidanceAndSavesItsDraw()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinProbeCore");
+            run.Host.RunFrames(2);
+            PartModule core = EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
+            Assert.Equal("Switch to Unguided", core.Events["ToggleGuidance"].guiName);
+
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(3);
+            Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
+            Assert.Contains("Avionics: no guidance — attitude locked", run.Output);
+
+            run.Scene(GameScenes.SPACECENTER, frames: 1);
+            run.Host.Save();
+            Assert.Matches(@"VESSEL\s*\{[^}]*part = standinProbeCore_\d+[\s\S]*currentWatts = [1-9]", File.ReadAllText(run.SavePath));
+        }
+    }
+}
