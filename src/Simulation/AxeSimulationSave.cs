@@ -1,7 +1,8 @@
 /*
  * Snapshots the game before a simulation and puts it back afterwards. MakeBackup writes a named
  * save beside persistent.sfs. Restore removes the input locks, clears flight's persistent id sets,
- * copies the backup over persistent.sfs, loads it and then archives the backup. Quicksave and
+ * copies the backup over persistent.sfs, loads and starts it in place of the simulated game, and
+ * then archives the backup. Quicksave and
  * quickload are blocked during a simulation with control locks keyed by fixed ids.
  */
 using System.IO;
@@ -60,8 +61,10 @@ namespace RPAxe.Simulation
                 Debug.Log("[AXE][Sim] Restoring pre-simulation save (swapping persistent.sfs).");
                 File.Copy(BackupPath, PersistentPath, true);
                 var game = GamePersistence.LoadGame(BackupName, HighLogic.SaveFolder, true, false);
-                // Listeners of the post-load event are notified with the restored game's config.
+                // Listeners of the post-load event are notified with the restored game's config;
+                // the restored game then replaces the simulated one, reloading this scene from it.
                 if (game != null) GameEvents.onGameStatePostLoad.Fire(game.config);
+                if (game != null) { game.startScene = HighLogic.LoadedScene; game.Start(); }
             }
             catch (System.Exception e)
             {

@@ -80,6 +80,15 @@ public class Game
     public readonly List<ConfigNode> scenarios = new List<ConfigNode>();
     /// <summary>The vessel in flight when the game was last saved (a VESSEL node: its state and its parts as a craft), or null.</summary>
     public ConfigNode flightState;
+    /// <summary>The scene the game starts in.</summary>
+    public GameScenes startScene = GameScenes.SPACECENTER;
+
+    /// <summary>Makes this the current game and loads its start scene, where its scenario modules are created from it.</summary>
+    public void Start()
+    {
+        HighLogic.CurrentGame = this;
+        HighLogic.LoadScene(startScene);
+    }
 }
 
 public static class HighLogic

@@ -32,6 +32,7 @@ namespace KSP.UI.Screens
         public readonly List<ApplicationLauncherButton> buttons = new List<ApplicationLauncherButton>();
 
         private void Awake() => Instance = this;
+        private void Start() => GameEvents.onGUIApplicationLauncherReady.Fire();
         private void OnDestroy() { if (Instance == this) Instance = null; }
 
         public ApplicationLauncherButton AddModApplication(Callback onTrue, Callback onFalse, Callback onHover, Callback onHoverOut, Callback onEnable, Callback onDisable, AppScenes visibleInScenes, Texture texture)
@@ -40,6 +41,7 @@ namespace KSP.UI.Screens
             b.onTrue = onTrue;
             b.onFalse = onFalse;
             buttons.Add(b);
+            Console.WriteLine("[TOOLBAR] button " + buttons.Count + ": " + onTrue?.Method.DeclaringType?.Name);
             return b;
         }
 
@@ -372,6 +374,7 @@ public class FlightDriver : MonoBehaviour
     public static void StartWithNewLaunch(string fullFilePath, string missionFlagURL, string launchSiteName, VesselCrewManifest manifest)
     {
         newShipToLoadPath = launched = fullFilePath;
+        CanRevertToPostInit = CanRevertToPrelaunch = true;
         Debug.Log("FlightDriver: launching " + fullFilePath + " from " + launchSiteName);
         HighLogic.LoadScene(GameScenes.FLIGHT);
     }

@@ -13,7 +13,7 @@ public enum SaveMode { OVERWRITE, APPEND, ABORT }
 
 public static class ScenarioRunner
 {
-    private static readonly List<ScenarioModule> live = new List<ScenarioModule>();
+    private static readonly List<(ScenarioModule module, Game game)> live = new List<(ScenarioModule, Game)>();
 
     /// <summary>Creates the game's scenario modules that belong to this scene and loads their state.</summary>
     public static void Start(Game game, GameScenes scene, IDictionary<string, Type> types)
@@ -25,18 +25,20 @@ public static class ScenarioRunner
         foreach ((ScenarioModule module, ConfigNode node) in started)
         {
             module.Load(node);
-            live.Add(module);
+            live.Add((module, game));
         }
     }
 
-    /// <summary>Each live scenario module writes its state back into the game.</summary>
+    /// <summary>Each live scenario module of this game writes its state back into it.</summary>
     public static void Store(Game game)
     {
-        live.RemoveAll(m => !m);
+        live.RemoveAll(m => !m.module);
         if (game == null)
             return;
-        foreach (ScenarioModule module in live)
+        foreach ((ScenarioModule module, Game of) in live)
         {
+            if (of != game)
+                continue;
             string name = module.GetType().Name;
             var node = new ConfigNode("SCENARIO");
             node.AddValue("name", name);

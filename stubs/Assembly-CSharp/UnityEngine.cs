@@ -231,8 +231,13 @@ namespace UnityEngine
                     co.frames.Push(nested);
                     continue;
                 }
-                if (y is Coroutine)
-                    continue;
+                if (y is Coroutine other)
+                {
+                    if (other.done)
+                        continue;
+                    co.frames.Push(WaitFor(other)); // waits until the other coroutine ends
+                    return;
+                }
                 if (y is WaitForSeconds w)
                 {
                     co.frames.Push(WaitUntil(w.until));
@@ -241,6 +246,12 @@ namespace UnityEngine
                 return;
             }
             co.done = true;
+        }
+
+        private static IEnumerator WaitFor(Coroutine other)
+        {
+            while (!other.done && !other.owner.destroyed)
+                yield return null;
         }
 
         private static IEnumerator WaitUntil(float time)

@@ -192,13 +192,68 @@ namespace UnityEngine
 
     public class GUILayoutOption { }
 
-    /// <summary>Immediate-mode GUI with no screen: nothing is drawn and no button is ever pressed.</summary>
+    /// <summary>Immediate-mode GUI with no screen: a window's labels, buttons, toggles and fields are
+    /// printed when it opens and after the player's input reached it; the player's input is queued by
+    /// the host (a button's text, a toggle's text, a field's label and its new text) and taken by the
+    /// next control drawn that matches.</summary>
     public static class GUI
     {
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
+        private static readonly List<string> pressed = new List<string>(), toggled = new List<string>();
+        private static readonly List<KeyValuePair<string, string>> typed = new List<KeyValuePair<string, string>>();
+        private static readonly Dictionary<int, int> drawnFrame = new Dictionary<int, int>();
+        private static readonly HashSet<int> reprint = new HashSet<int>();
+        private static List<string> drawn;
+        private static int window;
+        private static string lastLabel = "";
+
+        public static void Click(string text) => pressed.Add(text);
+        public static void Toggle(string text) => toggled.Add(text);
+        public static void Type(string label, string text) => typed.Add(new KeyValuePair<string, string>(label, text));
+
+        private static bool Take(List<string> queue, string text)
+        {
+            int i = queue.FindIndex(q => string.Equals(q.Trim(), text?.Trim(), StringComparison.OrdinalIgnoreCase));
+            if (i < 0 || !enabled) return false;
+            queue.RemoveAt(i);
+            reprint.Add(window);
+            return true;
+        }
+
+        internal static void Draw(string line) => drawn?.Add(line);
+
+        internal static void Label(string text) { Draw(text); lastLabel = text ?? ""; }
+        internal static bool Pressed(string text) { Draw("[" + text + "]" + (enabled ? "" : " (disabled)")); return Take(pressed, text); }
+        internal static bool Toggled(bool value, string text) { Draw((value ? "[x] " : "[ ] ") + text.Trim()); return Take(toggled, text) ? !value : value; }
+
+        internal static string Field(string text)
+        {
+            int i = typed.FindIndex(t => lastLabel.IndexOf(t.Key, StringComparison.OrdinalIgnoreCase) >= 0);
+            Draw("  «" + text + "»");
+            if (i < 0 || !enabled) return text;
+            string value = typed[i].Value;
+            typed.RemoveAt(i);
+            reprint.Add(window);
+            return value;
+        }
+
+        /// <summary>Runs a window's function, printing what it draws when it opens or after input reached it.</summary>
+        internal static void Window(int id, GUI.WindowFunction func, string title)
+        {
+            bool opened = !drawnFrame.TryGetValue(id, out int last) || last < Time.frameCount - 1, again = reprint.Remove(id);
+            drawnFrame[id] = Time.frameCount;
+            var lines = new List<string>();
+            (List<string> outer, int outerWindow) = (drawn, window);
+            (drawn, window) = (lines, id);
+            func(id);
+            (drawn, window) = (outer, outerWindow);
+            if (opened || again)
+                Console.WriteLine("[WINDOW] " + title + "\n  " + string.Join("\n  ", lines));
+        }
+
+        public static void Label(Rect position, string text) => Label(text);
+        public static void Label(Rect position, string text, GUIStyle style) => Label(text);
         public static void DrawTexture(Rect position, Texture image) { }
-        public static bool Button(Rect position, string text) => false;
+        public static bool Button(Rect position, string text) => Pressed(text);
         public static GUISkin skin = new GUISkin();
         public static bool enabled = true;
         public static Color color = Color.white;
@@ -210,19 +265,19 @@ namespace UnityEngine
     {
         public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options)
         {
-            func(id);
+            GUI.Window(id, func, text);
             return screenRect;
         }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void Label(string text, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
-        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => false;
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-        public static string TextField(string text, params GUILayoutOption[] options) => text;
+        public static void Label(string text, params GUILayoutOption[] options) => GUI.Label(text);
+        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Label(text);
+        public static bool Button(string text, params GUILayoutOption[] options) => GUI.Pressed(text);
+        public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Pressed(text);
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => GUI.Toggled(value, text);
+        public static string TextField(string text, params GUILayoutOption[] options) => GUI.Field(text);
         public static void Space(float pixels) { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }

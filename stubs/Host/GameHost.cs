@@ -68,13 +68,18 @@ namespace Host
             FlightGlobals.ready = false;
             FlightGlobals.ActiveVessel = null;
             FlightGlobals.Vessels.Clear();
+            if (scene == GameScenes.SPACECENTER || scene == GameScenes.EDITOR || scene == GameScenes.FLIGHT || scene == GameScenes.TRACKSTATION)
+                new GameObject("ApplicationLauncher").AddComponent<KSP.UI.Screens.ApplicationLauncher>();
             if (scene == GameScenes.FLIGHT)
             {
                 new GameObject("AltimeterSliderButtons").AddComponent<KSP.UI.Screens.AltimeterSliderButtons>();
                 if (FlightDriver.newShipToLoadPath != null)
                     PutInFlight(ConfigNode.Load(FlightDriver.newShipToLoadPath), null);
                 else if (HighLogic.CurrentGame?.flightState != null)
+                {
+                    FlightDriver.CanRevertToPostInit = FlightDriver.CanRevertToPrelaunch = false; // a flight resumed from the save has no launch to go back to
                     PutInFlight(HighLogic.CurrentGame.flightState, HighLogic.CurrentGame.flightState);
+                }
                 FlightDriver.newShipToLoadPath = null;
             }
             if (scene == GameScenes.SPACECENTER)
@@ -162,6 +167,21 @@ namespace Host
             v.Place(lat, lon, alt, situation);
             Console.WriteLine("Vessel " + v.situation + " at " + v.altitude.ToString("0") + " m, " + v.latitude.ToString("0.###") + "°, "
                 + v.longitude.ToString("0.###") + "°, " + v.srfSpeed.ToString("0") + " m/s");
+        }
+
+        /// <summary>Presses the Nth toolbar button (from 1): on, or off when it is on.</summary>
+        public void Toolbar(int n)
+        {
+            var button = KSP.UI.Screens.ApplicationLauncher.Instance?.buttons.ElementAtOrDefault(n - 1) ?? throw new ArgumentException("no toolbar button " + n);
+            if (button.IsOn) button.SetFalse(); else button.SetTrue();
+        }
+
+        /// <summary>Presses the open popup's button with that text.</summary>
+        public void Choose(string text)
+        {
+            DialogGUIButton button = PopupDialog.OpenButtons.Find(b => string.Equals(b.text, text, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("no popup button " + text);
+            PopupDialog.OpenButtons.Clear();
+            button.onClick?.Invoke();
         }
 
         private int stage = 1;

@@ -3,6 +3,7 @@
 //   frames N      key F7      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
 //   set altitude|speed|situation|lat|lon VALUE (the active vessel)      stage      revert      recover
+//   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
 // game's own flags (those starting with "-", e.g. -axe-autotest). The game's
 // root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
@@ -41,7 +42,7 @@ while ((line = Console.ReadLine()) != null)
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
             case "craft":
-                string craft = line.Trim().Substring(6).Trim();
+                string craft = Rest(line);
                 host.LoadCraft(File.Exists(craft) ? craft : Path.Combine(root, "saves", save, "Ships", craft));
                 break;
             case "add": host.AddPart(words[1]); break;
@@ -50,6 +51,15 @@ while ((line = Console.ReadLine()) != null)
             case "stage": host.Stage(); host.RunFrames(1); break;
             case "revert": FlightDriver.RevertToLaunch(); host.RunFrames(1); break;
             case "recover": UnityEngine.Object.FindObjectOfType<KSP.UI.Screens.AltimeterSliderButtons>().vesselRecoveryButton.onClick.Invoke(); host.RunFrames(1); break;
+            case "toolbar": host.Toolbar(int.Parse(words[1])); host.RunFrames(1); break;
+            case "click": GUI.Click(Rest(line)); host.RunFrames(1); break;
+            case "toggle": GUI.Toggle(Rest(line)); host.RunFrames(1); break;
+            case "type":
+                string[] field = Rest(line).Split('=', 2);
+                GUI.Type(field[0].Trim(), field[1].Trim());
+                host.RunFrames(1);
+                break;
+            case "choose": host.Choose(Rest(line)); host.RunFrames(1); break;
             case "save": host.Save(); break;
             case "quit": host.Quit(); return 0;
             default: Console.WriteLine("Unknown command: " + line); break;
@@ -64,3 +74,5 @@ while ((line = Console.ReadLine()) != null)
 }
 host.Quit();
 return 0;
+
+static string Rest(string line) => line.Trim().Split(' ', 2)[1].Trim();
