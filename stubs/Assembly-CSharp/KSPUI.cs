@@ -211,6 +211,7 @@ namespace KSP.UI.Screens
             var menu = new GameObject("KSCFacilityContextMenu").AddComponent<KSCFacilityContextMenu>();
             menu.host = host;
             menu.CreateWindowContent();
+            menu.OnFacilityValuesModified();
             return menu;
         }
 
@@ -230,6 +231,7 @@ namespace KSP.UI.Screens
         private void OnUpgradeButtonInput()
         {
             host.Facility.FacilityLevel++;
+            ScenarioUpgradeableFacilities.levels[host.Facility.id] = (float)host.Facility.FacilityLevel / host.Facility.MaxLevel;
             Debug.Log(host.Facility.id + " upgraded to level " + host.Facility.FacilityLevel);
             OnFacilityValuesModified();
         }
@@ -296,12 +298,38 @@ public class UIPartActionFieldItem : UIPartActionItem
     public PartModule PartModule;
 }
 
-/// <summary>A part's right-click window: a layout group holding one item per shown field.</summary>
+/// <summary>A part's right-click window: a layout group holding one item per shown field, under a
+/// holder per field group. One window is open at a time.</summary>
 public class UIPartActionWindow : MonoBehaviour
 {
     public Part part;
     public MonoBehaviour layoutGroup;
     public List<UIPartActionItem> ListItems = new List<UIPartActionItem>();
+
+    /// <summary>Opens the part's window (closing any other) with the fields shown in this scene, and tells the game it was created.</summary>
+    public static UIPartActionWindow Spawn(Part part)
+    {
+        foreach (UIPartActionWindow open in FindObjectsOfType<UIPartActionWindow>())
+            Destroy(open.gameObject);
+        UIPartActionWindow window = new GameObject("UIPartActionWindow").AddComponent<UIPartActionWindow>();
+        window.part = part;
+        window.layoutGroup = new GameObject("layoutGroup").AddComponent<MonoBehaviour>();
+        window.layoutGroup.transform.SetParent(window.transform);
+        foreach (PartModule m in part.Modules)
+            foreach (BaseField f in m.Fields.Where(f => HighLogic.LoadedSceneIsEditor ? f.guiActiveEditor : f.guiActive))
+            {
+                Transform holder = window.layoutGroup.transform.Find(f.group.name ?? "") ?? new GameObject(f.group.name ?? "").transform;
+                holder.SetParent(window.layoutGroup.transform);
+                UIPartActionFieldItem item = new GameObject(f.name).AddComponent<UIPartActionFieldItem>();
+                item.transform.SetParent(holder);
+                item.Field = f;
+                item.PartModule = m;
+                window.ListItems.Add(item);
+            }
+        part.PartActionWindow = window;
+        GameEvents.onPartActionUICreate.Fire(part);
+        return window;
+    }
 }
 
 /// <summary>A resource's row in the part action window: amount and capacity labels.</summary>
@@ -382,14 +410,49 @@ public class FlightDriver : MonoBehaviour
 
 public enum SpaceCenterFacility { Administration, AstronautComplex, LaunchPad, MissionControl, ResearchAndDevelopment, Runway, SpaceplaneHangar, TrackingStation, VehicleAssemblyBuilding }
 
-/// <summary>The building levels of a career, as fractions from 0 to 1.</summary>
-public static class ScenarioUpgradeableFacilities
+/// <summary>The building levels of a career, as fractions from 0 to 1, saved with the game (a node per facility id, lvl = fraction).</summary>
+[KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
+    GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
+public class ScenarioUpgradeableFacilities : ScenarioModule
 {
-    public static float GetFacilityLevel(SpaceCenterFacility facility)
+    public const int MaxLevel = 2;
+    internal static readonly Dictionary<string, float> levels = new Dictionary<string, float>();
+
+    public static float GetFacilityLevel(SpaceCenterFacility facility) => levels.TryGetValue("SpaceCenter/" + facility, out float l) ? l : 0f;
+
+    public override void OnLoad(ConfigNode node)
     {
-        Upgradeables.UpgradeableFacility f = UnityEngine.Object.FindObjectsOfType<Upgradeables.UpgradeableFacility>()
-            .FirstOrDefault(x => x.id == "SpaceCenter/" + facility);
-        return f == null || f.MaxLevel == 0 ? 0f : (float)f.FacilityLevel / f.MaxLevel;
+        levels.Clear();
+        foreach (ConfigNode n in node.GetNodes())
+        {
+            float l = 0f;
+            n.TryGetValue("lvl", ref l);
+            levels[n.name] = l;
+        }
+    }
+
+    public override void OnSave(ConfigNode node)
+    {
+        foreach (KeyValuePair<string, float> l in levels)
+            node.AddNode(l.Key).AddValue("lvl", l.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>The Space Center's buildings, each with its facility at the saved level.</summary>
+    public static void SpawnBuildings()
+    {
+        var screens = new Dictionary<SpaceCenterFacility, Type>
+        {
+            [SpaceCenterFacility.ResearchAndDevelopment] = typeof(RnDBuilding), [SpaceCenterFacility.MissionControl] = typeof(MissionControlBuilding),
+            [SpaceCenterFacility.Administration] = typeof(AdministrationFacility), [SpaceCenterFacility.AstronautComplex] = typeof(CrewFacility),
+        };
+        foreach (SpaceCenterFacility f in Enum.GetValues(typeof(SpaceCenterFacility)))
+        {
+            var building = (SpaceCenterBuilding)new GameObject(f.ToString()).AddComponent(screens.TryGetValue(f, out Type t) ? t : typeof(SpaceCenterBuilding));
+            building.Facility = building.gameObject.AddComponent<Upgradeables.UpgradeableFacility>();
+            building.Facility.id = "SpaceCenter/" + f;
+            building.Facility.MaxLevel = MaxLevel;
+            building.Facility.FacilityLevel = (int)Math.Round(GetFacilityLevel(f) * MaxLevel);
+        }
     }
 }
 

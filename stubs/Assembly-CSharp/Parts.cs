@@ -97,8 +97,7 @@ public class BaseField
     public UI_Control uiControlEditor;
     public UI_Control uiControlFlight;
     internal System.Reflection.FieldInfo field;
-    internal object host;
-    internal object GetValue() => field.GetValue(host);
+    public object GetValue(object host) => field.GetValue(host);
 }
 
 public class BaseFieldList : List<BaseField>
@@ -138,7 +137,7 @@ public class BaseAction
     public bool active = true;
     public KSPActionGroup actionGroup;
     internal Action<KSPActionParam> invoke;
-    public void Invoke(KSPActionParam param) => invoke(param);
+    public void Invoke(KSPActionParam param) => invoke?.Invoke(param);
 }
 
 public class BaseActionList : List<BaseAction>
@@ -175,7 +174,7 @@ public class PartModule : MonoBehaviour
             if (f.GetCustomAttributes(typeof(KSPField), true).FirstOrDefault() is KSPField a)
                 Fields.Add(new BaseField
                 {
-                    name = f.Name, guiName = a.guiName ?? f.Name, guiActive = a.guiActive, guiActiveEditor = a.guiActiveEditor, field = f, host = this,
+                    name = f.Name, guiName = a.guiName ?? f.Name, guiActive = a.guiActive, guiActiveEditor = a.guiActiveEditor, field = f,
                     uiControlEditor = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
                     uiControlFlight = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
                     group = new BasePAWGroup { name = a.groupName, displayName = a.groupDisplayName },
@@ -227,7 +226,7 @@ public class PartModule : MonoBehaviour
         node.AddValue("name", moduleName);
         foreach (BaseField f in Fields)
             if (((KSPField)f.field.GetCustomAttributes(typeof(KSPField), true)[0]).isPersistant)
-                node.AddValue(f.name, Convert.ToString(f.GetValue(), System.Globalization.CultureInfo.InvariantCulture));
+                node.AddValue(f.name, Convert.ToString(f.GetValue(this), System.Globalization.CultureInfo.InvariantCulture));
         OnSave(node);
         return node;
     }

@@ -164,6 +164,8 @@ namespace UnityEngine
                 return;
             if (obj is GameObject go)
             {
+                for (int i = go.transform.childCount - 1; i >= 0; i--)
+                    Destroy(go.transform.GetChild(i).gameObject); // children go with their parent
                 foreach (Component c in go.components.ToList())
                     Destroy(c);
                 go.destroyed = true;

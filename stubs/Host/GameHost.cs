@@ -82,11 +82,10 @@ namespace Host
                 }
                 FlightDriver.newShipToLoadPath = null;
             }
-            if (scene == GameScenes.SPACECENTER)
-                foreach (Type building in new[] { typeof(RnDBuilding), typeof(MissionControlBuilding), typeof(AdministrationFacility), typeof(CrewFacility) })
-                    new GameObject(building.Name).AddComponent(building);
             if (HighLogic.CurrentGame != null)
                 ScenarioRunner.Start(HighLogic.CurrentGame, scene, ScenarioTypes().ToDictionary(x => x.type.Name, x => x.type));
+            if (scene == GameScenes.SPACECENTER)
+                ScenarioUpgradeableFacilities.SpawnBuildings();
             StartAddons((KSPAddon.Startup)(int)scene);
             StartAddons(KSPAddon.Startup.EveryScene);
             GameEvents.onLevelWasLoaded.Fire(scene);
@@ -182,6 +181,89 @@ namespace Host
             DialogGUIButton button = PopupDialog.OpenButtons.Find(b => string.Equals(b.text, text, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("no popup button " + text);
             PopupDialog.OpenButtons.Clear();
             button.onClick?.Invoke();
+        }
+
+        private static Part FindPart(string name) =>
+            (HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship.parts : FlightGlobals.ActiveVessel?.parts)?.Find(p => p.partInfo.name == name)
+            ?? throw new ArgumentException("no part " + name + (HighLogic.LoadedSceneIsEditor ? " in the editor" : " on the active vessel"));
+
+        /// <summary>Opens a part's action window and prints what it shows.</summary>
+        public void Menu(string partName)
+        {
+            UIPartActionWindow.Spawn(FindPart(partName));
+            RunFrames(2);
+            PrintMenu();
+        }
+
+        private static void PrintMenu()
+        {
+            UIPartActionWindow window = UnityEngine.Object.FindObjectOfType<UIPartActionWindow>();
+            if (window == null)
+                return;
+            bool editor = HighLogic.LoadedSceneIsEditor;
+            var lines = new List<string>();
+            foreach (PartModule m in window.part.Modules)
+            {
+                lines.AddRange(m.Events.Where(e => e.active && (editor ? e.guiActiveEditor : e.guiActive)).Select(e => "[" + e.guiName + "]"));
+                lines.AddRange(m.Fields.Where(f => editor ? f.guiActiveEditor : f.guiActive).Select(f => f.guiName + ": " + f.GetValue(m)));
+            }
+            lines.AddRange(window.gameObject.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text).Where(t => !string.IsNullOrEmpty(t)));
+            Console.WriteLine("[MENU] " + window.part.partInfo.title + "\n  " + string.Join("\n  ", lines));
+        }
+
+        /// <summary>Presses a part's menu button (a [KSPEvent] shown in this scene) by its shown name.</summary>
+        public void Event(string partName, string guiName)
+        {
+            bool editor = HighLogic.LoadedSceneIsEditor;
+            BaseEvent e = FindPart(partName).Modules.SelectMany(m => m.Events)
+                .FirstOrDefault(x => x.active && (editor ? x.guiActiveEditor : x.guiActive) && string.Equals(x.guiName, guiName, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException("no button '" + guiName + "' in the menu of " + partName);
+            e.Invoke();
+            RunFrames(1);
+            PrintMenu();
+        }
+
+        /// <summary>Fires an action group holding each active [KSPAction] of that name on the craft or the active vessel.</summary>
+        public void Action(string guiName)
+        {
+            List<Part> parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship.parts : FlightGlobals.ActiveVessel?.parts;
+            List<BaseAction> actions = (parts ?? new List<Part>()).SelectMany(p => p.Modules).SelectMany(m => m.Actions)
+                .Where(a => a.active && string.Equals(a.guiName, guiName, StringComparison.OrdinalIgnoreCase)).ToList();
+            if (actions.Count == 0)
+                throw new ArgumentException("no action '" + guiName + "'");
+            foreach (BaseAction a in actions)
+                a.Invoke(new KSPActionParam(KSPActionGroup.Custom01, KSPActionType.Activate));
+            RunFrames(1);
+        }
+
+        private SpaceCenterBuilding openBuilding;
+
+        /// <summary>Opens a Space Center building's management window and prints its upgrade button.</summary>
+        public void Facility(string name)
+        {
+            foreach (KSP.UI.Screens.KSCFacilityContextMenu open in UnityEngine.Object.FindObjectsOfType<KSP.UI.Screens.KSCFacilityContextMenu>())
+                UnityEngine.Object.Destroy(open.gameObject);
+            openBuilding = UnityEngine.Object.FindObjectsOfType<SpaceCenterBuilding>().FirstOrDefault(b => b.name.Equals(name, StringComparison.OrdinalIgnoreCase))
+                ?? throw new ArgumentException("no building " + name + " (" + string.Join(", ", Enum.GetNames(typeof(SpaceCenterFacility))) + ")");
+            PrintFacility(KSP.UI.Screens.KSCFacilityContextMenu.Create(openBuilding));
+        }
+
+        private void PrintFacility(KSP.UI.Screens.KSCFacilityContextMenu menu)
+        {
+            var button = menu.GetComponent<UnityEngine.UI.Button>();
+            Console.WriteLine("[FACILITY] " + openBuilding.Facility.id + " level " + openBuilding.Facility.FacilityLevel + "/" + openBuilding.Facility.MaxLevel
+                + ": [" + menu.GetComponent<UnityEngine.UI.Text>().text + "]" + (button.interactable ? "" : " (disabled)"));
+        }
+
+        /// <summary>Presses the upgrade button of the open building window.</summary>
+        public void Upgrade()
+        {
+            KSP.UI.Screens.KSCFacilityContextMenu menu = UnityEngine.Object.FindObjectOfType<KSP.UI.Screens.KSCFacilityContextMenu>() ?? throw new ArgumentException("no building window open");
+            var button = menu.GetComponent<UnityEngine.UI.Button>();
+            if (button.interactable) // a greyed-out button takes no click
+                button.onClick.Invoke();
+            RunFrames(1);
+            PrintFacility(menu);
         }
 
         private int stage = 1;

@@ -4,6 +4,8 @@
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
 //   set altitude|speed|situation|lat|lon VALUE (the active vessel)      stage      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
+//   menu PART      event PART BUTTON (in its menu)      action NAME (each action of that name, as an action group)
+//   facility BUILDING (its management window)      upgrade (its upgrade button)
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
 // game's own flags (those starting with "-", e.g. -axe-autotest). The game's
 // root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
@@ -60,6 +62,11 @@ while ((line = Console.ReadLine()) != null)
                 host.RunFrames(1);
                 break;
             case "choose": host.Choose(Rest(line)); host.RunFrames(1); break;
+            case "menu": host.Menu(words[1]); break;
+            case "event": host.Event(words[1], Rest(Rest(line))); break;
+            case "action": host.Action(Rest(line)); break;
+            case "facility": host.Facility(words[1]); break;
+            case "upgrade": host.Upgrade(); break;
             case "save": host.Save(); break;
             case "quit": host.Quit(); return 0;
             default: Console.WriteLine("Unknown command: " + line); break;

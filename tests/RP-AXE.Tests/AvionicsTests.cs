@@ -25,5 +25,27 @@ namespace RPAxe.Tests
             run.Host.Save();
             Assert.Matches(@"VESSEL\s*\{[^}]*part = standinProbeCore_\d+[\s\S]*currentWatts = [1-9]", File.ReadAllText(run.SavePath));
         }
+
+        [Fact]
+        public void PartMenuSwitchesGuidanceShowsTheAllocationBarAndKillsOnlyAfterConfirming()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinProbeCore");
+            run.Host.AddPart("standinFuelTank");
+            run.Host.Menu("standinProbeCore");
+            Assert.NotNull(Object.FindObjectOfType<AxeAllocationBarItem>());
+            run.Host.Event("standinProbeCore", "Switch to Unguided");
+            Assert.Contains("Unguided — no steering", run.Output);
+            run.Host.Menu("standinFuelTank");
+            Assert.Null(Object.FindObjectOfType<AxeAllocationBarItem>());
+
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(2);
+            var core = (ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"];
+            run.Host.Event("standinProbeCore", "Disable Avionics permanently");
+            Assert.False(core.dead);
+            run.Host.Choose("Disable permanently");
+            Assert.True(core.dead);
+        }
     }
 }
