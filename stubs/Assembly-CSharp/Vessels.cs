@@ -146,7 +146,14 @@ public class FlightGlobalsFetch
     public void SetShipOrbit(int selBodyIndex, double ecc, double sma, double inc, double LAN, double mna, double argPe, double ObT)
     {
         Vessel v = FlightGlobals.ActiveVessel;
-        if (v != null) v.mainBody = FlightGlobals.Bodies[selBodyIndex];
+        if (v == null) return;
+        v.mainBody = FlightGlobals.Bodies[selBodyIndex];
+        v.orbitDriver.orbit.referenceBody = v.mainBody;
+        v.orbitDriver.orbit.semiMajorAxis = sma;
+        v.orbitDriver.orbit.inclination = inc;
+        // The vessel is put at its periapsis; above the atmosphere it orbits.
+        double pe = sma * (1 - ecc) - v.mainBody.Radius;
+        v.Place(0, 0, pe, pe > v.mainBody.atmosphereDepth ? Vessel.Situations.ORBITING : Vessel.Situations.SUB_ORBITAL);
     }
 }
 
