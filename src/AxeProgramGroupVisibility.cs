@@ -40,7 +40,7 @@ namespace RPAxe
 
             // The snapshot is taken before the loop below flips any flag, so types this class
             // later disables stay eligible to be enabled again.
-            if (_loadable == null)
+            if (_loadable == null || _loadable.Count == 0)
             {
                 _loadable = new System.Collections.Generic.HashSet<string>();
                 foreach (var t in types)

@@ -158,7 +158,7 @@ namespace ContractConfigurator
         public string name;
         public string title;
         public string notes;
-        public bool enabled = true;
+        public bool enabled { get; set; } = true;
         public bool autoAccept;
         public float rewardFunds;
         public int maxCompletions;
