@@ -498,6 +498,7 @@ public class ResearchAndDevelopment : ScenarioModule
     {
         techs[techID] = new ProtoTechNode { techID = techID, state = RDTech.State.Available };
         Debug.Log("R&D: researched " + techID);
+        GameEvents.OnTechnologyResearched.Fire(new GameEvents.HostTargetAction<RDTech, RDTech.OperationResult>(new RDTech { techID = techID, title = techID }, RDTech.OperationResult.Successful));
     }
 
     public override void OnLoad(ConfigNode node)

@@ -112,6 +112,7 @@ namespace KSP.UI.Screens
         public Transform RDNodeRoot;
 
         private void Awake() => Instance = this;
+        private void Start() => GameEvents.onGUIRnDComplexSpawn.Fire();
         private void OnDestroy() { if (Instance == this) Instance = null; }
         private void BtnExit() => Destroy(gameObject);
 
@@ -492,7 +493,21 @@ public class PartUpgradeHandler : IEnumerable<PartUpgradeHandler.Upgrade>
     private readonly HashSet<string> unlocked = new HashSet<string>();
 
     public bool IsUnlocked(string name) => unlocked.Contains(name);
-    public void SetUnlocked(string name, bool value) { if (value) unlocked.Add(name); else unlocked.Remove(name); }
+
+    public void SetUnlocked(string name, bool value)
+    {
+        if (value ? unlocked.Add(name) : unlocked.Remove(name))
+            Debug.Log("Part upgrade " + name + (value ? " unlocked" : " locked"));
+    }
+
+    /// <summary>The PARTUPGRADE configs (name, techRequired), all locked.</summary>
+    public void Load()
+    {
+        upgrades.Clear();
+        unlocked.Clear();
+        foreach (ConfigNode n in GameDatabase.Instance.GetConfigNodes("PARTUPGRADE"))
+            upgrades[n.GetValue("name")] = new Upgrade { name = n.GetValue("name"), techRequired = n.GetValue("techRequired") };
+    }
     public IEnumerator<Upgrade> GetEnumerator() => upgrades.Values.GetEnumerator();
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -513,6 +528,7 @@ public static class PartLoader
     {
         LoadedPartsList.Clear();
         PartResourceLibrary.Instance.Load();
+        PartUpgradeManager.Handler.Load();
         foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("PART"))
         {
             var info = new AvailablePart

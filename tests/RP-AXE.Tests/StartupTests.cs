@@ -117,5 +117,14 @@ namespace RPAxe.Tests
             run.Scene(GameScenes.EDITOR, EditorFacility.SPH).Scene(GameScenes.EDITOR, EditorFacility.SPH);
             Assert.Equal(1, run.Count("[POPUP] Airlaunch unlocked"));
         }
+
+        [Fact]
+        public void PartUpgradesUnlockWhenTheirTechIsResearched()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            Assert.False(PartUpgradeManager.Handler.IsUnlocked("standinEngineUpgrade"));
+            ResearchAndDevelopment.Instance.Research("basicRocketry");
+            Assert.True(PartUpgradeManager.Handler.IsUnlocked("standinEngineUpgrade"));
+        }
     }
 }
