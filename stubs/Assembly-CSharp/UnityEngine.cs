@@ -295,6 +295,7 @@ namespace UnityEngine
             foreach (Component c in Live)
                 if (c is MonoBehaviour mb && mb.enabled && !c.destroyed && c.gameObject.activeInHierarchy)
                     Send(c, "OnGUI");
+            GUI.EndFrame();
             Input.EndFrame();
         }
 

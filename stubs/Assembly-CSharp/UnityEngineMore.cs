@@ -194,8 +194,8 @@ namespace UnityEngine
 
     /// <summary>Immediate-mode GUI with no screen: a window's labels, buttons, toggles and fields are
     /// printed when it opens and after the player's input reached it; the player's input is queued by
-    /// the host (a button's text, a toggle's text, a field's label and its new text) and taken by the
-    /// next control drawn that matches.</summary>
+    /// the host (a button's text, a toggle's text, a field's label and its new text) and taken by a
+    /// control drawn that matches in the next frame.</summary>
     public static class GUI
     {
         private static readonly List<string> pressed = new List<string>(), toggled = new List<string>();
@@ -217,6 +217,14 @@ namespace UnityEngine
             queue.RemoveAt(i);
             reprint.Add(window);
             return true;
+        }
+
+        /// <summary>Input that reached no control this frame is lost, as a click beside a button or on a greyed-out one.</summary>
+        internal static void EndFrame()
+        {
+            pressed.Clear();
+            toggled.Clear();
+            typed.Clear();
         }
 
         internal static void Draw(string line) => drawn?.Add(line);
