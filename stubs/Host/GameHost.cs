@@ -175,10 +175,10 @@ namespace Host
             if (button.IsOn) button.SetFalse(); else button.SetTrue();
         }
 
-        /// <summary>Presses the open popup's button with that text.</summary>
+        /// <summary>Presses the open popup's button whose text starts with that text.</summary>
         public void Choose(string text)
         {
-            DialogGUIButton button = PopupDialog.OpenButtons.Find(b => string.Equals(b.text, text, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("no popup button " + text);
+            DialogGUIButton button = PopupDialog.OpenButtons.Find(b => b.text.StartsWith(text, StringComparison.OrdinalIgnoreCase)) ?? throw new ArgumentException("no popup button " + text);
             PopupDialog.OpenButtons.Clear();
             button.onClick?.Invoke();
         }

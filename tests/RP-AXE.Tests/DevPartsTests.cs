@@ -1,0 +1,28 @@
+using KSP.UI.Screens;
+using Xunit;
+
+namespace RPAxe.Tests
+{
+    /// <summary>src/DevParts/: the editor's dev-parts switch and the launch gate for unpaid parts.</summary>
+    public class DevPartsTests
+    {
+        [Fact]
+        public void UnpaidPartsHoldTheLaunchUntilTheyArePaid()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            ResearchAndDevelopment.Instance.Research("start");
+            ApplicationLauncher.Instance.buttons[1].SetTrue();
+            run.Host.AddPart("standinEngine");
+            double funds = Funding.Instance.Funds;
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(2);
+            Assert.Equal(GameScenes.EDITOR, HighLogic.LoadedScene);
+            Assert.Contains("[POPUP] Unpaid parts", run.Output);
+
+            run.Host.Choose("Unlock");
+            run.Host.RunFrames(2);
+            Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
+            Assert.Equal(funds - 2000, Funding.Instance.Funds);
+        }
+    }
+}
