@@ -97,6 +97,7 @@ public class BaseField
     public UI_Control uiControlEditor;
     public UI_Control uiControlFlight;
     internal System.Reflection.FieldInfo field;
+    internal bool isPersistant;
     public object GetValue(object host) => field.GetValue(host);
 }
 
@@ -172,13 +173,15 @@ public class PartModule : MonoBehaviour
         const System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public;
         foreach (System.Reflection.FieldInfo f in GetType().GetFields(flags))
             if (f.GetCustomAttributes(typeof(KSPField), true).FirstOrDefault() is KSPField a)
+            {
+                var control = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control;
                 Fields.Add(new BaseField
                 {
                     name = f.Name, guiName = a.guiName ?? f.Name, guiActive = a.guiActive, guiActiveEditor = a.guiActiveEditor, field = f,
-                    uiControlEditor = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
-                    uiControlFlight = f.GetCustomAttributes(typeof(UI_Control), true).FirstOrDefault() as UI_Control,
+                    isPersistant = a.isPersistant, uiControlEditor = control, uiControlFlight = control,
                     group = new BasePAWGroup { name = a.groupName, displayName = a.groupDisplayName },
                 });
+            }
         foreach (System.Reflection.MethodInfo m in GetType().GetMethods(flags))
         {
             if (m.GetCustomAttributes(typeof(KSPEvent), true).FirstOrDefault() is KSPEvent e)
@@ -225,7 +228,7 @@ public class PartModule : MonoBehaviour
         var node = new ConfigNode("MODULE");
         node.AddValue("name", moduleName);
         foreach (BaseField f in Fields)
-            if (((KSPField)f.field.GetCustomAttributes(typeof(KSPField), true)[0]).isPersistant)
+            if (f.isPersistant)
                 node.AddValue(f.name, Convert.ToString(f.GetValue(this), System.Globalization.CultureInfo.InvariantCulture));
         OnSave(node);
         return node;

@@ -138,9 +138,12 @@ namespace Host
                 v.Place(SpaceCenter.Instance.Latitude, SpaceCenter.Instance.Longitude, 0, Vessel.Situations.PRELAUNCH);
             else
             {
+                double lat = 0, lon = 0, alt = 0;
+                state.TryGetValue("lat", ref lat);
+                state.TryGetValue("lon", ref lon);
+                state.TryGetValue("alt", ref alt);
                 state.TryGetValue("srfSpeed", ref v.srfSpeed);
-                v.Place(double.Parse(state.GetValue("lat"), CultureInfo.InvariantCulture), double.Parse(state.GetValue("lon"), CultureInfo.InvariantCulture),
-                    double.Parse(state.GetValue("alt"), CultureInfo.InvariantCulture), Enum.Parse<Vessel.Situations>(state.GetValue("situation")));
+                v.Place(lat, lon, alt, Enum.Parse<Vessel.Situations>(state.GetValue("situation")));
             }
             FlightGlobals.Vessels.Add(v);
             FlightGlobals.ActiveVessel = v;
