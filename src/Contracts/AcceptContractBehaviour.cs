@@ -1,6 +1,7 @@
 /*
- * Contract behaviour: when its contract reaches the given event (accepted, completed, or finished
- * by completion), a new contract of the named contract type is made and accepted.
+ * Contract behaviour: when its contract reaches the given event (offered, accepted, declined,
+ * cancelled, withdrawn, failed, completed, or finished: completed, failed or cancelled), a new
+ * contract of the named contract type is made and accepted.
  */
 using System.Linq;
 using ContractConfigurator;
@@ -21,18 +22,14 @@ namespace RPAxe.Contracts
             _eventType = eventType;
         }
 
-        protected override void OnAccepted()
-        {
-            base.OnAccepted();
-            On(ContractEventType.Accepted);
-        }
-
-        protected override void OnCompleted()
-        {
-            base.OnCompleted();
-            On(ContractEventType.Completed);
-            On(ContractEventType.Finished);
-        }
+        protected override void OnOffered() => On(ContractEventType.Offered);
+        protected override void OnAccepted() => On(ContractEventType.Accepted);
+        protected override void OnDeclined() => On(ContractEventType.Declined);
+        protected override void OnCancelled() => On(ContractEventType.Cancelled);
+        protected override void OnWithdrawn() => On(ContractEventType.Withdrawn);
+        protected override void OnFailed() => On(ContractEventType.Failed);
+        protected override void OnCompleted() => On(ContractEventType.Completed);
+        protected override void OnFinished() => On(ContractEventType.Finished);
 
         private void On(ContractEventType e)
         {

@@ -12,15 +12,13 @@ namespace RPAxe.Contracts
     public class ProgramActiveRequirement : ContractRequirement
     {
         public List<string> Programs = new List<string>();
-        protected bool checkOnActiveContract;
 
         public bool ChecksOnActiveContract => checkOnActiveContract;
 
         public override bool LoadFromConfig(ConfigNode configNode)
         {
             Programs = configNode.GetValues("program").ToList();
-            return base.LoadFromConfig(configNode) &
-                ConfigNodeUtil.ParseValue<bool>(configNode, "checkOnActiveContract", x => checkOnActiveContract = x, this, true);
+            return base.LoadFromConfig(configNode);
         }
 
         public override bool RequirementMet(ConfiguredContract contract) =>

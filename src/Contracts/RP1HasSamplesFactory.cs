@@ -1,6 +1,6 @@
 /*
  * Parses an experiment name and an update interval, which defaults to 2.5 and must be positive. It
- * then generates an RP1HasSamples parameter from the experiment name and the title.
+ * then generates an RP1HasSamples parameter from the experiment name, the title and the interval.
  */
 using Contracts;
 using ContractConfigurator;
@@ -25,7 +25,7 @@ namespace RPAxe.Contracts
 
         public override ContractParameter Generate(Contract contract)
         {
-            return new RP1HasSamples(experiment, title);
+            return new RP1HasSamples(experiment, title, updateFrequency);
         }
     }
 }

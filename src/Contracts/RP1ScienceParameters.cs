@@ -1,7 +1,8 @@
 /*
  * Contract parameters about science aboard the active vessel. RP1HasExperiment: a part carries the
  * experiment. RP1HasSamples: the vessel holds data of that experiment, filed as
- * "experiment@situation" by the part or container that keeps it.
+ * "experiment@situation" by the part or container that keeps it, looked at every updateFrequency
+ * seconds.
  */
 using System.Linq;
 using ContractConfigurator.Parameters;
@@ -19,7 +20,7 @@ namespace RPAxe.Contracts
             this.experiment = experiment;
         }
 
-        protected override string GetParameterTitle() => title ?? "Carry the " + experiment + " experiment";
+        protected override string GetParameterTitle() => string.IsNullOrEmpty(title) ? "Carry the " + experiment + " experiment" : title;
 
         protected override void OnUpdate()
         {
@@ -37,11 +38,37 @@ namespace RPAxe.Contracts
 
     public class RP1HasSamples : RP1HasExperiment
     {
+        private float updateFrequency = 2.5f;
+        private float lastUpdate;
+
         public RP1HasSamples() { }
 
-        public RP1HasSamples(string experiment, string title) : base(experiment, title) { }
+        public RP1HasSamples(string experiment, string title, float updateFrequency) : base(experiment, title)
+        {
+            this.updateFrequency = updateFrequency;
+        }
 
-        protected override string GetParameterTitle() => title ?? "Hold data of the " + experiment + " experiment";
+        protected override string GetParameterTitle() => string.IsNullOrEmpty(title) ? "Hold data of the " + experiment + " experiment" : title;
+
+        /// <summary>The vessel's data is looked at every updateFrequency seconds.</summary>
+        protected override void OnUpdate()
+        {
+            if (UnityEngine.Time.fixedTime - lastUpdate < updateFrequency) return;
+            lastUpdate = UnityEngine.Time.fixedTime;
+            base.OnUpdate();
+        }
+
+        protected override void OnParameterSave(ConfigNode node)
+        {
+            base.OnParameterSave(node);
+            node.AddValue("updateFrequency", updateFrequency);
+        }
+
+        protected override void OnParameterLoad(ConfigNode node)
+        {
+            base.OnParameterLoad(node);
+            node.TryGetValue("updateFrequency", ref updateFrequency);
+        }
 
         protected override bool VesselMeetsCondition(Vessel vessel) =>
             vessel.parts.Any(p => p.FindModulesImplementing<IScienceDataContainer>()

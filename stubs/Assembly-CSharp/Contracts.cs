@@ -83,7 +83,7 @@ namespace Contracts
     {
         public enum State { Generated, Offered, Active, Completed, Failed, Cancelled, Declined, Withdrawn }
 
-        public State ContractState { get; private set; } = State.Offered;
+        public State ContractState { get; private set; } = State.Generated;
         protected readonly List<ContractParameter> parameters = new List<ContractParameter>();
 
         public int ParameterCount => parameters.Count;
@@ -98,21 +98,73 @@ namespace Contracts
             return p;
         }
 
+        /// <summary>The contract's class, state, own values and PARAM nodes.</summary>
+        public void Save(ConfigNode node)
+        {
+            node.AddValue("type", GetType().Name);
+            node.AddValue("state", ContractState);
+            OnSave(node);
+            foreach (ContractParameter p in parameters)
+                p.Save(node.AddNode("PARAM"));
+        }
+
+        public void Load(ConfigNode node)
+        {
+            ContractState = (State)Enum.Parse(typeof(State), node.GetValue("state"));
+            OnLoad(node);
+            foreach (ConfigNode n in node.GetNodes("PARAM"))
+                AddParameter((ContractParameter)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(ContractParameter), n.GetValue("name"))
+                    ?? throw new ArgumentException("no contract parameter " + n.GetValue("name")))).Load(n);
+        }
+
         public virtual string Title => GetType().Name;
 
+        protected virtual void OnOffered() { }
         protected virtual void OnAccepted() { }
+        protected virtual void OnDeclined() { }
+        protected virtual void OnCancelled() { }
+        protected virtual void OnWithdrawn() { }
+        protected virtual void OnFailed() { }
         protected virtual void OnCompleted() { }
+        protected virtual void OnFinished() { }
         protected virtual void OnSave(ConfigNode node) { }
         protected virtual void OnLoad(ConfigNode node) { }
 
+        /// <summary>A generated contract goes on offer in Mission Control.</summary>
+        public void Offer()
+        {
+            ContractState = State.Offered;
+            ContractSystem.Instance?.Contracts.Add(this);
+            OnOffered();
+        }
+
         public bool Accept()
         {
-            if (ContractState != State.Offered)
+            if (ContractState != State.Offered && ContractState != State.Generated)
                 return false;
+            if (ContractState == State.Generated)
+                ContractSystem.Instance?.Contracts.Add(this);
             ContractState = State.Active;
-            ContractSystem.Instance?.Contracts.Add(this);
             Debug.Log("Contract accepted: " + Title);
             OnAccepted();
+            return true;
+        }
+
+        public void Decline() { if (End(State.Offered, State.Declined)) OnDeclined(); }
+        public void Withdraw() { if (End(State.Offered, State.Withdrawn)) OnWithdrawn(); }
+        public void Cancel() { if (End(State.Active, State.Cancelled)) { OnCancelled(); OnFinished(); } }
+        public void Fail() { if (End(State.Active, State.Failed)) { OnFailed(); OnFinished(); } }
+
+        /// <summary>An offered contract leaves the list; an active one ends among the finished contracts.</summary>
+        private bool End(State from, State to)
+        {
+            if (ContractState != from)
+                return false;
+            ContractState = to;
+            Debug.Log("Contract " + to.ToString().ToLowerInvariant() + ": " + Title);
+            ContractSystem.Instance?.Contracts.Remove(this);
+            if (from == State.Active)
+                ContractSystem.Instance?.ContractsFinished.Add(this);
             return true;
         }
 
@@ -129,17 +181,12 @@ namespace Contracts
             if (ContractState != State.Active)
                 return;
             if (parameters.Any(p => p.State == ParameterState.Failed))
-                ContractState = State.Failed;
-            else if (parameters.All(p => p.State == ParameterState.Complete))
+                Fail();
+            else if (parameters.All(p => p.State == ParameterState.Complete) && End(State.Active, State.Completed))
             {
-                ContractState = State.Completed;
-                Debug.Log("Contract completed: " + Title);
                 OnCompleted();
+                OnFinished();
             }
-            else
-                return;
-            ContractSystem.Instance?.Contracts.Remove(this);
-            ContractSystem.Instance?.ContractsFinished.Add(this);
         }
     }
 
@@ -160,7 +207,30 @@ namespace Contracts
             if (Instance == this) { Instance = null; loaded = false; }
         }
 
-        public override void OnLoad(ConfigNode node) => loaded = true;
+        /// <summary>The offered and active contracts (CONTRACT) and the finished ones (CONTRACT_FINISHED).</summary>
+        public override void OnLoad(ConfigNode node)
+        {
+            foreach (ConfigNode n in node.GetNodes())
+            {
+                try
+                {
+                    var c = (Contract)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(Contract), n.GetValue("type"))
+                        ?? throw new ArgumentException("no contract class " + n.GetValue("type")));
+                    c.Load(n);
+                    (n.name == "CONTRACT_FINISHED" ? ContractsFinished : Contracts).Add(c);
+                }
+                catch (ArgumentException e) { Debug.LogError("Contract not loaded: " + e.Message); }
+            }
+            loaded = true;
+        }
+
+        public override void OnSave(ConfigNode node)
+        {
+            foreach (Contract c in Contracts)
+                c.Save(node.AddNode("CONTRACT"));
+            foreach (Contract c in ContractsFinished)
+                c.Save(node.AddNode("CONTRACT_FINISHED"));
+        }
 
         private void Update()
         {

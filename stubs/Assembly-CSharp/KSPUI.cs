@@ -659,6 +659,11 @@ public static class AssemblyLoader
     }
 
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
+
+    /// <summary>The class of that name deriving from the base type, in any loaded assembly; null when there is none.</summary>
+    public static Type GetClassByName(Type baseType, string name) =>
+        AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetExportedTypes())
+            .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract);
 }
 
 public class ModuleReactionWheel : PartModule

@@ -411,9 +411,7 @@ public class Part : MonoBehaviour
     /// <summary>Adds the module class of that name (from any loaded assembly); null, with an error, when there is none.</summary>
     public PartModule AddModule(string moduleName)
     {
-        Type type = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic)
-            .Select(a => a.GetExportedTypes().FirstOrDefault(t => t.Name == moduleName && typeof(PartModule).IsAssignableFrom(t)))
-            .FirstOrDefault(t => t != null);
+        Type type = AssemblyLoader.GetClassByName(typeof(PartModule), moduleName);
         if (type == null)
         {
             Debug.LogError("Part " + partName + ": no module class " + moduleName);

@@ -1,5 +1,7 @@
-// Stand-in for the Contract Configurator plug-in: contract types whose factories load their fields
-// from config nodes and create the contract's parameters and behaviours. Called members only.
+// Stand-in for the Contract Configurator plug-in: in the main menu it registers the expression
+// functions and loads the CONTRACT_TYPE configs into contract types, whose factories (the class that
+// a node's type names) load their fields and create the contract's parameters and behaviours.
+// Called members only.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -20,14 +22,14 @@ namespace ContractConfigurator
     public static class ConfigNodeUtil
     {
         /// <summary>Parses a required value; false (and logged) when it is missing or invalid.</summary>
-        public static bool ParseValue<T>(ConfigNode node, string key, Action<T> setter, IContractConfiguratorFactory obj, Func<T, bool> validation = null)
+        public static bool ParseValue<T>(ConfigNode node, string key, Action<T> setter, IContractConfiguratorFactory obj)
         {
             if (!node.HasValue(key))
             {
                 Debug.LogError("ContractConfigurator: " + obj + ": missing required value '" + key + "'.");
                 return false;
             }
-            return Parse(node, key, setter, obj, validation);
+            return Parse(node, key, setter, obj, null);
         }
 
         /// <summary>Parses an optional value, or sets the default when it is missing.</summary>
@@ -61,9 +63,12 @@ namespace ContractConfigurator
             }
         }
 
+        /// <summary>A value, or the result of a call of a registered global function, e.g. "RP1CommsPayload()".</summary>
         private static T ParseSingle<T>(string s)
         {
             Type t = Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T);
+            if (s.EndsWith("()") && ExpressionParser.Function.Global.TryGetValue(s.Substring(0, s.Length - 2).Trim(), out ExpressionParser.Function f))
+                return (T)Convert.ChangeType(f.Invoke(), t, CultureInfo.InvariantCulture);
             if (t == typeof(CelestialBody))
                 return (T)(object)(FlightGlobals.Bodies.FirstOrDefault(b => b.bodyName == s) ?? throw new ArgumentException("no body " + s));
             if (t.IsEnum)
@@ -105,18 +110,43 @@ namespace ContractConfigurator
         public override string ToString() => "BEHAVIOUR " + name;
     }
 
-    /// <summary>Something a contract does when it is accepted or completed.</summary>
+    /// <summary>Something a contract does when it is offered, accepted, declined, cancelled, withdrawn, failed, completed or finished.</summary>
     public class ContractBehaviour
     {
         public ConfiguredContract contract;
 
+        protected virtual void OnOffered() { }
         protected virtual void OnAccepted() { }
+        protected virtual void OnDeclined() { }
+        protected virtual void OnCancelled() { }
+        protected virtual void OnWithdrawn() { }
+        protected virtual void OnFailed() { }
         protected virtual void OnCompleted() { }
+        protected virtual void OnFinished() { }
         protected virtual void OnLoad(ConfigNode node) { }
         protected virtual void OnSave(ConfigNode node) { }
+        internal void Load(ConfigNode node) => OnLoad(node);
 
-        internal void Accepted() => OnAccepted();
-        internal void Completed() => OnCompleted();
+        internal void Save(ConfigNode node)
+        {
+            node.AddValue("name", GetType().Name);
+            OnSave(node);
+        }
+
+        internal void Hear(Contract.State state)
+        {
+            switch (state)
+            {
+                case Contract.State.Offered: OnOffered(); break;
+                case Contract.State.Active: OnAccepted(); break;
+                case Contract.State.Declined: OnDeclined(); break;
+                case Contract.State.Cancelled: OnCancelled(); break;
+                case Contract.State.Withdrawn: OnWithdrawn(); break;
+                case Contract.State.Failed: OnFailed(); break;
+                case Contract.State.Completed: OnCompleted(); break;
+                default: OnFinished(); break;
+            }
+        }
     }
 
     /// <summary>A condition on offering a contract type.</summary>
@@ -124,13 +154,18 @@ namespace ContractConfigurator
     {
         public string name;
         protected bool invertRequirement;
+        protected internal bool checkOnActiveContract;
         protected readonly List<ContractRequirement> childNodes = new List<ContractRequirement>();
         public IEnumerable<ContractRequirement> ChildRequirements => childNodes;
 
         public virtual bool LoadFromConfig(ConfigNode configNode)
         {
             name = configNode.GetValue("name");
-            return ConfigNodeUtil.ParseValue<bool>(configNode, "invertRequirement", x => invertRequirement = x, this, false);
+            bool ok = true;
+            foreach (ConfigNode child in configNode.GetNodes("REQUIREMENT"))
+                ok &= ContractTypeLoader.Make(child, "Requirement", childNodes, (ContractRequirement r) => r.LoadFromConfig(child));
+            return ok & ConfigNodeUtil.ParseValue<bool>(configNode, "invertRequirement", x => invertRequirement = x, this, false)
+                & ConfigNodeUtil.ParseValue<bool>(configNode, "checkOnActiveContract", x => checkOnActiveContract = x, this, true);
         }
 
         public abstract bool RequirementMet(ConfiguredContract contract);
@@ -148,6 +183,51 @@ namespace ContractConfigurator
 
         public override bool RequirementMet(ConfiguredContract contract) =>
             ContractSystem.Instance != null && ContractSystem.Instance.ContractsFinished.Any(c => c is ConfiguredContract cc && cc.contractType.name == ccType && c.ContractState == Contract.State.Completed);
+    }
+
+    /// <summary>The plug-in's start in the main menu: expression functions, then the contract types of the loaded configs.</summary>
+    [KSPAddon(KSPAddon.Startup.MainMenu, true)]
+    public class ContractTypeLoader : MonoBehaviour
+    {
+        private void Awake()
+        {
+            foreach (Type t in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetExportedTypes()).Where(t => typeof(ExpressionParser.IExpressionParserRegistrer).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
+                ((ExpressionParser.IExpressionParserRegistrer)Activator.CreateInstance(t)).RegisterExpressionParsers();
+            ContractType.AllContractTypes.Clear();
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("CONTRACT_TYPE"))
+            {
+                var type = new ContractType { name = node.GetValue("name"), title = node.GetValue("title"), notes = node.GetValue("notes") };
+                bool ok = ConfigNodeUtil.ParseValue<bool>(node, "autoAccept", x => type.autoAccept = x, null, false)
+                    & ConfigNodeUtil.ParseValue<float>(node, "rewardFunds", x => type.rewardFunds = x, null, 0f)
+                    & ConfigNodeUtil.ParseValue<int>(node, "maxCompletions", x => type.maxCompletions = x, null, 0);
+                foreach (ConfigNode p in node.GetNodes("PARAMETER"))
+                    ok &= Make(p, "Factory", type.ParamFactories, (ParameterFactory f) => f.Load(p));
+                foreach (ConfigNode b in node.GetNodes("BEHAVIOUR"))
+                    ok &= Make(b, "Factory", type.BehaviourFactories, (BehaviourFactory f) => f.Load(b));
+                foreach (ConfigNode r in node.GetNodes("REQUIREMENT"))
+                    ok &= Make(r, "Requirement", type.Requirements, (ContractRequirement q) => q.LoadFromConfig(r));
+                if (ok)
+                    ContractType.AllContractTypes.Add(type);
+                else
+                    Debug.LogError("ContractConfigurator: CONTRACT_TYPE " + type.name + " not loaded.");
+            }
+            Debug.Log("ContractConfigurator: " + ContractType.AllContractTypes.Count + " contract type(s) loaded.");
+        }
+
+        /// <summary>The class that the node's type names (type X: class X + suffix, or X), loaded from the node.</summary>
+        internal static bool Make<T>(ConfigNode node, string suffix, List<T> into, Func<T, bool> load) where T : class
+        {
+            string name = node.GetValue("type");
+            Type t = AssemblyLoader.GetClassByName(typeof(T), name + suffix) ?? AssemblyLoader.GetClassByName(typeof(T), name);
+            if (t == null)
+            {
+                Debug.LogError("ContractConfigurator: no " + typeof(T).Name + " of type '" + name + "'.");
+                return false;
+            }
+            var made = (T)Activator.CreateInstance(t);
+            into.Add(made);
+            return load(made);
+        }
     }
 
     public class ContractType
@@ -177,6 +257,8 @@ namespace ContractConfigurator
         public string subType => contractType?.name;
         public readonly List<ContractBehaviour> Behaviours = new List<ContractBehaviour>();
 
+        public ConfiguredContract() { }
+
         public ConfiguredContract(ContractType type)
         {
             contractType = type;
@@ -191,8 +273,83 @@ namespace ContractConfigurator
         }
 
         public override string Title => contractType.title ?? contractType.name;
-        protected override void OnAccepted() { foreach (ContractBehaviour b in Behaviours) b.Accepted(); }
-        protected override void OnCompleted() { foreach (ContractBehaviour b in Behaviours) b.Completed(); }
+
+        /// <summary>Its contract type and behaviours (BEHAVIOUR nodes).</summary>
+        protected override void OnSave(ConfigNode node)
+        {
+            node.AddValue("subtype", subType);
+            foreach (ContractBehaviour b in Behaviours)
+                b.Save(node.AddNode("BEHAVIOUR"));
+        }
+
+        protected override void OnLoad(ConfigNode node)
+        {
+            contractType = ContractType.AllContractTypes.FirstOrDefault(t => t.name == node.GetValue("subtype"))
+                ?? throw new ArgumentException("no contract type " + node.GetValue("subtype"));
+            foreach (ConfigNode n in node.GetNodes("BEHAVIOUR"))
+            {
+                var b = (ContractBehaviour)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(ContractBehaviour), n.GetValue("name"))
+                    ?? throw new ArgumentException("no contract behaviour " + n.GetValue("name")));
+                b.contract = this;
+                b.Load(n);
+                Behaviours.Add(b);
+            }
+        }
+        private void Tell(Contract.State state) { foreach (ContractBehaviour b in Behaviours.ToList()) b.Hear(state); }
+        protected override void OnOffered() => Tell(State.Offered);
+        protected override void OnAccepted() => Tell(State.Active);
+        protected override void OnDeclined() => Tell(State.Declined);
+        protected override void OnCancelled() => Tell(State.Cancelled);
+        protected override void OnWithdrawn() => Tell(State.Withdrawn);
+        protected override void OnFailed() => Tell(State.Failed);
+        protected override void OnCompleted()
+        {
+            Funding.Instance?.AddFunds(contractType.rewardFunds, TransactionReasons.ContractReward);
+            Tell(State.Completed);
+        }
+        protected override void OnFinished() => Tell(State.Generated); // finished: completed, failed or cancelled
+    }
+
+    /// <summary>
+    /// Offers each enabled contract type whose requirements are met, up to the offer limit, once at a
+    /// time and not again in the scene where it was declined or withdrawn; withdraws an offer, or fails
+    /// an active contract (requirements with checkOnActiveContract), whose requirements no longer hold.
+    /// </summary>
+    [KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
+        GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
+    public class ContractPreLoader : ScenarioModule
+    {
+        private readonly List<ConfiguredContract> offers = new List<ConfiguredContract>();
+
+        private void Update()
+        {
+            ContractSystem system = ContractSystem.Instance;
+            if (system == null || HighLogic.CurrentGame == null)
+                return;
+            foreach (ConfiguredContract c in system.Contracts.OfType<ConfiguredContract>().ToList())
+            {
+                bool active = c.ContractState == Contract.State.Active;
+                if (c.contractType.Requirements.All(r => (active && !r.checkOnActiveContract) || r.CheckRequirement(c)))
+                    continue;
+                if (active) c.Fail();
+                else c.Withdraw();
+            }
+            var refused = new HashSet<ContractType>(offers.Where(c => c.ContractState == Contract.State.Declined || c.ContractState == Contract.State.Withdrawn).Select(c => c.contractType));
+            int limit = HighLogic.CurrentGame.Parameters.CustomParams<ContractConfiguratorParameters>().trivialContractLimit; // the stand-in's types are all trivial
+            foreach (ContractType t in ContractType.AllValidContractTypes)
+            {
+                if (system.Contracts.Count(c => c.ContractState == Contract.State.Offered) >= limit)
+                    break;
+                if (refused.Contains(t) || system.Contracts.Any(c => c is ConfiguredContract cc && cc.contractType == t)
+                    || (t.maxCompletions > 0 && t.ActualCompletions() >= t.maxCompletions) || !t.Requirements.All(r => r.CheckRequirement(null)))
+                    continue;
+                var contract = new ConfiguredContract(t);
+                offers.Add(contract);
+                contract.Offer();
+                if (t.autoAccept)
+                    contract.Accept();
+            }
+        }
     }
 
     public class ContractConfiguratorParameters : GameParameters.CustomParameterNode

@@ -35,6 +35,7 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
+            assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ContractConfigurator.dll"))); // the other plug-in that adds its own addons
             StartAddons(KSPAddon.Startup.Instantly);
             PlayerLoop.RunFrame();
             PartLoader.LoadParts();
@@ -90,6 +91,19 @@ namespace Host
             StartAddons(KSPAddon.Startup.EveryScene);
             GameEvents.onLevelWasLoaded.Fire(scene);
         }
+
+        /// <summary>Mission Control's list: the offered and active contracts with their parameters' states.</summary>
+        public void ListContracts()
+        {
+            foreach (Contracts.Contract c in Contracts.ContractSystem.Instance?.Contracts ?? new List<Contracts.Contract>())
+                Console.WriteLine("[CONTRACT] " + ((c as ContractConfigurator.ConfiguredContract)?.subType ?? c.Title) + " (" + c.ContractState + ") " + c.Title
+                    + ": " + string.Join("; ", c.AllParameters.Select(p => p.Title + " [" + p.State + "]")));
+        }
+
+        /// <summary>The offered or active contract of that contract type (or title).</summary>
+        public Contracts.Contract Contract(string name) =>
+            Contracts.ContractSystem.Instance?.Contracts.FirstOrDefault(c => (c as ContractConfigurator.ConfiguredContract)?.subType == name || c.Title == name)
+            ?? throw new ArgumentException("no offered or active contract " + name);
 
         /// <summary>Loads a craft file into the editor's ship, in place of the parts there.</summary>
         public void LoadCraft(string path)

@@ -6,6 +6,7 @@
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      action NAME (each action of that name, as an action group)
 //   facility BUILDING (its management window)      upgrade (its upgrade button)
+//   contracts (offered and active)      accept|decline|cancel CONTRACTTYPE
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
 // game's own flags (those starting with "-", e.g. -axe-autotest). The game's
 // root folder is the nearest folder at or above the current one that holds GameData/RP-AXE.
@@ -67,6 +68,10 @@ while ((line = Console.ReadLine()) != null)
             case "action": host.Action(Rest(line)); break;
             case "facility": host.Facility(words[1]); break;
             case "upgrade": host.Upgrade(); break;
+            case "contracts": host.ListContracts(); break;
+            case "accept": host.Contract(Rest(line)).Accept(); host.RunFrames(1); break;
+            case "decline": host.Contract(Rest(line)).Decline(); host.RunFrames(1); break;
+            case "cancel": host.Contract(Rest(line)).Cancel(); host.RunFrames(1); break;
             case "save": host.Save(); break;
             case "quit": host.Quit(); return 0;
             default: Console.WriteLine("Unknown command: " + line); break;

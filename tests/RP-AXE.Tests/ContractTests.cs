@@ -9,7 +9,9 @@ namespace RPAxe.Tests
         [Fact]
         public void ContractTypesLoadedAfterAFirstEmptySyncAreStillSwitchedByPrograms()
         {
-            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            using var run = new GameRun();
+            ContractType.AllContractTypes.Clear();
+            run.Scene(GameScenes.SPACECENTER);
             Assert.Contains("0 contract type(s) visible, 0 hidden", run.Output);
             ContractType.AllContractTypes.Add(new ContractType { name = "standinUnrestricted" });
             try
@@ -18,6 +20,21 @@ namespace RPAxe.Tests
                 Assert.Contains("1 contract type(s) visible, 0 hidden", run.Output);
             }
             finally { ContractType.AllContractTypes.Clear(); }
+        }
+
+        [Fact]
+        public void AcceptedCharterActivatesItsProgramWhoseContractsAreOfferedAndKeptInTheSave()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            Assert.Contains("8 contract type(s) loaded", run.Output); // each factory loads its node, optional values left out
+            run.Host.Contract("AXE_Begin_Sounding").Accept();
+            run.Host.RunFrames(2);
+            Assert.True(AxeProgramHandler.Instance.IsActive("Sounding"));
+            run.Host.Contract("AXE_Sounding_Avionics").Decline();
+            run.Scene(GameScenes.EDITOR).Scene(GameScenes.SPACECENTER);
+            run.Host.ListContracts();
+            Assert.Contains("[CONTRACT] AXE_Sounding_Downrange (Offered) Fly downrange: Fly 10 km downrange [Incomplete]", run.Output);
+            Assert.DoesNotContain("[CONTRACT] AXE_Begin_Sounding", run.Output); // completed once, its limit
         }
     }
 }

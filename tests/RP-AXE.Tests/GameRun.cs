@@ -26,6 +26,8 @@ namespace RPAxe.Tests
                 File.WriteAllText(SavePath, save);
             }
             Console.SetOut(_out);
+            // a fresh game process: the plug-in's static state starts empty
+            HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.AxeProgramGroupVisibility"), "_loadable").SetValue(null, null);
             Host = new GameHost(Root, SaveFolder);
             Host.Start();
         }
