@@ -328,6 +328,8 @@ namespace ContractConfigurator
                 return;
             foreach (ConfiguredContract c in system.Contracts.OfType<ConfiguredContract>().ToList())
             {
+                if (!offers.Contains(c))
+                    offers.Add(c);
                 bool active = c.ContractState == Contract.State.Active;
                 if (c.contractType.Requirements.All(r => (active && !r.checkOnActiveContract) || r.CheckRequirement(c)))
                     continue;
@@ -344,7 +346,6 @@ namespace ContractConfigurator
                     || (t.maxCompletions > 0 && t.ActualCompletions() >= t.maxCompletions) || !t.Requirements.All(r => r.CheckRequirement(null)))
                     continue;
                 var contract = new ConfiguredContract(t);
-                offers.Add(contract);
                 contract.Offer();
                 if (t.autoAccept)
                     contract.Accept();

@@ -36,5 +36,16 @@ namespace RPAxe.Tests
             Assert.Contains("[CONTRACT] AXE_Sounding_Downrange (Offered) Fly downrange: Fly 10 km downrange [Incomplete]", run.Output);
             Assert.DoesNotContain("[CONTRACT] AXE_Begin_Sounding", run.Output); // completed once, its limit
         }
+
+        [Fact]
+        public void ACompletedConclusionContractInTheSaveConcludesItsProgram()
+        {
+            string save = "GAME\n{\nMode = CAREER\nSCENARIO\n{\nname = AxeProgramHandler\nactiveProgram = Sounding\n}\n"
+                + "SCENARIO\n{\nname = ContractSystem\nCONTRACT_FINISHED\n{\ntype = ConfiguredContract\nstate = Completed\nsubtype = AXE_Complete_Sounding\n"
+                + "PARAM\n{\nname = AxeAlwaysComplete\nstate = Complete\n}\n}\n}\n}\n";
+            using var run = new GameRun(save).Scene(GameScenes.SPACECENTER);
+            Assert.Contains("Program Sounding has a completed conclusion contract", run.Output);
+            Assert.True(AxeProgramHandler.Instance.IsConcluded("Sounding"));
+        }
     }
 }
