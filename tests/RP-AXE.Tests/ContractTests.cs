@@ -47,5 +47,18 @@ namespace RPAxe.Tests
             Assert.Contains("Program Sounding has a completed conclusion contract", run.Output);
             Assert.True(AxeProgramHandler.Instance.IsConcluded("Sounding"));
         }
+
+        [Fact]
+        public void AFactoryValueMayCallTheRegisteredPayloadFunctionAndABadValueRefusesTheNode()
+        {
+            using var run = new GameRun();
+            var factory = new RPAxe.Contracts.DownrangeDistanceFactory();
+            var node = new ConfigNode("PARAMETER");
+            node.AddValue("distance", "RP1CommsPayload()");
+            Assert.True(factory.Load(node));
+            Assert.Equal("Fly 0.1 km downrange", factory.Generate(null).Title);
+            node.SetValue("distance", "-5");
+            Assert.False(factory.Load(node));
+        }
     }
 }
