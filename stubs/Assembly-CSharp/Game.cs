@@ -156,11 +156,16 @@ public class GameParameters
     public abstract class CustomParameterNode { }
 
     private readonly Dictionary<Type, CustomParameterNode> custom = new Dictionary<Type, CustomParameterNode>();
+    private ConfigNode saved = new ConfigNode();
 
+    /// <summary>A plug-in's settings, read from the saved node of its class name the first time they are asked for.</summary>
     public T CustomParams<T>() where T : CustomParameterNode, new()
     {
         if (!custom.TryGetValue(typeof(T), out CustomParameterNode node))
+        {
             custom[typeof(T)] = node = new T();
+            Read(saved.GetNode(typeof(T).Name), node);
+        }
         return (T)node;
     }
 
@@ -188,15 +193,19 @@ public class GameParameters
     /// <summary>Each section reads its public fields from the child node of its own name (CAREER, FLIGHT).</summary>
     public void Load(ConfigNode node)
     {
+        saved = node;
         foreach ((string section, object values) in Sections())
-        {
-            ConfigNode sub = node.GetNode(section);
-            if (sub == null)
-                continue;
-            foreach (FieldInfo f in values.GetType().GetFields())
-                if (sub.HasValue(f.Name))
-                    f.SetValue(values, Convert.ChangeType(sub.GetValue(f.Name), f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
-        }
+            Read(node.GetNode(section), values);
+    }
+
+    private static void Read(ConfigNode sub, object values)
+    {
+        if (sub == null)
+            return;
+        foreach (FieldInfo f in values.GetType().GetFields())
+            if (sub.HasValue(f.Name))
+                f.SetValue(values, f.FieldType.IsEnum ? Enum.Parse(f.FieldType, sub.GetValue(f.Name))
+                    : Convert.ChangeType(sub.GetValue(f.Name), f.FieldType, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     public void Save(ConfigNode node)
@@ -213,6 +222,8 @@ public class GameParameters
     {
         yield return ("CAREER", Career);
         yield return ("FLIGHT", Flight);
+        foreach (CustomParameterNode c in custom.Values)
+            yield return (c.GetType().Name, c);
     }
 }
 
