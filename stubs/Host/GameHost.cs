@@ -165,7 +165,7 @@ namespace Host
             Console.WriteLine("Vessel '" + v.vesselName + "' " + v.situation + ": " + string.Join(", ", v.parts.Select(p => p.partInfo.title)));
         }
 
-        /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), situation, lat or lon (degrees).</summary>
+        /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), vspeed (vertical, m/s), situation, lat or lon (degrees), body.</summary>
         public void SetVessel(string what, string value)
         {
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
@@ -178,8 +178,11 @@ namespace Host
                 case "lon": lon = double.Parse(value, CultureInfo.InvariantCulture); break;
                 case "situation": situation = Enum.Parse<Vessel.Situations>(value, true); break;
                 case "speed": v.srfSpeed = double.Parse(value, CultureInfo.InvariantCulture); break;
-                default: throw new ArgumentException("set altitude|speed|situation|lat|lon VALUE");
+                case "vspeed": v.verticalSpeed = double.Parse(value, CultureInfo.InvariantCulture); break;
+                case "body": v.mainBody = FlightGlobals.Bodies.Find(b => b.bodyName == value) ?? throw new ArgumentException("no body " + value); break;
+                default: throw new ArgumentException("set altitude|speed|vspeed|situation|lat|lon|body VALUE");
             }
+            v.horizontalSrfSpeed = Math.Sqrt(Math.Max(0, v.srfSpeed * v.srfSpeed - v.verticalSpeed * v.verticalSpeed));
             v.Place(lat, lon, alt, situation);
             Console.WriteLine("Vessel " + v.situation + " at " + v.altitude.ToString("0") + " m, " + v.latitude.ToString("0.###") + "°, "
                 + v.longitude.ToString("0.###") + "°, " + v.srfSpeed.ToString("0") + " m/s");

@@ -2,7 +2,7 @@
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
-//   set altitude|speed|situation|lat|lon VALUE (the active vessel)      stage      revert      recover
+//   set altitude|speed|vspeed|situation|lat|lon|body VALUE (the active vessel)      stage      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      action NAME (each action of that name, as an action group)
 //   facility BUILDING (its management window)      upgrade (its upgrade button)

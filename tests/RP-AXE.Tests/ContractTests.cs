@@ -60,5 +60,35 @@ namespace RPAxe.Tests
             node.SetValue("distance", "-5");
             Assert.False(factory.Load(node));
         }
+
+        [Fact]
+        public void ASteepLandingLeavesTheLandingContractOpenAndAShallowOneCompletesIt()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            run.Host.Contract("AXE_Begin_Sounding").Accept();
+            run.Host.RunFrames(2);
+            run.Host.Contract("AXE_Sounding_Avionics").Decline();
+            run.Host.Contract("AXE_Sounding_Downrange").Decline();
+            run.Host.RunFrames(1);
+            run.Host.Contract("AXE_Sounding_Landing").Accept();
+            run.Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinProbeCore");
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(1);
+            Land(run, "-50");
+            Assert.DoesNotContain("Contract completed: Land horizontally", run.Output);
+            Land(run, "-1");
+            Assert.Contains("Contract completed: Land horizontally", run.Output);
+        }
+
+        private static void Land(GameRun run, string verticalSpeed)
+        {
+            run.Host.SetVessel("situation", "FLYING");
+            run.Host.SetVessel("speed", "100");
+            run.Host.SetVessel("vspeed", verticalSpeed);
+            run.Host.RunFrames(60);
+            run.Host.SetVessel("situation", "LANDED");
+            run.Host.RunFrames(60);
+        }
     }
 }
