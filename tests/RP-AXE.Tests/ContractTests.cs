@@ -23,7 +23,7 @@ namespace RPAxe.Tests
         }
 
         [Fact]
-        public void AcceptedCharterActivatesItsProgramWhoseContractsAreOfferedAndKeptInTheSave()
+        public void AcceptedCharterActivatesItsProgramAndTakesOnItsFirstFlightKeptInTheSave()
         {
             using var run = new GameRun().Scene(GameScenes.SPACECENTER);
             Assert.Contains("8 contract type(s) loaded", run.Output); // each factory loads its node, optional values left out
@@ -33,7 +33,7 @@ namespace RPAxe.Tests
             run.Host.Contract("AXE_Sounding_Avionics").Decline();
             run.Scene(GameScenes.EDITOR).Scene(GameScenes.SPACECENTER);
             run.Host.ListContracts();
-            Assert.Contains("[CONTRACT] AXE_Sounding_Downrange (Offered) Fly downrange: Fly 10 km downrange [Incomplete]", run.Output);
+            Assert.Contains("[CONTRACT] AXE_Sounding_Downrange (Active) Fly downrange: Fly 10 km downrange [Incomplete]", run.Output); // accepted with the charter
             Assert.DoesNotContain("[CONTRACT] AXE_Begin_Sounding", run.Output); // completed once, its limit
         }
 
@@ -68,7 +68,6 @@ namespace RPAxe.Tests
             run.Host.Contract("AXE_Begin_Sounding").Accept();
             run.Host.RunFrames(2);
             run.Host.Contract("AXE_Sounding_Avionics").Decline();
-            run.Host.Contract("AXE_Sounding_Downrange").Decline();
             run.Host.RunFrames(1);
             run.Host.Contract("AXE_Sounding_Landing").Accept();
             run.Scene(GameScenes.EDITOR);
