@@ -1,3 +1,4 @@
+using System.Linq;
 using ContractConfigurator;
 using Xunit;
 
@@ -78,6 +79,19 @@ namespace RPAxe.Tests
             Assert.DoesNotContain("Contract completed: Land horizontally", run.Output);
             Land(run, "-1");
             Assert.Contains("Contract completed: Land horizontally", run.Output);
+        }
+
+        [Fact]
+        public void OffersFollowTheMissionControlLevel()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            run.Host.Facility("MissionControl");
+            run.Host.Upgrade();
+            run.Scene(GameScenes.SPACECENTER);
+            Assert.Contains("[AXE] Contract tier limits flattened to 4.", run.Output);
+            run.Host.Contract("AXE_Begin_Sounding").Accept();
+            run.Host.RunFrames(2);
+            Assert.Equal(4, global::Contracts.ContractSystem.Instance.Contracts.Count(c => c.ContractState == global::Contracts.Contract.State.Offered));
         }
 
         private static void Land(GameRun run, string verticalSpeed)
