@@ -535,4 +535,8 @@ public class ModuleScienceExperiment : PartModule, IScienceDataContainer
     [KSPField] public string experimentID;
     public List<ScienceData> data = new List<ScienceData>();
     public ScienceData[] GetData() => data.ToArray();
+
+    /// <summary>Runs the experiment: its data is filed as "experiment@body situation".</summary>
+    [KSPEvent(guiActive = true, guiName = "Run experiment")]
+    public void DeployExperiment() => data.Add(new ScienceData(experimentID + "@" + vessel.mainBody.bodyName + vessel.situation));
 }

@@ -65,20 +65,43 @@ namespace RPAxe.Tests
         [Fact]
         public void ASteepLandingLeavesTheLandingContractOpenAndAShallowOneCompletesIt()
         {
-            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
-            run.Host.Contract("AXE_Begin_Sounding").Accept();
-            run.Host.RunFrames(2);
-            run.Host.Contract("AXE_Sounding_Avionics").Decline();
-            run.Host.RunFrames(1);
-            run.Host.Contract("AXE_Sounding_Landing").Accept();
-            run.Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinProbeCore");
-            EditorLogic.fetch.goForLaunch();
-            run.Host.RunFrames(1);
+            using var run = Fly("AXE_Sounding_Landing", "standinProbeCore");
             Land(run, "-50");
             Assert.DoesNotContain("Contract completed: Land horizontally", run.Output);
             Land(run, "-1");
             Assert.Contains("Contract completed: Land horizontally", run.Output);
+        }
+
+        [Fact]
+        public void TheSamplesContractWaitsForTheExperimentsData()
+        {
+            using var run = Fly("AXE_Sounding_Samples", "standinProbeCore", "standinThermometer");
+            run.Host.RunFrames(200);
+            Assert.DoesNotContain("Contract completed: Bring back temperature data", run.Output);
+            run.Host.Event("standinThermometer", "Run experiment");
+            run.Host.RunFrames(200);
+            Assert.Contains("Contract completed: Bring back temperature data", run.Output);
+        }
+
+        /// <summary>The Sounding program started, the other offers declined until this one is accepted, and these parts launched.</summary>
+        private static GameRun Fly(string contractType, params string[] parts)
+        {
+            var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            run.Host.Contract("AXE_Begin_Sounding").Accept();
+            run.Host.RunFrames(2);
+            var system = global::Contracts.ContractSystem.Instance;
+            while (!system.Contracts.Any(c => (c as ConfiguredContract)?.subType == contractType))
+            {
+                system.Contracts.First(c => c.ContractState == global::Contracts.Contract.State.Offered).Decline();
+                run.Host.RunFrames(1);
+            }
+            run.Host.Contract(contractType).Accept();
+            run.Scene(GameScenes.EDITOR);
+            foreach (string part in parts)
+                run.Host.AddPart(part);
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(1);
+            return run;
         }
 
         [Fact]
