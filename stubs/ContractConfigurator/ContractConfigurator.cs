@@ -233,7 +233,8 @@ namespace ContractConfigurator
     public class ContractType
     {
         public static readonly List<ContractType> AllContractTypes = new List<ContractType>();
-        public static IEnumerable<ContractType> AllValidContractTypes => AllContractTypes.Where(t => t.enabled);
+        /// <summary>The types that loaded (a type that fails to load is not kept), whether Mission Control shows them or not.</summary>
+        public static IEnumerable<ContractType> AllValidContractTypes => AllContractTypes;
 
         public string name;
         public string title;
@@ -338,7 +339,7 @@ namespace ContractConfigurator
             }
             var refused = new HashSet<ContractType>(offers.Where(c => c.ContractState == Contract.State.Declined || c.ContractState == Contract.State.Withdrawn).Select(c => c.contractType));
             int limit = HighLogic.CurrentGame.Parameters.CustomParams<ContractConfiguratorParameters>().trivialContractLimit; // the stand-in's types are all trivial
-            foreach (ContractType t in ContractType.AllValidContractTypes)
+            foreach (ContractType t in ContractType.AllValidContractTypes.Where(t => t.enabled))
             {
                 if (system.Contracts.Count(c => c.ContractState == Contract.State.Offered) >= limit)
                     break;
