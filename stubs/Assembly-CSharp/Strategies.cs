@@ -83,5 +83,6 @@ namespace Strategies.Effects
     {
         private Currency input;
         private Currency output;
+        private float minRate, maxRate, minShare;
     }
 }

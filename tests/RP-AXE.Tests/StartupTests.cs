@@ -77,7 +77,7 @@ namespace RPAxe.Tests
         public void FundraisingTipStaysSilentBelowTheThresholdOrWithTheCampaignRunning(string rep, string active)
         {
             string save = "GAME\n{\nMode = CAREER\nSCENARIO\n{\nname = Reputation\n" + rep + "\n}\n"
-                + "SCENARIO\n{\nname = StrategySystem\nSTRATEGY\n{\nname = FundraisingCampaign\n" + active + "\n}\n}\n}\n";
+                + "SCENARIO\n{\nname = StrategySystem\nSTRATEGY\n{\nname = FundraisingCampaignCfg\n" + active + "\n}\n}\n}\n";
             using var run = new GameRun(save).Scene(GameScenes.SPACECENTER);
             Assert.NotNull(StrategySystem.Instance);
             Assert.DoesNotContain("[POPUP]", run.Output);
