@@ -113,8 +113,7 @@ namespace Contracts
             ContractState = (State)Enum.Parse(typeof(State), node.GetValue("state"));
             OnLoad(node);
             foreach (ConfigNode n in node.GetNodes("PARAM"))
-                AddParameter((ContractParameter)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(ContractParameter), n.GetValue("name"))
-                    ?? throw new ArgumentException("no contract parameter " + n.GetValue("name")))).Load(n);
+                AddParameter(AssemblyLoader.Create<ContractParameter>(n.GetValue("name"))).Load(n);
         }
 
         public virtual string Title => GetType().Name;
@@ -214,8 +213,7 @@ namespace Contracts
             {
                 try
                 {
-                    var c = (Contract)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(Contract), n.GetValue("type"))
-                        ?? throw new ArgumentException("no contract class " + n.GetValue("type")));
+                    var c = AssemblyLoader.Create<Contract>(n.GetValue("type"));
                     c.Load(n);
                     (n.name == "CONTRACT_FINISHED" ? ContractsFinished : Contracts).Add(c);
                 }

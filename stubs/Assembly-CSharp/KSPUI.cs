@@ -660,10 +660,17 @@ public static class AssemblyLoader
 
     public static readonly List<LoadedAssembly> loadedAssemblies = new List<LoadedAssembly>();
 
-    /// <summary>The class of that name deriving from the base type, in any loaded assembly; null when there is none.</summary>
-    public static Type GetClassByName(Type baseType, string name) =>
+    /// <summary>The classes deriving from the base type (or implementing it), in any loaded assembly.</summary>
+    public static IEnumerable<Type> Classes(Type baseType) =>
         AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetExportedTypes())
-            .FirstOrDefault(t => t.Name == name && baseType.IsAssignableFrom(t) && !t.IsAbstract);
+            .Where(t => baseType.IsAssignableFrom(t) && !t.IsAbstract);
+
+    /// <summary>The class of that name deriving from the base type, in any loaded assembly; null when there is none.</summary>
+    public static Type GetClassByName(Type baseType, string name) => Classes(baseType).FirstOrDefault(t => t.Name == name);
+
+    /// <summary>A new object of the class of that name deriving from T; ArgumentException when there is none.</summary>
+    public static T Create<T>(string name) =>
+        (T)Activator.CreateInstance(GetClassByName(typeof(T), name) ?? throw new ArgumentException("no " + typeof(T).Name + " class " + name));
 }
 
 public class ModuleReactionWheel : PartModule

@@ -191,7 +191,7 @@ namespace ContractConfigurator
     {
         private void Awake()
         {
-            foreach (Type t in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a => a.GetExportedTypes()).Where(t => typeof(ExpressionParser.IExpressionParserRegistrer).IsAssignableFrom(t) && !t.IsAbstract && !t.IsInterface))
+            foreach (Type t in AssemblyLoader.Classes(typeof(ExpressionParser.IExpressionParserRegistrer)))
                 ((ExpressionParser.IExpressionParserRegistrer)Activator.CreateInstance(t)).RegisterExpressionParsers();
             ContractType.AllContractTypes.Clear();
             foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("CONTRACT_TYPE"))
@@ -289,8 +289,7 @@ namespace ContractConfigurator
                 ?? throw new ArgumentException("no contract type " + node.GetValue("subtype"));
             foreach (ConfigNode n in node.GetNodes("BEHAVIOUR"))
             {
-                var b = (ContractBehaviour)Activator.CreateInstance(AssemblyLoader.GetClassByName(typeof(ContractBehaviour), n.GetValue("name"))
-                    ?? throw new ArgumentException("no contract behaviour " + n.GetValue("name")));
+                var b = AssemblyLoader.Create<ContractBehaviour>(n.GetValue("name"));
                 b.contract = this;
                 b.Load(n);
                 Behaviours.Add(b);
@@ -320,7 +319,7 @@ namespace ContractConfigurator
         GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
     public class ContractPreLoader : ScenarioModule
     {
-        private readonly List<ConfiguredContract> offers = new List<ConfiguredContract>();
+        private readonly HashSet<ConfiguredContract> offers = new HashSet<ConfiguredContract>();
 
         private void Update()
         {
@@ -329,8 +328,7 @@ namespace ContractConfigurator
                 return;
             foreach (ConfiguredContract c in system.Contracts.OfType<ConfiguredContract>().ToList())
             {
-                if (!offers.Contains(c))
-                    offers.Add(c);
+                offers.Add(c);
                 bool active = c.ContractState == Contract.State.Active;
                 if (c.contractType.Requirements.All(r => (active && !r.checkOnActiveContract) || r.CheckRequirement(c)))
                     continue;
