@@ -203,8 +203,11 @@ namespace Host
             button.onClick?.Invoke();
         }
 
+        /// <summary>The parts of the editor's craft, or of the active vessel in flight.</summary>
+        private static List<Part> ShownParts() => HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship.parts : FlightGlobals.ActiveVessel?.parts;
+
         private static Part FindPart(string name) =>
-            (HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship.parts : FlightGlobals.ActiveVessel?.parts)?.Find(p => p.partInfo.name == name)
+            ShownParts()?.Find(p => p.partInfo.name == name)
             ?? throw new ArgumentException("no part " + name + (HighLogic.LoadedSceneIsEditor ? " in the editor" : " on the active vessel"));
 
         /// <summary>Opens a part's action window and prints what it shows.</summary>
@@ -246,8 +249,7 @@ namespace Host
         /// <summary>Fires an action group holding each active [KSPAction] of that name on the craft or the active vessel.</summary>
         public void Action(string guiName)
         {
-            List<Part> parts = HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship.parts : FlightGlobals.ActiveVessel?.parts;
-            List<BaseAction> actions = (parts ?? new List<Part>()).SelectMany(p => p.Modules).SelectMany(m => m.Actions)
+            List<BaseAction> actions = (ShownParts() ?? new List<Part>()).SelectMany(p => p.Modules).SelectMany(m => m.Actions)
                 .Where(a => a.active && string.Equals(a.guiName, guiName, StringComparison.OrdinalIgnoreCase)).ToList();
             if (actions.Count == 0)
                 throw new ArgumentException("no action '" + guiName + "'");
