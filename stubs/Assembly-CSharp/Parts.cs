@@ -99,6 +99,7 @@ public class BaseField
     internal System.Reflection.FieldInfo field;
     internal bool isPersistant;
     public object GetValue(object host) => field.GetValue(host);
+    public void SetValue(object value, object host) => field.SetValue(host, Convert.ChangeType(value, field.FieldType, System.Globalization.CultureInfo.InvariantCulture));
 }
 
 public class BaseFieldList : List<BaseField>
@@ -346,6 +347,13 @@ public class Part : MonoBehaviour
 
     /// <summary>The part's dry mass: its config mass and what its IPartMassModifier modules add.</summary>
     public void UpdateMass() => mass = prefabMass + GetModuleMass(prefabMass);
+
+    /// <summary>In the editor the part's mass follows its modules each frame, after their updates.</summary>
+    private void LateUpdate()
+    {
+        if (HighLogic.LoadedSceneIsEditor)
+            UpdateMass();
+    }
 
     /// <summary>The game starts a part's modules in the scene it is placed in: OnStart for each, then OnStartFinished.</summary>
     private void Start()

@@ -35,7 +35,8 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
-            assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "ContractConfigurator.dll"))); // the other plug-in that adds its own addons
+            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll" }) // the other plug-ins, with their addons and part modules
+                assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
             StartAddons(KSPAddon.Startup.Instantly);
             PlayerLoop.RunFrame();
             PartLoader.LoadParts();
@@ -243,6 +244,22 @@ namespace Host
                 ?? throw new ArgumentException("no button '" + guiName + "' in the menu of " + partName);
             e.Invoke();
             RunFrames(1);
+            PrintMenu();
+        }
+
+        /// <summary>Sets a field of a part's menu (by its shown name), as its slider would, and tells the editor the ship changed.</summary>
+        public void Tweak(string partName, string guiName, string value)
+        {
+            bool editor = HighLogic.LoadedSceneIsEditor;
+            PartModule module = FindPart(partName).Modules.FirstOrDefault(m => m.Fields.Any(f => (editor ? f.guiActiveEditor : f.guiActive) && string.Equals(f.guiName, guiName, StringComparison.OrdinalIgnoreCase)))
+                ?? throw new ArgumentException("no field '" + guiName + "' in the menu of " + partName);
+            BaseField field = module.Fields.First(f => (editor ? f.guiActiveEditor : f.guiActive) && string.Equals(f.guiName, guiName, StringComparison.OrdinalIgnoreCase));
+            object old = field.GetValue(module);
+            field.SetValue(value, module);
+            (editor ? field.uiControlEditor : field.uiControlFlight)?.onFieldChanged?.Invoke(field, old);
+            RunFrames(1);
+            if (editor)
+                GameEvents.onEditorShipModified.Fire(EditorLogic.fetch.ship);
             PrintMenu();
         }
 

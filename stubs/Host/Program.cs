@@ -65,6 +65,10 @@ while ((line = Console.ReadLine()) != null)
             case "choose": host.Choose(Rest(line)); host.RunFrames(1); break;
             case "menu": host.Menu(words[1]); break;
             case "event": host.Event(words[1], Rest(Rest(line))); break;
+            case "tweak":
+                string[] setting = Rest(Rest(line)).Split('=', 2);
+                host.Tweak(words[1], setting[0].Trim(), setting[1].Trim());
+                break;
             case "action": host.Action(Rest(line)); break;
             case "facility": host.Facility(words[1]); break;
             case "upgrade": host.Upgrade(); break;

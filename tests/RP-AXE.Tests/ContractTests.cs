@@ -83,6 +83,17 @@ namespace RPAxe.Tests
             Assert.Contains("Contract completed: Bring back temperature data", run.Output);
         }
 
+        [Fact]
+        public void TheAvionicsContractCompletesOnceTheCoresGuidanceIsResearched()
+        {
+            using var run = Fly("AXE_Sounding_Avionics", "standinProbeCore");
+            run.Host.RunFrames(60);
+            Assert.DoesNotContain("Contract completed: Fly under avionics control", run.Output);
+            ResearchAndDevelopment.Instance.Research("gnc_postWarAvionics");
+            run.Host.RunFrames(60);
+            Assert.Contains("Contract completed: Fly under avionics control", run.Output);
+        }
+
         /// <summary>The Sounding program started, the other offers declined until this one is accepted, and these parts launched.</summary>
         private static GameRun Fly(string contractType, params string[] parts)
         {
@@ -99,6 +110,7 @@ namespace RPAxe.Tests
             run.Scene(GameScenes.EDITOR);
             foreach (string part in parts)
                 run.Host.AddPart(part);
+            run.Host.RunFrames(2);
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(1);
             return run;
