@@ -576,7 +576,14 @@ public class GameVariables
 
     public float GetCraftMassLimit(float editorNormLevel, bool isPad) => editorNormLevel < 1f ? 18f + 122f * editorNormLevel : float.MaxValue;
     public float GetScienceCostLimit(float RnDnormLevel) => RnDnormLevel < 1f ? 100f + 400f * RnDnormLevel : float.MaxValue;
-    public float GetStrategyCommitRange(float adminNormLevel) => 0.25f + 0.75f * adminNormLevel;
+    /// <summary>The commit range from the lowest to the highest Administration level: `commitRange = MIN, MAX` of a
+    /// CUSTOMBARNKIT { ADMINISTRATION } node of the loaded configs (the facility-levels plug-in's part), else 0.25, 1.</summary>
+    public float GetStrategyCommitRange(float adminNormLevel)
+    {
+        string range = GameDatabase.Instance?.GetConfigNodes("CUSTOMBARNKIT").Select(n => n.GetNode("ADMINISTRATION")?.GetValue("commitRange")).LastOrDefault(v => v != null) ?? "0.25, 1";
+        float[] ends = range.Split(',').Select(v => float.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+        return Mathf.Lerp(ends[0], ends[1], adminNormLevel);
+    }
     public int GetActiveContractsLimit(float mCnormLevel) => mCnormLevel < 1f ? 2 + (int)(5 * mCnormLevel) : int.MaxValue;
 }
 

@@ -126,5 +126,15 @@ namespace RPAxe.Tests
             ResearchAndDevelopment.Instance.Research("basicRocketry");
             Assert.True(PartUpgradeManager.Handler.IsUnlocked("standinEngineUpgrade"));
         }
+
+        [Fact]
+        public void EconomySelfTestFindsTheShippedContractsStrategyAndCommitRange()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            string report = (string)HarmonyLib.AccessTools.Method(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.AxeEconomySelfTest"), "SelfTestReport").Invoke(null, null);
+            Assert.Contains("budget OK", report);
+            Assert.Contains("commitRange=[0.5/0.75/1] (AXE's, OK)", report);
+            Assert.Contains("rate=125-157 OK", report);
+        }
     }
 }
