@@ -136,5 +136,18 @@ namespace RPAxe.Tests
             Assert.Contains("commitRange=[0.5/0.75/1] (AXE's, OK)", report);
             Assert.Contains("rate=125-157 OK", report);
         }
-    }
+
+        [Fact]
+        public void TrackingStationUpgradeWaitsForItsGateTech()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            run.Host.Facility("TrackingStation");
+            run.Host.Upgrade();
+            Assert.Contains("level 0/2: [<color=#ff9900>Requires: basicRocketry</color>] (disabled)", run.Output);
+            ResearchAndDevelopment.Instance.Research("basicRocketry");
+            run.Host.Facility("TrackingStation");
+            run.Host.Upgrade();
+            Assert.Contains("SpaceCenter/TrackingStation upgraded to level 1", run.Output);
+        }
+}
 }
