@@ -2,7 +2,8 @@
  * In the spaceplane hangar, a Harmony prefix on the stock launch call replaces the launch with a
  * window whenever an airlaunch level is unlocked and the ship has parts. The window measures the
  * ship once when it opens and parses the typed fields on every GUI pass. On confirmation it
- * charges the fee and stores the parameters in AxeAirlaunchState. Both the Airlaunch and Runway
+ * stores the parameters in AxeAirlaunchState and the fee to charge once the launch passes every
+ * other gate (a prefix on FlightDriver.StartWithNewLaunch that runs last). Both the Airlaunch and Runway
  * buttons only raise _launchQueued, and the next Update calls Resume. Resume sets the static
  * _resume bypass and invokes goForLaunch by reflection, so the prefix lets exactly that one call
  * through. Cancel, and scene teardown while the window is open, instead remove the stock launch
@@ -17,7 +18,7 @@ namespace RPAxe.Airlaunch
 {
     /// <summary>
     /// Airlaunch "launch point": a Harmony prefix on EditorLogic.goForLaunch opens the airlaunch window
-    /// for hangar craft. Airlaunch charges the fee, stores the pending parameters and queues one
+    /// for hangar craft. Airlaunch arms the fee, stores the pending parameters and queues one
     /// re-invocation of goForLaunch, which the prefix lets through so the vessel spawns normally; the
     /// flight addon then moves it into the air. The re-invocation is deferred to the next Update because
     /// goForLaunch is itself the caller of the window's button handler.
@@ -41,6 +42,7 @@ namespace RPAxe.Airlaunch
         /// </summary>
         static MethodInfo _goForLaunch;
         static bool _resume; // set only for the deferred re-invoke, so the prefix doesn't re-open the dialog
+        static double _feeDue; // the armed airlaunch's fee, charged when the launch really starts
 
         /// <summary>
         /// True while the window is shown: OnGUI draws only then, and the prefix swallows launch
@@ -81,6 +83,7 @@ namespace RPAxe.Airlaunch
             // Runs on every editor entry, ahead of the once-only patch guard, so the clear happens
             // even when the hook already exists.
             AxeAirlaunchState.Clear();
+            _feeDue = 0;
             if (_patched) return;
             _patched = true;
 
@@ -92,6 +95,8 @@ namespace RPAxe.Airlaunch
             // method.
             var prefix = new HarmonyMethod(typeof(AxeAirlaunchEditor).GetMethod(nameof(GoForLaunchPrefix), BindingFlags.Static | BindingFlags.NonPublic));
             new Harmony("rpaxe.airlaunch").Patch(_goForLaunch, prefix: prefix);
+            new Harmony("rpaxe.airlaunch").Patch(AccessTools.Method(typeof(FlightDriver), nameof(FlightDriver.StartWithNewLaunch)),
+                prefix: new HarmonyMethod(typeof(AxeAirlaunchEditor).GetMethod(nameof(ChargeFeePrefix), BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last });
             Debug.Log("[AXE] airlaunch editor hook applied (EditorLogic.goForLaunch).");
         }
 
@@ -127,6 +132,15 @@ namespace RPAxe.Airlaunch
             // OpenWindow returns false when there is no level or the ship has no parts, and the
             // negation then lets the stock launch proceed.
             return !Instance.OpenWindow();
+        }
+
+        // After the other prefixes (the unpaid-parts gate may send the player back): the fee is paid
+        // only by a launch that goes ahead.
+        static void ChargeFeePrefix(bool __runOriginal)
+        {
+            if (!__runOriginal || _feeDue <= 0) return;
+            Funding.Instance?.AddFunds(-_feeDue, TransactionReasons.VesselRollout);
+            _feeDue = 0;
         }
 
         static void ReleaseStockLaunchLock()
@@ -232,6 +246,8 @@ namespace RPAxe.Airlaunch
                 // Closes the window without a fee or pending parameters, so the stock launch runs
                 // on the next Update.
                 _open = false;
+                AxeAirlaunchState.SetPending(null);
+                _feeDue = 0;
                 _launchQueued = true; // launch conventionally on the next Update
             }
             if (GUILayout.Button("Cancel"))
@@ -259,10 +275,9 @@ namespace RPAxe.Airlaunch
                     _err = $"Insufficient funds ({Funding.Instance.Funds:N0} < {fee:N0})";
                     return;
                 }
-                // Charged as a negative AddFunds tagged VesselRollout, and only when the fee is
-                // positive.
-                if (fee > 0) Funding.Instance.AddFunds(-fee, TransactionReasons.VesselRollout);
             }
+            // Charged as a negative AddFunds tagged VesselRollout when the launch starts.
+            _feeDue = fee;
             // Stored before the queued launch so that the flight addon finds the parameters when
             // its scene starts.
             AxeAirlaunchState.SetPending(_p);

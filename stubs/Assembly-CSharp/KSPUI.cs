@@ -552,7 +552,8 @@ public class EditorLogic : MonoBehaviour
     public static EditorLogic fetch;
     public static string FlagURL = "";
     public ShipConstruct ship = new ShipConstruct();
-    public string launchSiteName = "LaunchPad";
+    /// <summary>The hangar's craft take off from the runway, the assembly building's from the pad.</summary>
+    public string launchSiteName = EditorDriver.editorFacility == EditorFacility.SPH ? "Runway" : "LaunchPad";
 
     private void Awake() => fetch = this;
     private void OnDestroy() { if (fetch == this) fetch = null; }

@@ -185,7 +185,13 @@ public class Vessel : MonoBehaviour
     public FlightCtrlState ctrlState = new FlightCtrlState();
     public Transform ReferenceTransform => transform;
 
-    private void FixedUpdate() => FeedInputFeed();
+    /// <summary>Each physics frame: the altitude follows where the vessel is, then the flight input.</summary>
+    private void FixedUpdate()
+    {
+        if (mainBody != null)
+            altitude = mainBody.GetAltitude(GetWorldPos3D());
+        FeedInputFeed();
+    }
 
     /// <summary>The frame's flight input: the autopilot has written ctrlState, then the post-autopilot callbacks run.</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]

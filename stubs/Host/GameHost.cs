@@ -37,6 +37,8 @@ namespace Host
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
             foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll" }) // the other plug-ins, with their addons and part modules
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
+            GameEvents.OnRevertToLaunchFlightState.Remove(OnRevertToLaunch);
+            GameEvents.OnRevertToLaunchFlightState.Add(OnRevertToLaunch);
             StartAddons(KSPAddon.Startup.Instantly);
             PlayerLoop.RunFrame();
             PartLoader.LoadParts();
@@ -131,6 +133,12 @@ namespace Host
         }
 
         /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>
+        private static Guid launchedVesselId;
+        private static bool reverting;
+
+        /// <summary>A revert to launch brings back the launched vessel, with its id.</summary>
+        private static void OnRevertToLaunch(FlightState state) => reverting = true;
+
         private static void PutInFlight(ConfigNode craft, ConfigNode state)
         {
             ShipConstruct ship = ShipConstruction.LoadShip(craft);
@@ -140,6 +148,9 @@ namespace Host
             v.vesselName = ship.shipName;
             v.parts = ship.parts;
             v.rootPart = ship.parts[0];
+            if (state == null)
+                v.id = launchedVesselId = reverting ? launchedVesselId : v.id;
+            reverting = false;
             foreach (Part p in ship.parts)
             {
                 p.vessel = v;

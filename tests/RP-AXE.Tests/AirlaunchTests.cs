@@ -1,0 +1,69 @@
+using KSP.UI.Screens;
+using UnityEngine;
+using Xunit;
+
+namespace RPAxe.Tests
+{
+    /// <summary>src/Airlaunch/: the hangar's airlaunch window, the flight's release and the unpaid-parts gate before it.</summary>
+    public class AirlaunchTests
+    {
+        [Fact]
+        public void AirlaunchReleasesTheCraftAtTheChosenAltitudeAndSpeedAndARevertRepeatsIt()
+        {
+            using var run = Hangar(false, "standinProbeCore");
+            double funds = Funding.Instance.Funds;
+            EditorLogic.fetch.goForLaunch();
+            GUI.Type("Altitude (m)", "8000");
+            GUI.Type("Velocity (m/s)", "200");
+            GUI.Click("Airlaunch");
+            run.Host.RunFrames(700);
+            Assert.Equal(funds - 5000, Funding.Instance.Funds);
+            Vessel v = FlightGlobals.ActiveVessel;
+            Assert.InRange(v.altitude, 7950, 8050); // held on a straight track for the countdown
+            Vector3d surfaceVelocity = v.orbitDriver.orbit.vel.xzy - Vector3d.Cross(v.mainBody.angularVelocity, v.GetWorldPos3D() - v.mainBody.position);
+            Assert.Equal(200, surfaceVelocity.magnitude, 0);
+
+            FlightDriver.RevertToLaunch();
+            run.Host.RunFrames(700);
+            Assert.Contains("reverted to launch -> repeating airlaunch", run.Output);
+            Assert.InRange(FlightGlobals.ActiveVessel.altitude, 7950, 8050);
+        }
+
+        [Fact]
+        public void AnAirlaunchSentBackByTheUnpaidPartsGateCostsNothingAndTheRunwayThenLaunchesFromTheGround()
+        {
+            using var run = Hangar(true, "standinProbeCore", "standinEngine");
+            double funds = Funding.Instance.Funds;
+            EditorLogic.fetch.goForLaunch();
+            GUI.Click("Airlaunch");
+            run.Host.RunFrames(2);
+            run.Host.Choose("Back");
+            Assert.Equal(funds, Funding.Instance.Funds);
+
+            EditorLogic.fetch.goForLaunch();
+            GUI.Click("Runway");
+            run.Host.RunFrames(2);
+            run.Host.Choose("Unlock");
+            run.Host.RunFrames(700);
+            Assert.Equal(funds - 2000, Funding.Instance.Funds);
+            Assert.DoesNotContain("airlaunch pending", run.Output);
+        }
+
+        /// <summary>The first airlaunch level researched (with the parts' own unpaid tech, for dev parts), these parts in the hangar.</summary>
+        private static GameRun Hangar(bool devParts, params string[] parts)
+        {
+            var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            ResearchAndDevelopment.Instance.Research("flightControl");
+            run.Scene(GameScenes.EDITOR, EditorFacility.SPH);
+            if (devParts)
+            {
+                ResearchAndDevelopment.Instance.Research("start");
+                ApplicationLauncher.Instance.buttons[1].SetTrue();
+            }
+            foreach (string part in parts)
+                run.Host.AddPart(part);
+            run.Host.RunFrames(2);
+            return run;
+        }
+    }
+}
