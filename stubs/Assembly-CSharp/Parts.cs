@@ -504,7 +504,19 @@ public class ShipConstruct
 
 public static class ShipConstruction
 {
-    public static Vector3 CalculateCraftSize(ShipConstruct ship) => new Vector3(1f, 1f, 1f);
+    /// <summary>The parts' boxes (`size = X, Y, Z` of a stand-in part's config, in metres; 1 m each way when not given)
+    /// stacked one above the other: the widest X and Z and the summed height.</summary>
+    public static Vector3 CalculateCraftSize(ShipConstruct ship)
+    {
+        Vector3 craft = Vector3.zero;
+        foreach (Part p in ship.parts)
+        {
+            Vector3 size = new Vector3(1f, 1f, 1f);
+            p.partInfo.partConfig?.TryGetValue("size", ref size);
+            craft = new Vector3(Mathf.Max(craft.x, size.x), craft.y + size.y, Mathf.Max(craft.z, size.z));
+        }
+        return craft;
+    }
 
     /// <summary>Builds the craft file's parts from their configs ("part = name_id" per PART node, with its saved MODULE nodes); null when the file cannot be read.</summary>
     public static ShipConstruct LoadShip(string filePath) => LoadShip(ConfigNode.Load(filePath));

@@ -49,6 +49,18 @@ namespace RPAxe.Tests
             Assert.DoesNotContain("airlaunch pending", run.Output);
         }
 
+        [Fact]
+        public void ACraftTallerThanTheLevelAllowsStaysOnTheGround()
+        {
+            using var run = Hangar(false, "standinProbeCore", "standinFuelTank", "standinFuelTank", "standinFuelTank", "standinEngine");
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(1);
+            GUI.Click("Airlaunch");
+            run.Host.RunFrames(2);
+            Assert.Contains("Too large: limit 5 x 10 x 5 m", run.Output);
+            Assert.Equal(GameScenes.EDITOR, HighLogic.LoadedScene);
+        }
+
         /// <summary>The first airlaunch level researched (with the parts' own unpaid tech, for dev parts), these parts in the hangar.</summary>
         private static GameRun Hangar(bool devParts, params string[] parts)
         {
