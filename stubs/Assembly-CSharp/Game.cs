@@ -479,7 +479,7 @@ public class ProtoTechNode
     public List<AvailablePart> partsPurchased = new List<AvailablePart>();
 }
 
-/// <summary>Research state of a career: the tech nodes researched, saved as Tech { id state } nodes.</summary>
+/// <summary>Research state of a career: the tech nodes researched, saved as Tech { id state part... } nodes with the parts bought.</summary>
 [KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames
     | ScenarioCreationOptions.AddToNewScienceSandboxGames | ScenarioCreationOptions.AddToExistingScienceSandboxGames,
     GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT, GameScenes.TRACKSTATION)]
@@ -516,7 +516,8 @@ public class ResearchAndDevelopment : ScenarioModule
     {
         techs.Clear();
         foreach (ConfigNode t in node.GetNodes("Tech"))
-            techs[t.GetValue("id")] = new ProtoTechNode { techID = t.GetValue("id"), state = (RDTech.State)Enum.Parse(typeof(RDTech.State), t.GetValue("state")) };
+            techs[t.GetValue("id")] = new ProtoTechNode { techID = t.GetValue("id"), state = (RDTech.State)Enum.Parse(typeof(RDTech.State), t.GetValue("state")),
+                partsPurchased = t.GetValues("part").Select(PartLoader.getPartInfoByName).Where(p => p != null).ToList() };
     }
 
     public override void OnSave(ConfigNode node)
@@ -526,6 +527,8 @@ public class ResearchAndDevelopment : ScenarioModule
             ConfigNode t = node.AddNode("Tech");
             t.AddValue("id", n.techID);
             t.AddValue("state", n.state);
+            foreach (AvailablePart p in n.partsPurchased)
+                t.AddValue("part", p.name);
         }
     }
 }

@@ -65,7 +65,17 @@ namespace KSP.UI.Screens
         public FilterList ExcludeFilters = new FilterList();
         private void Awake() => Instance = this;
         private void OnDestroy() { if (Instance == this) Instance = null; }
-        public void Refresh() { }
+        /// <summary>Redraws the list: the researched and the experimental parts that every exclude filter lets through,
+        /// each marked as bought, unpaid (its entry cost due) or experimental (placed as it is).</summary>
+        public void Refresh()
+        {
+            var shown = PartLoader.LoadedPartsList
+                .Where(p => ResearchAndDevelopment.GetTechnologyState(p.TechRequired) == RDTech.State.Available || ResearchAndDevelopment.IsExperimentalPart(p))
+                .Where(p => ExcludeFilters.filters.All(f => f.criteria(p)))
+                .Select(p => p.name + (ResearchAndDevelopment.IsExperimentalPart(p) ? " (experimental)"
+                    : ResearchAndDevelopment.Instance.GetTechState(p.TechRequired).partsPurchased.Contains(p) ? "" : " (unpaid)"));
+            Console.WriteLine("[PARTS] " + string.Join(", ", shown));
+        }
     }
 
     /// <summary>The Mission Control building's screen.</summary>

@@ -67,7 +67,7 @@ namespace Host
             if (scene == GameScenes.EDITOR)
             {
                 EditorDriver.editorFacility = facility;
-                new GameObject("EditorLogic").AddComponent<EditorLogic>();
+                new GameObject("EditorLogic").AddComponent<EditorLogic>().gameObject.AddComponent<KSP.UI.Screens.EditorPartList>();
             }
             FlightGlobals.ready = false;
             FlightGlobals.ActiveVessel = null;

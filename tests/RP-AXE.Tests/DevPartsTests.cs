@@ -12,6 +12,7 @@ namespace RPAxe.Tests
             using var run = new GameRun().Scene(GameScenes.EDITOR);
             ResearchAndDevelopment.Instance.Research("start");
             ApplicationLauncher.Instance.buttons[1].SetTrue();
+            Assert.Contains("standinEngine (experimental)", run.Output); // the part list offers it
             run.Host.AddPart("standinEngine");
             double funds = Funding.Instance.Funds;
             EditorLogic.fetch.goForLaunch();
@@ -23,6 +24,8 @@ namespace RPAxe.Tests
             run.Host.RunFrames(2);
             Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
             Assert.Equal(funds - 2000, Funding.Instance.Funds);
+            run.Scene(GameScenes.EDITOR); // the purchase is kept in the save
+            Assert.Contains(PartLoader.getPartInfoByName("standinEngine"), ResearchAndDevelopment.Instance.GetTechState("start").partsPurchased);
         }
     }
 }
