@@ -324,12 +324,14 @@ public class UIPartActionWindow : MonoBehaviour
             Destroy(open.gameObject);
         UIPartActionWindow window = new GameObject("UIPartActionWindow").AddComponent<UIPartActionWindow>();
         window.part = part;
-        window.layoutGroup = new GameObject("layoutGroup").AddComponent<MonoBehaviour>();
+        window.layoutGroup = new GameObject("layoutGroup", typeof(RectTransform)).AddComponent<MonoBehaviour>();
         window.layoutGroup.transform.SetParent(window.transform);
+        ((RectTransform)window.layoutGroup.transform).sizeDelta = new Vector2(280f, 0f); // the window's width
         foreach (PartModule m in part.Modules)
             foreach (BaseField f in m.Fields.Where(f => HighLogic.LoadedSceneIsEditor ? f.guiActiveEditor : f.guiActive))
             {
-                Transform holder = window.layoutGroup.transform.Find(f.group.name ?? "") ?? new GameObject(f.group.name ?? "").transform;
+                Transform holder = window.layoutGroup.transform.Find(f.group.name ?? "") ?? new GameObject(f.group.name ?? "", typeof(RectTransform)).transform;
+                ((RectTransform)holder).anchorMax = new Vector2(1f, 1f); // a group spans the window's width
                 holder.SetParent(window.layoutGroup.transform);
                 UIPartActionFieldItem item = new GameObject(f.name).AddComponent<UIPartActionFieldItem>();
                 item.transform.SetParent(holder);

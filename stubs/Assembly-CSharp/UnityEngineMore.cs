@@ -397,7 +397,18 @@ namespace UnityEngine
     public class RectTransform : Transform
     {
         public Vector2 anchorMin, anchorMax, pivot = new Vector2(0.5f, 0.5f), sizeDelta, offsetMin, offsetMax, anchoredPosition;
-        public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
+        /// <summary>Its size: the share of the parent's size its anchors span, plus its own size (sizeDelta, or the offsets
+        /// from the anchors).</summary>
+        public Rect rect
+        {
+            get
+            {
+                Rect parentRect = parent is RectTransform p ? p.rect : default;
+                float width = parentRect.width * (anchorMax.x - anchorMin.x) + sizeDelta.x + offsetMax.x - offsetMin.x;
+                float height = parentRect.height * (anchorMax.y - anchorMin.y) + sizeDelta.y + offsetMax.y - offsetMin.y;
+                return new Rect(-pivot.x * width, -pivot.y * height, width, height);
+            }
+        }
     }
 
     public class Font : Object { }

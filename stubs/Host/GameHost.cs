@@ -258,6 +258,20 @@ namespace Host
             PrintMenu();
         }
 
+        /// <summary>Drags the Nth drag handle of the open part menu by a fraction of its track's width, then lets go.</summary>
+        public void Drag(int handle, float fraction)
+        {
+            UIPartActionWindow window = UnityEngine.Object.FindObjectOfType<UIPartActionWindow>() ?? throw new ArgumentException("no part menu open");
+            MonoBehaviour dragged = window.gameObject.GetComponentsInChildren<MonoBehaviour>().Where(c => c is UnityEngine.EventSystems.IDragHandler).ElementAtOrDefault(handle - 1)
+                ?? throw new ArgumentException("no drag handle " + handle + " in the menu");
+            var pointer = new UnityEngine.EventSystems.PointerEventData(null) { delta = new Vector2(fraction * ((RectTransform)dragged.transform.parent).rect.width, 0f) };
+            (dragged as UnityEngine.EventSystems.IBeginDragHandler)?.OnBeginDrag(pointer);
+            ((UnityEngine.EventSystems.IDragHandler)dragged).OnDrag(pointer);
+            (dragged as UnityEngine.EventSystems.IEndDragHandler)?.OnEndDrag(pointer);
+            RunFrames(1);
+            PrintMenu();
+        }
+
         /// <summary>Sets a field of a part's menu (by its shown name), as its slider would, and tells the editor the ship changed.</summary>
         public void Tweak(string partName, string guiName, string value)
         {

@@ -4,7 +4,8 @@
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
 //   set altitude|speed|vspeed|situation|lat|lon|body VALUE (the active vessel)      stage      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
-//   menu PART      event PART BUTTON (in its menu)      action NAME (each action of that name, as an action group)
+//   menu PART      event PART BUTTON (in its menu)      tweak PART FIELD=VALUE      drag N FRACTION (the menu's Nth handle)
+//   action NAME (each action of that name, as an action group)
 //   facility BUILDING (its management window)      upgrade (its upgrade button)
 //   contracts (offered and active)      accept|decline|cancel CONTRACTTYPE
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
@@ -65,6 +66,7 @@ while ((line = Console.ReadLine()) != null)
             case "choose": host.Choose(Rest(line)); host.RunFrames(1); break;
             case "menu": host.Menu(words[1]); break;
             case "event": host.Event(words[1], Rest(Rest(line))); break;
+            case "drag": host.Drag(int.Parse(words[1]), float.Parse(words[2], System.Globalization.CultureInfo.InvariantCulture)); break;
             case "tweak":
                 string[] setting = Rest(Rest(line)).Split('=', 2);
                 host.Tweak(words[1], setting[0].Trim(), setting[1].Trim());

@@ -27,6 +27,22 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void TheBoxVolumeAndTheDraggedSplitSetTheCoresRatingAndMass()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinProbeCore");
+            run.Host.Menu("standinProbeCore");
+            var core = (ModuleAxeAvionics)EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
+            run.Host.Tweak("standinProbeCore", "Volume", "0.3");
+            Assert.Contains("Split: 75 L batt / 225 L hw / 0 L empty", run.Output);
+            float rating = core.capacityTons, mass = EditorLogic.fetch.ship.parts[0].mass;
+            run.Host.Drag(1, -0.1f); // battery to hardware
+            Assert.Contains("Split: 45 L batt / 255 L hw / 0 L empty", run.Output);
+            Assert.True(core.capacityTons > rating);
+            Assert.True(EditorLogic.fetch.ship.parts[0].mass > mass);
+        }
+
+        [Fact]
         public void PartMenuSwitchesGuidanceShowsTheAllocationBarAndKillsOnlyAfterConfirming()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
