@@ -1,5 +1,6 @@
 // Stand-in for the Real Fuels plug-in: engine configurations of a part (CONFIG nodes), the window
-// that lists them, and their research and entry-cost unlocks. Called members only.
+// that lists them, and their research and entry-cost unlocks; a tank sized by its part's volume.
+// Called members only.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -13,6 +14,32 @@ namespace RealFuels
         /// <summary>The configuration in use, and all the part offers.</summary>
         public ConfigNode config;
         public List<ConfigNode> configs = new List<ConfigNode>();
+    }
+
+    /// <summary>A tank of one of its part's resources, sized by the volume the part sends (OnPartVolumeChanged, in m³):
+    /// it holds unitsPerVolume of the resource and weighs massPerVolume (t) for each m³.</summary>
+    public class ModuleFuelTanks : PartModule, IPartMassModifier
+    {
+        [KSPField] public string resourceName = "ElectricCharge";
+        [KSPField] public float unitsPerVolume;
+        [KSPField] public float massPerVolume;
+        [KSPField(isPersistant = true)] public float volume;
+        public float mass;
+
+        public void OnPartVolumeChanged(BaseEventDetails data)
+        {
+            volume = (float)data.Get<double>("newTotalVolume");
+            PartResource resource = part.Resources[resourceName];
+            if (resource == null)
+                return;
+            resource.maxAmount = volume * unitsPerVolume;
+            resource.amount = Math.Min(resource.amount, resource.maxAmount);
+        }
+
+        public void CalculateMass() => mass = volume * massPerVolume;
+
+        public float GetModuleMass(float defaultMass, ModifierStagingSituation sit) => mass;
+        public ModifierChangeWhen GetModuleMassChangeWhen() => ModifierChangeWhen.FIXED;
     }
 
     /// <summary>An engine with a second mode: each CONFIG may hold SUBCONFIG nodes for that mode.</summary>

@@ -39,7 +39,7 @@ namespace RPAxe.Tests
             run.Host.Drag(1, -0.1f); // battery to hardware
             Assert.Contains("Split: 45 L batt / 255 L hw / 0 L empty", run.Output);
             Assert.True(core.capacityTons > rating);
-            Assert.True(EditorLogic.fetch.ship.parts[0].mass > mass);
+            Assert.True(EditorLogic.fetch.ship.parts[0].mass < mass); // the stand-in battery (2 t/m³) is denser than the hardware
         }
 
         [Fact]
