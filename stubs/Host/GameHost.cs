@@ -35,7 +35,7 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
-            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll" }) // the other plug-ins, with their addons and part modules
+            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll" }) // the other plug-ins, with their addons and part modules
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
             GameEvents.OnRevertToLaunchFlightState.Remove(OnRevertToLaunch);
             GameEvents.OnRevertToLaunchFlightState.Add(OnRevertToLaunch);
@@ -45,6 +45,7 @@ namespace Host
             CreateBodies();
             GameEvents.OnPartLoaderLoaded.Fire();
             EnterScene(GameScenes.MAINMENU);
+            PlayerLoop.RunFrame(); // the main menu shows at least once before a player can leave it
         }
 
         public void EnterScene(GameScenes scene, EditorFacility facility = EditorFacility.VAB)

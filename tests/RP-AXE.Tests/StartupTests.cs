@@ -101,10 +101,19 @@ namespace RPAxe.Tests
         }
 
         [Fact]
-        public void AlwaysMaxDataIsANoOpWithoutTestFlight()
+        public void AlwaysMaxDataIsSwitchedOnInTestFlightsSavedSettings()
         {
             using var run = new GameRun().Scene(GameScenes.SPACECENTER);
-            Assert.Contains("TestFlight not present; always-max-data no-op.", run.Output);
+            run.Host.Save();
+            Assert.Matches(@"name = TestFlightManagerScenario\s*alwaysMaxData = True", File.ReadAllText(run.SavePath));
+        }
+
+        [Fact]
+        public void TheMainMenuStartsACareerPastRealismOverhaulsGate()
+        {
+            using var run = new GameRun();
+            new GameObject("MainMenu").AddComponent<MainMenu>().CreateAndStartGame(run.SaveFolder, Game.Modes.CAREER);
+            Assert.Equal(Game.Modes.CAREER, HighLogic.CurrentGame?.Mode);
         }
 
         [Fact]
