@@ -461,6 +461,17 @@ public class Reputation : ScenarioModule
     }
 
     public override void OnSave(ConfigNode node) => node.AddValue("rep", rep.ToString(System.Globalization.CultureInfo.InvariantCulture));
+
+    /// <summary>A gain goes through the game's reputationAddition curve, a loss through reputationSubtraction, each
+    /// evaluated at the reputation's share of its 1000 maximum.</summary>
+    public float AddReputation(float r, TransactionReasons reason)
+    {
+        AnimationCurve curve = r >= 0f ? GameVariables.Instance.reputationAddition : GameVariables.Instance.reputationSubtraction;
+        float change = r * curve.Evaluate(rep / 1000f);
+        rep += change;
+        Debug.Log("Reputation: " + change.ToString("+0.##;-0.##", System.Globalization.CultureInfo.InvariantCulture) + " (" + reason + "), now " + rep.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture));
+        return change;
+    }
 }
 
 public class RDTech

@@ -584,8 +584,9 @@ public class EditorLogic : MonoBehaviour
 public class GameVariables
 {
     public static GameVariables Instance = new GameVariables();
-    public AnimationCurve reputationAddition = new AnimationCurve(new Keyframe(-1000f, 2f), new Keyframe(1000f, 0.5f));
-    public AnimationCurve reputationSubtraction = new AnimationCurve(new Keyframe(-1000f, 0.5f), new Keyframe(1000f, 2f));
+    // over the reputation's share of its maximum, -1 to 1
+    public AnimationCurve reputationAddition = new AnimationCurve(new Keyframe(-1f, 2f), new Keyframe(1f, 0.5f));
+    public AnimationCurve reputationSubtraction = new AnimationCurve(new Keyframe(-1f, 0.5f), new Keyframe(1f, 2f));
 
     public float GetCraftMassLimit(float editorNormLevel, bool isPad) => editorNormLevel < 1f ? 18f + 122f * editorNormLevel : float.MaxValue;
     public float GetScienceCostLimit(float RnDnormLevel) => RnDnormLevel < 1f ? 100f + 400f * RnDnormLevel : float.MaxValue;

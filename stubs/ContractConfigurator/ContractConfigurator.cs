@@ -199,6 +199,7 @@ namespace ContractConfigurator
                 var type = new ContractType { name = node.GetValue("name"), title = node.GetValue("title"), notes = node.GetValue("notes") };
                 bool ok = ConfigNodeUtil.ParseValue<bool>(node, "autoAccept", x => type.autoAccept = x, null, false)
                     & ConfigNodeUtil.ParseValue<float>(node, "rewardFunds", x => type.rewardFunds = x, null, 0f)
+                    & ConfigNodeUtil.ParseValue<float>(node, "rewardReputation", x => type.rewardReputation = x, null, 0f)
                     & ConfigNodeUtil.ParseValue<int>(node, "maxCompletions", x => type.maxCompletions = x, null, 0);
                 foreach (ConfigNode p in node.GetNodes("PARAMETER"))
                     ok &= Make(p, "Factory", type.ParamFactories, (ParameterFactory f) => f.Load(p));
@@ -241,7 +242,7 @@ namespace ContractConfigurator
         public string notes;
         public bool enabled { get; set; } = true;
         public bool autoAccept;
-        public float rewardFunds;
+        public float rewardFunds, rewardReputation;
         public int maxCompletions;
         /// <summary>How many contracts of this type were completed.</summary>
         public int ActualCompletions() => ContractSystem.Instance == null ? 0
@@ -305,6 +306,8 @@ namespace ContractConfigurator
         protected override void OnCompleted()
         {
             Funding.Instance?.AddFunds(contractType.rewardFunds, TransactionReasons.ContractReward);
+            if (contractType.rewardReputation != 0f)
+                Reputation.Instance?.AddReputation(contractType.rewardReputation, TransactionReasons.ContractReward);
             Tell(State.Completed);
         }
         protected override void OnFinished() => Tell(State.Generated); // finished: completed, failed or cancelled

@@ -31,6 +31,7 @@ namespace RPAxe.Tests
             run.Host.Contract("AXE_Begin_Sounding").Accept();
             run.Host.RunFrames(2);
             Assert.True(AxeProgramHandler.Instance.IsActive("Sounding"));
+            Assert.Contains("Reputation: +10 (ContractReward)", run.Output); // linear gains: the game's curves are flattened
             run.Host.Contract("AXE_Sounding_Avionics").Decline();
             run.Scene(GameScenes.EDITOR).Scene(GameScenes.SPACECENTER);
             run.Host.ListContracts();
