@@ -55,9 +55,9 @@ namespace RPAxe.RnD
         // faint neutral grey.
         private static Color GhostTile(RDNode n)
         {
-            // Complete is checked first, so a finished tile keeps the done colour even when it
+            // A researched tile is checked first, so a finished tile keeps the done colour even when it
             // also has a discipline.
-            if (n != null && n.state == RDNode.State.Complete)
+            if (n != null && n.state == RDNode.State.RESEARCHED)
                 return new Color(AxeTreeRenderHost.DoneTile.r, AxeTreeRenderHost.DoneTile.g,
                                  AxeTreeRenderHost.DoneTile.b, GHOST_DONE_A);
             if (AxeTreeMeta.TryDisciplineColor(n?.tech?.techID, out var c))
@@ -99,7 +99,7 @@ namespace RPAxe.RnD
                         // colours stay on screen.
                         AxeTreeRenderHost.TintTile(n, GhostTile(n));
                     }
-                    else if (n.state == RDNode.State.Complete)
+                    else if (n.state == RDNode.State.RESEARCHED)
                     {
                         // Finished part in the lineage shows the solid done colour.
                         AxeTreeRenderHost.TintTile(n, AxeTreeRenderHost.DoneTile);
@@ -139,7 +139,7 @@ namespace RPAxe.RnD
                     {
                         // The colour comes from the parent end of the link, not from the node
                         // being iterated.
-                        Color edgeTint = it.state == RDNode.State.Complete
+                        Color edgeTint = it.state == RDNode.State.RESEARCHED
                             ? AxeTreeRenderHost.DoneTile
                             : edgeDisc;
                         if (parent.line != null)

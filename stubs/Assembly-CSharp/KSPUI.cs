@@ -122,7 +122,49 @@ namespace KSP.UI.Screens
         public Transform RDNodeRoot;
 
         private void Awake() => Instance = this;
-        private void Start() => GameEvents.onGUIRnDComplexSpawn.Fire();
+
+        /// <summary>The tree of the loaded TechTree config (RDNode { id title pos Parent { parentID } }) is built, each
+        /// node researched or not as the career's R&D says, then the tree's spawn is announced and each node drawn.</summary>
+        private void Start()
+        {
+            gridArea = new GameObject("RDGridArea").AddComponent<RDGridArea>();
+            gridArea.scrollRect = gridArea.gameObject.AddComponent<UnityEngine.UI.ScrollRect>();
+            gridArea.scrollRect.content = (RectTransform)new GameObject("content", typeof(RectTransform)).transform;
+            RDNodeRoot = gridArea.scrollRect.content;
+            var byId = new Dictionary<string, RDNode>();
+            ConfigNode[] configs = GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).ToArray();
+            foreach (ConfigNode n in configs)
+            {
+                RDNode node = new GameObject(n.GetValue("id")).AddComponent<RDNode>();
+                node.transform.SetParent(RDNodeRoot);
+                node.tech = new RDTech { techID = n.GetValue("id"), title = n.GetValue("title") };
+                node.tech.partsAssigned = PartLoader.LoadedPartsList.Where(p => p.TechRequired == node.tech.techID).ToList();
+                node.state = ResearchAndDevelopment.GetTechnologyState(node.tech.techID) == RDTech.State.Available ? RDNode.State.RESEARCHED : RDNode.State.RESEARCHABLE;
+                n.TryGetValue("pos", ref node.pos);
+                node.graphics = node.gameObject.AddComponent<RDNodePrefab>();
+                nodes.Add(node);
+                byId[node.tech.techID] = node;
+            }
+            foreach (ConfigNode n in configs)
+            {
+                RDNode node = byId[n.GetValue("id")];
+                node.parents = n.GetNodes("Parent").Select(p => byId[p.GetValue("parentID")])
+                    .Select(parent => new RDNode.Parent { anchor = RDNode.Anchor.LEFT, parent = new RDNode.ParentAnchor { node = parent } }).ToArray();
+                foreach (RDNode.Parent p in node.parents)
+                    p.parent.node.children.Add(node);
+            }
+            RDTechTree.OnTechTreeSpawn.Fire(gameObject.AddComponent<RDTechTree>());
+            foreach (RDNode node in nodes)
+                node.UpdateGraphics();
+            GameEvents.onGUIRnDComplexSpawn.Fire();
+        }
+
+        /// <summary>Stand-in host: what the screen shows, a line a node: where, its state, tile colour and tooltip.</summary>
+        public IEnumerable<string> Describe() => nodes.Select(n => n.tech.techID + " at (" + n.transform.localPosition.x.ToString("0") + ", "
+            + n.transform.localPosition.y.ToString("0") + ") " + n.state + ", tile #" + Hex(n.graphics.button.Image.color)
+            + (n == node_selected ? ", selected" : "") + ": " + n.Tooltip);
+
+        private static string Hex(Color c) => string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => ((int)Math.Round(v * 255)).ToString("X2")));
         private void OnDestroy() { if (Instance == this) Instance = null; }
         private void BtnExit() => Destroy(gameObject);
 
@@ -150,9 +192,11 @@ namespace KSP.UI.Screens
         /// <summary>The parent end of a link: the node it starts at.</summary>
         public class ParentAnchor { public RDNode node; }
 
-        public enum State { HIDDEN, RESEARCHABLE, RESEARCHED, Complete }
+        public enum State { HIDDEN, RESEARCHABLE, RESEARCHED }
 
         public State state;
+        internal Vector3 pos;
+        private float width = 64f, height = 65f;
         public RDNodePrefab graphics;
         public List<RDNode> children = new List<RDNode>();
 
@@ -173,8 +217,15 @@ namespace KSP.UI.Screens
 
         private string GetTooltipCaption() => tech?.title ?? tech?.techID;
 
+        internal string Tooltip => tooltip.textString;
+
+        /// <summary>The tile goes where the node's pos says, and its tooltip is written.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void UpdateGraphics() => tooltip.textString = GetTooltipCaption();
+        public void UpdateGraphics()
+        {
+            transform.localPosition = pos;
+            tooltip.textString = GetTooltipCaption();
+        }
     }
 
     public class RDTechTree : MonoBehaviour
@@ -189,6 +240,23 @@ namespace KSP.UI.Screens
         public UIStateButton button;
         private UnityEngine.UI.Image techIcon;
         private UnityEngine.UI.Image selection;
+
+        private void Awake()
+        {
+            button = new GameObject("button", typeof(RectTransform)).AddComponent<UIStateButton>();
+            button.transform.SetParent(transform);
+            button.Image = button.gameObject.AddComponent<UnityEngine.UI.Image>();
+            techIcon = Child("icon");
+            selection = Child("selection");
+            searchHighlight = Child("searchHighlight");
+        }
+
+        private UnityEngine.UI.Image Child(string name)
+        {
+            var image = new GameObject(name, typeof(RectTransform)).AddComponent<UnityEngine.UI.Image>();
+            image.transform.SetParent(transform);
+            return image;
+        }
         public void SetIconColor(Color c) { if (techIcon != null) techIcon.color = c; }
     }
 

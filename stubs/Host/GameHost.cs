@@ -273,6 +273,29 @@ namespace Host
             PrintMenu();
         }
 
+        /// <summary>Enters a Space Center building (its screen opens) and prints the R&D tree when that is the screen.</summary>
+        public void Enter(string building)
+        {
+            UnityEngine.Object.FindObjectsOfType<SpaceCenterBuilding>().FirstOrDefault(b => b.name == building)?.EnterBuilding();
+            RunFrames(5);
+            PrintTree();
+        }
+
+        /// <summary>Selects a node of the open R&D tree, as a click on its tile, and prints the tree.</summary>
+        public void Node(string techID)
+        {
+            KSP.UI.Screens.RDController rnd = KSP.UI.Screens.RDController.Instance ?? throw new ArgumentException("the R&D building is not open");
+            (rnd.nodes.Find(n => n.tech.techID == techID) ?? throw new ArgumentException("no node " + techID)).SelectNode();
+            RunFrames(1);
+            PrintTree();
+        }
+
+        private static void PrintTree()
+        {
+            if (KSP.UI.Screens.RDController.Instance != null)
+                Console.WriteLine("[RND] " + string.Join("\n  ", KSP.UI.Screens.RDController.Instance.Describe()));
+        }
+
         /// <summary>Sets a field of a part's menu (by its shown name), as its slider would, and tells the editor the ship changed.</summary>
         public void Tweak(string partName, string guiName, string value)
         {

@@ -1,0 +1,24 @@
+using Xunit;
+
+namespace RPAxe.Tests
+{
+    /// <summary>src/RnD/: the R&D building's tree, laid out and highlighted by the plug-in.</summary>
+    public class RnDTests
+    {
+        [Fact]
+        public void TheTreeIsLaidOutInDisciplineBandsAndASelectionLightsItsLineage()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            ResearchAndDevelopment.Instance.Research("start");
+            run.Host.Enter("ResearchAndDevelopment");
+            Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF: Start", run.Output); // done colour, its parts in the tooltip
+            Assert.Contains("flightControl at (-2200, 2255) RESEARCHABLE, tile #D9822BFF", run.Output); // rocketry band, tier 3
+            Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D9FF", run.Output); // avionics band
+
+            run.Host.Node("flightControl");
+            string tree = run.Output.Substring(run.Output.LastIndexOf("[RND]"));
+            Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF", tree); // a researched ancestor keeps the done colour
+            Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D91F", tree); // outside the lineage: ghosted
+        }
+    }
+}
