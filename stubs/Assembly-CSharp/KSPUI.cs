@@ -642,7 +642,7 @@ public class EditorLogic : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void goForLaunch()
     {
-        string path = KSPUtil.ApplicationRootPath + "saves/" + HighLogic.SaveFolder + "/Ships/Auto-Saved Ship.craft";
+        string path = KSPUtil.ApplicationRootPath + "saves/" + HighLogic.SaveFolder + "/Ships/" + EditorDriver.editorFacility + "/Auto-Saved Ship.craft";
         System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
         ship.SaveShip().Save(path);
         FlightDriver.StartWithNewLaunch(path, FlagURL, launchSiteName, new VesselCrewManifest());

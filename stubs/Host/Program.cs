@@ -1,7 +1,7 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
-//   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/)      add PARTNAME      launch
+//   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/<VAB|SPH>/)      add PARTNAME      launch
 //   set altitude|speed|vspeed|situation|lat|lon|body VALUE (the active vessel)      stage      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      tweak PART FIELD=VALUE      drag N FRACTION (the menu's Nth handle)
@@ -47,7 +47,7 @@ while ((line = Console.ReadLine()) != null)
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
             case "craft":
                 string craft = Rest(line);
-                host.LoadCraft(File.Exists(craft) ? craft : Path.Combine(root, "saves", save, "Ships", craft));
+                host.LoadCraft(File.Exists(craft) ? craft : Path.Combine(root, "saves", save, "Ships", EditorDriver.editorFacility.ToString(), craft));
                 break;
             case "add": host.AddPart(words[1]); break;
             case "launch": EditorLogic.fetch.goForLaunch(); host.RunFrames(1); break;
