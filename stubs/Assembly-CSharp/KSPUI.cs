@@ -350,7 +350,12 @@ namespace Upgradeables
 
 namespace CommNet
 {
-    public class CommNetHome : MonoBehaviour { public string nodeName; }
+    /// <summary>A ground station: the space center's stands where the space center is.</summary>
+    public class CommNetHome : MonoBehaviour
+    {
+        public string nodeName = "KSC";
+        private void Update() => transform.position = SpaceCenter.Instance.cb.GetWorldSurfacePosition(SpaceCenter.Instance.Latitude, SpaceCenter.Instance.Longitude, 0);
+    }
 }
 
 namespace UnityEngine.UI

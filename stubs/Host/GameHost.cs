@@ -35,8 +35,10 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
-            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll" }) // the other plug-ins, with their addons and part modules
+            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll", "KSCSwitcher.dll" }) // the other plug-ins, with their addons and part modules
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
+            AssemblyLoader.loadedAssemblies.Clear();
+            AssemblyLoader.loadedAssemblies.AddRange(assemblies.Select(a => new AssemblyLoader.LoadedAssembly { assembly = a, name = a.GetName().Name }));
             GameEvents.OnRevertToLaunchFlightState.Remove(OnRevertToLaunch);
             GameEvents.OnRevertToLaunchFlightState.Add(OnRevertToLaunch);
             StartAddons(KSPAddon.Startup.Instantly);
@@ -409,6 +411,7 @@ namespace Host
                     sc.cb = b;
                     n.TryGetValue("launchSiteLatitude", ref sc.Latitude);
                     n.TryGetValue("launchSiteLongitude", ref sc.Longitude);
+                    UnityEngine.Object.DontDestroyOnLoad(new GameObject("KSC ground station").AddComponent<CommNet.CommNetHome>());
                 }
             }
             // The world's origin is the home body's centre, as the game keeps it near the active vessel.
