@@ -401,7 +401,7 @@ public static class EditorDriver
 
 public enum Currency { Funds, Science, Reputation }
 
-public enum TransactionReasons { None, VesselRollout, RnDPartPurchase, ContractReward, StrategyInput, Cheating }
+public enum TransactionReasons { None, VesselRollout, RnDPartPurchase, ContractReward, StrategyInput, StructureConstruction, Cheating }
 
 /// <summary>A career's funds, saved with the game.</summary>
 [KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,

@@ -304,11 +304,15 @@ namespace KSP.UI.Screens
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void OnFacilityValuesModified() => UpgradeButton.interactable = host.Facility.FacilityLevel < host.Facility.MaxLevel;
+        private void OnFacilityValuesModified() => UpgradeButton.interactable = host.Facility.FacilityLevel < host.Facility.MaxLevel && Funding.Instance.Funds >= NextLevelCost;
+
+        /// <summary>The next level's cost, from the building's upgrade levels (nothing when it has none).</summary>
+        private float NextLevelCost => host.Facility.UpgradeLevels?.ElementAtOrDefault(host.Facility.FacilityLevel + 1)?.levelCost ?? 0f;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnUpgradeButtonInput()
         {
+            Funding.Instance.AddFunds(-NextLevelCost, TransactionReasons.StructureConstruction);
             host.Facility.FacilityLevel++;
             ScenarioUpgradeableFacilities.levels[host.Facility.id] = (float)host.Facility.FacilityLevel / host.Facility.MaxLevel;
             Debug.Log(host.Facility.id + " upgraded to level " + host.Facility.FacilityLevel);
@@ -538,6 +542,8 @@ public class ScenarioUpgradeableFacilities : ScenarioModule
             building.Facility.id = "SpaceCenter/" + f;
             building.Facility.MaxLevel = MaxLevel;
             building.Facility.FacilityLevel = (int)Math.Round(GetFacilityLevel(f) * MaxLevel);
+            building.Facility.UpgradeLevels = GameDatabase.Instance.GetConfigNodes("FACILITY_LEVELS").Select(n => n.GetValue(f.ToString())).LastOrDefault(v => v != null)?
+                .Split(',').Select(c => new Upgradeables.UpgradeableObject.UpgradeLevel { levelCost = float.Parse(c, System.Globalization.CultureInfo.InvariantCulture) }).ToArray();
         }
     }
 }
