@@ -506,10 +506,12 @@ public static class ShipConstruction
 {
     /// <summary>The parts' boxes (`size = X, Y, Z` of a stand-in part's config, in metres; 1 m each way when not given)
     /// stacked one above the other: the widest X and Z and the summed height.</summary>
-    public static Vector3 CalculateCraftSize(ShipConstruct ship)
+    public static Vector3 CalculateCraftSize(ShipConstruct ship) => Size(ship.parts);
+
+    internal static Vector3 Size(IEnumerable<Part> parts)
     {
         Vector3 craft = Vector3.zero;
-        foreach (Part p in ship.parts)
+        foreach (Part p in parts)
         {
             Vector3 size = new Vector3(1f, 1f, 1f);
             p.partInfo.partConfig?.TryGetValue("size", ref size);

@@ -185,12 +185,33 @@ public class Vessel : MonoBehaviour
     public FlightCtrlState ctrlState = new FlightCtrlState();
     public Transform ReferenceTransform => transform;
 
-    /// <summary>Each physics frame: the altitude follows where the vessel is, then the flight input.</summary>
+    /// <summary>Each physics frame: the altitude follows where the vessel is, then the flight input turns it.</summary>
     private void FixedUpdate()
     {
         if (mainBody != null)
             altitude = mainBody.GetAltitude(GetWorldPos3D());
         FeedInputFeed();
+        Turn();
+    }
+
+    /// <summary>The reaction wheels' torque (kN·m) at the commanded pitch, roll and yaw (about the vessel's x, y and z) speeds up
+    /// the spin over the vessel's moment of inertia, that of a solid box of its craft size; the spin turns the vessel.</summary>
+    private void Turn()
+    {
+        Rigidbody body = rootPart?.Rigidbody;
+        if (body == null || packed)
+            return;
+        Vector3 torque = Vector3.zero;
+        foreach (ModuleReactionWheel wheel in parts.SelectMany(p => p.Modules.OfType<ModuleReactionWheel>()))
+            torque += new Vector3(ctrlState.pitch * wheel.PitchTorque, ctrlState.roll * wheel.RollTorque, ctrlState.yaw * wheel.YawTorque);
+        Vector3 size = ShipConstruction.Size(parts);
+        float m = (float)totalMass / 12f;
+        Vector3 acceleration = new Vector3(torque.x / (m * (size.y * size.y + size.z * size.z)),
+            torque.y / (m * (size.x * size.x + size.z * size.z)), torque.z / (m * (size.x * size.x + size.y * size.y)));
+        body.angularVelocity += transform.rotation * (acceleration * Time.fixedDeltaTime);
+        float turn = body.angularVelocity.magnitude * Time.fixedDeltaTime * Mathf.Rad2Deg;
+        if (turn > 0f)
+            transform.rotation = Quaternion.AngleAxis(turn, body.angularVelocity.normalized) * transform.rotation;
     }
 
     /// <summary>The frame's flight input: the autopilot has written ctrlState, then the post-autopilot callbacks run.</summary>
