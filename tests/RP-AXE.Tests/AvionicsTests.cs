@@ -63,5 +63,34 @@ namespace RPAxe.Tests
             run.Host.Choose("Disable permanently");
             Assert.True(core.dead);
         }
+    
+        [Fact]
+        public void AnOverloadedVesselsHeldStickIsDegradedWhileOneWithinItsRatingPassesThrough()
+        {
+            using var run = Flight(new GameRun(), "standinFixedProbe");
+            Assert.Equal(0.5f, Steer(run));
+            Flight(run, "standinFixedProbe", "standinFuelTank");
+            Assert.Contains("Avionics over capacity — 1.3 t vs 0.5 t rated. Guidance degraded.", run.Output);
+            Assert.NotEqual(0.5f, Steer(run));
+        }
+
+        private static GameRun Flight(GameRun run, params string[] parts)
+        {
+            run.Scene(GameScenes.EDITOR);
+            foreach (string part in parts)
+                run.Host.AddPart(part);
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(60);
+            return run;
+        }
+
+        /// <summary>The pilot holds half pitch for a frame: what the vessel is left steering with.</summary>
+        private static float Steer(GameRun run)
+        {
+            FlightCtrlState state = FlightGlobals.ActiveVessel.ctrlState;
+            state.pitch = 0.5f;
+            run.Host.RunFrames(1);
+            return state.pitch;
+        }
     }
 }
