@@ -63,7 +63,7 @@ namespace RPAxe.Tests
             run.Host.Choose("Disable permanently");
             Assert.True(core.dead);
         }
-    
+
         [Fact]
         public void AnOverloadedVesselsHeldStickIsDegradedWhileOneWithinItsRatingPassesThrough()
         {
