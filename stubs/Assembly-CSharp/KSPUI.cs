@@ -612,7 +612,8 @@ public static class PartUpgradeManager
 public static class PartLoader
 {
     public static List<AvailablePart> LoadedPartsList = new List<AvailablePart>();
-    public static AvailablePart getPartInfoByName(string partName) => LoadedPartsList.Find(p => p.name == partName);
+    /// <summary>The part of that name, given with '_' or '.' as its config or the loaded list writes it.</summary>
+    public static AvailablePart getPartInfoByName(string partName) => LoadedPartsList.Find(p => p.name == partName.Replace('_', '.'));
 
     /// <summary>The game's loading screen: each PART config of the loaded configs becomes an AvailablePart with its prefab (names with '_' take '.').</summary>
     public static void LoadParts()
@@ -628,6 +629,7 @@ public static class PartLoader
                 category = node.GetValue("category"), partConfig = node,
             };
             node.TryGetValue("cost", ref info.cost);
+            node.TryGetValue("identicalParts", ref info.identicalParts);
             node.TryGetValue("entryCost", ref info.entryCost);
             info.partPrefab = Part.Create(info, true);
             info.partPrefab.UpdateMass();
