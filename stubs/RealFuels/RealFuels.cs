@@ -11,9 +11,31 @@ namespace RealFuels
 {
     public class ModuleEngineConfigsBase : PartModule
     {
-        /// <summary>The configuration in use, and all the part offers.</summary>
+        /// <summary>The configuration in use, and all the part offers (its CONFIG nodes).</summary>
         public ConfigNode config;
         public List<ConfigNode> configs = new List<ConfigNode>();
+        [KSPField(isPersistant = true)] public string configuration = "";
+        private EngineConfigGUI window;
+
+        public override void OnLoad(ConfigNode node)
+        {
+            if (node.HasNode("CONFIG"))
+                configs = node.GetNodes("CONFIG").ToList();
+            config = configs.Find(c => c.GetValue("name") == configuration) ?? configs.FirstOrDefault();
+            configuration = config?.GetValue("name") ?? "";
+        }
+
+        [KSPEvent(guiActive = true, guiActiveEditor = true, guiName = "Engine configs")]
+        public void ShowEngineConfigs() => window = window == null ? new EngineConfigGUI(this) : null;
+
+        private void OnGUI() => window?.Draw();
+
+        internal void SetConfiguration(ConfigNode node)
+        {
+            config = node;
+            configuration = node.GetValue("name");
+            Debug.Log("Real Fuels: " + part.partInfo.title + " runs on " + configuration);
+        }
     }
 
     /// <summary>A tank of one of its part's resources, sized by the volume the part sends (OnPartVolumeChanged, in m³):
@@ -48,6 +70,7 @@ namespace RealFuels
         public string toSecondaryText = "Switch mode";
         public bool isPrimaryMode = true;
 
+        [KSPEvent(guiActive = true, guiActiveEditor = true, guiName = "Switch mode")]
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ToggleMode()
         {
@@ -62,6 +85,24 @@ namespace RealFuels
         private ModuleEngineConfigsBase _module;
 
         public EngineConfigGUI(ModuleEngineConfigsBase module) { _module = module; }
+
+        /// <summary>The window: a row a shown configuration, with an unlock button while its entry cost is unpaid, and its button.</summary>
+        internal void Draw() => GUILayout.Window(GetHashCode(), new Rect(), _ =>
+        {
+            foreach (ConfigNode node in ConfigFilters.Instance.FilterDisplayConfigs(_module.configs))
+            {
+                string name = node.GetValue("name");
+                double cost = EntryCostManager.Instance.ConfigEntryCost(name);
+                GUILayout.Label(name + (node == _module.config ? " (in use)" : ""));
+                if (!EntryCostManager.Instance.ConfigUnlocked(name) && EngineConfigTechLevels.CanConfig(node) && Funding.Instance.Funds >= cost
+                    && GUILayout.Button("Unlock " + name + " for " + cost.ToString("N0")))
+                {
+                    Funding.Instance.AddFunds(-cost, TransactionReasons.RnDPartPurchase);
+                    EntryCostManager.Instance.SetConfigUnlock(name, true);
+                }
+                DrawActionCell(node, () => _module.SetConfiguration(node));
+            }
+        }, "Engine configs: " + _module.part.partInfo.title);
 
         /// <summary>Draws the row's button; a click runs apply.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

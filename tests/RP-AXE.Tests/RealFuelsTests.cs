@@ -1,0 +1,35 @@
+using RealFuels;
+using UnityEngine;
+using Xunit;
+
+namespace RPAxe.Tests
+{
+    /// <summary>The plug-in's Real Fuels hooks on the stand-in engine's configurations.</summary>
+    public class RealFuelsTests
+    {
+        [Fact]
+        public void AnUnpaidEngineConfigIsRefusedUntilUnlockedAndTheModeSwitchSaysWhatItNeeds()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            ResearchAndDevelopment.Instance.Research("basicRocketry");
+            run.Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinEngine");
+            run.Host.RunFrames(1);
+            run.Host.Event("standinEngine", "Switch mode");
+            Assert.Contains("Switch mode needs the Nuclear configuration (this engine is on Kerolox).", run.Output);
+            run.Host.Event("standinEngine", "Engine configs");
+            try
+            {
+                GUI.Click("Nuclear");
+                run.Host.RunFrames(1);
+                Assert.Contains("Unlock this configuration first — 8,000 funds", run.Output);
+                GUI.Click("Unlock Nuclear for 8,000");
+                run.Host.RunFrames(1);
+                GUI.Click("Nuclear");
+                run.Host.RunFrames(1);
+                Assert.Contains("Real Fuels: Stand-in Engine runs on Nuclear", run.Output);
+            }
+            finally { EntryCostManager.Instance.SetConfigUnlock("Nuclear", false); } // the stand-in keeps unlocks for the process
+        }
+    }
+}
