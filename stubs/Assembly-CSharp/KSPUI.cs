@@ -417,6 +417,9 @@ public class UIPartActionWindow : MonoBehaviour
                 window.ListItems.Add(item);
             }
         part.PartActionWindow = window;
+        if (HighLogic.LoadedSceneIsEditor) // the editor's menu has a row a resource
+            foreach (PartResource r in part.Resources)
+                UIPartActionResourceEditor.Create(r).transform.SetParent(window.layoutGroup.transform);
         GameEvents.onPartActionUICreate.Fire(part);
         return window;
     }
@@ -434,6 +437,7 @@ public class UIPartActionResourceEditor : MonoBehaviour
         GameObject go = new GameObject("UIPartActionResourceEditor");
         UIPartActionResourceEditor item = go.AddComponent<UIPartActionResourceEditor>();
         item.resource = resource;
+        go.AddComponent<UnityEngine.UI.Text>().text = resource.info?.displayName ?? resource.resourceName;
         item.resourceAmnt = go.AddComponent<UnityEngine.UI.Text>();
         item.resourceMax = go.AddComponent<UnityEngine.UI.Text>();
         item.UpdateItem();

@@ -4,9 +4,18 @@ using Xunit;
 
 namespace RPAxe.Tests
 {
-    /// <summary>The plug-in's Real Fuels hooks on the stand-in engine's configurations.</summary>
-    public class RealFuelsTests
+    /// <summary>The plug-in's hooks into the other plug-ins, on their stand-ins.</summary>
+    public class OtherModTests
     {
+        [Fact]
+        public void TheEditorsResourceRowsShowTheirUnits()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinFixedProbe");
+            run.Host.Menu("standinFixedProbe");
+            Assert.Contains("Electric Charge\n  50 kJ\n  50 kJ", run.Output);
+        }
+
         [Fact]
         public void AnUnpaidEngineConfigIsRefusedUntilUnlockedAndTheModeSwitchSaysWhatItNeeds()
         {
