@@ -267,15 +267,31 @@ namespace KSP.UI.Screens
         public UnityEngine.UI.ScrollRect scrollRect;
     }
 
+    /// <summary>The editor's engineer's report: its design concerns, checked on each change of the craft; the ones the
+    /// craft raises are printed.</summary>
     public class EngineersReport : MonoBehaviour
     {
         public readonly List<PreFlightTests.IDesignConcern> tests = new List<PreFlightTests.IDesignConcern>();
         public void AddTest(PreFlightTests.IDesignConcern test) => tests.Add(test);
 
-        private void Start() => CreateStockDesignConcern();
+        private void Start()
+        {
+            CreateStockDesignConcern();
+            GameEvents.onEditorShipModified.Add(Check);
+        }
 
+        private void OnDestroy() => GameEvents.onEditorShipModified.Remove(Check);
+
+        private void Check(ShipConstruct ship)
+        {
+            List<string> raised = tests.Where(t => !t.TestCondition(ship)).Select(t => t.Title).ToList();
+            if (raised.Count > 0)
+                Debug.Log("Engineer's report: " + string.Join("; ", raised));
+        }
+
+        /// <summary>The game's own concerns (those this stand-in checks are the plug-in's).</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void CreateStockDesignConcern() => AddTest(new PreFlightTests.NoControlSources());
+        private void CreateStockDesignConcern() { }
     }
 
     /// <summary>A building's management window: its upgrade button raises the facility one level.</summary>
@@ -330,10 +346,31 @@ namespace KSP.UI.Screens
 
 namespace PreFlightTests
 {
-    public interface IDesignConcern { }
-    public class NoControlSources : IDesignConcern { }
-    public class ParachuteOnEngineStage : IDesignConcern { }
-    public class KerbalSeatCollision : IDesignConcern { }
+    /// <summary>A check of the craft: true when it is fine.</summary>
+    public interface IDesignConcern
+    {
+        string Title { get; }
+        bool TestCondition(ShipConstruct ship);
+    }
+
+    public class NoControlSources : IDesignConcern
+    {
+        public string Title => "No control sources";
+        public bool TestCondition(ShipConstruct ship) => ship.parts.Count == 0 || ship.parts.Any(p => p.Modules.Contains("ModuleCommand"));
+    }
+
+    /// <summary>The stand-in parts have no parachutes or seats: these two never raise.</summary>
+    public class ParachuteOnEngineStage : IDesignConcern
+    {
+        public string Title => "Parachute on an engine stage";
+        public bool TestCondition(ShipConstruct ship) => !ship.parts.Any(p => p.Modules.Contains("ModuleParachute"));
+    }
+
+    public class KerbalSeatCollision : IDesignConcern
+    {
+        public string Title => "Kerbal seat collision";
+        public bool TestCondition(ShipConstruct ship) => !ship.parts.Any(p => p.Modules.Contains("KerbalSeat"));
+    }
 }
 
 namespace Upgradeables

@@ -70,7 +70,7 @@ namespace Host
             if (scene == GameScenes.EDITOR)
             {
                 EditorDriver.editorFacility = facility;
-                new GameObject("EditorLogic").AddComponent<EditorLogic>().gameObject.AddComponent<KSP.UI.Screens.EditorPartList>();
+                new GameObject("EditorLogic").AddComponent<EditorLogic>().gameObject.AddComponent<KSP.UI.Screens.EditorPartList>().gameObject.AddComponent<KSP.UI.Screens.EngineersReport>();
             }
             FlightGlobals.ready = false;
             FlightGlobals.ActiveVessel = null;

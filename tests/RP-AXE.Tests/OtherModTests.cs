@@ -4,9 +4,17 @@ using Xunit;
 
 namespace RPAxe.Tests
 {
-    /// <summary>The plug-in's hooks into the other plug-ins, on their stand-ins.</summary>
+    /// <summary>The plug-in's hooks into the game's editor screens and the other plug-ins, on their stand-ins.</summary>
     public class OtherModTests
     {
+        [Fact]
+        public void TheEngineersReportChecksTheCraftForAControlSource()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinFuelTank");
+            Assert.Contains("Engineer's report: No control sources", run.Output);
+        }
+
         [Fact]
         public void TheEditorsResourceRowsShowTheirUnits()
         {
