@@ -16,6 +16,23 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void TheHeatShieldMenuOffersItsTypeOnlyWithAChoiceAndIsRebuiltOnlyWhenATypeIsApplied()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinHeatShield");
+            run.Host.Menu("standinHeatShield");
+            Assert.DoesNotContain("Heat shield type", run.Output); // one preset researched
+            ResearchAndDevelopment.Instance.Research("supersonicFlight");
+            run.Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinHeatShield");
+            run.Host.Menu("standinHeatShield");
+            run.Host.AddPart("standinFuelTank");
+            Assert.DoesNotContain("menu of Stand-in Heat Shield rebuilt", run.Output);
+            run.Host.Tweak("standinHeatShield", "Heat shield type", "PICA");
+            Assert.Contains("menu of Stand-in Heat Shield rebuilt", run.Output);
+        }
+
+        [Fact]
         public void TheEditorsResourceRowsShowTheirUnits()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
