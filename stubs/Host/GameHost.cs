@@ -35,7 +35,7 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
-            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll", "KSCSwitcher.dll", "ROUtils.dll", "ROHeatshields.dll" }) // the other plug-ins, with their addons and part modules
+            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll", "KSCSwitcher.dll", "ROUtils.dll", "ROHeatshields.dll", "AJE.dll" }) // the other plug-ins, with their addons and part modules
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
             AssemblyLoader.loadedAssemblies.Clear();
             AssemblyLoader.loadedAssemblies.AddRange(assemblies.Select(a => new AssemblyLoader.LoadedAssembly { assembly = a, name = a.GetName().Name }));
@@ -180,7 +180,7 @@ namespace Host
             Console.WriteLine("Vessel '" + v.vesselName + "' " + v.situation + ": " + string.Join(", ", v.parts.Select(p => p.partInfo.title)));
         }
 
-        /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), vspeed (vertical, m/s), situation, lat or lon (degrees), body.</summary>
+        /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), vspeed (vertical, m/s), situation, lat or lon (degrees), body; or sets its throttle (0 to 1).</summary>
         public void SetVessel(string what, string value)
         {
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
@@ -195,7 +195,8 @@ namespace Host
                 case "speed": v.srfSpeed = double.Parse(value, CultureInfo.InvariantCulture); break;
                 case "vspeed": v.verticalSpeed = double.Parse(value, CultureInfo.InvariantCulture); break;
                 case "body": v.mainBody = FlightGlobals.Bodies.Find(b => b.bodyName == value) ?? throw new ArgumentException("no body " + value); break;
-                default: throw new ArgumentException("set altitude|speed|vspeed|situation|lat|lon|body VALUE");
+                case "throttle": v.ctrlState.mainThrottle = float.Parse(value, CultureInfo.InvariantCulture); break;
+                default: throw new ArgumentException("set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE");
             }
             v.horizontalSrfSpeed = Math.Sqrt(Math.Max(0, v.srfSpeed * v.srfSpeed - v.verticalSpeed * v.verticalSpeed));
             v.Place(lat, lon, alt, situation);

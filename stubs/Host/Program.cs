@@ -2,7 +2,7 @@
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/<VAB|SPH>/)      add PARTNAME      launch
-//   set altitude|speed|vspeed|situation|lat|lon|body VALUE (the active vessel)      stage      revert      recover
+//   set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE (the active vessel)      stage      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      tweak PART FIELD=VALUE      drag N FRACTION (the menu's Nth handle)
 //   action NAME (each action of that name, as an action group)

@@ -33,6 +33,18 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void APropellerAtRestSpinsUpOnceTheThrottleIsOpened()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinPropEngine");
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(2);
+            run.Host.SetVessel("throttle", "1");
+            run.Host.RunFrames(50);
+            Assert.True(((AJE.ModuleEnginesAJEPropeller)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleEnginesAJEPropeller"]).propRPM > 100f);
+        }
+
+        [Fact]
         public void TheEditorsResourceRowsShowTheirUnits()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
