@@ -1,11 +1,13 @@
-// Stand-in for the Kerbalism plug-in: the text it shows for electric charge (solar panel status,
-// part info lines, the planner and the vessel telemetry) and the helpers that format rates.
-// Called members only; rates are in units per second.
+// Stand-in for the Kerbalism plug-in: the text it shows for electric charge (solar panel status and
+// part info, the editor's planner, the vessel's supplies in flight, printed as [KERBALISM]) and the
+// helpers that format rates. Called members only; rates are in units per second.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text;
+using UnityEngine;
 
 namespace KERBALISM
 {
@@ -41,7 +43,7 @@ namespace KERBALISM
             var sb = new StringBuilder();
             for (int i = 0; i < s.Length; i++)
             {
-                if (i > 0 && char.IsUpper(s[i]) && !char.IsUpper(s[i - 1])) sb.Append(' ');
+                if (i > 0 && char.IsUpper(s[i]) && char.IsLower(s[i - 1])) sb.Append(' ');
                 sb.Append(s[i]);
             }
             return sb.ToString();
@@ -57,15 +59,44 @@ namespace KERBALISM
         public void Add(string label, string value = "") => entries.Add((label, value));
     }
 
-    /// <summary>A solar panel's status line: its output as an EC rate.</summary>
+    /// <summary>A solar panel: its nominal output (EC/s) in flight, its status line in the part menu, and its info.</summary>
     public class SolarPanelFixer : PartModule
     {
-        public string panelStatus;
+        [KSPField(guiActive = true, guiName = "Solar panel")] public string panelStatus;
+        [KSPField] public double nominalRate;
         public string EcUIUnit = "EC/s";
         public double currentOutput;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Update() => panelStatus = currentOutput.ToString("F3", CultureInfo.InvariantCulture) + " " + EcUIUnit;
+        public void Update()
+        {
+            currentOutput = HighLogic.LoadedSceneIsFlight ? nominalRate : 0.0;
+            panelStatus = currentOutput.ToString("F3", CultureInfo.InvariantCulture) + " " + EcUIUnit;
+        }
+
+        public override string GetInfo()
+        {
+            var specifics = new Specifics();
+            specifics.Add(PartResourceLibrary.Instance.GetDefinition("ElectricCharge").displayName, Lib.HumanReadableRate(nominalRate));
+            return string.Join("\n", specifics.entries.Select(e => e.label + ": " + e.value));
+        }
+    }
+
+    /// <summary>The vessel info window, shown once as the flight starts: the electric charge it makes and draws.</summary>
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
+    public class VesselInfo : MonoBehaviour
+    {
+        private void Start()
+        {
+            Vessel v = FlightGlobals.ActiveVessel;
+            if (v == null)
+                return;
+            var simulator = new Planner.ResourceSimulator();
+            simulator.Analyze(v.parts);
+            var panel = new Panel();
+            Telemetry.Render(panel, simulator.resources.Values.ToDictionary(r => r.resource_name, r => r.produced - r.consumed));
+            Console.WriteLine("[KERBALISM] supplies: " + string.Join(", ", panel.rows.Select(r => r.label + " " + r.value)));
+        }
     }
 
     /// <summary>A window's content: label and value rows.</summary>
@@ -87,7 +118,7 @@ namespace KERBALISM
         {
             foreach (KeyValuePair<string, double> r in rates)
             {
-                string name = Lib.SpacesOnCaps(r.Key);
+                string name = Lib.SpacesOnCaps(PartResourceLibrary.Instance.GetDefinition(r.Key)?.displayName ?? r.Key);
                 p.AddContent(name, Lib.HumanReadableRate(r.Value));
             }
         }
@@ -99,7 +130,7 @@ namespace KERBALISM.Planner
     public class SimulatedResource
     {
         public string resource_name;
-        public double consumed, produced;
+        public double consumed, produced, storage;
 
         public SimulatedResource(string name) { resource_name = name; }
 
@@ -107,11 +138,65 @@ namespace KERBALISM.Planner
         public string Tooltip() => "produced " + Lib.HumanReadableRate(produced) + ", consumed " + Lib.HumanReadableRate(consumed);
     }
 
+    /// <summary>What the parts hold, draw (their command modules' inputs) and make (solar panels), by resource.</summary>
     public class ResourceSimulator
     {
         public readonly Dictionary<string, SimulatedResource> resources = new Dictionary<string, SimulatedResource>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Analyze(List<Part> parts) { }
+        public void Analyze(List<Part> parts)
+        {
+            resources.Clear();
+            SimulatedResource ec = Resource("ElectricCharge");
+            foreach (Part p in parts)
+            {
+                foreach (PartResource r in p.Resources)
+                    Resource(r.resourceName).storage += r.amount;
+                foreach (ModuleCommand c in p.Modules.OfType<ModuleCommand>())
+                    foreach (ModuleResource input in c.resHandler.inputResources)
+                        Resource(input.name).consumed += input.rate;
+                foreach (SolarPanelFixer panel in p.Modules.OfType<SolarPanelFixer>())
+                    ec.produced += panel.nominalRate;
+            }
+        }
+
+        private SimulatedResource Resource(string name) =>
+            resources.TryGetValue(name, out SimulatedResource r) ? r : resources[name] = new SimulatedResource(name);
+    }
+
+    /// <summary>The editor's planner, shown on each change of the craft: the electric charge block (consumption,
+    /// production, duration) and its tooltip, then each other resource's storage.</summary>
+    [KSPAddon(KSPAddon.Startup.EditorAny, false)]
+    public class Planner : MonoBehaviour
+    {
+        private readonly ResourceSimulator simulator = new ResourceSimulator();
+        private bool changed = true;
+
+        private void Start() => GameEvents.onEditorShipModified.Add(OnShipModified);
+        private void OnDestroy() => GameEvents.onEditorShipModified.Remove(OnShipModified);
+        private void OnShipModified(ShipConstruct ship) => changed = true;
+
+        private void Update()
+        {
+            ShipConstruct ship = EditorLogic.fetch?.ship;
+            if (!changed || ship == null || ship.parts.Count == 0)
+                return;
+            changed = false;
+            Show(ship);
+        }
+
+        private void Show(ShipConstruct ship)
+        {
+            simulator.Analyze(ship.parts);
+            SimulatedResource ec = simulator.resources["ElectricCharge"];
+            var panel = new Panel();
+            panel.AddContent("consumption", Lib.HumanReadableRate(ec.consumed));
+            panel.AddContent("production", Lib.HumanReadableRate(ec.produced));
+            double net = ec.consumed - ec.produced;
+            panel.AddContent(Local.Planner_duration, net > 0 ? (ec.storage / net).ToString("0", CultureInfo.InvariantCulture) + " s" : "perpetual");
+            foreach (SimulatedResource r in simulator.resources.Values.Where(r => r != ec))
+                panel.AddContent(Lib.SpacesOnCaps(r.resource_name), r.storage.ToString("0.#", CultureInfo.InvariantCulture));
+            Console.WriteLine("[KERBALISM] planner: " + string.Join(", ", panel.rows.Select(r => r.label + " " + r.value)) + " (" + ec.Tooltip() + ")");
+        }
     }
 }
