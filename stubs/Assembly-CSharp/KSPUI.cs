@@ -821,6 +821,9 @@ public class ModuleReactionWheel : PartModule
     [KSPField] public float PitchTorque, YawTorque, RollTorque;
 }
 
+/// <summary>A decoupler: when its stage fires, it and the parts below it leave the vessel (the host's staging does it).</summary>
+public class ModuleDecouple : PartModule { }
+
 /// <summary>RCS thrusters; the game fires them from the vessel's translation input each frame.</summary>
 public class ModuleRCS : PartModule
 {

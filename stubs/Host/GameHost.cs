@@ -365,6 +365,25 @@ namespace Host
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
             if (v.situation == Vessel.Situations.PRELAUNCH)
                 v.Place(v.latitude, v.longitude, v.altitude, Vessel.Situations.FLYING);
+            else // the lowest decoupler fires: it and the parts below it fly on as a vessel of their own
+            {
+                int at = v.parts.FindLastIndex(p => p.Modules.Contains("ModuleDecouple"));
+                if (at > 0)
+                {
+                    Vessel dropped = new GameObject(v.vesselName + " Debris").AddComponent<Vessel>();
+                    dropped.vesselName = dropped.name;
+                    dropped.parts = v.parts.GetRange(at, v.parts.Count - at);
+                    v.parts.RemoveRange(at, dropped.parts.Count);
+                    dropped.rootPart = dropped.parts[0];
+                    dropped.mainBody = v.mainBody;
+                    dropped.orbitDriver = dropped.gameObject.AddComponent<OrbitDriver>();
+                    foreach (Part p in dropped.parts)
+                        p.vessel = dropped;
+                    dropped.Place(v.latitude, v.longitude, v.altitude, v.situation);
+                    FlightGlobals.Vessels.Add(dropped);
+                    Console.WriteLine("Vessel '" + dropped.vesselName + "' separated: " + string.Join(", ", dropped.parts.Select(p => p.partInfo.title)));
+                }
+            }
             stage = Math.Max(0, stage - 1);
             GameEvents.onStageActivate.Fire(stage);
         }

@@ -65,6 +65,23 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            foreach (string part in new[] { "standinFixedProbe", "standinDecoupler", "standinProbeCore" })
+                run.Host.AddPart(part);
+            run.Host.RunFrames(2);
+            run.Host.Tweak("standinProbeCore", "Set to Debris", "True");
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(3);
+            run.Host.Stage();
+            run.Host.Stage();
+            run.Host.RunFrames(200);
+            Assert.Equal(VesselType.Debris, FlightGlobals.Vessels.Find(v => v.vesselName == "Untitled Space Craft Debris").vesselType);
+            Assert.NotEqual(VesselType.Debris, FlightGlobals.ActiveVessel.vesselType);
+        }
+
+        [Fact]
         public void AnOverloadedVesselsHeldStickIsDegradedWhileOneWithinItsRatingPassesThrough()
         {
             using var run = Flight(new GameRun(), "standinFixedProbe");
