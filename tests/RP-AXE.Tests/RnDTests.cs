@@ -14,6 +14,7 @@ namespace RPAxe.Tests
             Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF: Start", run.Output); // done colour, its parts in the tooltip
             Assert.Contains("flightControl at (-2200, 2255) RESEARCHABLE, tile #D9822BFF", run.Output); // rocketry band, tier 3
             Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D9FF", run.Output); // avionics band
+            Assert.Contains("Basic Rocketry\n\n<b>Experiments:</b>\nTemperature Scan — 5 science", run.Output); // the node's tooltip
 
             run.Host.Node("flightControl");
             string tree = run.Output.Substring(run.Output.LastIndexOf("[RND]"));
