@@ -171,6 +171,24 @@ namespace KSP.UI.Screens
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowNodePanel(RDNode node) => node_selected = node;
 
+        /// <summary>The selected node's panel: its Research button researches it through the career's R&D and redraws the tile.</summary>
+        private void OnGUI()
+        {
+            RDNode node = node_selected;
+            if (node == null)
+                return;
+            GUILayout.Window(GetHashCode(), new Rect(), _ =>
+            {
+                GUILayout.Label(node.tech.title + (node.state == RDNode.State.RESEARCHED ? " (researched)" : ""));
+                if (node.state != RDNode.State.RESEARCHED && GUILayout.Button("Research"))
+                {
+                    ResearchAndDevelopment.Instance.Research(node.tech.techID);
+                    node.state = RDNode.State.RESEARCHED;
+                    node.UpdateGraphics();
+                }
+            }, "R&D");
+        }
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowNothingPanel() => node_selected = null;
     }

@@ -6,7 +6,7 @@ namespace RPAxe.Tests
     public class RnDTests
     {
         [Fact]
-        public void TheTreeIsLaidOutInDisciplineBandsAndASelectionLightsItsLineage()
+        public void TheTreeIsLaidOutInDisciplineBandsASelectionLightsItsLineageAndItsPanelResearches()
         {
             using var run = new GameRun().Scene(GameScenes.SPACECENTER);
             ResearchAndDevelopment.Instance.Research("start");
@@ -20,6 +20,13 @@ namespace RPAxe.Tests
             string tree = run.Output.Substring(run.Output.LastIndexOf("[RND]"));
             Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF", tree); // a researched ancestor keeps the done colour
             Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D91F", tree); // outside the lineage: ghosted
+
+            run.Host.Node("basicRocketry");
+            UnityEngine.GUI.Click("Research"); // from the node's panel, through the career's research
+            run.Host.RunFrames(1);
+            run.Host.Node("flightControl");
+            Assert.Contains("Part upgrade standinEngineUpgrade unlocked", run.Output);
+            Assert.Contains("basicRocketry at (-2400, 2255) RESEARCHED, tile #2FA25FFF", run.Output.Substring(run.Output.LastIndexOf("[RND]")));
         }
     }
 }
