@@ -154,10 +154,15 @@ namespace Host
             if (state == null)
                 v.id = launchedVesselId = reverting ? launchedVesselId : v.id;
             reverting = false;
+            int crew = 0;
             foreach (Part p in ship.parts)
             {
                 p.vessel = v;
                 p.transform.SetParent(v.transform);
+                int seats = 0; // a new launch fills each part's seats
+                if (state == null && p.partInfo.partConfig.TryGetValue("CrewCapacity", ref seats))
+                    for (int i = 0; i < seats; i++)
+                        p.protoModuleCrew.Add(new ProtoCrewMember { name = "Crew " + ++crew });
             }
             v.rootPart.gameObject.AddComponent<Rigidbody>();
             v.mainBody = SpaceCenter.Instance.cb;

@@ -65,6 +65,16 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void ACrewedPodSteersWithoutGuidanceAndRefusesThePermanentKill()
+        {
+            using var run = Flight(new GameRun(), "standinCrewPod");
+            Assert.Equal(AxeControlLockerUtils.LockLevel.Unlocked, AxeAvionicsController.Instance.Level); // no guidance researched
+            run.Host.Event("standinCrewPod", "Disable Avionics permanently");
+            Assert.Contains("Cannot permanently disable avionics while crewed", run.Output);
+            Assert.False(((ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"]).dead);
+        }
+
+        [Fact]
         public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
