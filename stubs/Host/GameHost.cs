@@ -393,6 +393,20 @@ namespace Host
             GameEvents.onStageActivate.Fire(stage);
         }
 
+        /// <summary>The other loaded vessel docks to the active one (as two docking ports meeting): its parts join it.</summary>
+        public void Dock()
+        {
+            Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
+            Vessel other = FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded) ?? throw new ArgumentException("no other vessel to dock with");
+            foreach (Part p in other.parts)
+                p.vessel = v;
+            v.parts.AddRange(other.parts);
+            FlightGlobals.Vessels.Remove(other);
+            UnityEngine.Object.Destroy(other.gameObject);
+            Console.WriteLine("Vessel '" + other.vesselName + "' docked to '" + v.vesselName + "'");
+            GameEvents.onPartCouple.Fire(new GameEvents.FromToAction<Part, Part>(other.rootPart, v.rootPart));
+        }
+
         /// <summary>The bodies of the stand-in's BODY configs, the Sun first; the home body holds the space center.</summary>
         private static void CreateBodies()
         {

@@ -75,6 +75,20 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void DockingPastTheRatingDisengagesGuidance()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            ResearchAndDevelopment.Instance.Research("gnc_postWarAvionics");
+            Flight(run, "standinProbeCore", "standinDecoupler", "standinFuelTank", "standinFuelTank");
+            run.Host.Stage();
+            run.Host.Stage();
+            run.Host.RunFrames(60);
+            run.Host.Dock();
+            run.Host.RunFrames(120);
+            Assert.Contains("exceeds 2.8 t rating. Guidance disengaged — attitude locked.", run.Output);
+        }
+
+        [Fact]
         public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
@@ -106,6 +120,7 @@ namespace RPAxe.Tests
             run.Scene(GameScenes.EDITOR);
             foreach (string part in parts)
                 run.Host.AddPart(part);
+            run.Host.RunFrames(2);
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(60);
             return run;
