@@ -89,6 +89,16 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void TheCoresScienceStorageFliesOnlyFromTheScienceRung()
+        {
+            using var run = Flight(new GameRun(), "standinProbeCore");
+            Assert.False(FlightGlobals.ActiveVessel.rootPart.Modules.Contains("ModuleScienceContainer"));
+            ResearchAndDevelopment.Instance.Research("gnc_basicAvionics");
+            Flight(run, "standinProbeCore");
+            Assert.True(FlightGlobals.ActiveVessel.rootPart.Modules.Contains("ModuleScienceContainer"));
+        }
+
+        [Fact]
         public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
