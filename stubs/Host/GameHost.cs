@@ -393,6 +393,23 @@ namespace Host
             GameEvents.onStageActivate.Fire(stage);
         }
 
+        /// <summary>Time warp for some frames: the vessels go on rails (packed) and come off again.</summary>
+        public void Warp(int frames)
+        {
+            foreach (Vessel v in FlightGlobals.Vessels.ToList())
+            {
+                v.packed = true;
+                GameEvents.onVesselGoOnRails.Fire(v);
+            }
+            RunFrames(frames);
+            PrintMenu();
+            foreach (Vessel v in FlightGlobals.Vessels.ToList())
+            {
+                v.packed = false;
+                GameEvents.onVesselGoOffRails.Fire(v);
+            }
+        }
+
         /// <summary>The other loaded vessel docks to the active one (as two docking ports meeting): its parts join it.</summary>
         public void Dock()
         {

@@ -2,7 +2,7 @@
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
 //   frames N      key F7      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/<VAB|SPH>/)      add PARTNAME      launch
-//   set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE (the active vessel)      stage      dock      revert      recover
+//   set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE (the active vessel)      stage      dock      warp N      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      tweak PART FIELD=VALUE      drag N FRACTION (the menu's Nth handle)
 //   action NAME (each action of that name, as an action group)
@@ -54,6 +54,7 @@ while ((line = Console.ReadLine()) != null)
             case "set": host.SetVessel(words[1], words[2]); break;
             case "stage": host.Stage(); host.RunFrames(1); break;
             case "dock": host.Dock(); host.RunFrames(1); break;
+            case "warp": host.Warp(int.Parse(words[1])); break;
             case "revert": FlightDriver.RevertToLaunch(); host.RunFrames(1); break;
             case "recover": UnityEngine.Object.FindObjectOfType<KSP.UI.Screens.AltimeterSliderButtons>().vesselRecoveryButton.onClick.Invoke(); host.RunFrames(1); break;
             case "toolbar": host.Toolbar(int.Parse(words[1])); host.RunFrames(1); break;

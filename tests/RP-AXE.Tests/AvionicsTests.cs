@@ -1,3 +1,4 @@
+using System.Linq;
 using System.IO;
 using UnityEngine;
 using Xunit;
@@ -96,6 +97,25 @@ namespace RPAxe.Tests
             ResearchAndDevelopment.Instance.Research("gnc_basicAvionics");
             Flight(run, "standinProbeCore");
             Assert.True(FlightGlobals.ActiveVessel.rootPart.Modules.Contains("ModuleScienceContainer"));
+        }
+
+        [Fact]
+        public void ADeepSpaceBusShutsDownToItsSleepDrawOnRails()
+        {
+            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            ResearchAndDevelopment.Instance.Research("gnc_postWarAvionics");
+            ResearchAndDevelopment.Instance.Research("shd_basicAvionics");
+            run.Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinProbeCore");
+            run.Host.RunFrames(2);
+            run.Host.Event("standinProbeCore", "Switch to Deep-Space Bus");
+            EditorLogic.fetch.goForLaunch();
+            run.Host.RunFrames(60);
+            run.Host.Menu("standinProbeCore");
+            run.Host.Warp(60);
+            var watts = System.Text.RegularExpressions.Regex.Matches(run.Output, @"Avionics Power: ([\d.]+)")
+                .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            Assert.True(watts[^1] < watts[^2] / 10); // on rails against awake
         }
 
         [Fact]
