@@ -127,6 +127,7 @@ namespace KSP.UI.Screens
         /// node researched or not as the career's R&D says, then the tree's spawn is announced and each node drawn.</summary>
         private void Start()
         {
+            UnityEngine.EventSystems.EventSystem.current = gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
             gridArea = new GameObject("RDGridArea").AddComponent<RDGridArea>();
             gridArea.scrollRect = gridArea.gameObject.AddComponent<UnityEngine.UI.ScrollRect>();
             gridArea.scrollRect.content = (RectTransform)new GameObject("content", typeof(RectTransform)).transform;

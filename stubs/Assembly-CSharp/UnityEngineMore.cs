@@ -489,11 +489,20 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) { }
     }
 
-    /// <summary>Finds what lies under a pointer; with no screen, nothing does.</summary>
+    /// <summary>Finds what lies under a pointer: the only screen-space UI the stand-in lays out is the R&D tree, whose tiles
+    /// stand at their nodes' places, 64 units wide and high (down from the place).</summary>
     public class EventSystem : MonoBehaviour
     {
         public static EventSystem current;
-        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults) => raycastResults.Clear();
+        public void RaycastAll(PointerEventData eventData, List<RaycastResult> raycastResults)
+        {
+            raycastResults.Clear();
+            Vector2 p = eventData.position;
+            foreach (KSP.UI.Screens.RDNode node in KSP.UI.Screens.RDController.Instance?.nodes ?? new List<KSP.UI.Screens.RDNode>())
+                if (p.x >= node.transform.localPosition.x && p.x <= node.transform.localPosition.x + 64f
+                    && p.y <= node.transform.localPosition.y && p.y >= node.transform.localPosition.y - 64f)
+                    raycastResults.Add(new RaycastResult { gameObject = node.graphics.button.gameObject });
+        }
     }
     public struct RaycastResult { public GameObject gameObject; }
     public interface IPointerDownHandler { void OnPointerDown(PointerEventData eventData); }

@@ -298,6 +298,17 @@ namespace Host
             PrintTree();
         }
 
+        /// <summary>Moves the pointer onto a node's tile of the open R&D tree (or off the tree with "none") and prints the tree.</summary>
+        public void Hover(string techID)
+        {
+            KSP.UI.Screens.RDController rnd = KSP.UI.Screens.RDController.Instance ?? throw new ArgumentException("the R&D building is not open");
+            Vector3 place = techID == "none" ? new Vector3(-1e6f, -1e6f, 0f)
+                : (rnd.nodes.Find(n => n.tech.techID == techID) ?? throw new ArgumentException("no node " + techID)).transform.localPosition;
+            Input.mousePosition = place + new Vector3(32f, -32f, 0f);
+            RunFrames(1);
+            PrintTree();
+        }
+
         private static void PrintTree()
         {
             if (KSP.UI.Screens.RDController.Instance != null)

@@ -16,6 +16,10 @@ namespace RPAxe.Tests
             Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D9FF", run.Output); // avionics band
             Assert.Contains("Basic Rocketry\n\n<b>Experiments:</b>\nTemperature Scan — 5 science", run.Output); // the node's tooltip
 
+            run.Host.Hover("gnc_postWarAvionics"); // the pointer over a tile lights its lineage too
+            Assert.Contains("flightControl at (-2200, 2255) RESEARCHABLE, tile #D9822B1F", run.Output.Substring(run.Output.LastIndexOf("[RND]")));
+            run.Host.Hover("none");
+
             run.Host.Node("flightControl");
             string tree = run.Output.Substring(run.Output.LastIndexOf("[RND]"));
             Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF", tree); // a researched ancestor keeps the done colour
