@@ -28,6 +28,7 @@ namespace RPAxe.Tests
             Console.SetOut(_out);
             // a fresh game process: the plug-in's static state starts empty
             HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.AxeProgramGroupVisibility"), "_loadable").SetValue(null, null);
+            HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.RnD.AxeTreeRenderBootstrap"), "created").SetValue(null, false);
             Host = new GameHost(Root, SaveFolder);
             Host.Start();
         }
