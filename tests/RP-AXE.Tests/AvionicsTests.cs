@@ -28,6 +28,29 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void ACompleteTierOfThePartConfigReplacesTheLadderAndAnIncompleteOneIsDropped()
+        {
+            using var run = new GameRun();
+            var ladder = typeof(ModuleAxeAvionics).GetFields(System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)
+                .Where(f => f.Name.StartsWith("_lad")).ToDictionary(f => f, f => f.GetValue(null));
+            try
+            {
+                ConfigNode part = ConfigNode.Parse("PART\n{\nname = tierCore\nmass = 0.1\nMODULE\n{\nname = ModuleAxeAvionics\n"
+                    + "TIER\n{\ntech = start\nmassFactor = 50\npowerFactor = 30\nscMassFactor = 10\nscPowerFactor = 5\nscDensity = 2\n}\n"
+                    + "TIER\n{\ntech = gnc_postWarAvionics\nmassFactor = 40\n}\n}\n}").GetNode("PART");
+                Part.Create(new AvailablePart { name = "tierCore", partConfig = part }, true);
+                Assert.Contains("1 of 2 TIER node(s) were incomplete and dropped; the ladder is running on the remaining 1.", run.Output);
+                string report = (string)typeof(ModuleAxeAvionics).GetMethod("ShieldedLadderReport", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
+                Assert.StartsWith("shieldedTiers=0", report); // the built-in ladder's ten shielded rungs are gone
+            }
+            finally
+            {
+                foreach (var field in ladder)
+                    field.Key.SetValue(null, field.Value); // the built-in ladder, for the tests after this one
+            }
+        }
+
+        [Fact]
         public void TheBoxVolumeAndTheDraggedSplitSetTheCoresRatingAndMass()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
