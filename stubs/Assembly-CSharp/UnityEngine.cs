@@ -340,15 +340,28 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
         public static Vector3 mousePosition;
         public static Vector2 mouseScrollDelta;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
+        private static int click; // the left button: 1 goes down this frame, 2 comes up this frame
+        public static bool GetMouseButton(int button) => button == 0 && click == 1;
+        public static bool GetMouseButtonDown(int button) => button == 0 && click == 1;
+        public static bool GetMouseButtonUp(int button) => button == 0 && click == 2;
 
         /// <summary>Stand-in host: the key goes down on the next frame.</summary>
         public static void PressKey(KeyCode key) => down.Add(key);
 
-        internal static void EndFrame() => down.Clear();
-        internal static void Clear() => down.Clear();
+        /// <summary>Stand-in host: the left button goes down on the next frame and comes up on the one after.</summary>
+        public static void Click() => click = 1;
+
+        internal static void EndFrame()
+        {
+            down.Clear();
+            click = click == 1 ? 2 : 0;
+        }
+
+        internal static void Clear()
+        {
+            down.Clear();
+            click = 0;
+        }
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }

@@ -309,6 +309,17 @@ namespace Host
             PrintTree();
         }
 
+        /// <summary>A left click where the pointer is: on a tile of the R&D tree its button selects the node.</summary>
+        public void Press()
+        {
+            var hits = new List<UnityEngine.EventSystems.RaycastResult>();
+            UnityEngine.EventSystems.EventSystem.current?.RaycastAll(new UnityEngine.EventSystems.PointerEventData(null) { position = Input.mousePosition }, hits);
+            hits.Select(h => h.gameObject.GetComponentInParent<KSP.UI.Screens.RDNode>()).FirstOrDefault(n => n != null)?.SelectNode();
+            Input.Click();
+            RunFrames(2);
+            PrintTree();
+        }
+
         private static void PrintTree()
         {
             if (KSP.UI.Screens.RDController.Instance != null)

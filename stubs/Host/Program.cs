@@ -6,7 +6,7 @@
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
 //   menu PART      event PART BUTTON (in its menu)      tweak PART FIELD=VALUE      drag N FRACTION (the menu's Nth handle)
 //   action NAME (each action of that name, as an action group)
-//   facility BUILDING (its management window)      upgrade (its upgrade button)      enter BUILDING      node TECHID      hover TECHID|none
+//   facility BUILDING (its management window)      upgrade (its upgrade button)      enter BUILDING      node TECHID      hover TECHID|none      press (a click there)
 //   contracts (offered and active)      accept|decline|cancel CONTRACTTYPE
 // Arguments: [save folder] (under saves/ of the game's root folder; default "default") and the
 // game's own flags (those starting with "-", e.g. -axe-autotest). The game's
@@ -79,6 +79,7 @@ while ((line = Console.ReadLine()) != null)
             case "enter": host.Enter(words[1]); break;
             case "node": host.Node(words[1]); break;
             case "hover": host.Hover(words[1]); break;
+            case "press": host.Press(); break;
             case "contracts": host.ListContracts(); break;
             case "accept": host.Contract(Rest(line)).Accept(); host.RunFrames(1); break;
             case "decline": host.Contract(Rest(line)).Decline(); host.RunFrames(1); break;

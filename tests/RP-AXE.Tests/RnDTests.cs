@@ -24,6 +24,8 @@ namespace RPAxe.Tests
             string tree = run.Output.Substring(run.Output.LastIndexOf("[RND]"));
             Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF", tree); // a researched ancestor keeps the done colour
             Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D91F", tree); // outside the lineage: ghosted
+            run.Host.Press(); // a click off the tree clears the selection
+            Assert.Contains("shd_basicAvionics at (-2200, 80) RESEARCHABLE, tile #4A90D9FF", run.Output.Substring(run.Output.LastIndexOf("[RND]")));
 
             run.Host.Node("basicRocketry");
             UnityEngine.GUI.Click("Research"); // from the node's panel, through the career's research
