@@ -147,27 +147,19 @@ namespace Host
             ShipConstruct ship = ShipConstruction.LoadShip(craft);
             if (ship == null || ship.parts.Count == 0)
                 return;
-            Vessel v = new GameObject(ship.shipName).AddComponent<Vessel>();
-            v.vesselName = ship.shipName;
-            v.parts = ship.parts;
-            v.rootPart = ship.parts[0];
+            Vessel v = NewVessel(ship.shipName, ship.parts, SpaceCenter.Instance.cb);
             if (state == null)
                 v.id = launchedVesselId = reverting ? launchedVesselId : v.id;
             reverting = false;
             int crew = 0;
             foreach (Part p in ship.parts)
             {
-                p.vessel = v;
-                p.transform.SetParent(v.transform);
                 int seats = 0; // a new launch fills each part's seats
                 if (state == null && p.partInfo.partConfig.TryGetValue("CrewCapacity", ref seats))
                     for (int i = 0; i < seats; i++)
                         p.protoModuleCrew.Add(new ProtoCrewMember { name = "Crew " + ++crew });
             }
             v.rootPart.gameObject.AddComponent<Rigidbody>();
-            v.mainBody = SpaceCenter.Instance.cb;
-            v.orbitDriver = v.gameObject.AddComponent<OrbitDriver>();
-            v.orbitDriver.orbit.referenceBody = v.mainBody;
             if (state == null)
                 v.Place(SpaceCenter.Instance.Latitude, SpaceCenter.Instance.Longitude, 0, Vessel.Situations.PRELAUNCH);
             else
@@ -183,6 +175,24 @@ namespace Host
             FlightGlobals.ActiveVessel = v;
             FlightGlobals.ready = true;
             Console.WriteLine("Vessel '" + v.vesselName + "' " + v.situation + ": " + string.Join(", ", v.parts.Select(p => p.partInfo.title)));
+        }
+
+        /// <summary>A vessel of these parts (the first is its root) around the body, not yet placed.</summary>
+        private static Vessel NewVessel(string name, List<Part> parts, CelestialBody body)
+        {
+            Vessel v = new GameObject(name).AddComponent<Vessel>();
+            v.vesselName = name;
+            v.parts = parts;
+            v.rootPart = parts[0];
+            foreach (Part p in parts)
+            {
+                p.vessel = v;
+                p.transform.SetParent(v.transform);
+            }
+            v.mainBody = body;
+            v.orbitDriver = v.gameObject.AddComponent<OrbitDriver>();
+            v.orbitDriver.orbit.referenceBody = body;
+            return v;
         }
 
         /// <summary>Moves the active vessel: altitude (m), speed (surface, m/s), vspeed (vertical, m/s), situation, lat or lon (degrees), body; or sets its throttle (0 to 1).</summary>
@@ -330,9 +340,10 @@ namespace Host
         public void Tweak(string partName, string guiName, string value)
         {
             bool editor = HighLogic.LoadedSceneIsEditor;
-            PartModule module = FindPart(partName).Modules.FirstOrDefault(m => m.Fields.Any(f => (editor ? f.guiActiveEditor : f.guiActive) && string.Equals(f.guiName, guiName, StringComparison.OrdinalIgnoreCase)))
-                ?? throw new ArgumentException("no field '" + guiName + "' in the menu of " + partName);
-            BaseField field = module.Fields.First(f => (editor ? f.guiActiveEditor : f.guiActive) && string.Equals(f.guiName, guiName, StringComparison.OrdinalIgnoreCase));
+            (PartModule module, BaseField field) = FindPart(partName).Modules.SelectMany(m => m.Fields.Select(f => (m, f)))
+                .FirstOrDefault(x => (editor ? x.f.guiActiveEditor : x.f.guiActive) && string.Equals(x.f.guiName, guiName, StringComparison.OrdinalIgnoreCase));
+            if (field == null)
+                throw new ArgumentException("no field '" + guiName + "' in the menu of " + partName);
             object old = field.GetValue(module);
             field.SetValue(value, module);
             (editor ? field.uiControlEditor : field.uiControlFlight)?.onFieldChanged?.Invoke(field, old);
@@ -397,15 +408,8 @@ namespace Host
                 int at = v.parts.FindLastIndex(p => p.Modules.Contains("ModuleDecouple"));
                 if (at > 0)
                 {
-                    Vessel dropped = new GameObject(v.vesselName + " Debris").AddComponent<Vessel>();
-                    dropped.vesselName = dropped.name;
-                    dropped.parts = v.parts.GetRange(at, v.parts.Count - at);
+                    Vessel dropped = NewVessel(v.vesselName + " Debris", v.parts.GetRange(at, v.parts.Count - at), v.mainBody);
                     v.parts.RemoveRange(at, dropped.parts.Count);
-                    dropped.rootPart = dropped.parts[0];
-                    dropped.mainBody = v.mainBody;
-                    dropped.orbitDriver = dropped.gameObject.AddComponent<OrbitDriver>();
-                    foreach (Part p in dropped.parts)
-                        p.vessel = dropped;
                     dropped.Place(v.latitude, v.longitude, v.altitude, v.situation);
                     FlightGlobals.Vessels.Add(dropped);
                     Console.WriteLine("Vessel '" + dropped.vesselName + "' separated: " + string.Join(", ", dropped.parts.Select(p => p.partInfo.title)));
