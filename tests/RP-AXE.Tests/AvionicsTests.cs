@@ -170,12 +170,7 @@ namespace RPAxe.Tests
 
         private static GameRun Flight(GameRun run, params string[] parts)
         {
-            run.Scene(GameScenes.EDITOR);
-            foreach (string part in parts)
-                run.Host.AddPart(part);
-            run.Host.RunFrames(2);
-            EditorLogic.fetch.goForLaunch();
-            run.Host.RunFrames(60);
+            run.Launch(parts).Host.RunFrames(59);
             return run;
         }
 

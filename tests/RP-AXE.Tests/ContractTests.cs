@@ -108,13 +108,7 @@ namespace RPAxe.Tests
                 run.Host.RunFrames(1);
             }
             run.Host.Contract(contractType).Accept();
-            run.Scene(GameScenes.EDITOR);
-            foreach (string part in parts)
-                run.Host.AddPart(part);
-            run.Host.RunFrames(2);
-            EditorLogic.fetch.goForLaunch();
-            run.Host.RunFrames(1);
-            return run;
+            return run.Launch(parts);
         }
 
         [Fact]

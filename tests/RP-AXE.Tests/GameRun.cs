@@ -43,6 +43,18 @@ namespace RPAxe.Tests
             return this;
         }
 
+        /// <summary>These parts built in the VAB (two frames for the editor to set them up), launched, one frame of flight.</summary>
+        public GameRun Launch(params string[] parts)
+        {
+            Scene(GameScenes.EDITOR);
+            foreach (string part in parts)
+                Host.AddPart(part);
+            Host.RunFrames(2);
+            EditorLogic.fetch.goForLaunch();
+            Host.RunFrames(1);
+            return this;
+        }
+
         public int Count(string text)
         {
             int n = 0;
