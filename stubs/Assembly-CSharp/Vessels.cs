@@ -204,11 +204,14 @@ public class Vessel : MonoBehaviour
         Vector3 torque = Vector3.zero;
         foreach (ModuleReactionWheel wheel in parts.SelectMany(p => p.Modules.OfType<ModuleReactionWheel>()))
             torque += new Vector3(ctrlState.pitch * wheel.PitchTorque, ctrlState.roll * wheel.RollTorque, ctrlState.yaw * wheel.YawTorque);
-        Vector3 size = ShipConstruction.Size(parts);
-        float m = (float)totalMass / 12f;
-        Vector3 acceleration = new Vector3(torque.x / (m * (size.y * size.y + size.z * size.z)),
-            torque.y / (m * (size.x * size.x + size.z * size.z)), torque.z / (m * (size.x * size.x + size.y * size.y)));
-        body.angularVelocity += transform.rotation * (acceleration * Time.fixedDeltaTime);
+        if (torque.sqrMagnitude > 0f) // the craft's size is read from its parts' configs only while the wheels push
+        {
+            Vector3 size = ShipConstruction.Size(parts);
+            float m = (float)totalMass / 12f;
+            Vector3 acceleration = new Vector3(torque.x / (m * (size.y * size.y + size.z * size.z)),
+                torque.y / (m * (size.x * size.x + size.z * size.z)), torque.z / (m * (size.x * size.x + size.y * size.y)));
+            body.angularVelocity += transform.rotation * (acceleration * Time.fixedDeltaTime);
+        }
         float turn = body.angularVelocity.magnitude * Time.fixedDeltaTime * Mathf.Rad2Deg;
         if (turn > 0f)
             transform.rotation = Quaternion.AngleAxis(turn, body.angularVelocity.normalized) * transform.rotation;
