@@ -12,10 +12,10 @@ namespace RPAxe
     public class ModuleAxeThermal : PartModule
     {
         [KSPField] public float area = 1f;          // radiating area, m²
-        [KSPField] public float irFrac = 0.5f;      // share of a body's infrared the bus takes in
+        [KSPField] public float irFrac = 0.35f;     // share of a body's infrared the bus takes in
         [KSPField] public float setpointK = 293f;
         [KSPField] public float minK = 273f;
-        [KSPField] public float specHeat = 800f;    // J/(kg·K)
+        [KSPField] public float specHeat = 900f;    // J/(kg·K)
         [KSPField(isPersistant = true)] public double busTempK;
 
         public float thermalWatts;

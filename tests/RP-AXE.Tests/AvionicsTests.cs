@@ -142,6 +142,23 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void ABusCooledToItsMinimumNeedsTheHeaterInTheHomeBodysShadowButNotInSunlight()
+        {
+            using var run = Flight(new GameRun(), "standinProbeCore");
+            var core = (ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"];
+            ((ModuleAxeThermal)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeThermal"]).busTempK = 273.0001; // as a cold bus is saved
+            run.Host.SetVessel("situation", "ORBITING");
+            run.Host.SetVessel("altitude", "300000");
+            run.Host.SetVessel("lon", "0"); // the night side
+            run.Host.RunFrames(60);
+            float shadow = core.thermalWatts;
+            run.Host.SetVessel("lon", "180"); // under the sun
+            run.Host.RunFrames(60);
+            Assert.True(shadow > 1f, "heater " + shadow);
+            Assert.Equal(0f, core.thermalWatts);
+        }
+
+        [Fact]
         public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
