@@ -119,6 +119,7 @@ namespace Host
                 UnityEngine.Object.Destroy(p.gameObject);
             EditorLogic.fetch.ship = ship;
             Console.WriteLine("Craft '" + ship.shipName + "': " + string.Join(", ", ship.parts.Select(p => p.partInfo.title)));
+            RunFrames(1); // its parts start before the editor reports the new ship
             GameEvents.onEditorShipModified.Fire(ship);
         }
 
@@ -132,6 +133,7 @@ namespace Host
             p.parent?.children.Add(p);
             ship.parts.Add(p);
             Console.WriteLine("Added " + info.title + (string.IsNullOrEmpty(info.moduleInfo) ? "" : ": " + info.moduleInfo.Split('\n')[0]));
+            RunFrames(1); // the part starts before it is attached
             GameEvents.onEditorShipModified.Fire(ship);
         }
 

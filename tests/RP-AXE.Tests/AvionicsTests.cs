@@ -56,6 +56,7 @@ namespace RPAxe.Tests
             using var run = new GameRun().Scene(GameScenes.EDITOR);
             run.Host.AddPart("standinProbeCore");
             run.Host.Menu("standinProbeCore");
+            Assert.Contains("Total Mass: 0.575", run.Output); // the box's hardware and battery on the part's own 0.05 t
             var core = (ModuleAxeAvionics)EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
             run.Host.Tweak("standinProbeCore", "Volume", "0.3");
             Assert.Contains("Split: 75 L batt / 225 L hw / 0 L empty", run.Output);
