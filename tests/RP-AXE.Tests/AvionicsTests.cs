@@ -126,7 +126,32 @@ namespace RPAxe.Tests
         [Fact]
         public void ADeepSpaceBusShutsDownToItsSleepDrawOnRails()
         {
-            using var run = new GameRun().Scene(GameScenes.SPACECENTER);
+            using var run = DeepSpaceBus();
+            run.Host.Menu("standinProbeCore");
+            run.Host.Warp(60);
+            var watts = System.Text.RegularExpressions.Regex.Matches(run.Output, @"Avionics Power: ([\d.]+)")
+                .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+            Assert.True(watts[^1] < watts[^2] / 10); // on rails against awake
+        }
+
+        [Fact]
+        public void TheShutdownAndActivateActionsPutTheBusToSleepAndWakeIt()
+        {
+            using var run = DeepSpaceBus();
+            var core = (ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"];
+            run.Host.Action("Shutdown Avionics");
+            Assert.True(core.hibernating);
+            Assert.Throws<System.ArgumentException>(() => run.Host.Action("Shutdown Avionics")); // in flight only the waking action is offered now
+            run.Host.RunFrames(60);
+            Assert.Equal(AxeControlLockerUtils.LockLevel.Locked, AxeAvionicsController.Instance.Level);
+            run.Host.Action("Activate Avionics");
+            Assert.False(core.hibernating);
+        }
+
+        /// <summary>A probe core built as a deep-space bus, with its guidance and shielding researched, a second into its flight.</summary>
+        private static GameRun DeepSpaceBus()
+        {
+            var run = new GameRun().Scene(GameScenes.SPACECENTER);
             ResearchAndDevelopment.Instance.Research("gnc_postWarAvionics");
             ResearchAndDevelopment.Instance.Research("shd_basicAvionics");
             run.Scene(GameScenes.EDITOR);
@@ -135,11 +160,7 @@ namespace RPAxe.Tests
             run.Host.Event("standinProbeCore", "Switch to Deep-Space Bus");
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(60);
-            run.Host.Menu("standinProbeCore");
-            run.Host.Warp(60);
-            var watts = System.Text.RegularExpressions.Regex.Matches(run.Output, @"Avionics Power: ([\d.]+)")
-                .Select(m => double.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture)).ToList();
-            Assert.True(watts[^1] < watts[^2] / 10); // on rails against awake
+            return run;
         }
 
         [Fact]
