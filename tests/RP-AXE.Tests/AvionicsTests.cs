@@ -74,6 +74,7 @@ namespace RPAxe.Tests
             run.Host.AddPart("standinProbeCore");
             run.Host.AddPart("standinFuelTank");
             run.Host.Menu("standinProbeCore");
+            Assert.DoesNotContain("[Switch to Deep-Space Bus]", run.Output); // no shielded rung researched
             Assert.NotNull(Object.FindObjectOfType<AxeAllocationBarItem>());
             run.Host.Event("standinProbeCore", "Switch to Unguided");
             Assert.Contains("Unguided — no steering", run.Output);
