@@ -1,6 +1,7 @@
 // Stand-in for the Kerbalism plug-in: the text it shows for electric charge (solar panel status and
-// part info, the editor's planner, the vessel's supplies in flight, printed as [KERBALISM]) and the
-// helpers that format rates. Called members only; rates are in units per second.
+// part info, the editor's planner, the vessel's supplies in flight, printed as [KERBALISM]), the
+// helpers that format rates, and the calls it makes to other mods' modules (PlannerUpdate in the
+// planner, ResourceUpdate each physics step in flight). Called members only; rates are in units per second.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -82,7 +83,7 @@ namespace KERBALISM
         }
     }
 
-    /// <summary>The vessel info window, shown once as the flight starts: the electric charge it makes and draws.</summary>
+    /// <summary>The vessel info window, shown once as the flight starts: the electric charge it makes and draws; then the vessel's resource step.</summary>
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class VesselInfo : MonoBehaviour
     {
@@ -96,6 +97,30 @@ namespace KERBALISM
             var panel = new Panel();
             Telemetry.Render(panel, simulator.resources.Values.ToDictionary(r => r.resource_name, r => r.produced - r.consumed));
             Console.WriteLine("[KERBALISM] supplies: " + string.Join(", ", panel.rows.Select(r => r.label + " " + r.value)));
+        }
+
+        /// <summary>Each physics step the vessel's modules ask for their resource changes (rates per second) through a
+        /// ResourceUpdate method, found by its name and signature; the changes are drawn from or stored in its parts.</summary>
+        private void FixedUpdate()
+        {
+            Vessel v = FlightGlobals.ActiveVessel;
+            if (v == null)
+                return;
+            List<PartResource> stored = v.parts.SelectMany(p => p.Resources).ToList();
+            Dictionary<string, double> available = stored.GroupBy(r => r.resourceName).ToDictionary(g => g.Key, g => g.Sum(r => r.amount));
+            var requests = new List<KeyValuePair<string, double>>();
+            foreach (PartModule m in v.parts.SelectMany(p => p.Modules).ToList())
+                m.GetType().GetMethod("ResourceUpdate", new[] { available.GetType(), requests.GetType() })?.Invoke(m, new object[] { available, requests });
+            foreach (KeyValuePair<string, double> request in requests)
+            {
+                double change = request.Value * Time.fixedDeltaTime;
+                foreach (PartResource r in stored.Where(r => r.resourceName == request.Key))
+                {
+                    double amount = Math.Min(r.maxAmount, Math.Max(0, r.amount + change));
+                    change -= amount - r.amount;
+                    r.amount = amount;
+                }
+            }
         }
     }
 
@@ -157,6 +182,15 @@ namespace KERBALISM.Planner
                         Resource(input.name).consumed += input.rate;
                 foreach (SolarPanelFixer panel in p.Modules.OfType<SolarPanelFixer>())
                     ec.produced += panel.nominalRate;
+                // Other mods' modules give their rates through a PlannerUpdate method, found by its name and signature.
+                foreach (PartModule m in p.Modules)
+                {
+                    var rates = new List<KeyValuePair<string, double>>();
+                    m.GetType().GetMethod("PlannerUpdate", new[] { rates.GetType(), typeof(CelestialBody), typeof(Dictionary<string, double>) })
+                        ?.Invoke(m, new object[] { rates, FlightGlobals.GetHomeBody(), new Dictionary<string, double>() });
+                    foreach (KeyValuePair<string, double> rate in rates)
+                        if (rate.Value < 0) Resource(rate.Key).consumed -= rate.Value; else Resource(rate.Key).produced += rate.Value;
+                }
             }
         }
 

@@ -136,6 +136,17 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void TheCoresDrawIsInKerbalismsPlannerAndDrainsItsChargeInFlight()
+        {
+            using var run = Flight(new GameRun(), "standinProbeCore");
+            Assert.Contains("[KERBALISM] planner: consumption 99 W", run.Output);
+            PartResource charge = FlightGlobals.ActiveVessel.rootPart.Resources["ElectricCharge"];
+            double before = charge.amount;
+            run.Host.RunFrames(50);
+            Assert.InRange(before - charge.amount, 0.09, 0.11); // a second at about 99 W, in kJ
+        }
+
+        [Fact]
         public void TheShutdownAndActivateActionsPutTheBusToSleepAndWakeIt()
         {
             using var run = DeepSpaceBus();
