@@ -129,11 +129,11 @@ namespace Host
             AvailablePart info = PartLoader.getPartInfoByName(name) ?? throw new ArgumentException("no part " + name);
             ShipConstruct ship = EditorLogic.fetch.ship;
             Part p = Part.Create(info, false);
+            Console.WriteLine("Added " + info.title + (string.IsNullOrEmpty(info.moduleInfo) ? "" : ": " + info.moduleInfo.Split('\n')[0]));
+            RunFrames(1); // the part starts before it is attached
             p.parent = ship.parts.FirstOrDefault();
             p.parent?.children.Add(p);
             ship.parts.Add(p);
-            Console.WriteLine("Added " + info.title + (string.IsNullOrEmpty(info.moduleInfo) ? "" : ": " + info.moduleInfo.Split('\n')[0]));
-            RunFrames(1); // the part starts before it is attached
             GameEvents.onEditorShipModified.Fire(ship);
         }
 
