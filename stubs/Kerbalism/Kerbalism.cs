@@ -83,11 +83,14 @@ namespace KERBALISM
         }
     }
 
-    /// <summary>The vessel info window, shown once as the flight starts: the electric charge it makes and draws; then the vessel's resource step.</summary>
+    /// <summary>The vessel info window in flight: the electric charge it makes and draws; and the vessel's resource step.</summary>
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class VesselInfo : MonoBehaviour
     {
-        private void Start()
+        private string shown;
+
+        /// <summary>Shown again whenever its text changes.</summary>
+        private void Update()
         {
             Vessel v = FlightGlobals.ActiveVessel;
             if (v == null)
@@ -96,7 +99,9 @@ namespace KERBALISM
             simulator.Analyze(v.parts);
             var panel = new Panel();
             Telemetry.Render(panel, simulator.resources.Values.ToDictionary(r => r.resource_name, r => r.produced - r.consumed));
-            Console.WriteLine("[KERBALISM] supplies: " + string.Join(", ", panel.rows.Select(r => r.label + " " + r.value)));
+            string text = "[KERBALISM] supplies: " + string.Join(", ", panel.rows.Select(r => r.label + " " + r.value));
+            if (text != shown)
+                Console.WriteLine(shown = text);
         }
 
         /// <summary>Each physics step the vessel's modules ask for their resource changes (rates per second) through a
