@@ -147,6 +147,24 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void WithoutKerbalismTheCoresDrawIsItsCommandModulesChargeRate()
+        {
+            var present = typeof(ModuleAxeAvionics).GetField("_kerbalismPresent", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+            present.SetValue(null, false);
+            try
+            {
+                using var run = Flight(new GameRun(), "standinProbeCore");
+                var core = (ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"];
+                var command = (ModuleCommand)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleCommand"];
+                Assert.Equal(core.currentWatts / 1000, command.resHandler.inputResources[0].rate, 6);
+            }
+            finally
+            {
+                present.SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void TheShutdownAndActivateActionsPutTheBusToSleepAndWakeIt()
         {
             using var run = DeepSpaceBus();
