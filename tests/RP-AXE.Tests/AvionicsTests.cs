@@ -11,9 +11,7 @@ namespace RPAxe.Tests
         [Fact]
         public void ProbeCoreStartsInTheEditorFliesLockedWithoutGuidanceAndSavesItsDraw()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinProbeCore");
-            run.Host.RunFrames(2);
+            using var run = new GameRun().Build("standinProbeCore");
             PartModule core = EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
             Assert.Equal("Switch to Unguided", core.Events["ToggleGuidance"].guiName);
 
@@ -184,9 +182,7 @@ namespace RPAxe.Tests
             var run = new GameRun().Scene(GameScenes.SPACECENTER);
             ResearchAndDevelopment.Instance.Research("gnc_postWarAvionics");
             ResearchAndDevelopment.Instance.Research("shd_basicAvionics");
-            run.Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinProbeCore");
-            run.Host.RunFrames(2);
+            run.Build("standinProbeCore");
             run.Host.Event("standinProbeCore", "Switch to Deep-Space Bus");
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(60);
@@ -213,10 +209,7 @@ namespace RPAxe.Tests
         [Fact]
         public void AStagedCoreSetToDebrisMakesItsNewVesselDebris()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            foreach (string part in new[] { "standinFixedProbe", "standinDecoupler", "standinProbeCore" })
-                run.Host.AddPart(part);
-            run.Host.RunFrames(2);
+            using var run = new GameRun().Build("standinFixedProbe", "standinDecoupler", "standinProbeCore");
             run.Host.Tweak("standinProbeCore", "Set to Debris", "True");
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(3);

@@ -43,13 +43,20 @@ namespace RPAxe.Tests
             return this;
         }
 
-        /// <summary>These parts built in the VAB (two frames for the editor to set them up), launched, one frame of flight.</summary>
-        public GameRun Launch(params string[] parts)
+        /// <summary>These parts built in the VAB, with two frames for the editor to set them up.</summary>
+        public GameRun Build(params string[] parts)
         {
             Scene(GameScenes.EDITOR);
             foreach (string part in parts)
                 Host.AddPart(part);
             Host.RunFrames(2);
+            return this;
+        }
+
+        /// <summary>These parts built in the VAB, launched, one frame of flight.</summary>
+        public GameRun Launch(params string[] parts)
+        {
+            Build(parts);
             EditorLogic.fetch.goForLaunch();
             Host.RunFrames(1);
             return this;

@@ -47,10 +47,7 @@ namespace RPAxe.Tests
         [Fact]
         public void KerbalismShowsElectricChargeRatesInWatts()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            foreach (string part in new[] { "standinFixedProbe", "standinSolarPanel", "standinFuelTank" })
-                run.Host.AddPart(part);
-            run.Host.RunFrames(1);
+            using var run = new GameRun().Build("standinFixedProbe", "standinSolarPanel", "standinFuelTank");
             Assert.Contains("[KERBALISM] planner: consumption 10 W, production 50 W, duration perpetual, Kerosene 400, Lqd Oxygen 600 (produced 50 W, consumed 10 W)", run.Output);
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(3);
