@@ -16,6 +16,16 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void ThePlugInsPartModulesGiveTheirInfo()
+        {
+            using var run = new GameRun().Scene(GameScenes.EDITOR);
+            run.Host.AddPart("standinLabPackage");
+            run.Host.AddPart("standinDecoupler");
+            Assert.Contains("Added Stand-in Lab Package: Materials Lab Experiment Package", run.Output);
+            Assert.Contains("Added Stand-in Decoupler: Part is not rated for reentry!", run.Output);
+        }
+
+        [Fact]
         public void TheHeatShieldMenuOffersItsTypeOnlyWithAChoiceAndIsRebuiltOnlyWhenATypeIsApplied()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
