@@ -401,6 +401,14 @@ public class Part : MonoBehaviour
             if (module != null && p.Modules.Count <= savedModules.Length)
                 module.Load(savedModules[p.Modules.Count - 1]);
         }
+        foreach (ConfigNode r in saved?.GetNodes("RESOURCE") ?? new ConfigNode[0])
+        {
+            PartResource res = p.Resources[r.GetValue("name")];
+            if (res == null)
+                continue;
+            r.TryGetValue("maxAmount", ref res.maxAmount);
+            r.TryGetValue("amount", ref res.amount);
+        }
         return p;
     }
     /// <summary>Calls the method of that name, taking the event details, on each module.</summary>
@@ -497,6 +505,13 @@ public class ShipConstruct
             pn.AddValue("part", p.partInfo?.name + "_" + p.persistentId);
             foreach (PartModule m in p.Modules)
                 pn.AddNode(m.Save());
+            foreach (PartResource r in p.Resources)
+            {
+                ConfigNode rn = pn.AddNode("RESOURCE");
+                rn.AddValue("name", r.resourceName);
+                rn.AddValue("amount", r.amount.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+                rn.AddValue("maxAmount", r.maxAmount.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
+            }
         }
         return node;
     }

@@ -1,7 +1,8 @@
 // Stand-in for the Kerbalism plug-in: the text it shows for electric charge (solar panel status and
 // part info, the editor's planner, the vessel's supplies in flight, printed as [KERBALISM]), the
 // helpers that format rates, and the calls it makes to other mods' modules (PlannerUpdate in the
-// planner, ResourceUpdate each physics step in flight). Called members only; rates are in units per second.
+// planner, ResourceUpdate each physics step in flight, BackgroundUpdate for the vessel kept in the save while at the
+// Space Center). Called members only; rates are in units per second.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -112,10 +113,19 @@ namespace KERBALISM
             if (v == null)
                 return;
             List<PartResource> stored = v.parts.SelectMany(p => p.Resources).ToList();
-            Dictionary<string, double> available = stored.GroupBy(r => r.resourceName).ToDictionary(g => g.Key, g => g.Sum(r => r.amount));
+            Dictionary<string, double> available = Available(stored);
             var requests = new List<KeyValuePair<string, double>>();
             foreach (PartModule m in v.parts.SelectMany(p => p.Modules).ToList())
                 m.GetType().GetMethod("ResourceUpdate", new[] { available.GetType(), requests.GetType() })?.Invoke(m, new object[] { available, requests });
+            Apply(requests, stored);
+        }
+
+        internal static Dictionary<string, double> Available(List<PartResource> stored)
+            => stored.GroupBy(r => r.resourceName).ToDictionary(g => g.Key, g => g.Sum(r => r.amount));
+
+        /// <summary>One physics step of the requested rates, drawn from or stored in the resources in turn.</summary>
+        internal static void Apply(List<KeyValuePair<string, double>> requests, List<PartResource> stored)
+        {
             foreach (KeyValuePair<string, double> request in requests)
             {
                 double change = request.Value * Time.fixedDeltaTime;
@@ -126,6 +136,46 @@ namespace KERBALISM
                     r.amount = amount;
                 }
             }
+        }
+    }
+
+    /// <summary>The vessel kept in the save while the player is at the Space Center: each physics step its saved modules'
+    /// static BackgroundUpdate (found by its name) asks for resource changes, drawn from or stored in its saved parts.</summary>
+    [KSPAddon(KSPAddon.Startup.SpaceCentre, false)]
+    public class Background : MonoBehaviour
+    {
+        private void FixedUpdate()
+        {
+            ConfigNode vessel = HighLogic.CurrentGame?.flightState;
+            if (vessel == null)
+                return;
+            List<ConfigNode> nodes = vessel.GetNodes("PART").SelectMany(p => p.GetNodes("RESOURCE")).ToList();
+            List<PartResource> stored = nodes.Select(r => new PartResource
+            {
+                resourceName = r.GetValue("name"),
+                amount = double.Parse(r.GetValue("amount"), CultureInfo.InvariantCulture),
+                maxAmount = double.Parse(r.GetValue("maxAmount"), CultureInfo.InvariantCulture),
+            }).ToList();
+            Dictionary<string, double> available = VesselInfo.Available(stored);
+            var requests = new List<KeyValuePair<string, double>>();
+            foreach (ConfigNode partNode in vessel.GetNodes("PART"))
+            {
+                string id = partNode.GetValue("part");
+                AvailablePart info = PartLoader.getPartInfoByName(id.Substring(0, id.LastIndexOf('_')));
+                var snapshot = new ProtoPartSnapshot { partName = info.name, partInfo = info };
+                ConfigNode[] saved = partNode.GetNodes("MODULE");
+                for (int i = 0; i < saved.Length && i < info.partPrefab.Modules.Count; i++)
+                {
+                    PartModule prefab = info.partPrefab.Modules[i];
+                    var module = new ProtoPartModuleSnapshot { moduleName = prefab.moduleName, moduleValues = saved[i] };
+                    snapshot.modules.Add(module);
+                    prefab.GetType().GetMethod("BackgroundUpdate", System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static)?
+                        .Invoke(null, new object[] { null, snapshot, module, prefab, info.partPrefab, available, requests, (double)Time.fixedDeltaTime });
+                }
+            }
+            VesselInfo.Apply(requests, stored);
+            for (int i = 0; i < nodes.Count; i++)
+                nodes[i].SetValue("amount", stored[i].amount.ToString("R", CultureInfo.InvariantCulture));
         }
     }
 

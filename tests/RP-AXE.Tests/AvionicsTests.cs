@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -134,7 +135,7 @@ namespace RPAxe.Tests
         }
 
         [Fact]
-        public void TheCoresDrawIsInKerbalismsPlannerAndDrainsItsChargeInFlight()
+        public void TheCoresDrawIsInKerbalismsPlannerAndDrainsItsChargeInFlightAndInTheBackground()
         {
             using var run = Flight(new GameRun(), "standinProbeCore");
             Assert.Contains("[KERBALISM] planner: consumption 99 W", run.Output);
@@ -142,6 +143,15 @@ namespace RPAxe.Tests
             double before = charge.amount;
             run.Host.RunFrames(50);
             Assert.InRange(before - charge.amount, 0.09, 0.11); // a second at about 99 W, in kJ
+
+            run.Scene(GameScenes.SPACECENTER); // the vessel is kept in the save, its saved draw charged in the background
+            ConfigNode core = HighLogic.CurrentGame.flightState.GetNodes("PART")[0];
+            ConfigNode saved = core.GetNodes("RESOURCE")[0], avionics = System.Array.Find(core.GetNodes("MODULE"), m => m.GetValue("name") == "ModuleAxeAvionics");
+            double draw = (double.Parse(avionics.GetValue("currentWatts"), CultureInfo.InvariantCulture) - double.Parse(avionics.GetValue("thermalWatts"), CultureInfo.InvariantCulture)) / 1000;
+            before = double.Parse(saved.GetValue("amount"), CultureInfo.InvariantCulture);
+            Assert.True(draw > 0.05, "saved draw " + draw);
+            run.Host.RunFrames(50);
+            Assert.InRange(before - double.Parse(saved.GetValue("amount"), CultureInfo.InvariantCulture), draw * 0.9, draw * 1.1);
         }
 
         [Fact]
