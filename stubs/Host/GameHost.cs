@@ -31,7 +31,7 @@ namespace Host
             HighLogic.CurrentGame = null;
             HighLogic.LoadedScene = GameScenes.LOADING;
             InputLockManager.lockStack.Clear();
-            GameDatabase.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), Path.Combine(KSPUtil.ApplicationRootPath, "stubs", "GameData"));
+            LoadDatabase();
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
@@ -48,6 +48,16 @@ namespace Host
             GameEvents.OnPartLoaderLoaded.Fire();
             EnterScene(GameScenes.MAINMENU);
             PlayerLoop.RunFrame(); // the main menu shows at least once before a player can leave it
+        }
+
+        private static void LoadDatabase() => GameDatabase.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), Path.Combine(KSPUtil.ApplicationRootPath, "stubs", "GameData"));
+
+        /// <summary>The debug menu's database reload: the configs read again and the parts built again with their info.</summary>
+        public void Reload()
+        {
+            LoadDatabase();
+            PartLoader.LoadParts();
+            GameEvents.OnPartLoaderLoaded.Fire();
         }
 
         public void EnterScene(GameScenes scene, EditorFacility facility = EditorFacility.VAB)
@@ -135,6 +145,7 @@ namespace Host
             p.parent?.children.Add(p);
             ship.parts.Add(p);
             GameEvents.onEditorShipModified.Fire(ship);
+            RunFrames(1); // the editor's screens follow the change
         }
 
         /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>

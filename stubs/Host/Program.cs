@@ -44,6 +44,7 @@ while ((line = Console.ReadLine()) != null)
                 break;
             case "frames": host.RunFrames(int.Parse(words[1])); break;
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
+            case "reload": host.Reload(); break;
             case "research": ResearchAndDevelopment.Instance.Research(words[1]); break;
             case "craft":
                 string craft = Rest(line);

@@ -57,7 +57,10 @@ namespace RPAxe.Tests
         [Fact]
         public void KerbalismShowsElectricChargeRatesInWatts()
         {
-            using var run = new GameRun().Build("standinFixedProbe", "standinSolarPanel", "standinFuelTank");
+            using var run = new GameRun();
+            run.Host.Reload(); // the parts' info built again after the main menu's patches
+            run.Build("standinFixedProbe", "standinSolarPanel", "standinFuelTank");
+            Assert.Contains("Added Stand-in Solar Panel: Electric Charge: 50 W", run.Output);
             Assert.Contains("[KERBALISM] planner: consumption 10 W, production 50 W, duration perpetual, Kerosene 400, Lqd Oxygen 600 (produced 50 W, consumed 10 W)", run.Output);
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(3);
