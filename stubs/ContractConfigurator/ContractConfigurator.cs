@@ -115,14 +115,14 @@ namespace ContractConfigurator
     {
         public ConfiguredContract contract;
 
-        protected virtual void OnOffered() { }
-        protected virtual void OnAccepted() { }
-        protected virtual void OnDeclined() { }
-        protected virtual void OnCancelled() { }
-        protected virtual void OnWithdrawn() { }
-        protected virtual void OnFailed() { }
-        protected virtual void OnCompleted() { }
-        protected virtual void OnFinished() { }
+        protected internal virtual void OnOffered() { }
+        protected internal virtual void OnAccepted() { }
+        protected internal virtual void OnDeclined() { }
+        protected internal virtual void OnCancelled() { }
+        protected internal virtual void OnWithdrawn() { }
+        protected internal virtual void OnFailed() { }
+        protected internal virtual void OnCompleted() { }
+        protected internal virtual void OnFinished() { }
         protected virtual void OnLoad(ConfigNode node) { }
         protected virtual void OnSave(ConfigNode node) { }
         internal void Load(ConfigNode node) => OnLoad(node);
@@ -131,21 +131,6 @@ namespace ContractConfigurator
         {
             node.AddValue("name", GetType().Name);
             OnSave(node);
-        }
-
-        internal void Hear(Contract.State state)
-        {
-            switch (state)
-            {
-                case Contract.State.Offered: OnOffered(); break;
-                case Contract.State.Active: OnAccepted(); break;
-                case Contract.State.Declined: OnDeclined(); break;
-                case Contract.State.Cancelled: OnCancelled(); break;
-                case Contract.State.Withdrawn: OnWithdrawn(); break;
-                case Contract.State.Failed: OnFailed(); break;
-                case Contract.State.Completed: OnCompleted(); break;
-                default: OnFinished(); break;
-            }
         }
     }
 
@@ -296,21 +281,21 @@ namespace ContractConfigurator
                 Behaviours.Add(b);
             }
         }
-        private void Tell(Contract.State state) { foreach (ContractBehaviour b in Behaviours.ToList()) b.Hear(state); }
-        protected override void OnOffered() => Tell(State.Offered);
-        protected override void OnAccepted() => Tell(State.Active);
-        protected override void OnDeclined() => Tell(State.Declined);
-        protected override void OnCancelled() => Tell(State.Cancelled);
-        protected override void OnWithdrawn() => Tell(State.Withdrawn);
-        protected override void OnFailed() => Tell(State.Failed);
+        private void Tell(Action<ContractBehaviour> hear) { foreach (ContractBehaviour b in Behaviours.ToList()) hear(b); }
+        protected override void OnOffered() => Tell(b => b.OnOffered());
+        protected override void OnAccepted() => Tell(b => b.OnAccepted());
+        protected override void OnDeclined() => Tell(b => b.OnDeclined());
+        protected override void OnCancelled() => Tell(b => b.OnCancelled());
+        protected override void OnWithdrawn() => Tell(b => b.OnWithdrawn());
+        protected override void OnFailed() => Tell(b => b.OnFailed());
         protected override void OnCompleted()
         {
             Funding.Instance?.AddFunds(contractType.rewardFunds, TransactionReasons.ContractReward);
             if (contractType.rewardReputation != 0f)
                 Reputation.Instance?.AddReputation(contractType.rewardReputation, TransactionReasons.ContractReward);
-            Tell(State.Completed);
+            Tell(b => b.OnCompleted());
         }
-        protected override void OnFinished() => Tell(State.Generated); // finished: completed, failed or cancelled
+        protected override void OnFinished() => Tell(b => b.OnFinished()); // finished: completed, failed or cancelled
     }
 
     /// <summary>
