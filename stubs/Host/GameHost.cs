@@ -148,13 +148,13 @@ namespace Host
             RunFrames(1); // the editor's screens follow the change
         }
 
-        /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>
         private static Guid launchedVesselId;
         private static bool reverting;
 
         /// <summary>A revert to launch brings back the launched vessel, with its id.</summary>
         private static void OnRevertToLaunch(FlightState state) => reverting = true;
 
+        /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>
         private static void PutInFlight(ConfigNode craft, ConfigNode state)
         {
             ShipConstruct ship = ShipConstruction.LoadShip(craft);

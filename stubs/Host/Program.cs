@@ -1,6 +1,6 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
-//   frames N      key F7      research TECHID      save      quit
+//   frames N      key F7      reload (the configs and parts)      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/<VAB|SPH>/)      add PARTNAME      launch
 //   set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE (the active vessel)      stage      dock      warp N      revert      recover
 //   toolbar N      click TEXT      toggle TEXT      type LABEL=TEXT (in windows)      choose TEXT (in a popup)
