@@ -52,8 +52,7 @@ namespace RPAxe.Tests
         [Fact]
         public void TheBoxVolumeAndTheDraggedSplitSetTheCoresRatingAndMass()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinProbeCore");
+            using var run = new GameRun().Build("standinProbeCore");
             run.Host.Menu("standinProbeCore");
             Assert.Contains("Total Mass: 0.575", run.Output); // the box's hardware and battery on the part's own 0.05 t
             var core = (ModuleAxeAvionics)EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];

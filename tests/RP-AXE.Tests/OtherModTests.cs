@@ -10,17 +10,14 @@ namespace RPAxe.Tests
         [Fact]
         public void TheEngineersReportChecksTheCraftForAControlSource()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinFuelTank");
+            using var run = new GameRun().Build("standinFuelTank");
             Assert.Contains("Engineer's report: No control sources", run.Output);
         }
 
         [Fact]
         public void ThePlugInsPartModulesGiveTheirInfo()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinLabPackage");
-            run.Host.AddPart("standinDecoupler");
+            using var run = new GameRun().Build("standinLabPackage", "standinDecoupler");
             Assert.Contains("Added Stand-in Lab Package: Materials Lab Experiment Package", run.Output);
             Assert.Contains("Added Stand-in Decoupler: Part is not rated for reentry!", run.Output);
         }
@@ -45,10 +42,7 @@ namespace RPAxe.Tests
         [Fact]
         public void APropellerAtRestSpinsUpOnceTheThrottleIsOpened()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinPropEngine");
-            EditorLogic.fetch.goForLaunch();
-            run.Host.RunFrames(2);
+            using var run = new GameRun().Launch("standinPropEngine");
             run.Host.SetVessel("throttle", "1");
             run.Host.RunFrames(50);
             Assert.True(((AJE.ModuleEnginesAJEPropeller)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleEnginesAJEPropeller"]).propRPM > 100f);
@@ -72,8 +66,7 @@ namespace RPAxe.Tests
         [Fact]
         public void TheEditorsResourceRowsShowTheirUnits()
         {
-            using var run = new GameRun().Scene(GameScenes.EDITOR);
-            run.Host.AddPart("standinFixedProbe");
+            using var run = new GameRun().Build("standinFixedProbe");
             run.Host.Menu("standinFixedProbe");
             Assert.Contains("Electric Charge\n  50 kJ\n  50 kJ", run.Output);
         }

@@ -162,5 +162,5 @@ namespace RPAxe.Tests
             run.Host.Upgrade();
             Assert.Contains("SpaceCenter/TrackingStation upgraded to level 1", run.Output);
         }
-}
+    }
 }
