@@ -94,8 +94,9 @@ namespace RPAxe.Airlaunch
             // BindingFlags.NonPublic and Static are needed because the prefix is a private static
             // method.
             var prefix = new HarmonyMethod(typeof(AxeAirlaunchEditor).GetMethod(nameof(GoForLaunchPrefix), BindingFlags.Static | BindingFlags.NonPublic));
-            new Harmony("rpaxe.airlaunch").Patch(_goForLaunch, prefix: prefix);
-            new Harmony("rpaxe.airlaunch").Patch(AccessTools.Method(typeof(FlightDriver), nameof(FlightDriver.StartWithNewLaunch)),
+            var harmony = new Harmony("rpaxe.airlaunch");
+            harmony.Patch(_goForLaunch, prefix: prefix);
+            harmony.Patch(AccessTools.Method(typeof(FlightDriver), nameof(FlightDriver.StartWithNewLaunch)),
                 prefix: new HarmonyMethod(typeof(AxeAirlaunchEditor).GetMethod(nameof(ChargeFeePrefix), BindingFlags.Static | BindingFlags.NonPublic)) { priority = Priority.Last });
             Debug.Log("[AXE] airlaunch editor hook applied (EditorLogic.goForLaunch).");
         }
