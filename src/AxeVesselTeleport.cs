@@ -13,8 +13,9 @@ namespace RPAxe
             double rp = body.Radius + periapsis, ra = body.Radius + apoapsis;
             // For example, 200 km by 200 km round a 600 km body gives a circle of radius 800 km.
             double sma = (rp + ra) / 2, ecc = (ra - rp) / (ra + rp);
-            FlightGlobals.fetch.SetShipOrbit(FlightGlobals.Bodies.IndexOf(body), ecc, sma, inclination, lan, 0, argPe, Planetarium.GetUniversalTime());
+            // Off the ground first, so the situation the orbit gives (ORBITING above the air) stands.
             ResetGroundContact(v);
+            FlightGlobals.fetch.SetShipOrbit(FlightGlobals.Bodies.IndexOf(body), ecc, sma, inclination, lan, 0, argPe, Planetarium.GetUniversalTime());
         }
 
         /// <summary>A copy of the orbit that can be changed without moving anything.</summary>

@@ -144,6 +144,13 @@ namespace RPAxe.Airlaunch
             _feeDue = 0;
         }
 
+        /// <summary>Drops the armed airlaunch: no fee and no pending parameters for any later launch.</summary>
+        internal static void Disarm()
+        {
+            AxeAirlaunchState.SetPending(null);
+            _feeDue = 0;
+        }
+
         static void ReleaseStockLaunchLock()
         {
             // The lock is removed by name; this happens on Cancel and on teardown, but not on
@@ -247,8 +254,7 @@ namespace RPAxe.Airlaunch
                 // Closes the window without a fee or pending parameters, so the stock launch runs
                 // on the next Update.
                 _open = false;
-                AxeAirlaunchState.SetPending(null);
-                _feeDue = 0;
+                Disarm();
                 _launchQueued = true; // launch conventionally on the next Update
             }
             if (GUILayout.Button("Cancel"))

@@ -3,7 +3,8 @@
  * reads the craft file being launched. If the craft holds researched-unpaid parts, it cancels that
  * launch and shows a purchase dialog. The pay button calls Purchase; on success it sets a one-shot
  * flag and calls StartWithNewLaunch again with the same arguments. The prefix sees the flag,
- * clears it and lets that second call through. Choosing to go back leaves the launch cancelled.
+ * clears it and lets that second call through. Choosing to go back leaves the launch cancelled
+ * and disarms an airlaunch armed for it.
  */
 using System;
 using System.Collections.Generic;
@@ -80,7 +81,7 @@ namespace RPAxe.DevParts
             string unlock = $"Unlock {parts.Count} part{(parts.Count > 1 ? "s" : "")} for {fundsSym}{cost:N0} and launch";
             var buttons = new List<DialogGUIButton>
             {
-                new DialogGUIButton("Back to editor", () => { }),
+                new DialogGUIButton("Back to editor", RPAxe.Airlaunch.AxeAirlaunchEditor.Disarm),
             };
             // The unlock button exists only when the craft is affordable; Purchase checks funds
             // again when the button is clicked.

@@ -534,7 +534,7 @@ public class FlightDriver : MonoBehaviour
     /// <summary>Launches the craft file: the host then loads the flight scene.</summary>
     public static bool CanRevertToPostInit;
     public static bool CanRevertToPrelaunch;
-    /// <summary>The craft file the flight scene builds its vessel from.</summary>
+    /// <summary>The craft file the flight scene builds its vessel from, or the editor loads after a revert.</summary>
     public static string newShipToLoadPath;
 
     private static string launched;
@@ -546,7 +546,8 @@ public class FlightDriver : MonoBehaviour
         GameEvents.OnRevertToLaunchFlightState.Fire(new FlightState());
         HighLogic.LoadScene(GameScenes.FLIGHT);
     }
-    public static void RevertToPrelaunch(EditorFacility facility) { EditorDriver.editorFacility = facility; HighLogic.LoadScene(GameScenes.EDITOR); }
+    /// <summary>Back to the editor with the launched craft in it.</summary>
+    public static void RevertToPrelaunch(EditorFacility facility) { newShipToLoadPath = launched; EditorDriver.editorFacility = facility; HighLogic.LoadScene(GameScenes.EDITOR); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void StartWithNewLaunch(string fullFilePath, string missionFlagURL, string launchSiteName, VesselCrewManifest manifest)

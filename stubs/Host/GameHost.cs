@@ -81,6 +81,8 @@ namespace Host
             {
                 EditorDriver.editorFacility = facility;
                 new GameObject("EditorLogic").AddComponent<EditorLogic>().gameObject.AddComponent<KSP.UI.Screens.EditorPartList>().gameObject.AddComponent<KSP.UI.Screens.EngineersReport>();
+                if (FlightDriver.newShipToLoadPath != null)
+                    EditorLogic.fetch.ship = ShipConstruction.LoadShip(FlightDriver.newShipToLoadPath); // reverted: the launched craft is back
             }
             FlightGlobals.ready = false;
             FlightGlobals.ActiveVessel = null;
@@ -97,8 +99,9 @@ namespace Host
                     FlightDriver.CanRevertToPostInit = FlightDriver.CanRevertToPrelaunch = false; // a flight resumed from the save has no launch to go back to
                     PutInFlight(HighLogic.CurrentGame.flightState, HighLogic.CurrentGame.flightState);
                 }
-                FlightDriver.newShipToLoadPath = null;
             }
+            if (scene != GameScenes.EDITOR)
+                FlightDriver.newShipToLoadPath = null; // kept in the editor while a restored game loads it again
             if (HighLogic.CurrentGame != null)
                 ScenarioRunner.Start(HighLogic.CurrentGame, scene, ScenarioTypes().ToDictionary(x => x.type.Name, x => x.type));
             if (scene == GameScenes.SPACECENTER)

@@ -30,7 +30,7 @@ namespace RPAxe.Tests
         }
 
         [Fact]
-        public void AnAirlaunchSentBackByTheUnpaidPartsGateCostsNothingAndTheRunwayThenLaunchesFromTheGround()
+        public void AnAirlaunchSentBackByTheUnpaidPartsGateIsDisarmedAndTheRunwayThenLaunchesFromTheGround()
         {
             using var run = Hangar(true, "standinProbeCore", "standinEngine");
             double funds = Funding.Instance.Funds;
@@ -38,7 +38,13 @@ namespace RPAxe.Tests
             GUI.Click("Airlaunch");
             run.Host.RunFrames(2);
             run.Host.Choose("Back");
+            ApplicationLauncher.Instance.buttons[0].SetTrue();
+            GUI.Click("Simulate");
+            run.Host.RunFrames(700);
             Assert.Equal(funds, Funding.Instance.Funds);
+            Assert.DoesNotContain("airlaunch pending", run.Output);
+            GUI.Click("Revert to Editor");
+            run.Host.RunFrames(5);
 
             EditorLogic.fetch.goForLaunch();
             GUI.Click("Runway");

@@ -9,7 +9,7 @@ namespace RPAxe.Tests
     public class SimulationTests
     {
         [Fact]
-        public void SimulatedFlightEndsWithTheCareerAsItWasBefore()
+        public void ASimulatedFlightInOrbitEndsInTheEditorWithTheCraftAndTheCareerAsItWasBefore()
         {
             using var run = new GameRun().Scene(GameScenes.SPACECENTER, frames: 1);
             Funding.Instance.AddFunds(123456 - Funding.Instance.Funds, TransactionReasons.None);
@@ -17,14 +17,16 @@ namespace RPAxe.Tests
             run.Host.AddPart("standinProbeCore");
             run.Host.RunFrames(2);
             ApplicationLauncher.Instance.buttons[0].SetTrue();
+            GUI.Toggle("Start in orbit (otherwise on the launch pad)");
+            GUI.Type("Periapsis", "150");
             GUI.Click("Simulate");
-            run.Host.RunFrames(5);
-            Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
+            run.Host.RunFrames(100);
+            Assert.Equal(Vessel.Situations.ORBITING, FlightGlobals.ActiveVessel.situation);
             Funding.Instance.AddFunds(1000 - Funding.Instance.Funds, TransactionReasons.None);
 
             GUI.Click("Revert to Editor");
             run.Host.RunFrames(5);
-            Assert.Equal(GameScenes.EDITOR, HighLogic.LoadedScene);
+            Assert.Equal("Stand-in Probe Core", EditorLogic.fetch.ship.parts[0].partInfo.title); // the simulated craft back in the editor
             Assert.Contains("Restoring pre-simulation save", run.Output);
             Assert.Equal(123456, Funding.Instance.Funds);
             run.Host.Save();
