@@ -1494,14 +1494,14 @@ namespace RPAxe
                 ? EditorLogic.fetch?.ship?.parts : vessel?.parts;
             if (parts == null) return capacityTons;
             // The vessel's capacity is the largest single rating, not the sum. It counts guided,
-            // live, awake and engaged cores, plus fixed avionics parts.
+            // researched, live, awake and engaged cores, plus fixed avionics parts.
             float best = 0f;
             for (int i = 0; i < parts.Count; i++)
             {
                 Part p = parts[i];
                 if (p == null) continue;
                 ModuleAxeAvionics m = p.FindModuleImplementing<ModuleAxeAvionics>();
-                if (m != null && !m.dead && m.guidanceEnabled && !m.hibernating && m.guidanceEngaged)
+                if (m != null && m.GuidanceActive)
                     best = Mathf.Max(best, m.capacityTons);
                 ModuleAxeFixedAvionics f = p.FindModuleImplementing<ModuleAxeFixedAvionics>();
                 if (f != null) best = Mathf.Max(best, f.CapacityTons);
@@ -1599,13 +1599,17 @@ namespace RPAxe
             // as-built coefficient follows current research on every pass.
             ApplyAttitudeReference();
             if (HighLogic.LoadedSceneIsEditor) asBuiltThermalK = ResolveThermalK();
+            // The editor brings a part's mass up to date only after the frame; the readouts below
+            // need it now, right after a change.
+            if (HighLogic.LoadedSceneIsEditor) part.UpdateMass();
 
             if (_thermal == null)
                 _thermal = part.FindModuleImplementing<ModuleAxeThermal>();
             if (_thermal != null)
             {
-                // The thermal module gets the coefficient and reports back the heater watts, which
-                // are added to the draw below.
+                // The thermal module gets the box's area and coefficient and reports back the
+                // heater watts, which are added to the draw below.
+                _thermal.area = ThermalArea();
                 _thermal.SetBusThermal(asBuiltThermalK > 0 ? asBuiltThermalK : ResolveThermalK(), 0f);
                 thermalWatts = _thermal.thermalWatts;
             }

@@ -15,6 +15,8 @@ namespace RPAxe.Tests
             using var run = new GameRun().Build("standinProbeCore");
             PartModule core = EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
             Assert.Equal("Switch to Unguided", core.Events["ToggleGuidance"].guiName);
+            run.Host.Menu("standinProbeCore");
+            Assert.Contains("Control Noise: <color=#ff5555>no usable steering", run.Output); // as in flight, before its guidance is researched
 
             EditorLogic.fetch.goForLaunch();
             run.Host.RunFrames(3);
@@ -56,11 +58,14 @@ namespace RPAxe.Tests
             run.Host.Menu("standinProbeCore");
             Assert.Contains("Total Mass: 0.575", run.Output); // the box's hardware and battery on the part's own 0.05 t
             var core = (ModuleAxeAvionics)EditorLogic.fetch.ship.parts[0].Modules["ModuleAxeAvionics"];
+            float deepSpace = core.thermalWattsDeepSpace;
             run.Host.Tweak("standinProbeCore", "Volume", "0.3");
             Assert.Contains("Split: 75 L batt / 225 L hw / 0 L empty", run.Output);
+            Assert.True(core.thermalWattsDeepSpace < deepSpace); // a smaller box radiates less
             float rating = core.capacityTons, mass = EditorLogic.fetch.ship.parts[0].mass;
             run.Host.Drag(1, -0.1f); // battery to hardware
             Assert.Contains("Split: 45 L batt / 255 L hw / 0 L empty", run.Output);
+            Assert.Contains("Total Mass: 0.2675", run.Output); // at once, with the dragged split
             Assert.True(core.capacityTons > rating);
             Assert.True(EditorLogic.fetch.ship.parts[0].mass < mass); // the stand-in battery (2 t/m³) is denser than the hardware
         }
