@@ -123,8 +123,8 @@ namespace KSP.UI.Screens
 
         private void Awake() => Instance = this;
 
-        /// <summary>The tree of the loaded TechTree config (RDNode { id title pos Parent { parentID } }) is built, each
-        /// node researched or not as the career's R&D says, then the tree's spawn is announced and each node drawn.</summary>
+        /// <summary>The tree of the loaded TechTree config (RDNode { id title pos anyToUnlock Parent { parentID } }) is built, each
+        /// node's state following the career's R&D, then the tree's spawn is announced and each node drawn.</summary>
         private void Start()
         {
             UnityEngine.EventSystems.EventSystem.current = gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
@@ -140,7 +140,6 @@ namespace KSP.UI.Screens
                 node.transform.SetParent(RDNodeRoot);
                 node.tech = new RDTech { techID = n.GetValue("id"), title = n.GetValue("title") };
                 node.tech.partsAssigned = PartLoader.LoadedPartsList.Where(p => p.TechRequired == node.tech.techID).ToList();
-                node.state = ResearchAndDevelopment.GetTechnologyState(node.tech.techID) == RDTech.State.Available ? RDNode.State.RESEARCHED : RDNode.State.RESEARCHABLE;
                 n.TryGetValue("pos", ref node.pos);
                 node.graphics = node.gameObject.AddComponent<RDNodePrefab>();
                 nodes.Add(node);
@@ -149,11 +148,13 @@ namespace KSP.UI.Screens
             foreach (ConfigNode n in configs)
             {
                 RDNode node = byId[n.GetValue("id")];
+                n.TryGetValue("anyToUnlock", ref node.AnyParentToUnlock);
                 node.parents = n.GetNodes("Parent").Select(p => byId[p.GetValue("parentID")])
                     .Select(parent => new RDNode.Parent { anchor = RDNode.Anchor.LEFT, parent = new RDNode.ParentAnchor { node = parent } }).ToArray();
                 foreach (RDNode.Parent p in node.parents)
                     p.parent.node.children.Add(node);
             }
+            UpdateStates();
             RDTechTree.OnTechTreeSpawn.Fire(gameObject.AddComponent<RDTechTree>());
             foreach (RDNode node in nodes)
                 node.UpdateGraphics();
@@ -165,6 +166,21 @@ namespace KSP.UI.Screens
             + n.transform.localPosition.y.ToString("0") + ") " + n.state + ", tile #" + Hex(n.graphics.button.Image.color)
             + (n == node_selected ? ", selected" : "") + ": " + n.Tooltip);
 
+        /// <summary>Researched as the career's R&D says; else researchable once its parents are (any one where the
+        /// tree's anyToUnlock says so); else not yet available.</summary>
+        private void UpdateStates()
+        {
+            foreach (RDNode node in nodes)
+            {
+                var parentsDone = node.parents.Select(p => Researched(p.parent.node));
+                node.state = Researched(node) ? RDNode.State.RESEARCHED
+                    : node.AnyParentToUnlock ? (parentsDone.Any(d => d) ? RDNode.State.RESEARCHABLE : RDNode.State.HIDDEN)
+                    : parentsDone.All(d => d) ? RDNode.State.RESEARCHABLE : RDNode.State.HIDDEN;
+            }
+        }
+
+        private static bool Researched(RDNode node) => ResearchAndDevelopment.GetTechnologyState(node.tech.techID) == RDTech.State.Available;
+
         private static string Hex(Color c) => string.Concat(new[] { c.r, c.g, c.b, c.a }.Select(v => ((int)Math.Round(v * 255)).ToString("X2")));
         private void OnDestroy() { if (Instance == this) Instance = null; }
         private void BtnExit() => Destroy(gameObject);
@@ -172,7 +188,7 @@ namespace KSP.UI.Screens
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ShowNodePanel(RDNode node) => node_selected = node;
 
-        /// <summary>The selected node's panel: its Research button researches it through the career's R&D and redraws the tile.</summary>
+        /// <summary>The selected node's panel: the Research button of a researchable node researches it through the career's R&D and redraws the tiles.</summary>
         private void OnGUI()
         {
             RDNode node = node_selected;
@@ -181,11 +197,11 @@ namespace KSP.UI.Screens
             GUILayout.Window(GetHashCode(), new Rect(), _ =>
             {
                 GUILayout.Label(node.tech.title + (node.state == RDNode.State.RESEARCHED ? " (researched)" : ""));
-                if (node.state != RDNode.State.RESEARCHED && GUILayout.Button("Research"))
+                if (node.state == RDNode.State.RESEARCHABLE && GUILayout.Button("Research"))
                 {
                     ResearchAndDevelopment.Instance.Research(node.tech.techID);
-                    node.state = RDNode.State.RESEARCHED;
-                    node.UpdateGraphics();
+                    UpdateStates(); // its children may open
+                    nodes.ForEach(n => n.UpdateGraphics());
                 }
             }, "R&D");
         }
@@ -238,12 +254,18 @@ namespace KSP.UI.Screens
 
         internal string Tooltip => tooltip.textString;
 
-        /// <summary>The tile goes where the node's pos says, and its tooltip is written.</summary>
+        /// <summary>The tile goes where the node's pos says, its tooltip is written and a line laid from each parent.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void UpdateGraphics()
         {
             transform.localPosition = pos;
             tooltip.textString = GetTooltipCaption();
+            foreach (Parent p in parents)
+            {
+                p.line ??= new Vectrosity.VectorLine(p.parent.node.name + " -> " + name, 2f);
+                GetVectorArray(p); // the line's points; drawing them is the renderer's part
+                p.line.Draw();
+            }
         }
     }
 

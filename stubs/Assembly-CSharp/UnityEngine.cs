@@ -245,6 +245,11 @@ namespace UnityEngine
                     co.frames.Push(WaitUntil(w.until));
                     return;
                 }
+                if (y is WaitForSecondsRealtime r) // the stand-in's real time is its game time
+                {
+                    co.frames.Push(WaitUntil(r.until));
+                    return;
+                }
                 return;
             }
             co.done = true;

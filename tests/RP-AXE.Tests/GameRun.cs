@@ -29,6 +29,9 @@ namespace RPAxe.Tests
             // a fresh game process: the plug-in's static state starts empty
             HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.AxeProgramGroupVisibility"), "_loadable").SetValue(null, null);
             HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.RnD.AxeTreeRenderBootstrap"), "created").SetValue(null, false);
+            HarmonyLib.AccessTools.Field(typeof(AxeProgramHandler).Assembly.GetType("RPAxe.RnD.AxeTreeRenderHost"), "installed").SetValue(null, false);
+            new HarmonyLib.Harmony("rpaxe.tree.render").UnpatchAll("rpaxe.tree.render"); // the render host patches and listens anew
+            KSP.UI.Screens.RDTechTree.OnTechTreeSpawn = new EventData<KSP.UI.Screens.RDTechTree>();
             Host = new GameHost(Root, SaveFolder);
             Host.Start();
         }
