@@ -123,7 +123,21 @@ public class Planetarium : MonoBehaviour
 
 public static class OrbitPhysicsManager
 {
-    public static void HoldVesselUnpack(int frames = 1) { }
+    internal static int holdFrames;
+
+    /// <summary>Keeps the active vessel packed (on rails) for that many more physics frames.</summary>
+    public static void HoldVesselUnpack(int frames = 1)
+    {
+        Vessel v = FlightGlobals.ActiveVessel;
+        if (v == null)
+            return;
+        holdFrames = Math.Max(holdFrames, frames);
+        if (!v.packed)
+        {
+            v.packed = true;
+            GameEvents.onVesselGoOnRails.Fire(v);
+        }
+    }
 }
 
 public static class FlightGlobals
@@ -151,9 +165,11 @@ public class FlightGlobalsFetch
         v.orbitDriver.orbit.referenceBody = v.mainBody;
         v.orbitDriver.orbit.semiMajorAxis = sma;
         v.orbitDriver.orbit.inclination = inc;
-        // The vessel is put at its periapsis; above the atmosphere it orbits.
+        // The vessel is put at its periapsis, moving east at the orbit's speed there; above the atmosphere it orbits.
         double pe = sma * (1 - ecc) - v.mainBody.Radius;
         v.Place(0, 0, pe, pe > v.mainBody.atmosphereDepth ? Vessel.Situations.ORBITING : Vessel.Situations.SUB_ORBITAL);
+        double r = sma * (1 - ecc);
+        v.orbitDriver.orbit.UpdateFromStateVectors(new Vector3d(r, 0, 0), new Vector3d(0, Math.Sqrt(v.mainBody.gravParameter * (2 / r - 1 / sma)), 0), v.mainBody, ObT);
     }
 }
 
@@ -185,11 +201,19 @@ public class Vessel : MonoBehaviour
     public FlightCtrlState ctrlState = new FlightCtrlState();
     public Transform ReferenceTransform => transform;
 
-    /// <summary>Each physics frame: the altitude follows where the vessel is, then the flight input turns it.</summary>
+    /// <summary>Each physics frame: the altitude follows where the vessel is, its speed its orbit's velocity over the turning
+    /// surface (when it is on one), a physics hold runs out, then the flight input turns it.</summary>
     private void FixedUpdate()
     {
         if (mainBody != null)
             altitude = mainBody.GetAltitude(GetWorldPos3D());
+        if (mainBody != null && orbit != null && orbit.vel.sqrMagnitude > 0)
+            srfSpeed = (orbit.vel.xzy - Vector3d.Cross(mainBody.angularVelocity, GetWorldPos3D() - mainBody.position)).magnitude;
+        if (isActiveVessel && OrbitPhysicsManager.holdFrames > 0 && --OrbitPhysicsManager.holdFrames == 0)
+        {
+            packed = false;
+            GameEvents.onVesselGoOffRails.Fire(this);
+        }
         FeedInputFeed();
         Turn();
     }

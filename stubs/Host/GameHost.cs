@@ -231,6 +231,7 @@ namespace Host
             }
             v.horizontalSrfSpeed = Math.Sqrt(Math.Max(0, v.srfSpeed * v.srfSpeed - v.verticalSpeed * v.verticalSpeed));
             v.Place(lat, lon, alt, situation);
+            v.orbit.vel = Vector3d.zero; // put there at the speed given, off any orbit it was on
             Console.WriteLine("Vessel " + v.situation + " at " + v.altitude.ToString("0") + " m, " + v.latitude.ToString("0.###") + "°, "
                 + v.longitude.ToString("0.###") + "°, " + v.srfSpeed.ToString("0") + " m/s");
         }
@@ -483,7 +484,7 @@ namespace Host
                 n.TryGetValue("atmosphereDepth", ref b.atmosphereDepth);
                 b.atmosphere = b.atmosphereDepth > 0;
                 if (n.TryGetValue("rotationPeriod", ref period))
-                    b.angularVelocity = new Vector3d(0, 2 * Math.PI / period, 0);
+                    b.angularVelocity = new Vector3d(0, -2 * Math.PI / period, 0); // eastward: towards higher longitude
                 b.referenceBody = FlightGlobals.Bodies.Find(x => x.bodyName == n.GetValue("orbits"));
                 if (b.referenceBody == null)
                 {

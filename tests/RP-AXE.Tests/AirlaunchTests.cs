@@ -15,13 +15,18 @@ namespace RPAxe.Tests
             EditorLogic.fetch.goForLaunch();
             GUI.Type("Altitude (m)", "8000");
             GUI.Type("Velocity (m/s)", "200");
+            GUI.Type("Downrange (km)", "50");
+            GUI.Type("Bearing from site (°)", "0");
             GUI.Click("Airlaunch");
-            run.Host.RunFrames(700);
+            run.Host.RunFrames(300);
+            Assert.Equal(Vessel.Situations.PRELAUNCH, FlightGlobals.ActiveVessel.situation); // held packed through the countdown
+            run.Host.RunFrames(400);
             Assert.Equal(funds - 5000, Funding.Instance.Funds);
             Vessel v = FlightGlobals.ActiveVessel;
+            Assert.Equal(Vessel.Situations.FLYING, v.situation);
             Assert.InRange(v.altitude, 7950, 8050); // held on a straight track for the countdown
-            Vector3d surfaceVelocity = v.orbitDriver.orbit.vel.xzy - Vector3d.Cross(v.mainBody.angularVelocity, v.GetWorldPos3D() - v.mainBody.position);
-            Assert.Equal(200, surfaceVelocity.magnitude, 0);
+            Assert.InRange(v.latitude, 4.5, 5); // 50 km north of the site near the equator
+            Assert.Equal(200, v.srfSpeed, 0);
 
             FlightDriver.RevertToLaunch();
             run.Host.RunFrames(700);

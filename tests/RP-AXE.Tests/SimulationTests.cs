@@ -22,6 +22,7 @@ namespace RPAxe.Tests
             GUI.Click("Simulate");
             run.Host.RunFrames(100);
             Assert.Equal(Vessel.Situations.ORBITING, FlightGlobals.ActiveVessel.situation);
+            Assert.True(FlightGlobals.ActiveVessel.srfSpeed > 1000); // at the orbit's speed
             Funding.Instance.AddFunds(1000 - Funding.Instance.Funds, TransactionReasons.None);
 
             GUI.Click("Revert to Editor");
