@@ -505,7 +505,9 @@ public class ResearchAndDevelopment : ScenarioModule
 
     private readonly HashSet<string> experimentalParts = new HashSet<string>();
 
-    public static string GetTechnologyTitle(string techID) => techID;
+    /// <summary>The node's title in the loaded TechTree, else its id.</summary>
+    public static string GetTechnologyTitle(string techID) =>
+        GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).FirstOrDefault(n => n.GetValue("id") == techID)?.GetValue("title") ?? techID;
     public static bool IsExperimentalPart(AvailablePart ap) => Instance != null && ap != null && Instance.experimentalParts.Contains(ap.name);
     public static void AddExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Add(ap.name);
     public static void RemoveExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Remove(ap.name);
@@ -515,12 +517,12 @@ public class ResearchAndDevelopment : ScenarioModule
 
     public ProtoTechNode GetTechState(string techID) => techID != null && techs.TryGetValue(techID, out ProtoTechNode n) ? n : null;
 
-    /// <summary>Stand-in host: the R&D building researches a node.</summary>
+    /// <summary>Stand-in host: the R&D building researches a node (one researched again keeps the parts bought in it).</summary>
     public void Research(string techID)
     {
-        techs[techID] = new ProtoTechNode { techID = techID, state = RDTech.State.Available };
+        (GetTechState(techID) ?? (techs[techID] = new ProtoTechNode { techID = techID })).state = RDTech.State.Available;
         Debug.Log("R&D: researched " + techID);
-        GameEvents.OnTechnologyResearched.Fire(new GameEvents.HostTargetAction<RDTech, RDTech.OperationResult>(new RDTech { techID = techID, title = techID }, RDTech.OperationResult.Successful));
+        GameEvents.OnTechnologyResearched.Fire(new GameEvents.HostTargetAction<RDTech, RDTech.OperationResult>(new RDTech { techID = techID, title = GetTechnologyTitle(techID) }, RDTech.OperationResult.Successful));
     }
 
     public override void OnLoad(ConfigNode node)

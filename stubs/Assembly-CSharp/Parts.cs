@@ -576,4 +576,8 @@ public class ModuleScienceExperiment : PartModule, IScienceDataContainer
     /// <summary>Runs the experiment: its data is filed as "experiment@body situation".</summary>
     [KSPEvent(guiActive = true, guiName = "Run experiment")]
     public void DeployExperiment() => data.Add(new ScienceData(experimentID + "@" + vessel.mainBody.bodyName + vessel.situation));
+
+    /// <summary>The data it holds is saved with its vessel, a ScienceData node each, and loaded back.</summary>
+    public override void OnLoad(ConfigNode node) => data = node.GetNodes("ScienceData").Select(n => new ScienceData(n.GetValue("subjectID"))).ToList();
+    public override void OnSave(ConfigNode node) => data.ForEach(d => node.AddNode("ScienceData").AddValue("subjectID", d.subjectID));
 }

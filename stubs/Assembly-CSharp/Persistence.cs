@@ -1,5 +1,5 @@
 // Stand-in for the game's save files and scenario runner: a game is written to and read from
-// <root>/saves/<folder>/<name>.sfs as a GAME node (Mode, PARAMETERS, one SCENARIO node per
+// <root>/saves/<folder>/<name>.sfs as a GAME node (Mode, UT, PARAMETERS, one SCENARIO node per
 // scenario module, the VESSEL in flight); the live scenario modules of a scene write their state
 // back into the game.
 using System;
@@ -62,6 +62,7 @@ public static class GamePersistence
         var root = new ConfigNode();
         ConfigNode node = root.AddNode("GAME");
         node.AddValue("Mode", game.Mode);
+        node.AddValue("UT", Planetarium.GetUniversalTime().ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         game.Parameters.Save(node.AddNode("PARAMETERS"));
         foreach (ConfigNode s in game.scenarios)
             node.AddNode(s);
@@ -84,6 +85,9 @@ public static class GamePersistence
         game.Parameters.Load(saved.GetNode("PARAMETERS") ?? new ConfigNode());
         game.scenarios.AddRange(saved.GetNodes("SCENARIO"));
         game.flightState = saved.GetNode("VESSEL");
+        double ut = 0;
+        if (saved.TryGetValue("UT", ref ut))
+            Planetarium.SetUniversalTime(ut); // the game's time goes on from where it was saved
         return game;
     }
 }

@@ -35,7 +35,7 @@ namespace Host
             assemblies.Clear();
             assemblies.Add(typeof(ScenarioModule).Assembly);
             assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "RP-AXE.dll")));
-            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll", "KSCSwitcher.dll", "ROUtils.dll", "ROHeatshields.dll", "AJE.dll", "Kerbalism.dll" }) // the other plug-ins, with their addons and part modules
+            foreach (string plugIn in new[] { "ContractConfigurator.dll", "ProceduralParts.dll", "TestFlight.dll", "RealismOverhaul.dll", "KSCSwitcher.dll", "ROUtils.dll", "ROHeatshields.dll", "AJE.dll", "Kerbalism.dll", "RealFuels.dll" }) // the other plug-ins, with their addons and part modules
                 assemblies.Add(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, plugIn)));
             AssemblyLoader.loadedAssemblies.Clear();
             AssemblyLoader.loadedAssemblies.AddRange(assemblies.Select(a => new AssemblyLoader.LoadedAssembly { assembly = a, name = a.GetName().Name }));

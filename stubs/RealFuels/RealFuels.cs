@@ -1,5 +1,5 @@
 // Stand-in for the Real Fuels plug-in: engine configurations of a part (CONFIG nodes), the window
-// that lists them, and their research and entry-cost unlocks; a tank sized by its part's volume.
+// that lists them, and their research and entry-cost unlocks (saved with the game); a tank sized by its part's volume.
 // Called members only.
 using System;
 using System.Collections.Generic;
@@ -140,7 +140,7 @@ namespace RealFuels
     public class EntryCostManager
     {
         public static EntryCostManager Instance = new EntryCostManager();
-        private readonly HashSet<string> unlocked = new HashSet<string>();
+        internal readonly HashSet<string> unlocked = new HashSet<string>();
 
         public double ConfigEntryCost(string configName)
         {
@@ -152,5 +152,23 @@ namespace RealFuels
 
         public bool ConfigUnlocked(string configName) => ConfigEntryCost(configName) <= 0d || unlocked.Contains(configName);
         public void SetConfigUnlock(string configName, bool newVal) { if (newVal) unlocked.Add(configName); else unlocked.Remove(configName); }
+    }
+
+    /// <summary>The paid entry costs kept in the game's save (an `unlocked` value each) and loaded with it.</summary>
+    [KSPScenario(ScenarioCreationOptions.AddToNewCareerGames | ScenarioCreationOptions.AddToExistingCareerGames,
+        GameScenes.SPACECENTER, GameScenes.EDITOR, GameScenes.FLIGHT)]
+    public class EntryCostUnlocks : ScenarioModule
+    {
+        public override void OnLoad(ConfigNode node)
+        {
+            EntryCostManager.Instance.unlocked.Clear();
+            EntryCostManager.Instance.unlocked.UnionWith(node.GetValues("unlocked"));
+        }
+
+        public override void OnSave(ConfigNode node)
+        {
+            foreach (string name in EntryCostManager.Instance.unlocked)
+                node.AddValue("unlocked", name);
+        }
     }
 }

@@ -80,6 +80,7 @@ namespace RPAxe.Tests
             run.Host.RunFrames(200);
             Assert.DoesNotContain("Contract completed: Bring back temperature data", run.Output);
             run.Host.Event("standinThermometer", "Run experiment");
+            run.Scene(GameScenes.SPACECENTER).Scene(GameScenes.FLIGHT); // the data kept in the saved flight
             run.Host.RunFrames(200);
             Assert.Contains("Contract completed: Bring back temperature data", run.Output);
         }

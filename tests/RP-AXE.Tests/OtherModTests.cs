@@ -1,3 +1,4 @@
+using System.IO;
 using RealFuels;
 using UnityEngine;
 using Xunit;
@@ -82,18 +83,20 @@ namespace RPAxe.Tests
             run.Host.Event("standinEngine", "Switch mode");
             Assert.Contains("Switch mode needs the Nuclear configuration (this engine is on Kerolox).", run.Output);
             run.Host.Event("standinEngine", "Engine configs");
-            try
-            {
-                GUI.Click("Nuclear");
-                run.Host.RunFrames(1);
-                Assert.Contains("Unlock this configuration first — 8,000 funds", run.Output);
-                GUI.Click("Unlock Nuclear for 8,000");
-                run.Host.RunFrames(1);
-                GUI.Click("Nuclear");
-                run.Host.RunFrames(1);
-                Assert.Contains("Real Fuels: Stand-in Engine runs on Nuclear", run.Output);
-            }
-            finally { EntryCostManager.Instance.SetConfigUnlock("Nuclear", false); } // the stand-in keeps unlocks for the process
+            GUI.Click("Nuclear");
+            run.Host.RunFrames(1);
+            Assert.Contains("Unlock this configuration first — 8,000 funds", run.Output);
+            GUI.Click("Unlock Nuclear for 8,000");
+            run.Host.RunFrames(1);
+            GUI.Click("Nuclear");
+            run.Host.RunFrames(1);
+            Assert.Contains("Real Fuels: Stand-in Engine runs on Nuclear", run.Output);
+
+            run.Scene(GameScenes.SPACECENTER).Host.Save();
+            using (new GameRun().Scene(GameScenes.SPACECENTER)) // a new career
+                Assert.False(EntryCostManager.Instance.ConfigUnlocked("Nuclear"));
+            using var again = new GameRun(File.ReadAllText(run.SavePath)).Scene(GameScenes.SPACECENTER); // the same save started again
+            Assert.True(EntryCostManager.Instance.ConfigUnlocked("Nuclear"));
         }
     }
 }

@@ -152,10 +152,10 @@ namespace RPAxe.Tests
             using var run = new GameRun().Scene(GameScenes.SPACECENTER);
             run.Host.Facility("TrackingStation");
             run.Host.Upgrade();
-            Assert.Contains("level 0/2: [<color=#ff9900>Requires: basicRocketry</color>] (disabled)", run.Output);
+            Assert.Contains("level 0/2: [<color=#ff9900>Requires: Basic Rocketry</color>] (disabled)", run.Output);
             var menu = Object.FindObjectOfType<KSP.UI.Screens.KSCFacilityContextMenu>();
             HarmonyLib.AccessTools.Method(menu.GetType(), "OnUpgradeButtonInput").Invoke(menu, null); // the input itself, past the greyed button
-            Assert.Contains("[SCREEN] Tracking Station upgrade requires researching basicRocketry.", run.Output);
+            Assert.Contains("[SCREEN] Tracking Station upgrade requires researching Basic Rocketry.", run.Output);
             Assert.DoesNotContain("upgraded to level", run.Output);
             ResearchAndDevelopment.Instance.Research("basicRocketry");
             run.Host.Facility("TrackingStation");
