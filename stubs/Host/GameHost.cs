@@ -50,6 +50,16 @@ namespace Host
             PlayerLoop.RunFrame(); // the main menu shows at least once before a player can leave it
         }
 
+        /// <summary>The main menu's new game of that mode in this save folder, as a player starts one; the Space Center then loads.</summary>
+        public void NewGame(Game.Modes mode)
+        {
+            if (HighLogic.LoadedScene != GameScenes.MAINMENU)
+                EnterScene(GameScenes.MAINMENU);
+            RunFrames(1);
+            UnityEngine.Object.FindObjectOfType<MainMenu>().CreateAndStartGame(HighLogic.SaveFolder, mode);
+            RunFrames(3);
+        }
+
         private static void LoadDatabase() => GameDatabase.Load(Path.Combine(KSPUtil.ApplicationRootPath, "GameData"), Path.Combine(KSPUtil.ApplicationRootPath, "stubs", "GameData"));
 
         /// <summary>The debug menu's database reload: the configs read again and the parts built again with their info.</summary>

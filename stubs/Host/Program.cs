@@ -1,5 +1,6 @@
 // The start: plays the game's part for the plug-in, on typed commands from standard input:
 //   scene MAINMENU | SPACECENTER | EDITOR [VAB|SPH] | FLIGHT | TRACKSTATION
+//   newgame CAREER|SCIENCE_SANDBOX|SANDBOX (the main menu's new game)
 //   frames N      key F7      reload (the configs and parts)      research TECHID      save      quit
 //   craft FILE (into the editor; a path, or a file of saves/<folder>/Ships/<VAB|SPH>/)      add PARTNAME      launch
 //   set altitude|speed|vspeed|situation|lat|lon|body|throttle VALUE (the active vessel)      stage      dock      warp N      revert      recover
@@ -42,6 +43,7 @@ while ((line = Console.ReadLine()) != null)
                 host.EnterScene(Enum.Parse<GameScenes>(words[1], true),
                     words.Length > 2 ? Enum.Parse<EditorFacility>(words[2], true) : EditorFacility.VAB);
                 break;
+            case "newgame": host.NewGame(Enum.Parse<Game.Modes>(words[1], true)); break;
             case "frames": host.RunFrames(int.Parse(words[1])); break;
             case "key": host.PressKey(Enum.Parse<KeyCode>(words[1], true)); host.RunFrames(1); break;
             case "reload": host.Reload(); break;

@@ -23,9 +23,10 @@ namespace RPAxe.Tests
             run.Host.Choose("Unlock");
             run.Host.RunFrames(2);
             Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
-            Assert.Equal(funds - 2000, Funding.Instance.Funds);
+            Assert.Equal(funds - 2000, Funding.Instance.Funds); // its sister part bought with it at no charge
             run.Scene(GameScenes.EDITOR); // the purchase is kept in the save
             Assert.Contains(PartLoader.getPartInfoByName("standinEngine"), ResearchAndDevelopment.Instance.GetTechState("start").partsPurchased);
+            Assert.Contains(PartLoader.getPartInfoByName("standinVacuumEngine"), ResearchAndDevelopment.Instance.GetTechState("start").partsPurchased);
         }
     }
 }

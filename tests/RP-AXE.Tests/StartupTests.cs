@@ -112,7 +112,8 @@ namespace RPAxe.Tests
         public void TheMainMenuStartsACareerPastRealismOverhaulsGate()
         {
             using var run = new GameRun();
-            new GameObject("MainMenu").AddComponent<MainMenu>().CreateAndStartGame(run.SaveFolder, Game.Modes.CAREER);
+            run.Host.NewGame(Game.Modes.CAREER);
+            Assert.Equal(GameScenes.SPACECENTER, HighLogic.LoadedScene);
             Assert.Equal(Game.Modes.CAREER, HighLogic.CurrentGame?.Mode);
         }
 
