@@ -525,9 +525,13 @@ public class ResearchAndDevelopment : ScenarioModule
         GameEvents.OnTechnologyResearched.Fire(new GameEvents.HostTargetAction<RDTech, RDTech.OperationResult>(new RDTech { techID = techID, title = GetTechnologyTitle(techID) }, RDTech.OperationResult.Successful));
     }
 
+    /// <summary>A new game begins with its tree's start node (the one without parents) researched, its free parts bought.</summary>
     public override void OnLoad(ConfigNode node)
     {
         techs.Clear();
+        if (!node.HasNode("Tech") && GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).FirstOrDefault(n => !n.HasNode("Parent"))?.GetValue("id") is string start)
+            techs[start] = new ProtoTechNode { techID = start, state = RDTech.State.Available,
+                partsPurchased = PartLoader.LoadedPartsList.Where(p => p.TechRequired == start && p.entryCost <= 0).ToList() };
         foreach (ConfigNode t in node.GetNodes("Tech"))
             techs[t.GetValue("id")] = new ProtoTechNode { techID = t.GetValue("id"), state = (RDTech.State)Enum.Parse(typeof(RDTech.State), t.GetValue("state")),
                 partsPurchased = t.GetValues("part").Select(PartLoader.getPartInfoByName).Where(p => p != null).ToList() };

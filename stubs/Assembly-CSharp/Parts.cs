@@ -370,7 +370,7 @@ public class Part : MonoBehaviour
 
     private static uint lastId = 4294000000;
 
-    /// <summary>Builds a part from its config (an inactive prefab kept across scenes when prefab is set), then applies the craft's saved MODULE nodes in order.</summary>
+    /// <summary>Builds a part from its config (an inactive prefab kept across scenes when prefab is set), then applies the craft's saved MODULE nodes in order and seats its saved crew.</summary>
     public static Part Create(AvailablePart info, bool prefab, ConfigNode saved = null)
     {
         var go = new GameObject(info.name);
@@ -401,6 +401,8 @@ public class Part : MonoBehaviour
             if (module != null && p.Modules.Count <= savedModules.Length)
                 module.Load(savedModules[p.Modules.Count - 1]);
         }
+        foreach (string name in saved?.GetValues("crew") ?? new string[0])
+            p.protoModuleCrew.Add(new ProtoCrewMember { name = name });
         foreach (ConfigNode r in saved?.GetNodes("RESOURCE") ?? new ConfigNode[0])
         {
             PartResource res = p.Resources[r.GetValue("name")];
@@ -494,7 +496,7 @@ public class ShipConstruct
 
     public float GetTotalMass() => parts.Sum(p => p.mass + p.GetResourceMass());
 
-    /// <summary>The craft file: ship name and one PART node per part.</summary>
+    /// <summary>The craft file: ship name and one PART node per part, with its crew.</summary>
     public ConfigNode SaveShip()
     {
         var node = new ConfigNode("ShipConstruct");
@@ -503,6 +505,8 @@ public class ShipConstruct
         {
             ConfigNode pn = node.AddNode("PART");
             pn.AddValue("part", p.partInfo?.name + "_" + p.persistentId);
+            foreach (ProtoCrewMember c in p.protoModuleCrew)
+                pn.AddValue("crew", c.name);
             foreach (PartModule m in p.Modules)
                 pn.AddNode(m.Save());
             foreach (PartResource r in p.Resources)

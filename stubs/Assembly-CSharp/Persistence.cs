@@ -29,12 +29,14 @@ public static class ScenarioRunner
         }
     }
 
-    /// <summary>Each live scenario module of this game writes its state back into it.</summary>
+    /// <summary>Each live scenario module of this game writes its state back into it; in flight, the flight as it stands too.</summary>
     public static void Store(Game game)
     {
         live.RemoveAll(m => !m.module);
         if (game == null)
             return;
+        if (HighLogic.LoadedSceneIsFlight)
+            game.flightState = FlightGlobals.ActiveVessel ? FlightGlobals.ActiveVessel.Save() : null;
         foreach ((ScenarioModule module, Game of) in live)
         {
             if (of != game)

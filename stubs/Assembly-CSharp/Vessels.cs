@@ -271,12 +271,13 @@ public class Vessel : MonoBehaviour
     public Orbit orbit => orbitDriver?.orbit;
     public Vector3 localCoM;
 
-    /// <summary>The vessel's VESSEL node in the save: its parts as a craft (modules through OnSave) and where it is.</summary>
+    /// <summary>The vessel's VESSEL node in the save: its parts as a craft (modules through OnSave) and where it is, round which body.</summary>
     public ConfigNode Save()
     {
         ConfigNode node = new ShipConstruct { shipName = vesselName, parts = parts }.SaveShip();
         node.name = "VESSEL";
         node.AddValue("situation", situation);
+        node.AddValue("body", mainBody?.bodyName);
         node.AddValue("lat", latitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         node.AddValue("lon", longitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
         node.AddValue("alt", altitude.ToString("R", System.Globalization.CultureInfo.InvariantCulture));

@@ -75,8 +75,6 @@ namespace Host
             if (scene == GameScenes.MAINMENU)
                 Save(); // the game saves itself on its way back to the main menu
             ScenarioRunner.Store(HighLogic.CurrentGame);
-            if (HighLogic.LoadedSceneIsFlight && HighLogic.CurrentGame != null)
-                HighLogic.CurrentGame.flightState = FlightGlobals.ActiveVessel ? FlightGlobals.ActiveVessel.Save() : null;
             PlayerLoop.UnloadScene();
             Console.WriteLine("== scene " + scene);
             HighLogic.LoadedScene = scene;
@@ -167,13 +165,13 @@ namespace Host
         /// <summary>A revert to launch brings back the launched vessel, with its id.</summary>
         private static void OnRevertToLaunch(FlightState state) => reverting = true;
 
-        /// <summary>The craft becomes the active vessel: where its saved state says, else on the pad of the home body's space center.</summary>
+        /// <summary>The craft becomes the active vessel: where (and round which body) its saved state says, else on the pad of the home body's space center.</summary>
         private static void PutInFlight(ConfigNode craft, ConfigNode state)
         {
             ShipConstruct ship = ShipConstruction.LoadShip(craft);
             if (ship == null || ship.parts.Count == 0)
                 return;
-            Vessel v = NewVessel(ship.shipName, ship.parts, SpaceCenter.Instance.cb);
+            Vessel v = NewVessel(ship.shipName, ship.parts, FlightGlobals.Bodies.Find(b => b.bodyName == state?.GetValue("body")) ?? SpaceCenter.Instance.cb);
             if (state == null)
                 v.id = launchedVesselId = reverting ? launchedVesselId : v.id;
             reverting = false;
@@ -469,7 +467,10 @@ namespace Host
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
             Vessel other = FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded) ?? throw new ArgumentException("no other vessel to dock with");
             foreach (Part p in other.parts)
+            {
                 p.vessel = v;
+                p.transform.SetParent(v.transform); // off the other vessel's object, which goes
+            }
             v.parts.AddRange(other.parts);
             FlightGlobals.Vessels.Remove(other);
             UnityEngine.Object.Destroy(other.gameObject);

@@ -72,17 +72,14 @@ namespace RPAxe.Tests
             Assert.Equal(GameScenes.EDITOR, HighLogic.LoadedScene);
         }
 
-        /// <summary>The first airlaunch level researched (with the parts' own unpaid tech, for dev parts), these parts in the hangar.</summary>
+        /// <summary>The first airlaunch level researched (with dev parts on, for dev parts), these parts in the hangar.</summary>
         private static GameRun Hangar(bool devParts, params string[] parts)
         {
             var run = new GameRun().Scene(GameScenes.SPACECENTER);
             ResearchAndDevelopment.Instance.Research("flightControl");
             run.Scene(GameScenes.EDITOR, EditorFacility.SPH);
             if (devParts)
-            {
-                ResearchAndDevelopment.Instance.Research("start");
-                ApplicationLauncher.Instance.buttons[1].SetTrue();
-            }
+                ApplicationLauncher.Instance.buttons[1].SetTrue(); // the start node's unpaid engine
             foreach (string part in parts)
                 run.Host.AddPart(part);
             run.Host.RunFrames(2);

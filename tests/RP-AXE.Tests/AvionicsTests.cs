@@ -23,8 +23,7 @@ namespace RPAxe.Tests
             Assert.Equal(GameScenes.FLIGHT, HighLogic.LoadedScene);
             Assert.Contains("Avionics: no guidance — attitude locked", run.Output);
 
-            run.Scene(GameScenes.SPACECENTER, frames: 1);
-            run.Host.Save();
+            run.Host.Save(); // in flight: the flight as it stands
             Assert.Matches(@"VESSEL\s*\{[^}]*part = standinProbeCore_\d+[\s\S]*currentWatts = [1-9]", File.ReadAllText(run.SavePath));
         }
 
@@ -94,13 +93,18 @@ namespace RPAxe.Tests
         }
 
         [Fact]
-        public void ACrewedPodSteersWithoutGuidanceAndRefusesThePermanentKill()
+        public void ACrewedPodSteersWithoutGuidanceAndRefusesThePermanentKillAlsoResumedRoundItsBody()
         {
             using var run = Flight(new GameRun(), "standinCrewPod");
             Assert.Equal(AxeControlLockerUtils.LockLevel.Unlocked, AxeAvionicsController.Instance.Level); // no guidance researched
             run.Host.Event("standinCrewPod", "Disable Avionics permanently");
             Assert.Contains("Cannot permanently disable avionics while crewed", run.Output);
             Assert.False(((ModuleAxeAvionics)FlightGlobals.ActiveVessel.rootPart.Modules["ModuleAxeAvionics"]).dead);
+
+            run.Host.SetVessel("body", "Moon");
+            run.Scene(GameScenes.SPACECENTER).Scene(GameScenes.FLIGHT); // the flight resumed from the save: its crew still aboard
+            Assert.Equal("Moon", FlightGlobals.ActiveVessel.mainBody.bodyName);
+            Assert.Equal(AxeControlLockerUtils.LockLevel.Unlocked, AxeAvionicsController.Instance.Level);
         }
 
         [Fact]
@@ -115,6 +119,7 @@ namespace RPAxe.Tests
             run.Host.Dock();
             run.Host.RunFrames(120);
             Assert.Contains("exceeds 2.8 t rating. Guidance disengaged — attitude locked.", run.Output);
+            Assert.All(FlightGlobals.ActiveVessel.parts, p => Assert.True(p)); // the docked parts live on
         }
 
         [Fact]

@@ -10,7 +10,6 @@ namespace RPAxe.Tests
         public void UnpaidPartsHoldTheLaunchUntilTheyArePaid()
         {
             using var run = new GameRun().Scene(GameScenes.EDITOR);
-            ResearchAndDevelopment.Instance.Research("start");
             ApplicationLauncher.Instance.buttons[1].SetTrue();
             Assert.Contains("standinEngine (experimental)", run.Output); // the part list offers it
             run.Host.AddPart("standinEngine");

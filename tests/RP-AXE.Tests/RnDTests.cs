@@ -9,7 +9,6 @@ namespace RPAxe.Tests
         public void TheTreeIsLaidOutInDisciplineBandsASelectionLightsItsLineageAndItsPanelResearches()
         {
             using var run = new GameRun().Scene(GameScenes.SPACECENTER);
-            ResearchAndDevelopment.Instance.Research("start");
             run.Host.Enter("ResearchAndDevelopment");
             Assert.Contains("start at (-2600, 2255) RESEARCHED, tile #2FA25FFF: Start", run.Output); // done colour, its parts in the tooltip
             Assert.Contains("basicRocketry at (-2400, 2255) RESEARCHABLE, tile #D9822BFF", run.Output); // rocketry band, tier 2
