@@ -505,9 +505,11 @@ public class ResearchAndDevelopment : ScenarioModule
 
     private readonly HashSet<string> experimentalParts = new HashSet<string>();
 
+    /// <summary>The RDNode configs of the loaded TechTree.</summary>
+    internal static IEnumerable<ConfigNode> TreeNodes() => GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode"));
+
     /// <summary>The node's title in the loaded TechTree, else its id.</summary>
-    public static string GetTechnologyTitle(string techID) =>
-        GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).FirstOrDefault(n => n.GetValue("id") == techID)?.GetValue("title") ?? techID;
+    public static string GetTechnologyTitle(string techID) => TreeNodes().FirstOrDefault(n => n.GetValue("id") == techID)?.GetValue("title") ?? techID;
     public static bool IsExperimentalPart(AvailablePart ap) => Instance != null && ap != null && Instance.experimentalParts.Contains(ap.name);
     public static void AddExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Add(ap.name);
     public static void RemoveExperimentalPart(AvailablePart ap) => Instance?.experimentalParts.Remove(ap.name);
@@ -529,7 +531,7 @@ public class ResearchAndDevelopment : ScenarioModule
     public override void OnLoad(ConfigNode node)
     {
         techs.Clear();
-        if (!node.HasNode("Tech") && GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).FirstOrDefault(n => !n.HasNode("Parent"))?.GetValue("id") is string start)
+        if (!node.HasNode("Tech") && TreeNodes().FirstOrDefault(n => !n.HasNode("Parent"))?.GetValue("id") is string start)
             techs[start] = new ProtoTechNode { techID = start, state = RDTech.State.Available,
                 partsPurchased = PartLoader.LoadedPartsList.Where(p => p.TechRequired == start && p.entryCost <= 0).ToList() };
         foreach (ConfigNode t in node.GetNodes("Tech"))

@@ -133,7 +133,7 @@ namespace KSP.UI.Screens
             gridArea.scrollRect.content = (RectTransform)new GameObject("content", typeof(RectTransform)).transform;
             RDNodeRoot = gridArea.scrollRect.content;
             var byId = new Dictionary<string, RDNode>();
-            ConfigNode[] configs = GameDatabase.Instance.GetConfigNodes("TechTree").SelectMany(t => t.GetNodes("RDNode")).ToArray();
+            ConfigNode[] configs = ResearchAndDevelopment.TreeNodes().ToArray();
             foreach (ConfigNode n in configs)
             {
                 RDNode node = new GameObject(n.GetValue("id")).AddComponent<RDNode>();
@@ -173,9 +173,8 @@ namespace KSP.UI.Screens
             foreach (RDNode node in nodes)
             {
                 var parentsDone = node.parents.Select(p => Researched(p.parent.node));
-                node.state = Researched(node) ? RDNode.State.RESEARCHED
-                    : node.AnyParentToUnlock ? (parentsDone.Any(d => d) ? RDNode.State.RESEARCHABLE : RDNode.State.HIDDEN)
-                    : parentsDone.All(d => d) ? RDNode.State.RESEARCHABLE : RDNode.State.HIDDEN;
+                bool open = node.AnyParentToUnlock ? parentsDone.Any(d => d) : parentsDone.All(d => d);
+                node.state = Researched(node) ? RDNode.State.RESEARCHED : open ? RDNode.State.RESEARCHABLE : RDNode.State.HIDDEN;
             }
         }
 

@@ -166,9 +166,8 @@ public class FlightGlobalsFetch
         v.orbitDriver.orbit.semiMajorAxis = sma;
         v.orbitDriver.orbit.inclination = inc;
         // The vessel is put at its periapsis, moving east at the orbit's speed there; above the atmosphere it orbits.
-        double pe = sma * (1 - ecc) - v.mainBody.Radius;
+        double r = sma * (1 - ecc), pe = r - v.mainBody.Radius;
         v.Place(0, 0, pe, pe > v.mainBody.atmosphereDepth ? Vessel.Situations.ORBITING : Vessel.Situations.SUB_ORBITAL);
-        double r = sma * (1 - ecc);
         v.orbitDriver.orbit.UpdateFromStateVectors(new Vector3d(r, 0, 0), new Vector3d(0, Math.Sqrt(v.mainBody.gravParameter * (2 / r - 1 / sma)), 0), v.mainBody, ObT);
     }
 }
@@ -206,9 +205,11 @@ public class Vessel : MonoBehaviour
     private void FixedUpdate()
     {
         if (mainBody != null)
+        {
             altitude = mainBody.GetAltitude(GetWorldPos3D());
-        if (mainBody != null && orbit != null && orbit.vel.sqrMagnitude > 0)
-            srfSpeed = (orbit.vel.xzy - Vector3d.Cross(mainBody.angularVelocity, GetWorldPos3D() - mainBody.position)).magnitude;
+            if (orbit != null && orbit.vel.sqrMagnitude > 0)
+                srfSpeed = (orbit.vel.xzy - Vector3d.Cross(mainBody.angularVelocity, GetWorldPos3D() - mainBody.position)).magnitude;
+        }
         if (isActiveVessel && OrbitPhysicsManager.holdFrames > 0 && --OrbitPhysicsManager.holdFrames == 0)
         {
             packed = false;
