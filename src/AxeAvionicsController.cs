@@ -138,6 +138,8 @@ namespace RPAxe
 
         private void OnVesselSwitching(Vessel from, Vessel to)
         {
+            if (from != null)
+                from.OnPostAutopilotUpdate -= FlightInputModifier;
             if (to != null && to.loaded)
                 to.OnPostAutopilotUpdate += FlightInputModifier;
         }
@@ -464,14 +466,16 @@ namespace RPAxe
 
         private void OnDestroy()
         {
-            // Clears the singleton only if it is this copy, lifts the input lock and unsubscribes
-            // the game events added in Start.
+            // Clears the singleton only if it is this copy, lifts the input lock, unsubscribes
+            // the game events added in Start and unhooks the input filter from the active vessel.
             if (Instance == this) Instance = null;
             InputLockManager.RemoveControlLock(LockID);
             GameEvents.onVesselWasModified.Remove(OnVesselModified);
             GameEvents.onVesselCrewWasModified.Remove(OnVesselModified);
             GameEvents.onVesselSwitching.Remove(OnVesselSwitching);
             GameEvents.onStageActivate.Remove(OnStage);
+            if (FlightGlobals.ActiveVessel != null)
+                FlightGlobals.ActiveVessel.OnPostAutopilotUpdate -= FlightInputModifier;
         }
 
         private static readonly ScreenMessage _announce = new ScreenMessage("", 7f, ScreenMessageStyle.UPPER_LEFT);

@@ -478,6 +478,16 @@ namespace Host
             GameEvents.onPartCouple.Fire(new GameEvents.FromToAction<Part, Part>(other.rootPart, v.rootPart));
         }
 
+        /// <summary>The player's switch to the next loaded vessel: the game announces the switch, then makes that vessel the active one.</summary>
+        public void Switch()
+        {
+            Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
+            Vessel other = FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded) ?? throw new ArgumentException("no other vessel to switch to");
+            GameEvents.onVesselSwitching.Fire(v, other);
+            FlightGlobals.ActiveVessel = other;
+            Console.WriteLine("Switched to vessel '" + other.vesselName + "'");
+        }
+
         /// <summary>The bodies of the stand-in's BODY configs, the Sun first; the home body holds the space center.</summary>
         private static void CreateBodies()
         {

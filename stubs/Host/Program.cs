@@ -57,6 +57,7 @@ while ((line = Console.ReadLine()) != null)
             case "set": host.SetVessel(words[1], words[2]); break;
             case "stage": host.Stage(); host.RunFrames(1); break;
             case "dock": host.Dock(); host.RunFrames(1); break;
+            case "switch": host.Switch(); host.RunFrames(1); break;
             case "warp": host.Warp(int.Parse(words[1])); break;
             case "revert": FlightDriver.RevertToLaunch(); host.RunFrames(1); break;
             case "recover": UnityEngine.Object.FindObjectOfType<KSP.UI.Screens.AltimeterSliderButtons>().vesselRecoveryButton.onClick.Invoke(); host.RunFrames(1); break;

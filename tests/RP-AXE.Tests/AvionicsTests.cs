@@ -123,6 +123,23 @@ namespace RPAxe.Tests
         }
 
         [Fact]
+        public void AVesselSwitchedAwayFromIsNoLongerSteeredByTheActiveVesselsLock()
+        {
+            using var run = Flight(new GameRun(), "standinProbeCore", "standinDecoupler", "standinFuelTank");
+            run.Host.Stage();
+            run.Host.Stage();
+            run.Host.Switch();
+            Vessel debris = FlightGlobals.ActiveVessel;
+            run.Host.Switch();
+            run.Host.RunFrames(60);
+            Assert.Equal(AxeControlLockerUtils.LockLevel.Locked, AxeAvionicsController.Instance.Level); // the probe: no guidance researched
+            debris.ctrlState.pitch = 0.5f;
+            run.Host.RunFrames(1);
+            Assert.Equal(0.5f, debris.ctrlState.pitch);
+            Assert.Equal(0f, Steer(run));
+        }
+
+        [Fact]
         public void TheCoresScienceStorageFliesOnlyFromTheScienceRung()
         {
             using var run = Flight(new GameRun(), "standinProbeCore");
