@@ -343,9 +343,11 @@ namespace RPAxe.AutoTest
             void Start()
             {
                 // The config is loaded before Enabled is read. With either check false the driver
-                // does nothing for this editor scene.
+                // does nothing for this editor scene; a sweep that starts takes the request, so a
+                // later editor scene does not sweep again.
                 AutoTestConfig.EnsureLoaded();
                 if (!AutoTestConfig.Enabled || !EditorPhaseRequested) return;
+                EditorPhaseRequested = false;
                 StartCoroutine(RunRoutine());
             }
 
