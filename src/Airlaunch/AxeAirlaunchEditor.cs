@@ -10,6 +10,7 @@
  * input lock.
  */
 using System;
+using System.Globalization;
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
@@ -320,12 +321,12 @@ namespace RPAxe.Airlaunch
             {
                 // Any empty or malformed field throws, and the catch replaces _err with a generic
                 // message; otherwise Validate decides _err against the level.
-                _p.Altitude = double.Parse(_sAlt);
-                _p.Velocity = double.Parse(_sVel);
-                _p.Heading = double.Parse(_sHead);
+                _p.Altitude = double.Parse(_sAlt, NumberStyles.Float);
+                _p.Velocity = double.Parse(_sVel, NumberStyles.Float);
+                _p.Heading = double.Parse(_sHead, NumberStyles.Float);
                 // For example, "12.5" km becomes 12500 m.
-                _p.Distance = double.Parse(_sDist) * 1000.0;
-                _p.Bearing = double.Parse(_sBear);
+                _p.Distance = double.Parse(_sDist, NumberStyles.Float) * 1000.0;
+                _p.Bearing = double.Parse(_sBear, NumberStyles.Float);
                 _p.Validate(_lvl, out _err);
             }
             catch { _err = "Enter valid numbers"; }

@@ -132,11 +132,12 @@ namespace RPAxe.RnD
                     // dimmed.
                     bool related = bg && it != null && lineage.Contains(it);
 
-                    // Related edge whose other end has a discipline: tint line and
-                    // arrowhead with the done colour if that node is finished,
-                    // otherwise with its discipline hue.
-                    if (related && AxeTreeMeta.TryDisciplineColor(it.tech?.techID, out var edgeDisc))
+                    // Related edge: tint line and arrowhead with the done colour if the
+                    // other end is finished, otherwise with its discipline hue, or the
+                    // plain white when it has none.
+                    if (related)
                     {
+                        AxeTreeMeta.TryDisciplineColor(it.tech?.techID, out var edgeDisc);
                         // The colour comes from the parent end of the link, not from the node
                         // being iterated.
                         Color edgeTint = it.state == RDNode.State.RESEARCHED

@@ -473,7 +473,7 @@ namespace RPAxe.RnD {
                 var H = new Vector2(fn.X + nodeW, fn.Y + 0.5f * nodeH);
                 var T = new Vector2(tn.X, tn.Y + e.TT * nodeH);
                 // A child on the same row that is not left of the bus gets a straight line.
-                if (Mathf.Abs(H.y - T.y) < 0.5f && T.x <= bx + 2f) { e.Geom = new List<Vector2> { H, T }; continue; }
+                if (Mathf.Abs(H.y - T.y) < 0.5f && T.x >= bx - 2f) { e.Geom = new List<Vector2> { H, T }; continue; }
                 // One dot per bus child, where its branch leaves the bus.
                 dotsOut.Add(new JunctionDot { Pos = new Vector2(bx, T.y), From = e.From, To = e.To });
                 // The four points form trunk, bus drop and entry run; RoundPolyline shrinks corner
