@@ -8,6 +8,7 @@
  * only the bodies the gate allows have clickable buttons.
  */
 using System;
+using System.Globalization;
 using UnityEngine;
 using KSP.UI.Screens;
 
@@ -247,14 +248,14 @@ namespace RPAxe.Simulation
             if (_p.InOrbit)
             {
                 double pe, ap, inc;
-                if (!double.TryParse(_sPe, out pe)) { _err = "Enter a valid periapsis."; return; }
-                if (!double.TryParse(_sAp, out ap)) { _err = "Enter a valid apoapsis."; return; }
+                if (!double.TryParse(_sPe, NumberStyles.Float, null, out pe)) { _err = "Enter a valid periapsis."; return; }
+                if (!double.TryParse(_sAp, NumberStyles.Float, null, out ap)) { _err = "Enter a valid apoapsis."; return; }
                 // The fields are in km and the params in metres: "200" becomes 200000.
                 _p.Periapsis = pe * 1000d;
                 _p.Apoapsis = ap * 1000d;
                 // A failed parse leaves inc at 0, so bad inclination text silently means an
                 // equatorial orbit.
-                double.TryParse(_sInc, out inc); _p.Inclination = inc;
+                double.TryParse(_sInc, NumberStyles.Float, null, out inc); _p.Inclination = inc;
                 int delay;
                 // Unparseable or negative delays both become 0; "-5" gives DelaySeconds 0.
                 int.TryParse(_sDelay, out delay); _p.DelaySeconds = Math.Max(0, delay);
@@ -262,7 +263,7 @@ namespace RPAxe.Simulation
                 // from an earlier run.
                 _p.WarpDays = 0d;
                 double warp;
-                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.RungBNode) && double.TryParse(_sWarp, out warp))
+                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.RungBNode) && double.TryParse(_sWarp, NumberStyles.Float, null, out warp))
                     _p.WarpDays = Math.Max(0d, warp);
             }
             _startQueued = true;
