@@ -465,7 +465,7 @@ namespace Host
         public void Dock()
         {
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
-            Vessel other = FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded) ?? throw new ArgumentException("no other vessel to dock with");
+            Vessel other = OtherLoadedVessel(v) ?? throw new ArgumentException("no other vessel to dock with");
             foreach (Part p in other.parts)
             {
                 p.vessel = v;
@@ -482,11 +482,14 @@ namespace Host
         public void Switch()
         {
             Vessel v = FlightGlobals.ActiveVessel ?? throw new ArgumentException("no active vessel");
-            Vessel other = FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded) ?? throw new ArgumentException("no other vessel to switch to");
+            Vessel other = OtherLoadedVessel(v) ?? throw new ArgumentException("no other vessel to switch to");
             GameEvents.onVesselSwitching.Fire(v, other);
             FlightGlobals.ActiveVessel = other;
             Console.WriteLine("Switched to vessel '" + other.vesselName + "'");
         }
+
+        /// <summary>The first loaded vessel other than this one, or null.</summary>
+        private static Vessel OtherLoadedVessel(Vessel v) => FlightGlobals.Vessels.Find(o => o != v && o != null && o.loaded);
 
         /// <summary>The bodies of the stand-in's BODY configs, the Sun first; the home body holds the space center.</summary>
         private static void CreateBodies()
