@@ -85,11 +85,10 @@ namespace RPAxe.RnD {
             discOrderCalc.Sort((a, b) => Ord(discOrder, a).CompareTo(Ord(discOrder, b)));
             var grp = new Dictionary<string, List<LNode>>();
             foreach (LNode n in nodes) Bucket(grp, n.Discipline).Add(n);
-            float nodeMs = nodeH;
             // With nodeH 40 and spacingF 1, stacked nodes sit 80 apart and an empty band is 136
             // tall.
-            float BRANCH_PITCH = nodeMs + 40f * spacingF;  // per-tier stacked-node step
-            float MIN_H = nodeMs + 96f * spacingF;          // empty-band floor
+            float BRANCH_PITCH = nodeH + 40f * spacingF;  // per-tier stacked-node step
+            float MIN_H = nodeH + 96f * spacingF;          // empty-band floor
             var discY = new Dictionary<string, float>(); float y = 0f;
             foreach (string disc in discOrderCalc) {
                 List<LNode> found;
@@ -139,7 +138,7 @@ namespace RPAxe.RnD {
                 if (tt <= tf) { pts.Add(new Vector2(fn.X, fn.Y)); pts.Add(new Vector2(tn.X, tn.Y)); } // same or earlier column
                 else {
                     for (int t = tf; t <= tt; t++) {
-                        float w = (float)(t - tf) / (float)(tt - tf);
+                        float w = (float)(t - tf) / (tt - tf);
                         // Linear interpolation between endpoints: tiers 1 to 4 with Y 0 and 300
                         // give 100 at tier 2 and 200 at tier 3.
                         float yy = t == tf ? fn.Y : t == tt ? tn.Y : fn.Y + (tn.Y - fn.Y) * w;
@@ -175,7 +174,7 @@ namespace RPAxe.RnD {
             var nxt = new Dictionary<string, List<string>>();   // id -> adjacent-layer successors
             var chain = new List<SChain>();
             // Records one adjacent-layer link in both directions, so sweeps can look up or down.
-            void li(string a, string b) { Bucket(nxt, a).Add(b); Bucket(prev, b).Add(a); }
+            void link(string a, string b) { Bucket(nxt, a).Add(b); Bucket(prev, b).Add(a); }
             foreach (LNode n in nodes) {
                 vtier[n.Id] = n.Tier;
                 int dord; seed[n.Id] = discOrder.TryGetValue(n.Discipline, out dord) ? dord : 99;
@@ -193,19 +192,19 @@ namespace RPAxe.RnD {
                     // them because their target is not in the next layer.
                     if (pt >= t) {
                         // predecessor not in an earlier layer: direct link, no dummies
-                        li(p, id);
+                        link(p, id);
                         chain.Add(new SChain { Pid = p, Cid = id, Nodes = new List<string> { p, id } });
                     } else {
                         var rev = new List<string> { p };
                         for (int i = pt + 1; i < t; i++) {                      // one virtual dummy node per spanned layer
                             // For a parent in layer 1 and a child in layer 4, dummies go to layers
-                            // 2 and 3. The prefix is what dv later uses to tell them apart.
-                            string dv = $"__d{dseq++}"; vtier[dv] = i; seed[dv] = seed[p];
-                            Bucket(layers, i).Add(dv); rev.Add(dv);
+                            // 2 and 3. The prefix is what IsDummy later uses to tell them apart.
+                            string dummy = $"__d{dseq++}"; vtier[dummy] = i; seed[dummy] = seed[p];
+                            Bucket(layers, i).Add(dummy); rev.Add(dummy);
                         }
                         rev.Add(id);
                         // Links the chain hop by hop, so every link joins adjacent layers.
-                        for (int i = 0; i < rev.Count - 1; i++) li(rev[i], rev[i + 1]);
+                        for (int i = 0; i < rev.Count - 1; i++) link(rev[i], rev[i + 1]);
                         chain.Add(new SChain { Pid = p, Cid = id, Nodes = rev });
                     }
                 }
@@ -214,7 +213,7 @@ namespace RPAxe.RnD {
             // --- Phase 2: CROSSING MINIMISATION ---
             // Alternating median sweeps, a fixed number of passes; the ordering with the
             // fewest crossings found is kept, not the last one.
-            const int PTS = 8;
+            const int PASSES = 8;
             var order = new List<int>(layers.Keys); order.Sort();
             var rank = new Dictionary<string, int>();
             // Sorts one layer and rewrites rank to the new positions; median and crossings read
@@ -229,7 +228,7 @@ namespace RPAxe.RnD {
                 if (ids == null || ids.Count == 0) return -1;
                 var rs = new List<int>(ids.Count); foreach (string x in ids) rs.Add(rank[x]); rs.Sort();
                 int m = rs.Count >> 1;
-                return rs.Count % 2 == 1 ? (double)rs[m] : (rs[m - 1] + rs[m]) / 2.0;
+                return rs.Count % 2 == 1 ? rs[m] : (rs[m - 1] + rs[m]) / 2.0;
             };
             // Counts crossings between adjacent layers as inversions. After sorting links by
             // source rank, each later link with a smaller target rank crosses an earlier one.
@@ -251,7 +250,7 @@ namespace RPAxe.RnD {
             };
             var upward = new List<int>(order); upward.Reverse();
             int bestCross = int.MaxValue; Dictionary<int, List<string>> best = null;
-            for (int p = 0; p < PTS; p++) {
+            for (int p = 0; p < PASSES; p++) {
                 // Even passes go downwards and key on predecessors; odd passes go upwards and key
                 // on successors.
                 bool down = p % 2 == 0;
@@ -282,11 +281,11 @@ namespace RPAxe.RnD {
             // --- Phase 3: COORDINATES ---
             // Each node is pulled towards the mean of its neighbours, then each layer is made
             // monotone with weighted gaps: real pairs use their widths, dummies a fraction.
-            Func<string, string, double> wgt = (an, bn) => (AxeTreeLayout.dv(an) && AxeTreeLayout.dv(bn)) ? 0.12
-                : (AxeTreeLayout.dv(an) || AxeTreeLayout.dv(bn)) ? 0.45 : 1.0 * (lw(an) + lw(bn)) / 2.0;
+            Func<string, string, double> wgt = (an, bn) => (IsDummy(an) && IsDummy(bn)) ? 0.12
+                : (IsDummy(an) || IsDummy(bn)) ? 0.45 : 1.0 * (lw(an) + lw(bn)) / 2.0;
             // Pool-adjacent-violators: runs that are not strictly increasing merge into their
             // weighted mean, and the list keeps its length. Example: 0, 2, 1 becomes 0, 1.5, 1.5.
-            Func<List<double>, List<double>> dedup = arr => {
+            Func<List<double>, List<double>> poolViolators = arr => {
                 var outp = new List<double>(); var wt = new List<int>();
                 foreach (double v in arr) { outp.Add(v); wt.Add(1);
                     while (outp.Count > 1 && outp[outp.Count - 2] >= outp[outp.Count - 1]) {
@@ -320,7 +319,7 @@ namespace RPAxe.RnD {
                     for (int i = 1; i < row.Count; i++) { acc += wgt(row[i - 1], row[i]); gaps[i] = acc; }
                     var ls = new List<double>(row.Count);
                     for (int i = 0; i < row.Count; i++) ls.Add(target[row[i]] - gaps[i]);
-                    List<double> dd = dedup(ls);
+                    List<double> dd = poolViolators(ls);
                     // Subtracting the gaps, merging to non-decreasing and adding them back keeps
                     // the order with at least the required spacing. Example: two real nodes of
                     // weight 1 both targeting 5 give ls 5, 4, which merge to 4.5, so they land at
@@ -328,10 +327,10 @@ namespace RPAxe.RnD {
                     for (int i = 0; i < row.Count; i++) y[row[i]] = dd[i] + gaps[i];
                 }
             }
-            double miny = double.PositiveInfinity;
-            foreach (var kv in y) if (kv.Value < miny) miny = kv.Value;
+            double minY = double.PositiveInfinity;
+            foreach (var kv in y) if (kv.Value < minY) minY = kv.Value;
             // Shifts so the smallest y maps to 0, then scales to pixels.
-            Func<string, float> yp = v => (float)((y[v] - miny) * spacingY);
+            Func<string, float> yp = v => (float)((y[v] - minY) * spacingY);
             // --- Phase 4: MATERIALISE (strip dummies, keep their columns as waypoints) ---
             foreach (LNode nn in nodes) { nn.X = marginX + nn.Tier * colw; nn.Y = marginY + yp(nn.Id); }
             var byKey = new Dictionary<string, LEdge>();
@@ -355,7 +354,7 @@ namespace RPAxe.RnD {
         /// <summary>
         /// Dummy test by id prefix; any id starting this way is treated as a dummy.
         /// </summary>
-        internal static bool dv(string v) { return v.StartsWith("__d", StringComparison.Ordinal); }
+        internal static bool IsDummy(string v) { return v.StartsWith("__d", StringComparison.Ordinal); }
 
         /// <summary>
         /// Pid and Cid are the real endpoints; Nodes is the full path from parent to child through
@@ -377,12 +376,12 @@ namespace RPAxe.RnD {
             foreach (var kv in outP) Spread(kv.Value, e => byId[e.To].Y, (e, t) => e.TF = t, fan);
             foreach (var kv in inP) Spread(kv.Value, e => byId[e.From].Y, (e, t) => e.TT = t, fan);
             // fan offsets centred on the sorted port order, deterministic
-            foreach (var kv in inP) { var list = kv.Value; int n2 = list.Count;
+            foreach (var kv in inP) { var list = kv.Value; int n = list.Count;
                 // Uses the list order that Spread just sorted, so this must run after it. Four
                 // ports give -1.5, -0.5, 0.5 and 1.5.
-                for (int i = 0; i < n2; i++) list[i].XF = n2 <= 1 ? 0 : i - (n2 - 1) / 2f; }
-            foreach (var kv in outP) { var list = kv.Value; int n2 = list.Count;
-                for (int i = 0; i < n2; i++) list[i].XFo = n2 <= 1 ? 0 : i - (n2 - 1) / 2f; }
+                for (int i = 0; i < n; i++) list[i].XF = n <= 1 ? 0 : i - (n - 1) / 2f; }
+            foreach (var kv in outP) { var list = kv.Value; int n = list.Count;
+                for (int i = 0; i < n; i++) list[i].XFo = n <= 1 ? 0 : i - (n - 1) / 2f; }
         }
 
         static void Spread(List<LEdge> list, Func<LEdge, float> cyOf, Action<LEdge, float> setT, bool fan) {
@@ -553,9 +552,9 @@ namespace RPAxe.RnD {
                 int g = kv.Key, n = lanesN[g];
                 var sum = new float[n]; var cnt = new int[n];
                 // Sums segment midpoints per lane to find each lane's mean vertical centre.
-                foreach (var s in kv.Value) { int vick = lane[s.Key]; sum[vick] += (s.Lo + s.Hi) / 2f; cnt[vick]++; }
+                foreach (var s in kv.Value) { int l = lane[s.Key]; sum[l] += (s.Lo + s.Hi) / 2f; cnt[l]++; }
                 var order = new List<int>();
-                for (int vick = 0; vick < n; vick++) order.Add(vick);
+                for (int l = 0; l < n; l++) order.Add(l);
                 order.Sort((a, b) =>
                     (sum[a] / Mathf.Max(1, cnt[a])).CompareTo(sum[b] / Mathf.Max(1, cnt[b])));   // Sort: mean vertical centre y asc
                 var pos = new int[n];
@@ -604,8 +603,8 @@ namespace RPAxe.RnD {
                     if (Mathf.Abs(pts[k].y - pts[k + 1].y) < 0.5f && Mathf.Abs(pts[k].x - pts[k + 1].x) > 0.5f)
                         Bucket(band, Mathf.RoundToInt(pts[k].y)).Add(new HRun { Lo = Mathf.Min(pts[k].x, pts[k + 1].x), Hi = Mathf.Max(pts[k].x, pts[k + 1].x), Pts = pts, I = k });
             }
-            foreach (var brow in band) {
-                var elems = brow.Value;
+            foreach (var row in band) {
+                var elems = row.Value;
                 elems.Sort((p, q) => p.Lo.CompareTo(q.Lo));
                 var fr = new List<float>();
                 foreach (HRun r in elems) {
@@ -638,11 +637,11 @@ namespace RPAxe.RnD {
                 for (int j = 0; j < pts.Count; j++) {
                     Vector2 c = pts[j];
                     Vector2 prev = j > 0 ? pts[j - 1] : inP;
-                    Vector2 neu = j < pts.Count - 1 ? pts[j + 1] : outP;
+                    Vector2 nextPt = j < pts.Count - 1 ? pts[j + 1] : outP;
                     // The corner point itself is replaced, so the output holds only the 2^segs cut
                     // points. For a zero-length leg, normalized is zero and the point stays put.
                     next.Add(c + (prev - c).normalized * d);
-                    next.Add(c + (neu - c).normalized * d);
+                    next.Add(c + (nextPt - c).normalized * d);
                 }
                 pts = next;
             }
@@ -662,8 +661,7 @@ namespace RPAxe.RnD {
                 if (lim < 0.5f) { outP.Add(corner); continue; }
                 // Neighbours come from the unrounded input, so each corner is cut against the
                 // original legs.
-                var n = Chamfer(p, corner, nx, lim, segs);
-                foreach (Vector2 v in n) outP.Add(v);
+                outP.AddRange(Chamfer(p, corner, nx, lim, segs));
             }
             outP.Add(pts[pts.Count - 1]);
             return outP;
@@ -698,16 +696,16 @@ namespace RPAxe.RnD {
                 hits.Sort((p, q) => dir > 0 ? p.X.CompareTo(q.X) : q.X.CompareTo(p.X));
                 foreach (LNode bnd in hits) {   // Order: sweep direction — go around each hit node, not through it
                     float blo = Mathf.Min(bnd.Y, bnd.Y + nodeH), bhi = Mathf.Max(bnd.Y, bnd.Y + nodeH);
-                    float loop = blo - 8f, hloop = bhi + 8f;   // corridor 8px above / below the node edge
+                    float above = blo - 8f, below = bhi + 8f;   // corridor 8px above / below the node edge
                     // Goes round the nearer side; on a tie it uses the side at blo - 8.
-                    float wig = Mathf.Abs(y - loop) <= Mathf.Abs(y - hloop) ? loop : hloop;
+                    float detourY = Mathf.Abs(y - above) <= Mathf.Abs(y - below) ? above : below;
                     // In the direction of travel, the detour starts 8 before the node's near side
                     // and ends 8 past its far side.
                     float entry = dir > 0 ? bnd.X - 8f : bnd.X + nodeW + 8f;
                     float exit = dir > 0 ? bnd.X + nodeW + 8f : bnd.X - 8f;
                     res.Add(new Vector2(entry, y));
-                    res.Add(new Vector2(entry, wig));
-                    res.Add(new Vector2(exit, wig));
+                    res.Add(new Vector2(entry, detourY));
+                    res.Add(new Vector2(exit, detourY));
                     res.Add(new Vector2(exit, y));
                 }
                 res.Add(b);
