@@ -1218,7 +1218,7 @@ namespace RPAxe
             // the linearized conductance 4kA / tSet, and the temperature moves by 1 − e^(−dt/τ) of
             // the gap each step.
             double tEq = tSet * Math.Pow(Math.Max(0d, 1d - deficit), 0.25);
-            double heatCapacity = Math.Max(1d, massKg) * Math.Max(1d, (double)specHeat);
+            double heatCapacity = Math.Max(1d, massKg) * Math.Max(1d, specHeat);
             double linear = 4d * conductance / tSet;
             double tau = linear > 0d ? heatCapacity / linear : 0d;
             double blend = (tau > 0d && dt > 0d) ? 1d - Math.Exp(-dt / tau) : 1d;

@@ -948,7 +948,7 @@ namespace RPAxe.RnD
                     Debug.Log(string.Format("[AXE] SELGLOW node-centre=({0:F1},{1:F1})", ctr.x, ctr.y));
                     // Selects the probe node so selection-state graphics are active before the
                     // child Graphic dump below.
-                    try { show.SelectNode(); } catch (Exception sex) { Debug.Log("[AXE] SELGLOW SelectNode threw: " + sex.Message); }
+                    try { show.SelectNode(); } catch (Exception selectEx) { Debug.Log("[AXE] SELGLOW SelectNode threw: " + selectEx.Message); }
                     Graphic[] all = show.gameObject.GetComponentsInChildren<Graphic>(true);
                     foreach (Graphic g in all)
                     {

@@ -84,7 +84,7 @@ namespace RPAxe.Simulation
             }
             if (!AxeSimulationGate.CanSimulate(p.Body))
             {
-                err = "Simulating " + p.Body.bodyName + " requires " + AxeSimulationGate.RungBTitle() + ".";
+                err = "Simulating " + p.Body.bodyName + " requires " + AxeSimulationGate.GateNodeTitle() + ".";
                 return false;
             }
 
@@ -201,7 +201,7 @@ namespace RPAxe.Simulation
                 ? home.bodyName + "=" + AxeSimulationGate.CanSimulate(home)
                 : "n/a";
             string otherStr = other != null
-                ? other.bodyName + "=" + AxeSimulationGate.CanSimulate(other) + " (needs " + AxeSimulationGate.RungBTitle() + ")"
+                ? other.bodyName + "=" + AxeSimulationGate.CanSimulate(other) + " (needs " + AxeSimulationGate.GateNodeTitle() + ")"
                 : "n/a";
             return "featureEnabled=" + FeatureEnabled + " isSim=" + IsSimulatedFlight
                 + " backupPresent=" + AxeSimulationSave.BackupExists()

@@ -196,7 +196,7 @@ namespace RPAxe.Simulation
                 }
                 // The warp field appears only once the gating node is researched, matching the
                 // check in TrySimulate.
-                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.RungBNode))
+                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.GateNode))
                     Row("Warp forward (days)", ref _sWarp);
             }
 
@@ -229,8 +229,8 @@ namespace RPAxe.Simulation
                 GUI.enabled = true;
             }
             GUILayout.EndScrollView();
-            if (!AxeSimulationGate.NodeResearched(AxeSimulationGate.RungBNode))
-                Dim("Locked worlds need: " + AxeSimulationGate.RungBTitle());
+            if (!AxeSimulationGate.NodeResearched(AxeSimulationGate.GateNode))
+                Dim("Locked worlds need: " + AxeSimulationGate.GateNodeTitle());
             if (GUILayout.Button("Back")) _chooser = false;
             GUILayout.EndVertical();
             GUI.DragWindow();
@@ -243,7 +243,7 @@ namespace RPAxe.Simulation
             // This repeats the gate check because the remembered body or the tech state may have
             // changed since it was chosen.
             if (!AxeSimulationGate.CanSimulate(_p.Body))
-            { _err = "Requires " + AxeSimulationGate.RungBTitle() + "."; return; }
+            { _err = "Requires " + AxeSimulationGate.GateNodeTitle() + "."; return; }
 
             if (_p.InOrbit)
             {
@@ -263,7 +263,7 @@ namespace RPAxe.Simulation
                 // from an earlier run.
                 _p.WarpDays = 0d;
                 double warp;
-                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.RungBNode) && double.TryParse(_sWarp, NumberStyles.Float, null, out warp))
+                if (AxeSimulationGate.NodeResearched(AxeSimulationGate.GateNode) && double.TryParse(_sWarp, NumberStyles.Float, null, out warp))
                     _p.WarpDays = Math.Max(0d, warp);
             }
             _startQueued = true;

@@ -1,6 +1,6 @@
 /*
  * Decides which bodies may be simulated: home always, any other body only when the node in
- * RungBNode is available. In sandbox games every node counts as researched. RungBTitle gives the
+ * GateNode is available. In sandbox games every node counts as researched. GateNodeTitle gives the
  * node's display title, or its raw id when the title is empty.
  */
 using UnityEngine;
@@ -13,13 +13,13 @@ namespace RPAxe.Simulation
     /// </summary>
     internal static class AxeSimulationGate
     {
-        internal const string RungBNode = "comp_digitalGuidanceComputer";
+        internal const string GateNode = "comp_digitalGuidanceComputer";
 
         public static bool CanSimulate(CelestialBody b)
         {
             if (b == null) return false;
             if (Planetarium.fetch != null && b == Planetarium.fetch.Home) return true;
-            return NodeResearched(RungBNode);
+            return NodeResearched(GateNode);
         }
 
         public static bool NodeResearched(string node)
@@ -28,11 +28,11 @@ namespace RPAxe.Simulation
             return ResearchAndDevelopment.GetTechnologyState(node) == RDTech.State.Available;
         }
 
-        public static string RungBTitle()
+        public static string GateNodeTitle()
         {
-            string title = ResearchAndDevelopment.GetTechnologyTitle(RungBNode);
+            string title = ResearchAndDevelopment.GetTechnologyTitle(GateNode);
             if (!string.IsNullOrEmpty(title)) return title;
-            return RungBNode;
+            return GateNode;
         }
     }
 }
