@@ -11,7 +11,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using KSP.UI.Screens;
-using RPAxe.Core;
 using UnityEngine;
 using UnityEngine.UI;
 

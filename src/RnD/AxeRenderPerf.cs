@@ -11,7 +11,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
 using KSP.UI.Screens;
-using RPAxe.Core;
 using UnityEngine;
 using Debug = UnityEngine.Debug;
 using Math = System.Math;
