@@ -74,7 +74,7 @@ namespace RPAxe
             {
                 UIPartActionFieldItem field = item as UIPartActionFieldItem;
                 if (field != null && field.Field != null && field.Field.group != null
-                    && field.Field.group.name == "AxeAvionics")
+                    && field.Field.group.name == ModuleAxeAvionics.PAWGroup)
                     return field.transform.parent;
             }
             return null;

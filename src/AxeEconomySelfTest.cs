@@ -89,9 +89,9 @@ namespace RPAxe
             // Completion contracts are picked by name prefix alone, whatever their reward; seed
             // contracts are the other named types with a positive reward, so unnamed types fall in
             // neither group.
-            List<ContractType> budgeted = all.Where(c => c.name != null && c.name.StartsWith("AXE_Complete_")).ToList();
+            List<ContractType> budgeted = all.Where(c => c.name != null && c.name.StartsWith(AxeProgramHandler.CompletePrefix)).ToList();
             List<ContractType> paidNow =
-                all.Where(c => c.name != null && !c.name.StartsWith("AXE_Complete_") && c.rewardFunds > 0f).ToList();
+                all.Where(c => c.name != null && !c.name.StartsWith(AxeProgramHandler.CompletePrefix) && c.rewardFunds > 0f).ToList();
             double ch1 = budgeted.Sum(c => (double)c.rewardFunds);
             double ch2 = paidNow.Sum(c => (double)c.rewardFunds);
             double total = ch1 + ch2;

@@ -27,7 +27,7 @@ namespace RPAxe
         /// A contract subtype or type name starting with this prefix marks a conclusion, and the
         /// remainder is the program key: AXE_Complete_Orbit concludes Orbit.
         /// </summary>
-        private const string CompletePrefix = "AXE_Complete_";
+        internal const string CompletePrefix = "AXE_Complete_";
 
         /// <summary>
         /// Keys are compared case-sensitively, and adding a duplicate has no effect.

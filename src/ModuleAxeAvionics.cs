@@ -293,7 +293,7 @@ namespace RPAxe
         /// Rebuilt in every UpdateRate and returned to Kerbalism by ResourceUpdate; the value is
         /// negative because it is a consumption, in watts / 1000, with thermal upkeep left out.
         /// </summary>
-        private KeyValuePair<string, double> _ecConsumption = new KeyValuePair<string, double>("ElectricCharge", 0);
+        private KeyValuePair<string, double> _ecConsumption = new KeyValuePair<string, double>(EcName, 0);
         /// <summary>
         /// Last box volume read, in m³; -1 until the first read. ReadProceduralVolume falls back to
         /// it when no volume can be read.

@@ -23,7 +23,7 @@ namespace RPAxe
         /// </summary>
         private static bool Prepare()
         {
-            System.Type t = AccessTools.TypeByName("ROHeatshields.ModuleROHeatshield");
+            System.Type t = AccessTools.TypeByName(AxeRoHeatshieldPawShared.ModuleTypeName);
             if (t == null) return false;
             _applyPreset = AccessTools.Method(t, "ApplyPreset");
             return _applyPreset != null;
@@ -55,7 +55,7 @@ namespace RPAxe
 
         private static bool Prepare()
         {
-            System.Type t = AccessTools.TypeByName("ROHeatshields.ModuleROHeatshield");
+            System.Type t = AccessTools.TypeByName(AxeRoHeatshieldPawShared.ModuleTypeName);
             if (t == null) return false;
             _updatePaw = AccessTools.Method(t, "UpdatePAW");
             return _updatePaw != null;
@@ -82,7 +82,7 @@ namespace RPAxe
 
         private static bool Prepare()
         {
-            System.Type t = AccessTools.TypeByName("ROHeatshields.ModuleROHeatshield");
+            System.Type t = AccessTools.TypeByName(AxeRoHeatshieldPawShared.ModuleTypeName);
             if (t == null) return false;
             _onStart = AccessTools.Method(t, "OnStart");
             return _onStart != null;
