@@ -139,15 +139,15 @@ namespace RPAxe
         {
             var fac = Find("SpaceCenter/LaunchPad");
             if (fac == null) return "NOT FOUND";
-            GameVariables ap = GameVariables.Instance;
+            GameVariables gv = GameVariables.Instance;
             int max = fac.MaxLevel;
             var cells = new string[max + 1];
             for (int lvl = 0; lvl <= max; lvl++)
             {
                 // The level becomes a fraction of MaxLevel. With MaxLevel 2, levels 0, 1 and 2
                 // give 0, 0.5 and 1. With MaxLevel 0 the single level gives 0.
-                float fac_far = max > 0 ? (float)lvl / max : 0f;
-                float mass = ap.GetCraftMassLimit(fac_far, true);
+                float levelFrac = max > 0 ? (float)lvl / max : 0f;
+                float mass = gv.GetCraftMassLimit(levelFrac, true);
                 // Any limit at or above 1e12 is printed as "inf", and the rest with at most one
                 // decimal.
                 cells[lvl] = mass >= 1e12f ? "inf" : mass.ToString("0.#");
@@ -159,13 +159,13 @@ namespace RPAxe
         {
             var fac = Find("SpaceCenter/MissionControl");
             if (fac == null) return "NOT FOUND";
-            GameVariables ap = GameVariables.Instance;
+            GameVariables gv = GameVariables.Instance;
             int max = fac.MaxLevel;
             var cells = new string[max + 1];
             for (int lvl = 0; lvl <= max; lvl++)
             {
-                float fac_far = max > 0 ? (float)lvl / max : 0f;
-                int c = ap.GetActiveContractsLimit(fac_far);
+                float levelFrac = max > 0 ? (float)lvl / max : 0f;
+                int c = gv.GetActiveContractsLimit(levelFrac);
                 // The contract limit prints "inf" only when it equals int.MaxValue.
                 cells[lvl] = c >= int.MaxValue ? "inf" : c.ToString();
             }
@@ -176,13 +176,13 @@ namespace RPAxe
         {
             var fac = Find("SpaceCenter/ResearchAndDevelopment");
             if (fac == null) return "NOT FOUND";
-            GameVariables ap = GameVariables.Instance;
+            GameVariables gv = GameVariables.Instance;
             int max = fac.MaxLevel;
             var capCells = new string[max + 1];
             for (int lvl = 0; lvl <= max; lvl++)
             {
-                float fac_far = max > 0 ? (float)lvl / max : 0f;
-                float cap = ap.GetScienceCostLimit(fac_far);
+                float levelFrac = max > 0 ? (float)lvl / max : 0f;
+                float cap = gv.GetScienceCostLimit(levelFrac);
                 capCells[lvl] = cap >= 1e12f ? "inf" : cap.ToString("0.#");
             }
             // Prices cover upgrades to levels 1 through MaxLevel, so there is one cell fewer than

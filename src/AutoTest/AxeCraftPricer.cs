@@ -236,15 +236,15 @@ namespace RPAxe.AutoTest
                 // Cross-check against the stock aggregate so a miscopy of the arithmetic
                 // is caught here rather than published.
                 float stockDry = 0f, stockFuel = 0f;
-                bool havestock = false;
-                // havestock separates a throwing call from one that legitimately returns zero
+                bool haveStock = false;
+                // haveStock separates a throwing call from one that legitimately returns zero
                 // costs.
-                try { ship.GetShipCosts(out stockDry, out stockFuel); havestock = true; }
+                try { ship.GetShipCosts(out stockDry, out stockFuel); haveStock = true; }
                 catch (Exception ex) { Debug.LogWarning("[AXE][Price] GetShipCosts unavailable: " + ex.Message); }
 
                 // Each side may differ by up to 1. For example, stock dry 12000.4 against a summed
                 // 12001.2 differs by 0.8 and counts as a match.
-                string check = havestock
+                string check = haveStock
                     ? string.Format(CultureInfo.InvariantCulture, " | stock dry={0:N0} fuel={1:N0}{2}",
                           stockDry, stockFuel,
                           (Math.Abs(stockDry - dryTotal) > 1.0 || Math.Abs(stockFuel - fuelTotal) > 1.0)

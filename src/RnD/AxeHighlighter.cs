@@ -163,15 +163,15 @@ namespace RPAxe.RnD
             }
 
             // Only the lineage's own mini-dots stay highlighted.
-            var heroIdsFocus = new HashSet<string>();
+            var lineageIds = new HashSet<string>();
             // The lineage always contains sel, so the selected node's dot stays lit if it has a
             // tech ID.
             foreach (var ln in lineage)
             {
                 var id = ln?.tech?.techID;
-                if (!string.IsNullOrEmpty(id)) heroIdsFocus.Add(id);
+                if (!string.IsNullOrEmpty(id)) lineageIds.Add(id);
             }
-            AxeTreeRenderHost.HighlightDots(heroIdsFocus);
+            AxeTreeRenderHost.HighlightDots(lineageIds);
 
             active = true;
         }

@@ -212,10 +212,10 @@ namespace RPAxe.RnD
                 string layout = AxeTreeMeta.Render.Layout;
                 // Only these two values trigger AXE placement. Any other layout string keeps stock
                 // positions and can still use AXE routes.
-                bool autoL = layout == "bands" || layout == "sugiyama";
+                bool autoLayout = layout == "bands" || layout == "sugiyama";
                 // With neither feature on, `ready` stays false. The patches, legend and route
                 // building then leave the tree entirely to stock.
-                if (!autoL && !AxeTreeMeta.Render.RouteOverride)
+                if (!autoLayout && !AxeTreeMeta.Render.RouteOverride)
                 {
                     return; // stock layout + stock routes: AXE not in the loop
                 }
@@ -287,7 +287,7 @@ namespace RPAxe.RnD
 
                 int placed = 0;
                 float ay;
-                if (autoL)
+                if (autoLayout)
                 {
                     // Extent of stock's positions, used as the X fit target.
                     float minX = 1e+09f, maxX = -1e+09f, minY = 1e+09f, maxY = -1e+09f;
@@ -343,13 +343,13 @@ namespace RPAxe.RnD
                     ay = -ayMag;
                     // With ay = -ayMag, the largest layout Y lands at 80 and the smallest at 80 +
                     // ayMag·natH = topY. For natH 1000, mxY maps to 80 and mnY maps to 2255.
-                    float ncY = 80f + ayMag * mxY;
+                    float dy = 80f + ayMag * mxY;
                     float topY = 80f + ayMag * natH;
                     Debug.Log(string.Format("[AXE] FIT naturalH={0:F0} ayMag={1:F3} env={2:F0} topY={3:F0}", natH, ayMag, fitY, topY));
                     foreach (AxeTreeLayout.LNode p in nodes)
                     {
                         p.X = ax * p.X + dx;
-                        p.Y = ay * p.Y + ncY;
+                        p.Y = ay * p.Y + dy;
                     }
                     // Waypoints get the same affine map, so any bend points the layout produced
                     // stay aligned with the moved nodes.
@@ -361,7 +361,7 @@ namespace RPAxe.RnD
                             {
                                 g.Waypoints[i] = new Vector2(
                                     ax * g.Waypoints[i].x + dx,
-                                    ay * g.Waypoints[i].y + ncY);
+                                    ay * g.Waypoints[i].y + dy);
                             }
                         }
                     }
@@ -423,7 +423,7 @@ namespace RPAxe.RnD
                 PendingAy = ay;
                 ready = true;
                 Debug.Log(string.Format("[AXE] render-port: {0} unique nodes ({1}), {2} edges pending route ",
-                    nodes.Count, autoL ? (placed + " placed") : "stock pos", edges.Count) +
+                    nodes.Count, autoLayout ? (placed + " placed") : "stock pos", edges.Count) +
                     string.Format("(layout={0} routing={1} fan={2})",
                     AxeTreeMeta.Render.Layout, AxeTreeMeta.Render.Routing, AxeTreeMeta.Render.Fan));
 
