@@ -92,9 +92,9 @@ namespace RPAxe
             List<ContractType> budgeted = all.Where(c => c.name != null && c.name.StartsWith(AxeProgramHandler.CompletePrefix)).ToList();
             List<ContractType> paidNow =
                 all.Where(c => c.name != null && !c.name.StartsWith(AxeProgramHandler.CompletePrefix) && c.rewardFunds > 0f).ToList();
-            double ch1 = budgeted.Sum(c => (double)c.rewardFunds);
-            double ch2 = paidNow.Sum(c => (double)c.rewardFunds);
-            double total = ch1 + ch2;
+            double completionFunds = budgeted.Sum(c => (double)c.rewardFunds);
+            double seedFunds = paidNow.Sum(c => (double)c.rewardFunds);
+            double total = completionFunds + seedFunds;
 
             // Names of the contracts that pay now, used to see whether a completion contract
             // depends on at least one of them.
@@ -161,8 +161,8 @@ namespace RPAxe
             // Header with counts and reward sums, e.g. "completion=12/18,000,000"; N0 uses the
             // current culture's group separator.
             sb.Append("contracts: types=").Append(all.Count)
-              .Append(" completion=").Append(budgeted.Count).Append('/').Append(ch1.ToString("N0"))
-              .Append(" seedPaid=").Append(paidNow.Count).Append('/').Append(ch2.ToString("N0"))
+              .Append(" completion=").Append(budgeted.Count).Append('/').Append(completionFunds.ToString("N0"))
+              .Append(" seedPaid=").Append(paidNow.Count).Append('/').Append(seedFunds.ToString("N0"))
               .Append(" total=").Append(total.ToString("N0"));
             // The checks below are independent; each appends either its OK tag or its offenders.
             if (paidNow.Count == 0) { sb.Append(" | SEED FUNDS PATCHES DID NOT APPLY (0 paying seed contracts)"); }
@@ -222,8 +222,8 @@ namespace RPAxe
             // ignored.
             foreach (BehaviourFactory f in behaviours)
             {
-                ConcludeProgramFactory f2 = f as ConcludeProgramFactory;
-                if (f2 != null && !string.IsNullOrEmpty(f2.Program)) { return f2.Program; }
+                ConcludeProgramFactory conclude = f as ConcludeProgramFactory;
+                if (conclude != null && !string.IsNullOrEmpty(conclude.Program)) { return conclude.Program; }
             }
             return null;
         }

@@ -29,7 +29,7 @@ namespace RPAxe.AutoTest
 
         internal static IEnumerator Run()
         {
-            // ok starts true and can only be lowered by ok &= ok1, so a run in which no body has a
+            // ok starts true and can only be lowered by ok &= bodyOk, so a run in which no body has a
             // map reports PASS.
             bool ok = true;
             var unmapped = new List<string>();
@@ -77,14 +77,14 @@ namespace RPAxe.AutoTest
 
                 // A body passes when sampling did not throw, a multi-biome map yields at least two biomes,
                 // and every sampled name is defined on the map.
-                bool ok1 = threw == null
+                bool bodyOk = threw == null
                         && (names.Count <= 1 || hits.Count >= 2)
                         && unknown.Count == 0;
-                ok &= ok1;
+                ok &= bodyOk;
 
                 // The first figure counts distinct defined names that were hit. For example, 9
                 // distinct sampled names, one of them unknown, on an 11-biome map gives 8/11.
-                Debug.Log(Tag + (ok1 ? "ok   " : "FAIL ") + b.bodyName + ": " + (hits.Count - unknown.Count) + "/"
+                Debug.Log(Tag + (bodyOk ? "ok   " : "FAIL ") + b.bodyName + ": " + (hits.Count - unknown.Count) + "/"
                           + names.Count + " biomes on the grid"
                           + (withoutField.Count > 0 ? "; not on the grid: " + string.Join(", ", withoutField.ToArray()) : "")
                           + (unknown.Count > 0 ? "; NOT DEFINED: " + string.Join(", ", unknown.ToArray()) : "")
