@@ -45,7 +45,7 @@ namespace RPAxe.Airlaunch
             // upSurface.
             newVel += (System.Math.Sin(headingRad) * upSurface + System.Math.Cos(headingRad) * rightSurface) * velocity;
             // Adds an outward velocity term equal to μ/(2r²).
-            newVel += (Vector3d)(newNormPlace * (mainBody.gravParameter / (newPlace.sqrMagnitude * 2)));
+            newVel += newNormPlace * (mainBody.gravParameter / (newPlace.sqrMagnitude * 2));
 
             Vector3d newPlaceXZY = newPlace.xzy;
 

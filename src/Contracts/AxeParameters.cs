@@ -37,9 +37,8 @@ namespace RPAxe.Contracts
         protected override void OnUpdate()
         {
             base.OnUpdate();
-            // Only the active vessel is checked, and nothing happens without one. The casts make
-            // the comparison use Unity's null check.
-            if ((UnityEngine.Object)FlightGlobals.ActiveVessel != (UnityEngine.Object)null)
+            // Only the active vessel is checked, and nothing happens without one.
+            if (FlightGlobals.ActiveVessel != null)
                 this.CheckVessel(FlightGlobals.ActiveVessel);
         }
 
