@@ -1530,10 +1530,9 @@ namespace RPAxe
                 // With no capacity but positive mass, the noise is full (1). With no mass, it is
                 // 0. Otherwise the helper maps the mass-to-capacity ratio to noise.
                 noise = (cap <= 0f || dry <= 0f) ? (dry > 0f ? 1f : 0f) : AxeControlLockerUtils.NoiseFor(dry / cap);
-                float over, sources, assist;
                 AxeControlLockerUtils.ShouldLock(
                     HighLogic.LoadedSceneIsEditor ? EditorLogic.fetch?.ship?.parts : vessel?.parts,
-                    out over, out sources, out assist, out _bypassed);
+                    out _, out _, out _, out _bypassed);
                 // A crewed pod reported by ShouldLock overrides the noise to 0.
                 if (_bypassed) noise = 0f;
             }
