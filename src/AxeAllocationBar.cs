@@ -1,5 +1,5 @@
 /*
- * Builds a horizontal bar showing how a module's tank volume splits into batteries, hydrogen and
+ * Builds a horizontal bar showing how a module's tank volume splits into batteries, hardware and
  * empty space, and lets the player drag the two boundaries. Create attaches an
  * AxeAllocationBarItem, which builds a label, a track of three coloured segments and two handle
  * strips. Each frame Update re-reads battVolume, hwVolume and CachedVolumeLiters from the module
@@ -39,9 +39,9 @@ namespace RPAxe
         public ModuleAxeAvionics Module { get; private set; }
 
         /// <summary>
-        /// Creates a batteries | hydrogen | empty allocation bar: one segment
-        /// per share, plus two draggable handles at the batteries|hydrogen and
-        /// hydrogen|empty boundaries.
+        /// Creates a batteries | hardware | empty allocation bar: one segment
+        /// per share, plus two draggable handles at the batteries|hardware and
+        /// hardware|empty boundaries.
         /// </summary>
         public static GameObject Create(Transform parent, ModuleAxeAvionics module, string name)
         {
@@ -99,19 +99,19 @@ namespace RPAxe
 
             // Segments are laid out back-to-back from left to right.
             _battRect = MakeSegment(_track, "Batt", new Color(0.25f, 0.75f, 0.35f)); // green — batteries
-            _hwRect = MakeSegment(_track, "Hw", new Color(0.45f, 0.55f, 0.95f));     // blue — hydrogen
+            _hwRect = MakeSegment(_track, "Hw", new Color(0.45f, 0.55f, 0.95f));     // blue — hardware
             _emptyRect = MakeSegment(_track, "Empty", new Color(0.35f, 0.35f, 0.35f)); // grey — unfilled
 
             // Handles: full-height draggable strips with a triangle marker.
-            // The batteries|hydrogen handle's triangle sits at the top and
-            // points down; the hydrogen|empty handle's sits at the bottom and
+            // The batteries|hardware handle's triangle sits at the top and
+            // points down; the hardware|empty handle's sits at the bottom and
             // points up.
             _handleBH = MakeHandle(_track, "HandleBH", fromTop: true);
             _handleHE = MakeHandle(_track, "HandleHE", fromTop: false);
 
             var dragBh = _handleBH.gameObject.AddComponent<AxeAllocationDragHandle>();
-            // The flag chooses the drag rule in OnHandleDrag: true for the batteries|hydrogen
-            // boundary, false for hydrogen|empty.
+            // The flag chooses the drag rule in OnHandleDrag: true for the batteries|hardware
+            // boundary, false for hardware|empty.
             dragBh.Init(this, isFirstHandle: true);
             var dragHe = _handleHE.gameObject.AddComponent<AxeAllocationDragHandle>();
             dragHe.Init(this, isFirstHandle: false);
@@ -205,8 +205,8 @@ namespace RPAxe
         // track width from the given fractions.
         private void SetFractions(float battFrac, float hwFrac)
         {
-            // The hydrogen segment's right edge is clamped to the track end: batteries 0.7 and
-            // hydrogen 0.5 give cumHw 1.0, so hydrogen is drawn from 0.7 to 1.0 and the empty
+            // The hardware segment's right edge is clamped to the track end: batteries 0.7 and
+            // hardware 0.5 give cumHw 1.0, so hardware is drawn from 0.7 to 1.0 and the empty
             // segment has zero width.
             battFrac = Mathf.Clamp01(battFrac);
             float cumHw = Mathf.Clamp01(battFrac + Mathf.Clamp01(hwFrac));
@@ -226,12 +226,12 @@ namespace RPAxe
             _handleHE.anchorMin = new Vector2(cumHw, 0f);
             _handleHE.anchorMax = new Vector2(cumHw, 1f);
 
-            // The hydrogen|empty handle is only shown while guidance is enabled.
+            // The hardware|empty handle is only shown while guidance is enabled.
             _handleHE.gameObject.SetActive(Module.guidanceEnabled);
         }
 
         // Receives a drag delta (fraction of track width) from either handle,
-        // recomputes the battery/hydrogen split from the module's current
+        // recomputes the battery/hardware split from the module's current
         // values, clamps it to the tank capacity and live-updates the display.
         public void OnHandleDrag(bool isFirstHandle, float deltaFrac)
         {
@@ -248,9 +248,9 @@ namespace RPAxe
             {
                 if (Module.guidanceEnabled)
                 {
-                    // Batteries trade volume against hydrogen; the total stays put.
+                    // Batteries trade volume against hardware; the total stays put.
                     float total = curBatt + curHw;
-                    // With 2000 L, batteries 0.25 and hydrogen 0.5 (total 0.75), a delta of +0.1
+                    // With 2000 L, batteries 0.25 and hardware 0.5 (total 0.75), a delta of +0.1
                     // gives 0.35 and 0.4, passed on as 0.7 and 0.8; batteries can range only from
                     // 0 to the total.
                     float newBatt = Mathf.Clamp(curBatt + deltaFrac, 0f, total);
@@ -259,9 +259,9 @@ namespace RPAxe
                 }
                 else
                 {
-                    // Hydrogen stays as it is; batteries may grow into the empty space.
+                    // Hardware stays as it is; batteries may grow into the empty space.
                     float lockedHwFrac = curHw;
-                    // Batteries range from 0 up to whatever hydrogen leaves free: with hydrogen at
+                    // Batteries range from 0 up to whatever hardware leaves free: with hardware at
                     // 0.5, a delta of +0.4 from 0.25 is clamped to 0.5.
                     float limitedBatt = Mathf.Clamp(curBatt + deltaFrac, 0f, Mathf.Clamp01(1f - lockedHwFrac));
                     Module.LiveUpdateSplit(limitedBatt * capacity / 1000f, lockedHwFrac * capacity / 1000f);
@@ -269,11 +269,11 @@ namespace RPAxe
             }
             else
             {
-                // Hydrogen|empty handle: resizes the hydrogen share only, never
-                // past the batteries|hydrogen boundary.
+                // Hardware|empty handle: resizes the hardware share only, never
+                // past the batteries|hardware boundary.
                 float newHwFrac = Mathf.Clamp(curBatt + curHw + deltaFrac, curBatt, 1f);
-                // The right edge of hydrogen stays between the batteries boundary and the track
-                // end: from 0.25 + 0.5, a delta of -0.6 gives 0.15, clamped to 0.25, so hydrogen
+                // The right edge of hardware stays between the batteries boundary and the track
+                // end: from 0.25 + 0.5, a delta of -0.6 gives 0.15, clamped to 0.25, so hardware
                 // becomes 0.
                 float newHw = newHwFrac - curBatt;
                 Module.LiveUpdateSplit(curBatt * capacity / 1000f, newHw * capacity / 1000f);
