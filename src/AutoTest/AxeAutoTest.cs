@@ -95,13 +95,13 @@ namespace RPAxe.AutoTest
             try
             {
                 // Searches every loaded assembly for the type by full name; if no assembly defines
-                // it, aType is null and nothing is changed.
-                var aType = AppDomain.CurrentDomain.GetAssemblies()
+                // it, patchType is null and nothing is changed.
+                var patchType = AppDomain.CurrentDomain.GetAssemblies()
                     .Select(a => a.GetType("RealismOverhaul.Harmony.PatchMainMenu"))
                     .FirstOrDefault(x => x != null);
                 // Writes the private static field directly; a missing field is silently skipped,
                 // and any other error becomes the warning below instead of stopping game creation.
-                aType?.GetField("_overrideCareer", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, true);
+                patchType?.GetField("_overrideCareer", BindingFlags.NonPublic | BindingFlags.Static)?.SetValue(null, true);
             }
             catch (Exception e)
             {
