@@ -152,13 +152,10 @@ namespace RPAxe.RnD
                     }
 
                     // Dim every edge outside the lineage.
-                    if (!related)
-                    {
-                        if (parent.line != null)
-                            parent.line.color = DimLine;
-                        if (parent.arrowHead != null)
-                            parent.arrowHead.color = DimLine;
-                    }
+                    if (parent.line != null)
+                        parent.line.color = DimLine;
+                    if (parent.arrowHead != null)
+                        parent.arrowHead.color = DimLine;
                 }
             }
 
